@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class MonoFactory : MonoBehaviour
+{
+    /// <summary>
+    /// SerializeReference lets each instance store any serializable IData implementation.
+    /// </summary>
+    [SerializeReference] public IData data;
+}

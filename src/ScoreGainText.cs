@@ -1,0 +1,26 @@
+using DG.Tweening;
+using UnityEngine;
+
+public class ScoreGainText : MonoBehaviour
+{
+    public void Initialize(int scoreAmount)
+    {
+        SuperTextMesh text = GetComponent<SuperTextMesh>();
+        text.text = "<w>" + scoreAmount.ToString();
+        transform.DOLocalMoveY(2, 2).SetRelative().SetEase(Ease.OutSine);
+
+        // Alpha fades from 1 to 0 over the same 2 seconds as the rise, then the object destroys
+        // itself.
+        DOTween.To(() => 1, (value) =>
+        {
+            Color color = text.color;
+            color.a = value;
+            text.color = color;
+        },
+        0,
+        2).OnComplete(() =>
+        {
+            Destroy(gameObject);
+        });
+    }
+}

@@ -315,7 +315,7 @@ namespace UnityEngine
         internal static MethodInfo FindMessage(Type type, string message)
         {
             if (_messageCache.TryGetValue((type, message), out MethodInfo method)) return method;
-            for (Type t = type; t != null && t.Assembly != typeof(Object).Assembly; t = t.BaseType)
+            for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(Object); t = t.BaseType)
             {
                 method = t.GetMethod(message, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly, null, Type.EmptyTypes, null);
                 if (method != null) break;

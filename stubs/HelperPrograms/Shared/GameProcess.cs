@@ -1,0 +1,34 @@
+// Part of the helper-program stand-ins: keeps a stand-in running only as long as the game that started it.
+using System;
+using System.IO;
+using System.Threading;
+
+/// <summary>
+/// The game starts each helper itself, so the helper's parent is the game; when the game is
+/// gone the helper is handed to another parent and its parent id changes.
+/// </summary>
+public static class GameProcess
+{
+    private static readonly int _gameProcessId = ReadParentProcessId();
+
+    public static bool isAlive => ReadParentProcessId() == _gameProcessId;
+
+    /// <summary>
+    /// Calls tick about fifty times a second until it returns false or the game is gone.
+    /// </summary>
+    public static void RunWhileAlive(Func<bool> tick)
+    {
+        while (isAlive && tick())
+        {
+            Thread.Sleep(20);
+        }
+    }
+
+    private static int ReadParentProcessId()
+    {
+        // "pid (name) state ppid ...": the name may hold spaces and parentheses.
+        var stat = File.ReadAllText("/proc/self/stat");
+        var fields = stat.Substring(stat.LastIndexOf(')') + 2).Split(' ');
+        return int.Parse(fields[1]);
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in for Cinemachine's CinemachineBrain: each frame it places its camera at the live virtual camera (cuts; blend times are kept).
+using System;
+using UnityEngine;
+
+namespace Cinemachine
+{
+    [Serializable]
+    public struct CinemachineBlendDefinition
+    {
+        public float m_Time;
+    }
+
+    public class CinemachineBrain : MonoBehaviour
+    {
+        public CinemachineBlendDefinition m_DefaultBlend = new CinemachineBlendDefinition { m_Time = 2f };
+
+        public ICinemachineCamera ActiveVirtualCamera => CinemachineVirtualCameraBase.Live();
+
+        void LateUpdate()
+        {
+            CinemachineVirtualCameraBase live = CinemachineVirtualCameraBase.Live();
+            if (live == null) return;
+            live.UpdateCameraState();
+            transform.SetPositionAndRotation(live.transform.position, live.transform.rotation);
+        }
+    }
+}

@@ -13,7 +13,36 @@ namespace UnityEngine
     {
         const int MaxDepth = 10;
 
-        internal static object CreateInstance(Type type) => Activator.CreateInstance(type, true);
+        internal static object CreateInstance(Type type)
+        {
+            object instance = Activator.CreateInstance(type, true);
+            FillDefaults(instance, 0);
+            return instance;
+        }
+
+        /// <summary>
+        /// As Unity's serializer does for a new script: serialized fields left null become "" for strings, empty arrays
+        /// and lists, and new instances of [Serializable] classes (UnityEvents among them). Object references stay null.
+        /// </summary>
+        static void FillDefaults(object instance, int depth)
+        {
+            if (depth > MaxDepth) return;
+            foreach (FieldInfo f in SerializedFields(instance.GetType()))
+            {
+                bool standIn = f.DeclaringType.Assembly == typeof(Object).Assembly;
+                if (standIn && !typeof(UnityEventBase).IsAssignableFrom(f.FieldType)) continue;
+                if (f.GetValue(instance) != null || f.IsDefined(typeof(SerializeReference), false) || !IsSerializable(f.FieldType, f)) continue;
+                Type type = f.FieldType;
+                if (type == typeof(string)) f.SetValue(instance, "");
+                else if (type.IsArray) f.SetValue(instance, Array.CreateInstance(type.GetElementType(), 0));
+                else if (!type.IsValueType && !type.IsAbstract && !typeof(Object).IsAssignableFrom(type))
+                {
+                    object value = Activator.CreateInstance(type, true);
+                    FillDefaults(value, depth + 1);
+                    f.SetValue(instance, value);
+                }
+            }
+        }
 
         static readonly Dictionary<Type, FieldInfo[]> _fieldCache = new Dictionary<Type, FieldInfo[]>();
 

@@ -374,7 +374,7 @@ public class DesktopBossPhase5 : MonoBehaviour
 			entryIndex = 0,
 			numberOfPlayers = 1
 		};
-		_storyModeManager.LoadStage(data, skipEntry: false);
+		_storyModeManager.LoadStage(data, false);
 	}
 
 	private IEnumerator RandomMainSpriteRotation()

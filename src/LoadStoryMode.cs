@@ -100,6 +100,6 @@ public class LoadStoryMode : MonoBehaviour
     void RunStage(StoryModeManager storyModeManager)
     {
         data.sessionEntryIndex = data.entryIndex;
-        storyModeManager.LoadStage(data, isStarting: false);
+        storyModeManager.LoadStage(data, false);
     }
 }

@@ -31,8 +31,8 @@ public class SetSpawnPointCommand : MonoBehaviour
 		{
 			if (alsoSetStageEntry)
 			{
-				// Guides are updated, and save is passed as false.
-				_container.Resolve<StoryModeManager>().SetStageEntryForCurrentStageData(stageEntryIndex, shouldUpdateGuides: true, save: false);
+				// Only the session index is set; the game is not saved.
+				_container.Resolve<StoryModeManager>().SetStageEntryForCurrentStageData(stageEntryIndex, isSessionIndex: true);
 			}
 			_hasSetSpawnPoint = setSpawnpointOnce;
 			_player.entity.properties.GetObjectOfType<Despawner>().spawnPoint = spawnPoint;
@@ -41,7 +41,7 @@ public class SetSpawnPointCommand : MonoBehaviour
 
 	public void SetEntryIndexAndSave(int index)
 	{
-		_container.Resolve<StoryModeManager>().SetStageEntryForCurrentStageData(index, shouldUpdateGuides: false, save: false);
+		_container.Resolve<StoryModeManager>().SetStageEntryForCurrentStageData(index, isSessionIndex: true);
 	}
 
 	public void PlacePlayerAtSpawn()

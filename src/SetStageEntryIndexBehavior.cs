@@ -12,7 +12,7 @@ public class SetStageEntryIndexBehavior : MonoBehaviour
 
 	public void SetStageEntryIndex()
 	{
-		// Guides are updated, and save is passed as false.
-		_storyModeManager.SetStageEntryForCurrentStageData(entryIndex, shouldUpdateGuides: true, save: false);
+		// Only the session index is set; the game is not saved.
+		_storyModeManager.SetStageEntryForCurrentStageData(entryIndex, isSessionIndex: true);
 	}
 }

@@ -102,7 +102,8 @@ public class StoryModeManager : MonoBehaviour
     {
         demo,
         festivalDemo,
-        regular
+        regular,
+        Web
     }
 
     public UnityEvent onStageLoaded;
@@ -162,7 +163,7 @@ public class StoryModeManager : MonoBehaviour
     }
     
     
-    public void LoadStage(StoryModeData data, bool useSessionEntryIndex, Action onLoadComplete = null)
+    public void LoadStage(StoryModeData data, bool useSessionEntryIndex = false, Action onLoadComplete = null)
     {
         StartCoroutine(_LoadStage(data, useSessionEntryIndex, onLoadComplete));
     }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace DG.Tweening
 {
-    public static class ShortcutExtensions
+    public static partial class ShortcutExtensions
     {
         internal static Tweener Shortcut<T>(object target, DOGetter<T> getter, DOSetter<T> setter, T endValue, float duration, Plug<T> plug) =>
             TweenManager.Add(new ValueTweener<T>(getter, setter, endValue, duration, plug) { target = target });

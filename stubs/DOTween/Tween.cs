@@ -31,7 +31,7 @@ namespace DG.Tweening
         internal TweenCallback onStart;
         internal TweenCallback onUpdate;
         internal TweenCallback onStepComplete;
-        internal TweenCallback onComplete;
+        public TweenCallback onComplete;
 
         float _position;
         int _completedLoops;

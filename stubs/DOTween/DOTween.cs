@@ -41,7 +41,7 @@ namespace DG.Tweening
         public static int KillAll(bool complete = false) => TweenManager.Kill(t => true, complete);
 
         /// <summary>Kills every tween without firing any callback.</summary>
-        public static void Clear(bool destroy = false) => TweenManager.Clear();
+        public static void Clear() => TweenManager.Clear();
 
         /// <summary>Pools are not kept here: the capacities are only remembered.</summary>
         public static void SetTweensCapacity(int tweenersCapacity, int sequencesCapacity)

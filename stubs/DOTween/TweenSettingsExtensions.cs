@@ -137,13 +137,6 @@ namespace DG.Tweening
             t.Kill();
         }
 
-        /// <summary>Sends the tween to its end, firing its callbacks (no effect with infinite loops).</summary>
-        public static void Complete(this Tween t)
-        {
-            t.CompleteNow();
-            if (t.isComplete) t.Kill();
-        }
-
         /// <summary>For coroutines: waits until the tween is complete or killed.</summary>
         public static YieldInstruction WaitForCompletion(this Tween t) => new WaitForTween(t);
 

@@ -1,0 +1,98 @@
+// Stand-in for UnityEngine.Physics2D and its query types: nothing is simulated, so queries find nothing and casts return 0.
+using System;
+
+namespace UnityEngine
+{
+    public enum SimulationMode2D { FixedUpdate = 0, Update = 1, Script = 2 }
+
+    public static class Physics2D
+    {
+        public static SimulationMode2D simulationMode { get; set; } = SimulationMode2D.FixedUpdate;
+
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) => default;
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance) => default;
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask) => default;
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction) => new RaycastHit2D[0];
+        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results) => 0;
+        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance) => 0;
+        public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance) => default;
+        public static int CircleCastNonAlloc(Vector2 origin, float radius, Vector2 direction, RaycastHit2D[] results) => 0;
+        public static int CircleCastNonAlloc(Vector2 origin, float radius, Vector2 direction, RaycastHit2D[] results, float distance) => 0;
+        public static int OverlapCollider(Collider2D collider, ContactFilter2D contactFilter, Collider2D[] results) => 0;
+
+        /// <summary>Nothing collides here, so there is nothing to ignore.</summary>
+        public static void IgnoreCollision(Collider2D collider1, Collider2D collider2) { }
+        public static void IgnoreCollision(Collider2D collider1, Collider2D collider2, bool ignore) { }
+
+        public static void SyncTransforms() { }
+
+        /// <summary>Steps nothing; as Unity, a manual step is refused unless the mode is Script.</summary>
+        public static bool Simulate(float step) => simulationMode == SimulationMode2D.Script;
+    }
+
+    public struct RaycastHit2D
+    {
+        public Collider2D collider { get; internal set; }
+        public Vector2 point { get; internal set; }
+        public Vector2 normal { get; internal set; }
+        public float distance { get; internal set; }
+        public float fraction { get; internal set; }
+        public Transform transform => collider != null ? collider.transform : null;
+        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
+
+        public static implicit operator bool(RaycastHit2D hit) => hit.collider != null;
+    }
+
+    public struct ContactFilter2D
+    {
+        public bool useTriggers;
+        public bool useLayerMask;
+        public LayerMask layerMask;
+
+        public ContactFilter2D NoFilter()
+        {
+            useTriggers = true;
+            useLayerMask = false;
+            layerMask = -1;
+            return this;
+        }
+
+        public void SetLayerMask(LayerMask mask)
+        {
+            layerMask = mask;
+            useLayerMask = true;
+        }
+    }
+
+    public struct ContactPoint2D
+    {
+        public Vector2 point { get; internal set; }
+        public Vector2 normal { get; internal set; }
+        public float separation { get; internal set; }
+        public Collider2D collider { get; internal set; }
+        public Collider2D otherCollider { get; internal set; }
+    }
+
+    /// <summary>What a collision callback receives. No simulation raises one here.</summary>
+    public class Collision2D
+    {
+        internal ContactPoint2D[] contactPoints = new ContactPoint2D[0];
+
+        public Collider2D collider { get; internal set; }
+        public Collider2D otherCollider { get; internal set; }
+        public Rigidbody2D rigidbody => collider != null ? collider.attachedRigidbody : null;
+        public Rigidbody2D otherRigidbody => otherCollider != null ? otherCollider.attachedRigidbody : null;
+        public Vector2 relativeVelocity { get; internal set; }
+        public GameObject gameObject => collider != null ? collider.gameObject : null;
+        public Transform transform => collider != null ? collider.transform : null;
+        public int contactCount => contactPoints.Length;
+        public ContactPoint2D[] contacts => (ContactPoint2D[])contactPoints.Clone();
+
+        public int GetContacts(ContactPoint2D[] contacts)
+        {
+            int count = Math.Min(contacts.Length, contactPoints.Length);
+            Array.Copy(contactPoints, contacts, count);
+            return count;
+        }
+    }
+}

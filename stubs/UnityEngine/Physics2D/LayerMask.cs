@@ -8,7 +8,11 @@ namespace UnityEngine
         static readonly string[] _names = new string[32];
         const int FirstUserLayer = 8;
 
-        static LayerMask() => ResetNames();
+        static LayerMask()
+        {
+            ResetNames();
+            EngineHost.onReset += ResetNames;
+        }
 
         static void ResetNames()
         {

@@ -7,6 +7,8 @@ namespace UnityEngine
 
     public static class Physics2D
     {
+        static Physics2D() => EngineHost.onReset += () => simulationMode = SimulationMode2D.FixedUpdate;
+
         public static SimulationMode2D simulationMode { get; set; } = SimulationMode2D.FixedUpdate;
 
         public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) => default;

@@ -103,6 +103,8 @@ namespace UnityEngine
             this.depth = depth;
         }
 
+        static RenderTexture() => EngineHost.onReset += () => active = null;
+
         public int depth { get; }
 
         public static RenderTexture active { get; set; }

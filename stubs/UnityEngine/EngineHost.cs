@@ -20,6 +20,7 @@ namespace UnityEngine
         public static bool quitRequested { get; internal set; }
 
         // Hooks for other stand-ins of this assembly (tweens, audio clocks, input state).
+        internal static event Action beforeUpdate;
         internal static event Action afterUpdate;
         internal static event Action lateUpdate;
         internal static event Action onReset;
@@ -88,6 +89,7 @@ namespace UnityEngine
             Time.unscaledTime += frameTime;
             Time.realtimeSinceStartup += frameTime;
             Time.time += Time.deltaTime;
+            beforeUpdate?.Invoke();
 
             ProcessSceneOperations();
             RunPendingStarts();

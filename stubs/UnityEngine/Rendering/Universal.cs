@@ -28,3 +28,12 @@ namespace UnityEngine.Experimental.Rendering.Universal
         public CropFrame cropFrame { get; set; }
     }
 }
+
+namespace UnityEngine.Rendering.Universal
+{
+    public class Light2D : MonoBehaviour
+    {
+        public float intensity { get; set; } = 1f;
+        public Color color { get; set; } = Color.white;
+    }
+}

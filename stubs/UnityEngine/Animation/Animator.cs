@@ -99,6 +99,9 @@ namespace UnityEngine
             _state = stateName;
         }
 
+        /// <summary>Playback (replaying a recording) is never started here, so there is nothing to stop.</summary>
+        public void StopPlayback() { }
+
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex)
         {
             string state = _state ?? _controller?.states.FirstOrDefault();

@@ -43,6 +43,11 @@ namespace UnityEngine
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
 
+        /// <summary>The body's position is its transform's: nothing else moves it.</summary>
+        public Vector3 position { get => transform.position; set => transform.position = value; }
+
+        public void MovePosition(Vector3 position) => this.position = position;
+
         /// <summary>A force or torque changes the kept velocity as one fixed step would; nothing moves the body.</summary>
         public void AddForce(Vector3 force)
         {

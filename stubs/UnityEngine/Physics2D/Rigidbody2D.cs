@@ -38,6 +38,13 @@ namespace UnityEngine
             set => transform.position = new Vector3(value.x, value.y, transform.position.z);
         }
 
+        /// <summary>The transform's angle about z, in degrees.</summary>
+        public float rotation
+        {
+            get => transform.eulerAngles.z;
+            set => transform.rotation = Quaternion.Euler(0f, 0f, value);
+        }
+
         public void MovePosition(Vector2 position) => this.position = position;
 
         /// <summary>A force changes the kept velocity as one fixed step would; nothing moves the body.</summary>

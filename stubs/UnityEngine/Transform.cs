@@ -15,15 +15,24 @@ namespace UnityEngine
         Transform _parent;
         readonly List<Transform> _children = new List<Transform>();
 
-        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
-        public Quaternion localRotation { get => _localRotation; set => _localRotation = Quaternion.Normalize(value); }
-        public Vector3 localScale { get => _localScale; set => _localScale = value; }
-        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => _localRotation = Quaternion.Euler(value); }
+        public Vector3 localPosition { get => _localPosition; set { _localPosition = value; MarkChanged(); } }
+        public Quaternion localRotation { get => _localRotation; set { _localRotation = Quaternion.Normalize(value); MarkChanged(); } }
+        public Vector3 localScale { get => _localScale; set { _localScale = value; MarkChanged(); } }
+        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+
+        /// <summary>Set whenever this transform or a parent moves, turns, scales or is reparented; scripts clear it.</summary>
+        public bool hasChanged { get; set; } = true;
+
+        void MarkChanged()
+        {
+            hasChanged = true;
+            foreach (Transform child in _children) child.MarkChanged();
+        }
 
         public Vector3 position
         {
             get => _parent == null ? _localPosition : _parent.TransformPoint(_localPosition);
-            set => _localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
+            set => localPosition = _parent == null ? value : _parent.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
@@ -140,6 +149,7 @@ namespace UnityEngine
         {
             _parent?._children.Remove(this);
             _parent = newParent;
+            MarkChanged();
             if (newParent != null)
             {
                 newParent._children.Add(this);

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.ColorUtility: HTML colour strings ("#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA") parsed for real.
+// Stand-in for UnityEngine.ColorUtility: HTML colour strings ("#RGB", "#RGBA", "#RRGGBB", "#RRGGBBAA") parsed and written for real.
 using System.Globalization;
 
 namespace UnityEngine
@@ -22,6 +22,13 @@ namespace UnityEngine
             if (hex.Length == 6) value = (value << 8) | 0xFF;
             color = new Color32((byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value);
             return true;
+        }
+
+        /// <summary>"RRGGBBAA" in capital hex digits, without "#".</summary>
+        public static string ToHtmlStringRGBA(Color color)
+        {
+            Color32 c = color;
+            return $"{c.r:X2}{c.g:X2}{c.b:X2}{c.a:X2}";
         }
     }
 }

@@ -21,7 +21,6 @@ namespace Unity.Collections
         internal NativeArray(T[] items) => _items = items;
 
         public int Length => _items?.Length ?? 0;
-        public bool IsCreated => _items != null;
 
         public T this[int index]
         {

@@ -17,7 +17,6 @@ namespace UnityEngine
         public float defaultFloat { get; set; }
         public int defaultInt { get; set; }
         public bool defaultBool { get; set; }
-        public int nameHash => Animator.StringToHash(name);
     }
 
     public class RuntimeAnimatorController : Object

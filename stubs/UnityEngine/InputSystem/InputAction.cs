@@ -63,14 +63,12 @@ namespace UnityEngine.InputSystem
         public IReadOnlyList<InputBinding> bindings => m_Bindings;
         public bool enabled => _enabled;
         public InputActionPhase phase => _enabled ? _phase : InputActionPhase.Disabled;
-        public InputControl activeControl => _activeControl;
 
         /// <summary>Performed during this frame.</summary>
         public bool triggered => _enabled && _performFrame == Time.frameCount;
 
         public bool WasPressedThisFrame() => _enabled && _pressFrame == Time.frameCount;
         public bool WasReleasedThisFrame() => _enabled && _releaseFrame == Time.frameCount;
-        public bool WasPerformedThisFrame() => triggered;
 
         public TValue ReadValue<TValue>() where TValue : struct => _enabled ? Convert<TValue>(_value) : default;
 

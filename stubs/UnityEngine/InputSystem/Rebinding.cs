@@ -108,11 +108,11 @@ namespace UnityEngine.InputSystem
                 _bindingIndex = bindingIndex;
             }
 
+            bool _started;
+            bool _completed;
+            bool _canceled;
+
             public InputAction action { get; }
-            public InputControl selectedControl { get; private set; }
-            public bool started { get; private set; }
-            public bool completed { get; private set; }
-            public bool canceled { get; private set; }
 
             public RebindingOperation WithCancelingThrough(string binding)
             {
@@ -140,17 +140,17 @@ namespace UnityEngine.InputSystem
 
             public RebindingOperation Start()
             {
-                if (started) return this;
-                started = true;
+                if (_started) return this;
+                _started = true;
                 InputUpdate.controlPressed += OnControlPressed;
                 return this;
             }
 
             public void Cancel()
             {
-                if (!started || completed || canceled) return;
+                if (!_started || _completed || _canceled) return;
                 Stop();
-                canceled = true;
+                _canceled = true;
                 _onCancel?.Invoke(this);
             }
 
@@ -170,9 +170,8 @@ namespace UnityEngine.InputSystem
                 }
                 if (_excluded.Any(path => InputControlPath.Matches(path, control))) return;
                 Stop();
-                selectedControl = control;
                 action.ApplyBindingOverride(_bindingIndex, "<" + control.device.name + ">/" + control.name);
-                completed = true;
+                _completed = true;
                 _onComplete?.Invoke(this);
             }
         }

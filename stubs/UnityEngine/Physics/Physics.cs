@@ -18,8 +18,6 @@ namespace UnityEngine
 
         public Vector3 origin { get; set; }
         public Vector3 direction { get => _direction; set => _direction = value.normalized; }
-
-        public Vector3 GetPoint(float distance) => origin + _direction * distance;
     }
 
     public struct RaycastHit

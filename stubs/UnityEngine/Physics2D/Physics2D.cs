@@ -59,12 +59,6 @@ namespace UnityEngine
             layerMask = -1;
             return this;
         }
-
-        public void SetLayerMask(LayerMask mask)
-        {
-            layerMask = mask;
-            useLayerMask = true;
-        }
     }
 
     public struct ContactPoint2D

@@ -30,7 +30,6 @@ namespace UnityEngine.Playables
         public PlayableAsset playableAsset { get; set; }
         public bool playOnAwake { get; set; } = true;
         public DirectorWrapMode extrapolationMode { get; set; } = DirectorWrapMode.None;
-        public double initialTime { get; set; }
         public double time { get; set; }
         public PlayState state { get; private set; }
         public double duration => playableAsset != null ? playableAsset.duration : 0d;
@@ -59,13 +58,11 @@ namespace UnityEngine.Playables
             paused?.Invoke(this);
         }
 
-        public void Resume() => Play();
-
         public void Stop()
         {
             bool wasPlaying = state == PlayState.Playing;
             state = PlayState.Paused;
-            time = initialTime;
+            time = 0d;
             if (wasPlaying) stopped?.Invoke(this);
         }
 
@@ -83,7 +80,7 @@ namespace UnityEngine.Playables
                 if (active && !director._wasActive && director.playOnAwake)
                 {
                     director._wasActive = true;
-                    director.time = director.initialTime;
+                    director.time = 0d;
                     director.Play();
                     continue;
                 }

@@ -78,8 +78,6 @@ namespace UnityEngine
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }
         public float widthMultiplier { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
 
         public int positionCount
         {
@@ -95,9 +93,7 @@ namespace UnityEngine
 
     public sealed class TrailRenderer : Renderer
     {
-        public float time { get; set; } = 5f;
         public bool emitting { get; set; } = true;
-        public float widthMultiplier { get; set; } = 1f;
 
         /// <summary>A trail's points come from movement over time; nothing records them here, so there are none to clear.</summary>
         public void Clear() { }

@@ -31,9 +31,6 @@ namespace UnityEngine.Experimental.Rendering.Universal
 
 namespace UnityEngine.Rendering.Universal
 {
-    public class Light2D : MonoBehaviour
-    {
-        public float intensity { get; set; } = 1f;
-        public Color color { get; set; } = Color.white;
-    }
+    /// <summary>Named by the scripts' using lines only; a 2D light has nothing to light here.</summary>
+    public class Light2D : MonoBehaviour { }
 }

@@ -29,10 +29,7 @@ namespace UnityEngine
         public int zMax => position.z + size.z;
     }
 
-    public class Grid : Behaviour
-    {
-        public Vector3 cellSize { get; set; } = Vector3.one;
-    }
+    public class Grid : Behaviour { }
 }
 
 namespace UnityEngine.Tilemaps

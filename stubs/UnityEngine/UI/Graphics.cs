@@ -12,7 +12,6 @@ namespace UnityEngine.UI
         Material _material;
 
         public Color color { get; set; } = Color.white;
-        public bool raycastTarget { get; set; } = true;
 
         /// <summary>Graphics without their own material share the default UI material, as in Unity.</summary>
         public static Material defaultGraphicMaterial => _defaultMaterial ?? (_defaultMaterial = new Material(Shader.Find("UI/Default")));
@@ -32,13 +31,11 @@ namespace UnityEngine.UI
         float _fillAmount = 1f;
 
         public Sprite sprite { get; set; }
-        public bool preserveAspect { get; set; }
         public float fillAmount { get => _fillAmount; set => _fillAmount = Mathf.Clamp01(value); }
     }
 
     public class Text : MaskableGraphic
     {
         public string text { get; set; } = "";
-        public int fontSize { get; set; } = 14;
     }
 }

@@ -1,8 +1,6 @@
 // Stand-in for UnityEngine.RectTransform, Canvas and CanvasGroup: anchors, pivot and size kept; rect and anchored position computed from the parent's rect.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
-
     /// <summary>
     /// The local position is the stored truth (as for any Transform); the anchored position is the pivot's offset from the
     /// anchor reference point inside the parent's rect (the parent's origin when the parent has no rect).
@@ -67,10 +65,7 @@ namespace UnityEngine
 
     public sealed class Canvas : Behaviour
     {
-        public RenderMode renderMode { get; set; }
-        public Camera worldCamera { get; set; }
         public int sortingOrder { get; set; }
-        public bool overrideSorting { get; set; }
     }
 
     public sealed class CanvasGroup : Behaviour
@@ -78,7 +73,5 @@ namespace UnityEngine
         float _alpha = 1f;
 
         public float alpha { get => _alpha; set => _alpha = Mathf.Clamp01(value); }
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
     }
 }

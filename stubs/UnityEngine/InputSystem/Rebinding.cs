@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace UnityEngine.InputSystem
@@ -58,7 +59,7 @@ namespace UnityEngine.InputSystem
                     }
                 }
             }
-            return JsonSerializer.Serialize(list);
+            return JsonSerializer.Serialize(list, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         }
 
         /// <summary>Puts saved overrides back on the bindings with the same ids (first clearing every override, unless told not to).</summary>

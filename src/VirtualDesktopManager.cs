@@ -11,6 +11,7 @@ using Yarn.Unity;
 using UnityEngine.Experimental.Rendering.Universal;
 using UnityEngine.UI;
 using UnityEngine.Rendering;
+using Debug = UnityEngine.Debug;
 
 public class VirtualDesktopManager : MonoBehaviour
 {

@@ -33,6 +33,9 @@ namespace Kirurobo
     {
         public Vector2 OriginalWindowSize;
     }
+
+    /// <summary>Shows a field greyed out in the inspector.</summary>
+    public class ReadOnlyAttribute : PropertyAttribute { }
 }
 
 namespace Kirurobo.UniWinApi

@@ -60,9 +60,10 @@ namespace UnityEngine
                 Debug.LogWarning("Can not play a disabled audio source");
                 return;
             }
+            // A playing source starts over; a stopped one starts from the time set while stopped (Stop and the clip's end reset it).
+            if (_playing) _time = 0f;
             _playing = true;
             _paused = false;
-            _time = 0f;
             _delay = delay;
             Track();
         }

@@ -1,4 +1,4 @@
-// Stand-in for Cinemachine's CinemachineBrain: each frame it places its camera at the live virtual camera (cuts; blend times are kept).
+// Stand-in for Cinemachine's CinemachineBrain: each frame it puts its camera at the live virtual camera, with its lens (cuts; blend times are kept).
 using System;
 using UnityEngine;
 
@@ -22,6 +22,7 @@ namespace Cinemachine
             if (live == null) return;
             live.UpdateCameraState();
             transform.SetPositionAndRotation(live.transform.position, live.transform.rotation);
+            if (live is CinemachineVirtualCamera vcam && TryGetComponent(out Camera camera)) camera.orthographicSize = vcam.m_Lens.OrthographicSize;
         }
     }
 }

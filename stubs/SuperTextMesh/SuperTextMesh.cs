@@ -29,6 +29,10 @@ public class SuperTextMesh : MonoBehaviour
     public bool autoRead = true;
     public float readDelay;
 
+    /// <summary>Each printed letter (not white space) plays the next of these clips through the source.</summary>
+    public AudioSource audioSource;
+    public AudioClip[] audioClips = new AudioClip[0];
+
     public UnityEvent onPrintEvent = new UnityEvent();
     public UnityEvent onCompleteEvent = new UnityEvent();
 
@@ -89,11 +93,19 @@ public class SuperTextMesh : MonoBehaviour
         int due = readDelay > 0f ? Math.Min(_drawnText.Length, (int)(_readTime / readDelay) + 1) : _drawnText.Length;
         while (_shown < due)
         {
+            PlayLetterSound(_drawnText[_shown]);
             _shown++;
             onPrintEvent.Invoke();
             if (!_reading) return;
         }
         if (_shown >= _drawnText.Length) FinishReading();
+    }
+
+    void PlayLetterSound(char letter)
+    {
+        if (audioSource == null || audioClips == null || audioClips.Length == 0 || char.IsWhiteSpace(letter)) return;
+        AudioClip clip = audioClips[_shown % audioClips.Length];
+        if (clip != null) audioSource.PlayOneShot(clip);
     }
 
     void FinishReading()

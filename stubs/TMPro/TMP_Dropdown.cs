@@ -2,10 +2,11 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_Dropdown : MonoBehaviour
+    public class TMP_Dropdown : Selectable
     {
         [Serializable]
         public class OptionData

@@ -1,22 +1,19 @@
-// Stand-in for TextMeshPro's TMP_InputField: text kept; changing it raises onValueChanged, submitting raises onSubmit.
+// Stand-in for TextMeshPro's TMP_InputField: text kept; changing it raises onValueChanged (what the scene wires to the window's typing callback).
 using System;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.UI;
 
 namespace TMPro
 {
-    public class TMP_InputField : MonoBehaviour
+    public class TMP_InputField : Selectable
     {
         [Serializable]
         public class OnChangeEvent : UnityEvent<string> { }
 
-        [Serializable]
-        public class SubmitEvent : UnityEvent<string> { }
-
         [SerializeField] string m_Text = "";
 
         public OnChangeEvent onValueChanged = new OnChangeEvent();
-        public SubmitEvent onSubmit = new SubmitEvent();
 
         public string text
         {

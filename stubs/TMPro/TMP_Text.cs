@@ -1,9 +1,10 @@
 // Stand-in for TextMeshPro's text components (TMP_Text, TextMeshPro, TextMeshProUGUI): the text is kept, nothing is rendered.
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace TMPro
 {
-    public abstract class TMP_Text : MonoBehaviour
+    public abstract class TMP_Text : MaskableGraphic
     {
         [SerializeField] string m_text = "";
 

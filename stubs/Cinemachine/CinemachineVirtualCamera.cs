@@ -39,7 +39,7 @@ namespace Cinemachine
         void OnDisable() => _enabled.Remove(this);
 
         /// <summary>Moves the camera to the pose right away.</summary>
-        public virtual void ForceCameraPosition(Vector3 pos, Quaternion rot) => transform.SetPositionAndRotation(pos, rot);
+        public void ForceCameraPosition(Vector3 pos, Quaternion rot) => transform.SetPositionAndRotation(pos, rot);
 
         /// <summary>Each frame, before the brain reads the pose.</summary>
         internal virtual void UpdateCameraState() { }

@@ -43,7 +43,7 @@ public class BootyVerticalFloorSet : MonoBehaviour
     {
         _random = random;
         FloorSpawnData floorSpawnData = floorsToSpawn[currentFloorIndex];
-        BootyVerticalPhaseFloor floor = _diContainer.InstantiatePrefabForComponent<BootyVerticalPhaseFloor>(floorSpawnData.floorPrefab, PelroriaUtility.GetRootTransform(transform));
+        BootyVerticalPhaseFloor floor = _diContainer.InstantiatePrefabForComponent<BootyVerticalPhaseFloor>(floorSpawnData.floorPrefab, ShinobiUtility.GetRootTransform(transform));
         floor.spawnData = floorSpawnData;
 
         // The gap comes from the previous floor's maximumYDistanceBetweenFloors when it is not

@@ -24,7 +24,7 @@ public class BootyVerticalPlatformPhase : MonoBehaviour {
 	[SerializeField] GameObject _finalCutscene;
 
 	[SerializeField] PlayerCommands _playerCommands;
-	[SerializeField] MonoEventInvoker _endBattleEventInvoker;
+	[SerializeField] MonoEvent _endBattleEventInvoker;
 	[SerializeField] int numberOfFloorsBeforeSpawnIsSet;
 
 	//AUDIO

@@ -121,11 +121,11 @@ public class DesktopBossPhase4 : MonoBehaviour
     public IEnumerator GiveUpOnFight()
     {
         // Runs to the first jump point, pauses, then arcs down to the second one.
-        yield return PelroriaUtility.RunCharacterToSpeedBased(
+        yield return ShinobiUtility.RunCharacterToSpeedBased(
             _player.transform,
             _player.spriteRenderer,
             jumpDownPoints[0].position.x,
-            changeBackToOriginalAnimation: false,
+            reverseDir: false,
             5f,
             runAnimation: "runEyesShadow",
             backOriginalAnim: "despairJump");
@@ -133,7 +133,7 @@ public class DesktopBossPhase4 : MonoBehaviour
 
         _audioManager.StopMusic(2.5f);
         _player.animationSystem.SetAnimationByName("spin");
-        yield return PelroriaUtility
+        yield return ShinobiUtility
             .JumpObjectInArc(_player.transform, jumpDownPoints[1].position, 4, 1, jumpDownAnimationCurve)
             .WaitForCompletion();
         yield return _screenEffectsManager

@@ -17,7 +17,7 @@ public class HeroBossBattle : MonoBehaviour
     [SerializeField] private MonoStateRunner _heroAI;
     [SerializeField] private StartDialogue _startDialogue;
     [SerializeField] private Transform groundPoint;
-    [SerializeField] private ObjectSpawnerCommand _heroDustSpawner;
+    [SerializeField] private Instantiator _heroDustSpawner;
     [SerializeField] private AudioClip _winSFX;
     [SerializeField] private AudioClip _hitFloorSFX;
     [SerializeField] ChangeBackgroundMusic _reinboBattleTheme;

@@ -4,8 +4,8 @@ using UnityEngine;
 
 public class LaifuBoss_WrongAnswerPhase : MonoBehaviour
 {
-    [SerializeField] private ObjectSpawnerCommand _leftToRight;
-    [SerializeField] private ObjectSpawnerCommand _rightToLeft;
+    [SerializeField] private Instantiator _leftToRight;
+    [SerializeField] private Instantiator _rightToLeft;
     public float movementTime = 3f;
     public int spawnAmount = 6;
 
@@ -31,7 +31,7 @@ public class LaifuBoss_WrongAnswerPhase : MonoBehaviour
         StartSpawner(ref _rtlTween, _rightToLeft, _rightToLeftInitialPos, _leftToRightInitialPos.x, 0.1f);
     }
 
-    private void StartSpawner(ref Tween tween, ObjectSpawnerCommand spawner, Vector2 startPos, float targetPos, float delay)
+    private void StartSpawner(ref Tween tween, Instantiator spawner, Vector2 startPos, float targetPos, float delay)
     {
         // The spawner keeps its own z.
         spawner.transform.position = new Vector3(startPos.x, startPos.y, spawner.transform.position.z);
@@ -47,7 +47,7 @@ public class LaifuBoss_WrongAnswerPhase : MonoBehaviour
         StartSpawner(ref _rtlTween, _rightToLeft, _rightToLeftInitialPos, _leftToRightInitialPos.x, 0.2f);
     }
     
-    private IEnumerator SpawnLoop(ObjectSpawnerCommand spawner, float delay)
+    private IEnumerator SpawnLoop(Instantiator spawner, float delay)
     {
         // Spawns are spread evenly across the sweep: 3 s / 6 gives one every 0.5 s. With
         // spawnAmount 0 the loop never runs.

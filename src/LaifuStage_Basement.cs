@@ -69,7 +69,7 @@ public class LaifuStage_Basement : MonoBehaviour
     private HeroBossBattle _heroBossBattle;
 
     [SerializeField]
-    private ObjectSpawnerCommand _heroDustSpawner;
+    private Instantiator _heroDustSpawner;
 
     [SerializeField]
     private ParticleSystem _demonTransformParticles;
@@ -476,7 +476,7 @@ public class LaifuStage_Basement : MonoBehaviour
             .SetLink(character.gameObject).OnComplete(() =>
             {
                 // Each friend needs an ObjectSpawnerCommand in its children for the landing dust.
-                character.GetComponentInChildren<ObjectSpawnerCommand>().InstantiateObject();
+                character.GetComponentInChildren<Instantiator>().InstantiateObject();
                 _audioManager.PlaySoundOneShot(_landSFX);
                 complete.Invoke();
             });

@@ -454,7 +454,7 @@ public class LaifuStage_MastermindRoom : MonoBehaviour
         float destinationX = _hero.transform.position.x - 1.25f;
         // The target is kept inside the camera view, 1.25 units left of the hero where possible.
         var destination = Camera.main.GetComponent<CameraController>().ClampWorldPosToCameraFrustom(new Vector2(destinationX, _aiChan.transform.position.y), new Vector2(1, 0));
-        yield return PelroriaUtility.RunCharacterToSpeedBased(_aiChan.transform, _aiChan.characterAnimationSystem.spriteRenderers[0], destination.x, false);
+        yield return ShinobiUtility.RunCharacterToSpeedBased(_aiChan.transform, _aiChan.characterAnimationSystem.spriteRenderers[0], destination.x, false);
         complete();
     }
 

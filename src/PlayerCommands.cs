@@ -214,7 +214,7 @@ public class PlayerCommands : MonoBehaviour
         // only when the saved aim type is Cursor.
         starAbility.CreateStar();
         
-        starAbility.aimAtCursor = _saveManager.currentSettingsData.starAimType == StarAimType.Cursor;
+        starAbility.aimAtCursor = _saveManager.currentSettingsData.starAimType == (int)SettingsManager.StarControlType.mouse;
         starAbility.cursorMoveSettingsMultiplier = _saveManager.currentSettingsData.aimSensitivity;
     }
 

@@ -370,7 +370,7 @@ public class SecretDogMemoryCutscene : MonoBehaviour
 			// The dialogue resumes before the pose is forced and the achievement unlocks.
 			onComplete();
 			_player.characterRenderer.ForceSetAnimation("ohGod");
-			_gameStore.UnlockAchievement("GoodBoy", unlockSilently: true);
+			_gameStore.UnlockAchievement("GoodBoy", showUnlockPopup: false);
 		});
 		s.AppendInterval(1f);
 		s.AppendCallback(delegate

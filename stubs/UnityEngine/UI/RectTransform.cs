@@ -73,5 +73,7 @@ namespace UnityEngine
         float _alpha = 1f;
 
         public float alpha { get => _alpha; set => _alpha = Mathf.Clamp01(value); }
+        public bool interactable { get; set; } = true;
+        public bool blocksRaycasts { get; set; } = true;
     }
 }

@@ -185,7 +185,7 @@ public class DesktopBossPhase5 : MonoBehaviour
 		player.GetComponentInChildren<SpacePlayerDeathSequence>().onSequenceStart.AddListener(delegate
 		{
 			player.OnDeath();
-			player.entity.properties.GetObjectOfType<SpaceShadowStarAbility>().CancelPrepration(retrieveStar: false);
+			player.entity.properties.GetObjectOfType<SpaceShadowStarAbility>().CancelPrepration(resetState: false);
 			player.entity.properties.GetObjectOfType<SpaceShadowStarAbility>().RetrieveStar();
 		});
 		player.GetComponentInChildren<SpacePlayerDeathSequence>().onBeforeRespawnHasLivesLeft.AddListener(delegate

@@ -62,7 +62,7 @@ public class DialogueCharacter : MonoBehaviour {
 		RemoveDialogueCharacter();
 	}
 
-	public void SetCharacterAnimation(string animationName, bool alsoSetDefaultIsleAnimation) {
+	public void SetCharacterAnimation(string animationName, bool alsoSetDefaultIsleAnimation = false) {
 		if (characterAnimationSystem && characterAnimationSystem.ContainsAnimation(animationName)) {
 			characterAnimationSystem.animator.enabled = true;
 			characterAnimationSystem.SetAnimationByName(animationName);
@@ -102,7 +102,7 @@ public class DialogueCharacter : MonoBehaviour {
 		_dialogueUI?.RemoveDialogueCharacter(this);
 	}
 
-	public (Tween, Tween) MoveCharacter(float xPos, bool reverseDir, float speed, float jumpTime, Action onComplete = null) {
+	public (Tween, Tween) MoveCharacter(float xPos, bool reverseDir = false, float speed = 5f, float jumpTime = 0.25f, Action onComplete = null) {
 		// Uses the first sprite renderer, falling back to the first generic renderer when there
 		// are none.
 		var spriteRenderer = (characterAnimationSystem.spriteRenderers.Length > 0) ?
@@ -115,13 +115,13 @@ public class DialogueCharacter : MonoBehaviour {
 			});
 	}
 
-	public void Jump(Vector3 pos, float jumpPower, int loops, float jumpTime, float delay) {
+	public void Jump(Vector3 pos, float jumpPower, int loops, float jumpTime = 0.25f, float startDelay = 0f) {
 		this.jumpTargetPos = pos;
 		this.jumpTime = jumpTime;
 		StopJumping();
 		// Target and time are stored before StopJumping, so any running jump is settled toward the
 		// new target at half the new time.
-		jumpTween = characterAnimationSystem.transform.DOJump(pos, jumpPower, 1, jumpTime).SetLoops(loops).SetDelay(delay).SetLink(characterAnimationSystem.gameObject);
+		jumpTween = characterAnimationSystem.transform.DOJump(pos, jumpPower, 1, jumpTime).SetLoops(loops).SetDelay(startDelay).SetLink(characterAnimationSystem.gameObject);
 	}
 
 	public void StopJumping() {

@@ -549,7 +549,7 @@ public class EndingScene : StageFunctions
         _saveManager.currentGameSave.states.freeState.menuDialogueNodeName = "StoryMode_WaitingToSayGoodbye";
 
         _player.animationSystem.ForceSetAnimation("standSerious");
-        _virtualDesktopManager.EnterFreeState();
+        _virtualDesktopManager.EnterFreeState(true);
 
         _peacefulMusic.ChangeMusic();
     }

@@ -872,7 +872,7 @@ public class IdleStageFunctions : StageFunctions
             return;
         }
         
-        _virtualDesktopManager.SetState(_saveManager.currentGameSave.states.storyState);
+        _virtualDesktopManager.SetState(_saveManager.currentGameSave.states.storyState, false);
         _dialogueRunner.variableStorage.SetValue("$idleGameCurrentStage", newStageIndex + 1);
         _yarnStaticCommands.PlayNode($"Stage{newStageIndex + 1}");
     }

@@ -35,7 +35,7 @@ public class LaifuStage_Corridors : MonoBehaviour
         mystage.AddYarnCommand("LaifuKidnapped", LaifuKidnapped);
         mystage.AddYarnCommand("EnterMastermindRoom", () =>
         {
-            _enterMastermindRoomInteractable.Interact();
+            _enterMastermindRoomInteractable.Interact(null);
         });
     }
 

@@ -173,7 +173,7 @@ public class LaifuStage_Roof : MonoBehaviour
 
         _laifu.gameObject.SetActive(false);
         _player.inputEnabled = false;
-        _caveEntrancePortal.StartRoomTransition(() =>
+        _caveEntrancePortal.StartRoomTransition(null, () =>
         {
             Camera.main.GetComponent<CameraController>().TogglePixelPerfect(true);
             _entranceVCam.gameObject.SetActive(false);

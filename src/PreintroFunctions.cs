@@ -248,9 +248,9 @@ public class PreintroFunctions : StageFunctions
                 yield break;
             }
 
-            _virtualDesktopManager.SetState(_saveManager.currentGameSave.states.storyState);
+            _virtualDesktopManager.SetState(_saveManager.currentGameSave.states.storyState, true);
 
-            var waitForFileDrag = _lumiFileManager.WaitForFileDragCoroutine();
+            var waitForFileDrag = _lumiFileManager.WaitForFileDragCoroutine(0);
             // Dialogue input is on only while waiting for the lumi file drag. The wait coroutine's
             // body does not run until it is yielded on the next line.
             _dialogueRouter.enableDialogueInput = true;
@@ -866,7 +866,7 @@ public class PreintroFunctions : StageFunctions
         {
             case 0:
                 yield return StartCoroutine(JumpToDesignatedSpot(_player.characterMovementController,
-                    _player.characterRenderer, "spin", new Vector2(0, pointAboveFloor)));
+                    _player.characterRenderer, "spin", new Vector2(0, pointAboveFloor), false));
                 _player.characterRenderer.canSetAnimations = false;
                 _player.characterRenderer.ForceSetAnimation("float");
                 CreateAndInitializeSafe(0);
@@ -1193,7 +1193,7 @@ public class PreintroFunctions : StageFunctions
             _storyModeManager.currentStageData.stageIndex = 2;
             _storyModeManager.currentStageData.entryIndex = 0;
             _storyModeManager.LoadStage(_storyModeManager.currentStageData);
-        }, errorString: "UnexpectedMemoryLoaderQuit");
+        }, errorDialogueName: "UnexpectedMemoryLoaderQuit");
     }
 
     private IEnumerator EndOfDemoScreen()

@@ -218,7 +218,7 @@ public class ShadowStarAbility : MonoBehaviour
         ResetNumberofUses(true);
     }
 
-    public void ToggleStarVisible(bool visible, bool playSFX)
+    public void ToggleStarVisible(bool visible, bool playSFX = false)
     {
         if (_shadowStar == null)
             return;

@@ -43,6 +43,9 @@ public class SuperTextMesh : MonoBehaviour
     public Vector3 finalBottomLeftTextBounds;
     public Vector3 finalBottomRightTextBounds;
 
+    /// <summary>The drawn text's mesh; its bounds are the laid-out text's.</summary>
+    [NonSerialized] public Mesh textMesh = new Mesh();
+
     [NonSerialized] string _drawnText = "";
     [NonSerialized] bool _reading;
     [NonSerialized] int _shown;
@@ -124,6 +127,7 @@ public class SuperTextMesh : MonoBehaviour
         finalTopLeftTextBounds = baseOffset;
         finalBottomLeftTextBounds = baseOffset + new Vector3(0f, -height, 0f);
         finalBottomRightTextBounds = baseOffset + new Vector3(width, -height, 0f);
+        textMesh.vertices = new[] { finalTopLeftTextBounds, finalBottomLeftTextBounds, finalBottomRightTextBounds };
     }
 
     /// <summary>The text without its rich-text tags (from '&lt;' to the next '&gt;'; a '&lt;' with no '&gt;' after it is drawn).</summary>

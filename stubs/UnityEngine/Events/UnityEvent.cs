@@ -29,6 +29,7 @@ namespace UnityEngine.Events
         internal UnityEventBase CloneFor(Dictionary<Object, Object> map)
         {
             var copy = (UnityEventBase)Activator.CreateInstance(GetType(), true);
+            Serializer.CopySerializedFields(this, copy, map);
             copy.listeners = listeners.Select(l => Serializer.Retarget(l, map)).ToList();
             return copy;
         }

@@ -1,0 +1,26 @@
+using UnityEngine;
+
+namespace Example
+{
+    /// <summary>The scenes the game is launched into: the story-mode boot (regular build, resuming from the save).</summary>
+    public static class BootScenes
+    {
+        public const string StoryBoot = "Story mode boot";
+
+        public static void BuildStoryBoot(UnityEngine.SceneManagement.Scene scene)
+        {
+            var boot = new GameObject("LoadStoryMode").AddComponent<LoadStoryMode>();
+            boot.buildType = StoryModeManager.BuildType.regular;
+            boot.loadDataFromSave = true;
+            boot.data = new StoryModeManager.StoryModeData { numberOfPlayers = 1 };
+        }
+
+        /// <summary>Registers every scene the code loads by name.</summary>
+        public static void RegisterAll()
+        {
+            EngineHost.RegisterScene(StoryBoot, BuildStoryBoot);
+            EngineHost.RegisterScene(StoryModeScene.Name, StoryModeScene.Build);
+            EngineHost.RegisterScene(MainMenuScene.Name, MainMenuScene.Build);
+        }
+    }
+}

@@ -1,0 +1,61 @@
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace Example
+{
+    /// <summary>The player's input actions asset: a gameplay map and a menu map, with keyboard and mouse bindings.</summary>
+    public static class PlayerActions
+    {
+        public static InputActionAsset Create()
+        {
+            var asset = ScriptableObject.CreateInstance<InputActionAsset>();
+            asset.name = "PlayerInputActions";
+
+            InputActionMap player = asset.AddActionMap("Player");
+            InputAction move = player.AddAction("Move", InputActionType.Value);
+            move.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/upArrow").With("Down", "<Keyboard>/downArrow")
+                .With("Left", "<Keyboard>/leftArrow").With("Right", "<Keyboard>/rightArrow");
+            player.AddAction("Jump", InputActionType.Button, "<Keyboard>/z");
+            player.AddAction("Dash", InputActionType.Button, "<Keyboard>/x");
+            player.AddAction("StarAbility", InputActionType.Button, "<Mouse>/leftButton");
+            player.AddAction("Interact", InputActionType.Button, "<Keyboard>/c");
+            player.AddAction("MouseMove", InputActionType.Value, "<Mouse>/delta");
+
+            InputActionMap ui = asset.AddActionMap("UI");
+            ui.AddAction("Proceed", InputActionType.Button, "<Keyboard>/enter");
+            ui.AddAction("MoveUp", InputActionType.Button, "<Keyboard>/upArrow");
+            ui.AddAction("MoveDown", InputActionType.Button, "<Keyboard>/downArrow");
+            ui.AddAction("MoveLeft", InputActionType.Button, "<Keyboard>/leftArrow");
+            ui.AddAction("MoveRight", InputActionType.Button, "<Keyboard>/rightArrow");
+            return asset;
+        }
+
+        /// <summary>The keybinding rows the settings keep as dialogue variables.</summary>
+        public static SettingsManager.KeybindingData[] Keybindings(InputActionAsset asset)
+        {
+            SettingsManager.KeybindingData Row(string action, int binding, string variable, SettingsManager.ActionBindingType type) =>
+                new SettingsManager.KeybindingData
+                {
+                    actionReference = InputActionReference.Create(asset.FindAction(action)),
+                    bindingIndex = binding,
+                    variableName = variable,
+                    actionBindingType = type
+                };
+
+            return new[]
+            {
+                Row("Jump", 0, "$jumpKey", SettingsManager.ActionBindingType.jump),
+                Row("Dash", 0, "$dashKey", SettingsManager.ActionBindingType.dash),
+                Row("Move", 1, "$upKey", SettingsManager.ActionBindingType.up),
+                Row("Move", 2, "$downKey", SettingsManager.ActionBindingType.down),
+                Row("Move", 3, "$leftKey", SettingsManager.ActionBindingType.left),
+                Row("Move", 4, "$rightKey", SettingsManager.ActionBindingType.right),
+                Row("MoveUp", 0, "$uiUpKey", SettingsManager.ActionBindingType.uiUp),
+                Row("MoveDown", 0, "$uiDownKey", SettingsManager.ActionBindingType.uiDown),
+                Row("MoveLeft", 0, "$uiLeftKey", SettingsManager.ActionBindingType.uiLeft),
+                Row("MoveRight", 0, "$uiRightKey", SettingsManager.ActionBindingType.uiRight),
+                Row("StarAbility", 0, "$starKey", SettingsManager.ActionBindingType.starAbility),
+            };
+        }
+    }
+}

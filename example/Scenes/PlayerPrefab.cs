@@ -1,0 +1,171 @@
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Zenject;
+
+namespace Example
+{
+    /// <summary>
+    /// The player prefab: Lumi's body with its entity parts, a renderer with the clown nose as the main sprite's
+    /// first child, the star ability with its star prefab, the desktop character (shown on desktop stages), and the
+    /// player input wired to the controller's handlers as the prefab's PlayerInput events are.
+    /// </summary>
+    public static class PlayerPrefab
+    {
+        static readonly string[] AnimationStates =
+        {
+            "idle", "stand", "run", "walk", "jump", "fall", "dash", "spin", "float", "gatherEnergy", "standSerious",
+            "sleep", "hurt", "dead", "bark", "land"
+        };
+
+        public static PlayerInputController Create(InputActionAsset actions)
+        {
+            PlayerInputController controller = null;
+            EngineHost.CreatePrefab("Lumi", root =>
+            {
+                root.tag = "Player";
+                var entity = root.AddComponent<Entity>();
+                var rigidbody = root.AddComponent<Rigidbody2D>();
+                var collider = root.AddComponent<BoxCollider2D>();
+                root.AddComponent<DirectionComponent>();
+
+                Transform spriteRotation = Ui.Node("SpriteRotation", root.transform).transform;
+                var mainSprite = Ui.Node("Sprite", spriteRotation, typeof(SpriteRenderer), typeof(Animator)).GetComponent<SpriteRenderer>();
+                var clownNose = Ui.Node("ClownNose", mainSprite.transform, typeof(SpriteRenderer), typeof(Animator)).GetComponent<SpriteRenderer>();
+                var controllerAsset = new RuntimeAnimatorController("Lumi", AnimationStates);
+                mainSprite.GetComponent<Animator>().runtimeAnimatorController = controllerAsset;
+                clownNose.GetComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController("ClownNose", AnimationStates);
+                clownNose.gameObject.SetActive(false);
+
+                var platformAttachable = root.AddComponent<PlatformAttachable>()
+                    .Set("transformToAttach", root.transform).Set("spriteRotationObject", spriteRotation);
+                var dasher = root.AddComponent<Dasher>().Set("rigidbodyToMove", rigidbody).Set("activeCollider", collider);
+                var movement = root.AddComponent<CharacterMovementController>()
+                    .Set("_dasher", dasher).Set("rigidbody", rigidbody).Set("collider", collider).Set("platformAttachable", platformAttachable);
+
+                var animation = root.AddComponent<AnimationSystem>()
+                    .Set("renderers", new Renderer[] { mainSprite, clownNose })
+                    .Set("directionComponent", root.GetComponent<DirectionComponent>())
+                    .Set("_animator", mainSprite.GetComponent<Animator>())
+                    .Set("_spriteRenderers", new[] { mainSprite, clownNose })
+                    .Set("_clownNoseAnimator", clownNose.GetComponent<Animator>())
+                    .Set("_headAnchor", mainSprite.transform)
+                    .Set("_animationReferences", new[] { new AnimationSystem.AnimationReference { key = "Lumi", animatorController = controllerAsset } });
+
+                var stat = Ui.Node("Health", root.transform).AddComponent<Stat>();
+                stat.gameObject.AddComponent<EntityTag>().key = "healthStat";
+                var damageable = root.AddComponent<Damageable>().Set("entity", entity).Set("healthStat", stat);
+
+                var dashReady = Ui.Node("DashReady", root.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+                Ui.Node("Sparkles", dashReady.transform, typeof(ParticleSystem));
+                var trail = Ui.Node("Trail", root.transform, typeof(TrailRenderer)).AddComponent<DashTrailRenderer>();
+                var squasher = Ui.Node("Squash", spriteRotation).AddComponent<StretchAndSquasher>();
+
+                var renderer = root.AddComponent<CharacterRenderer>()
+                    .Set("dasher", dasher).Set("animationSystem", animation)
+                    .Set("spriteRenderers", new[] { mainSprite, clownNose })
+                    .Set("dashReadyParticleSystems", new[] { dashReady })
+                    .Set("spriteRotationObject", spriteRotation)
+                    .Set("dashReadyParticleSystem", dashReady)
+                    .Set("characterMovementController", movement)
+                    .Set("stretchAndSquatcher", squasher)
+                    .Set("_trailRenderer", trail);
+
+                var death = root.AddComponent<PlayerDeathSequence>()
+                    .Set("entity", entity).Set("damageable", damageable).Set("characterMovementController", movement).Set("characterRenderer", renderer);
+                animation.Set("_deathSequence", death);
+                renderer.Set("_playerDeathSequence", death);
+                root.AddComponent<PlayerHittable>().Set("deathSequence", death);
+                root.AddComponent<Despawner>().Set("entity", entity);
+
+                var star = CreateStarPrefab();
+                var starRoot = Ui.Node("StarRoot", root.transform).transform;
+                var pathLine = Ui.Node("StarPath", root.transform, typeof(LineRenderer)).GetComponent<LineRenderer>();
+                var ghosts = Ui.Node("Ghosts", root.transform).AddComponent<GhostClonesEffect>().Set("_referenceSpriteRenderer", mainSprite);
+                var starAbility = root.AddComponent<ShadowStarAbility>()
+                    .Set("_shadowStarPrefab", star)
+                    .Set("_characterMovementController", movement)
+                    .Set("_characterRenderer", renderer)
+                    .Set("_damageable", damageable)
+                    .Set("_rotatingRoot", starRoot)
+                    .Set("_spriteRenderer", mainSprite)
+                    .Set("_pathLineRenderer", pathLine)
+                    .Set("_ghostCloneEffect", ghosts)
+                    .Set("_objectToResetRotationOnPrepare", spriteRotation)
+                    .Set("_dasher", dasher)
+                    .Set("_starRotator", starRoot.gameObject.AddComponent<UpdateRotator>());
+                renderer.Set("_shadowStarAbility", starAbility);
+
+                var marker = Ui.Node("InteractMarker", root.transform, typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
+                var interactor = root.AddComponent<Interactor>().Set("_characterSpriteRenderer", mainSprite).Set("_interactableMarker", marker);
+
+                var desktop = Ui.Node("DesktopCharacter", root.transform, typeof(SpriteRenderer), typeof(BoxCollider2D));
+                desktop.AddComponent<DesktopCharacter>()
+                    .Set("_characterRootTransform", root.transform)
+                    .Set("_renderer", mainSprite)
+                    .Set("_animationSystem", animation)
+                    .Set("_rigidbody", rigidbody)
+                    .Set("_spriteRenderer", mainSprite)
+                    .Set("_platformAttachable", platformAttachable)
+                    .Set("_characterMovementController", movement)
+                    .Set("_normalColliders", new Collider2D[] { collider })
+                    .Set("feetTrigger", desktop.GetComponent<BoxCollider2D>());
+                desktop.SetActive(false);
+
+                var playerInput = root.AddComponent<PlayerInput>();
+                playerInput.actions = actions;
+                playerInput.defaultActionMap = "Player";
+                var invoker = root.AddComponent<InputEventInvoker>();
+
+                controller = root.AddComponent<PlayerInputController>()
+                    .Set("entity", entity)
+                    .Set("characterMovementController", movement)
+                    .Set("characterRenderer", renderer)
+                    .Set("playerDeathSequence", death)
+                    .Set("_dasher", dasher)
+                    .Set("_shadowStarAbility", starAbility)
+                    .Set("_interactor", interactor)
+                    .Set("dashInputAction", actions.FindAction("Dash"))
+                    .Set("platformAttachable", platformAttachable);
+
+                // The PlayerInput's events: each gameplay action calls the controller's handler, and the menu actions
+                // reach the menus through the InputEventInvoker.
+                void On(string action, UnityEngine.Events.UnityAction<InputAction.CallbackContext> handler)
+                {
+                    var actionEvent = new PlayerInput.ActionEvent(action);
+                    actionEvent.AddListener(handler);
+                    playerInput.actionEvents.Add(actionEvent);
+                }
+                On("Move", controller.HandleMoveInput);
+                On("Jump", controller.HandleJumpInput);
+                On("Dash", controller.HandleDashInput);
+                On("StarAbility", controller.HandleStarAbilityInput);
+                On("Interact", controller.HandleInteractInput);
+                On("MouseMove", controller.HandleMouseMove);
+                On("Proceed", invoker.InvokeUI_Proceed);
+                On("MoveUp", invoker.InvokeUI_MoveUp);
+                On("MoveDown", invoker.InvokeUI_MoveDown);
+                On("MoveLeft", invoker.InvokeUI_MoveLeft);
+                On("MoveRight", invoker.InvokeUI_MoveRight);
+            });
+            return controller;
+        }
+
+        static ShadowStar CreateStarPrefab()
+        {
+            ShadowStar star = null;
+            EngineHost.CreatePrefab("ShadowStar", root =>
+            {
+                root.AddComponent<Rigidbody2D>();
+                root.AddComponent<CircleCollider2D>();
+                var sprite = root.AddComponent<SpriteRenderer>();
+                star = root.AddComponent<ShadowStar>()
+                    .Set("_clonesEffect", Ui.Node("Ghosts", root.transform).AddComponent<GhostClonesEffect>().Set("_referenceSpriteRenderer", sprite))
+                    .Set("_sparks", Ui.Node("Sparks", root.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>())
+                    .Set("_spriteRenderer", sprite)
+                    .Set("_updateRotator", root.AddComponent<UpdateRotator>())
+                    .Set("weightComponent", root.AddComponent<Weight>());
+            });
+            return star;
+        }
+    }
+}

@@ -1,0 +1,57 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using UnityEngine;
+
+namespace Example
+{
+    /// <summary>The language table: the interface strings the code looks up, one CSV per language in example/Data.</summary>
+    public static class LocalizationData
+    {
+        public static List<LocalizationService.Language> Languages() => new List<LocalizationService.Language>
+        {
+            new LocalizationService.Language { name = "English", localizedName = "English", languageCode = "en-US" }
+        };
+
+        public static YarnProgram Load()
+        {
+            var program = ScriptableObject.CreateInstance<YarnProgram>();
+            program.name = "Localization";
+            var texts = new List<YarnTranslation>();
+            foreach (LocalizationService.Language language in Languages())
+            {
+                string path = Path.Combine(AppContext.BaseDirectory, "Data", $"localization-{language.languageCode}.csv");
+                texts.Add(new YarnTranslation { languageName = language.languageCode, text = new TextAsset(File.ReadAllText(path)) });
+            }
+            program.localizations = texts.ToArray();
+            return program;
+        }
+    }
+
+    /// <summary>The dialogue programs: the game's .yarn scripts are assets that are not here, so each is a blank placeholder.</summary>
+    public static class DialogueData
+    {
+        public static YarnProgram GlobalProgram() => YarnProgram.FromSource("Global", "");
+    }
+
+    /// <summary>The four files the game writes for Lumi, as the LumiFileManager's list holds them (blank contents).</summary>
+    public static class LumiFilesData
+    {
+        public static LumiFileManager.LumiFile[] Files()
+        {
+            string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            LumiFileManager.LumiFile Text(string name, bool onStart) => new LumiFileManager.LumiFile
+            {
+                name = name,
+                createFileOnStart = onStart,
+                sourceFileType = LumiFileManager.SourceFileType.text,
+                textContent = new TextAsset(name),
+                targetFolderPath = desktop
+            };
+            var files = new[] { Text("Lumi_1.txt", true), Text("Lumi_2.txt", false), Text("Lumi_3.txt", false), Text("Lumi_4.txt", false) };
+            files[2].isSpecialFolder = true;
+            files[2].specialFolder = KnownFolder.Downloads;
+            return files;
+        }
+    }
+}

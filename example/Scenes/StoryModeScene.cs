@@ -1,0 +1,276 @@
+using System.Collections.Generic;
+using Cinemachine;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Yarn.Unity;
+using Zenject;
+
+namespace Example
+{
+    /// <summary>
+    /// What the "Story mode" scene file holds: the scene context and its bindings, the managers with their
+    /// references, the dialogue runner with its interfaces, the menus, and the player prefab.
+    /// </summary>
+    public static class StoryModeScene
+    {
+        public const string Name = "Story mode";
+
+        /// <summary>The stage scenes in StageLoader's order (stage index = position).</summary>
+        public static readonly string[] StageSceneNames =
+        {
+            MainMenuScene.Name, "Pre-intro", "Captain tutorial", "Demo end", "Idle chapter", "Booty", "Desktop 3",
+            "Lumi and Ofelia 2", "Laifu", "Truth", "Desktop 4", "Ending"
+        };
+
+        public static void Build(Scene scene)
+        {
+            // The scene context wakes first, as Unity's script order makes it.
+            var context = new GameObject("SceneContext").AddComponent<SceneContext>();
+            var bound = new List<Component>();
+            T Manager<T>(string name) where T : Component
+            {
+                T component = new GameObject(name).AddComponent<T>();
+                bound.Add(component);
+                return component;
+            }
+
+            InputActionAsset actions = PlayerActions.Create();
+
+            var timeManager = Manager<TimeManager>("TimeManager");
+            var audioManager = Manager<AudioManager>("AudioManager");
+            var eventMessenger = Manager<EventMessenger>("EventMessenger");
+            var analytics = Manager<AnalyticsManager>("AnalyticsManager");
+            var inputEvents = Manager<InputEventManager>("InputEventManager");
+            var store = Manager<SteamGameStoreService>("GameStore");
+            var windowsUtility = Manager<WindowsUtilityCommunicationManager>("WindowsUtility");
+            var windowController = Manager<ExtendedWindowController>("WindowController");
+            var stageLoader = Manager<StageLoader>("StageLoader").Set("_stageSceneNames", StageSceneNames);
+            var playerCommands = Manager<PlayerCommands>("PlayerCommands");
+            var saveManager = Manager<SaveManager>("SaveManager");
+            saveManager.playerInputActionAsset = actions;
+
+            // Dialogue: the runner with its variable storage and the router over the three dialogue interfaces.
+            var runnerObject = new GameObject("DialogueRunner");
+            var storage = runnerObject.AddComponent<InMemoryVariableStorage>();
+            var runner = runnerObject.AddComponent<DialogueRunner>();
+            runner.variableStorage = storage;
+            bound.Add(runner);
+
+            var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler));
+            Transform ui = canvas.transform;
+            DialogueUI bigDialogue = Dialogue<DialogueUI>("BigDialogue", ui);
+            DialogueBubble bubble = Dialogue<DialogueBubble>("DialogueBubble", ui);
+            DialogueUI laifuDialogue = Dialogue<LaifuBattleDialogueUI>("LaifuBattleDialogue", ui);
+            var router = runnerObject.AddComponent<YarnDialogueUIRouter>()
+                .Set("_bigDialogueUI", bigDialogue).Set("_dialogueBubble", bubble).Set("_laifuBattleDialogueUI", laifuDialogue);
+            runner.dialogueUI = router;
+            bound.Add(router);
+
+            var localization = Manager<LocalizationService>("LocalizationService")
+                .Set("localizationFiles", new[] { LocalizationData.Load() })
+                .Set("_mainTexts", new[] { bigDialogue.mainText, bubble.mainText });
+            localization.languages = LocalizationData.Languages();
+
+            var startGlobalDialogue = Manager<StartDialogue>("GlobalDialogue");
+            startGlobalDialogue.yarnProgram = DialogueData.GlobalProgram();
+
+            var commands = new GameObject("YarnStaticCommands").AddComponent<YarnStaticCommands>();
+            commands.dialogueRunner = runner;
+            commands.dialogueUI = router;
+            commands.audioManager = audioManager;
+
+            // Screens: the pause menu, its language screen, the settings, the lives and score counters, the fades.
+            var screenGroup = Manager<UIScreenGroup>("ScreenGroup");
+            var pauseScreen = Ui.Node("PauseScreen", ui, typeof(RectTransform)).AddComponent<UIScreen>();
+            var continueItem = Ui.Button("Continue", pauseScreen.transform, "Continue");
+            var retryItem = Ui.Button("Retry", pauseScreen.transform, "Retry");
+            var skipItem = Ui.Button("Skip", pauseScreen.transform, "Skip");
+            var resetBossItem = Ui.Button("ResetBoss", pauseScreen.transform, "Reset boss");
+            var quitItem = Ui.Button("Quit", pauseScreen.transform, "Quit");
+            MenuList pauseList = Ui.MenuList("PauseList", pauseScreen.transform, continueItem, retryItem, skipItem, resetBossItem, quitItem);
+            var languageScreen = Ui.Node("LanguageScreen", ui, typeof(RectTransform)).AddComponent<UIScreen>();
+            var languageItem = EngineHost.CreatePrefab("LanguageItem", root => root.AddComponent<SuperTextMesh>()).AddComponent<MenuListButtonItem>();
+            languageScreen.gameObject.AddComponent<LanguageSelectionScreen>()
+                .Set("_itemPrefab", languageItem)
+                .Set("_languagesMenuList", Ui.MenuList("Languages", languageScreen.transform));
+            var pauseMenu = pauseScreen.gameObject.AddComponent<PauseMenu>()
+                .Set("_pauseMenuList", pauseList)
+                .Set("_continueButton", continueItem)
+                .Set("_retryButton", retryItem)
+                .Set("_skipButton", skipItem)
+                .Set("_resetBossButton", resetBossItem)
+                .Set("_languageSelectionScreen", languageScreen);
+            pauseMenu.screenGroup = screenGroup;
+            bound.Add(pauseMenu);
+
+            var settings = Manager<SettingsManager>("SettingsManager")
+                .Set("_keybindingData", PlayerActions.Keybindings(actions))
+                .Set("_playerInputActions", actions)
+                .Set("_keybindingsMenuList", Ui.MenuList("Keybindings", ui))
+                .Set("_musicVolumeSlider", Ui.Slider("MusicVolume", ui))
+                .Set("_sfxVolumeSlider", Ui.Slider("SFXVolume", ui))
+                .Set("_starRebindButton", Ui.Node("StarRebind", ui, typeof(RectTransform)).AddComponent<MenuListKeybindingItem>()
+                    .Set("_title", Ui.Text("Title", ui)).Set("_currentKeyTitle", Ui.Text("Key", ui)))
+                .Set("_starSensitivitySlider", Ui.Node("StarSensitivity", ui, typeof(RectTransform)).AddComponent<MenuListSliderItem>()
+                    .Set("_title", Ui.Text("Title", ui)).Set("_slider", Ui.Slider("Slider", ui)))
+                .Set("_starControlTypeValueSelector", ValueSelector(ui, screenGroup));
+
+            var livesFadeable = Ui.Fadeable("Lives", ui);
+            var lives = livesFadeable.gameObject.AddComponent<LivesUICounter>().Set("_text", Ui.TmpText("Count", livesFadeable.transform));
+            lives.uiFadeable = livesFadeable;
+            bound.Add(lives);
+            var scoreFadeable = Ui.Fadeable("Score", ui);
+            var score = Manager<ScoreService>("ScoreService").Set("_scoreText", Ui.Text("ScoreText", scoreFadeable.transform));
+
+            var transition = Ui.Image("Transition", ui);
+            transition.material = new Material(Shader.Find("Dissolve"));
+            var screenEffects = Manager<ScreenEffectsManager>("ScreenEffects")
+                .Set("flashImage", Ui.Fadeable("Flash", ui))
+                .Set("fadeImage", Ui.Image("Fade", ui))
+                .Set("transitionImage", transition)
+                .Set("staticNoiseImage", Ui.Image("StaticNoise", ui))
+                .Set("fullscreenText", Ui.Text("FullscreenText", ui))
+                .Set("playerLivesUI", livesFadeable)
+                .Set("scoreUI", scoreFadeable);
+
+            var clamp = Ui.Node("InputFieldClamp", ui, typeof(RectTransform)).AddComponent<UIScreenSpaceClamp>();
+            var inputField = Manager<InputFieldWindow>("InputFieldWindow")
+                .Set("screenSpaceClamp", clamp)
+                .Set("_inputField", Ui.Node("InputField", ui, typeof(RectTransform)).AddComponent<TMPro.TMP_InputField>());
+            inputField.uiFadeable = Ui.Fadeable("InputFieldPanel", ui);
+
+            var metaMenuObject = Ui.Fadeable("MetaMenu", ui);
+            var metaMenu = metaMenuObject.gameObject.AddComponent<MetaMenu>()
+                .Set("_uiFadeable", metaMenuObject)
+                .Set("_musicVolumeSlider", Ui.Slider("Music", metaMenuObject.transform))
+                .Set("_sfxVolumeSlider", Ui.Slider("SFX", metaMenuObject.transform))
+                .Set("_uiScreenSpaceClamp", metaMenuObject.gameObject.AddComponent<UIScreenSpaceClamp>())
+                .Set("_languagesDropdown", LanguagesDropdown(metaMenuObject.transform));
+            bound.Add(metaMenu);
+
+            var debugMenu = Manager<DebugMenu>("DebugMenu")
+                .Set("_entryStageInputField", Ui.Node("Entry", ui, typeof(RectTransform)).AddComponent<TMPro.TMP_InputField>())
+                .Set("_stageDropDown", Ui.Node("Stages", ui, typeof(RectTransform)).AddComponent<TMPro.TMP_Dropdown>())
+                .Set("_uiScreenGroup", screenGroup)
+                .Set("_versionText", Ui.Text("Version", ui));
+
+            var desktopInputCamera = new GameObject("DesktopInputCamera", typeof(Camera));
+            desktopInputCamera.SetActive(false);
+            var virtualDesktop = Manager<VirtualDesktopManager>("VirtualDesktopManager")
+                .Set("_desktopWindowPrefab", DesktopWindowPrefab())
+                .Set("_taskbarColliderPrefab", EngineHost.CreatePrefab("Taskbar", root => root.AddComponent<BoxCollider2D>()).GetComponent<BoxCollider2D>())
+                .Set("_mainCanvasScaler", canvas.GetComponent<CanvasScaler>())
+                .Set("_desktopInputCamera", desktopInputCamera.GetComponent<Camera>());
+            virtualDesktop.windowController = windowController;
+
+            var lumiFiles = Manager<LumiFileManager>("LumiFileManager")
+                .Set("glitchParticleSystemPrefab", EngineHost.CreatePrefab("Glitch", root => root.AddComponent<ParticleSystem>()).GetComponent<ParticleSystem>());
+            lumiFiles.lumiFiles = LumiFilesData.Files();
+
+            var clownNose = new GameObject("ClownNoseColors").AddComponent<ClownNoseColorChanger>();
+            clownNose.clownNoseMaterial = new Material(Shader.Find("ClownNose"));
+
+            var togglePause = new InputAction("TogglePause", InputActionType.Button, "<Keyboard>/escape");
+            var storyMode = Manager<StoryModeManager>("StoryModeManager")
+                .Set("_playerPrefab", PlayerPrefab.Create(actions))
+                .Set("_screenGroup", screenGroup)
+                .Set("_pauseMenu", pauseMenu)
+                .Set("_pauseScreen", pauseScreen)
+                .Set("_dialogueRunner", runner)
+                .Set("_dialogueRouter", router)
+                .Set("_playerLivesUICounter", lives)
+                .Set("togglePauseMenuAction", togglePause)
+                .Set("_stageLoader", stageLoader)
+                .Set("_eventMessenger", eventMessenger)
+                .Set("_continueMenulistItem", continueItem)
+                .Set("_desktopControllerMessenger", windowsUtility)
+                .Set("_startGlobalDialogue", startGlobalDialogue)
+                .Set("_metaMenu", metaMenu)
+                .Set("_desktopInputCamera", desktopInputCamera.GetComponent<Camera>())
+                .Set("_clownNoseColorChanges", clownNose);
+            storyMode.basePlayerLives = 3;
+
+            // The scene's bindings, as the scene context's ZenjectBinding components list them.
+            var bindings = context.gameObject.AddComponent<ZenjectBinding>();
+            bindings.Components = bound.ToArray();
+            var contracts = context.gameObject.AddComponent<ZenjectBinding>();
+            contracts.Components = new Component[] { store };
+            contracts.BindType = ZenjectBinding.BindTypes.AllInterfaces;
+            var baseTypes = context.gameObject.AddComponent<ZenjectBinding>();
+            baseTypes.Components = new Component[] { storage };
+            baseTypes.BindType = ZenjectBinding.BindTypes.BaseType;
+        }
+
+        static T Dialogue<T>(string name, Transform parent) where T : DialogueUI
+        {
+            var go = Ui.Fadeable(name, parent).gameObject;
+            var container = Ui.Fadeable("Container", go.transform);
+            if (typeof(T) == typeof(DialogueBubble))
+            {
+                var bubbleRoot = Ui.Node("Bubble", go.transform, typeof(RectTransform));
+                go.AddComponent<DialogueBubble>()
+                    .Set("bubbleGameObject", bubbleRoot)
+                    .Set("rightEdge", Ui.Node("RightEdge", bubbleRoot.transform, typeof(RectTransform)).GetComponent<RectTransform>())
+                    .Set("continueMarker", Ui.Node("ContinueMarker", bubbleRoot.transform, typeof(RectTransform)).GetComponent<RectTransform>())
+                    .Set("_chupchik", Ui.Node("Tail", bubbleRoot.transform, typeof(RectTransform)).GetComponent<RectTransform>());
+            }
+            else
+            {
+                go.AddComponent<T>();
+            }
+            T dialogue = go.GetComponent<T>();
+            dialogue.dialogueContainer = container;
+            dialogue.portraitImage = Ui.Image("Portrait", container.transform);
+            dialogue.supplementaryImage = Ui.Image("Supplementary", container.transform);
+            dialogue.nameText = Ui.Text("Name", container.transform);
+            dialogue.mainText = Ui.Text("Text", container.transform);
+            var optionsRoot = Ui.Node("OptionsRoot", container.transform, typeof(RectTransform));
+            var options = new MenuListItemBase[] { Ui.Button("Option1", optionsRoot.transform, ""), Ui.Button("Option2", optionsRoot.transform, ""), Ui.Button("Option3", optionsRoot.transform, "") };
+            dialogue.options = options;
+            dialogue.optionsMenu = Ui.MenuList("Options", container.transform);
+            if (dialogue is DialogueBubble) dialogue.Set("bubbleOptions", optionsRoot);
+            dialogue._dialogueAudioSource = go.AddComponent<AudioSource>();
+            return dialogue;
+        }
+
+        static Dropdown LanguagesDropdown(Transform parent)
+        {
+            var dropdown = Ui.Node("Languages", parent, typeof(RectTransform)).AddComponent<Dropdown>();
+            dropdown.captionText = Ui.Node("Caption", dropdown.transform, typeof(RectTransform)).AddComponent<Text>();
+            return dropdown;
+        }
+
+        static MenuListValueSelectorItem ValueSelector(Transform ui, UIScreenGroup screenGroup)
+        {
+            var screenFade = Ui.Fadeable("ValueSelection", ui);
+            var buttonPrefab = EngineHost.CreatePrefab("ValueButton", root => root.AddComponent<SuperTextMesh>()).AddComponent<MenuListButtonItem>();
+            var selection = screenFade.gameObject.AddComponent<ValueSelectionScreen>()
+                .Set("_buttonPrefab", buttonPrefab)
+                .Set("_titleText", Ui.Text("Title", screenFade.transform))
+                .Set("_uiFadeable", screenFade)
+                .Set("_menuList", Ui.MenuList("Values", screenFade.transform));
+            screenFade.gameObject.AddComponent<UIScreen>();
+            return Ui.Node("StarControlType", ui, typeof(RectTransform)).AddComponent<MenuListValueSelectorItem>()
+                .Set("_title", Ui.Text("Title", ui))
+                .Set("_valueTitle", Ui.Text("Value", ui))
+                .Set("_valueSelectionScreen", selection)
+                .Set("_uiScreenGroup", screenGroup);
+        }
+
+        static DesktopWindow DesktopWindowPrefab()
+        {
+            DesktopWindow window = null;
+            EngineHost.CreatePrefab("DesktopWindow", root =>
+            {
+                window = root.AddComponent<DesktopWindow>()
+                    .Set("_baseRenderer", root.AddComponent<SpriteRenderer>())
+                    .Set("windowCollider", root.AddComponent<BoxCollider2D>())
+                    .Set("windowTrigger", root.AddComponent<BoxCollider2D>())
+                    .Set("titleCollider", Ui.Node("Title", root.transform, typeof(BoxCollider2D)).GetComponent<BoxCollider2D>());
+            });
+            return window;
+        }
+    }
+}

@@ -14,10 +14,32 @@ namespace Example
         /// <summary>The product name of the player settings.</summary>
         public const string ProductName = "Outcore";
 
+        /// <summary>The user's desktop folder (made if this machine has none, as a desktop always exists where the game runs).</summary>
+        public static string DesktopFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Desktop");
+
+        static string _runFolder;
+
+        /// <summary>Removes this run's save folder, when the run made one.</summary>
+        public static void Cleanup()
+        {
+            if (_runFolder != null && Directory.Exists(_runFolder)) Directory.Delete(_runFolder, true);
+        }
+
         public static void Prepare()
         {
+            Directory.CreateDirectory(DesktopFolder);
             if (Environment.GetEnvironmentVariable("UNITY_PRODUCT_NAME") == null)
                 Environment.SetEnvironmentVariable("UNITY_PRODUCT_NAME", ProductName);
+            // Unless told otherwise, each run starts from no save (a fresh player), and the installed files stay in one
+            // place between runs.
+            string temp = Path.Combine(Path.GetTempPath(), "game-example");
+            if (Environment.GetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH") == null)
+            {
+                _runFolder = Path.Combine(temp, "run-" + Guid.NewGuid().ToString("N"));
+                Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", Path.Combine(_runFolder, Application.companyName, Application.productName));
+            }
+            if (Environment.GetEnvironmentVariable("UNITY_DATA_PATH") == null)
+                Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Path.Combine(temp, "Data"));
 
             string source = Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets");
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))

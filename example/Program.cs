@@ -11,6 +11,7 @@ namespace Example
     /// loop until the game quits or the frame count runs out.
     ///   dotnet run --project example                 story mode, to the running main menu
     ///   dotnet run --project example -- --play       then presses Play: the first stage loads
+    ///   dotnet run --project example -- --pvp        boss PvP mode: its stage loads with the players
     ///   dotnet run --project example -- --frames N   how many frames to run (default 600, 10 s)
     /// </summary>
     public static class Program
@@ -20,10 +21,24 @@ namespace Example
             int frames = 600;
             int framesIndex = Array.IndexOf(args, "--frames");
             if (framesIndex >= 0 && framesIndex + 1 < args.Length) frames = int.Parse(args[framesIndex + 1]);
-            bool play = args.Contains("--play");
 
             Install.Prepare();
+            EngineHost.paceToRealTime = true;
             BootScenes.RegisterAll();
+            try
+            {
+                return args.Contains("--pvp") ? RunBossPvp(frames) : RunStoryMode(frames, args.Contains("--play"));
+            }
+            finally
+            {
+                Application.Quit();
+                EngineHost.Reset();
+                Install.Cleanup();
+            }
+        }
+
+        static int RunStoryMode(int frames, bool play)
+        {
             SceneManager.LoadSceneAsync(BootScenes.StoryBoot);
 
             // The main menu is up once its stage has started.
@@ -41,6 +56,22 @@ namespace Example
             }
             Debug.Log($"[host] stopped after {ran} frames");
             return EngineHost.errors.Count == 0 ? 0 : 1;
+        }
+
+        static int RunBossPvp(int frames)
+        {
+            SceneManager.LoadSceneAsync(BossPvpScenes.Boot);
+            int ran = EngineHost.Run(frames, () => StageStarted());
+            Debug.Log(StageStarted() ? $"[host] boss PvP stage running after {ran} frames" : $"[host] boss PvP stage not reached in {ran} frames");
+            ran += EngineHost.Run(Math.Max(0, Math.Min(60, frames - ran)));
+            Debug.Log($"[host] stopped after {ran} frames");
+            return EngineHost.errors.Count == 0 ? 0 : 1;
+        }
+
+        static bool StageStarted()
+        {
+            var stage = UnityEngine.Object.FindObjectOfType<Stage>();
+            return stage != null && stage.isInitialized && UnityEngine.Object.FindObjectOfType<PlayerInputController>() != null;
         }
 
         static bool MainMenuRunning()

@@ -75,10 +75,39 @@ public class BossPvpManager : MonoBehaviour
     public void Initialize(BossPvpData data)
     {
         _data = data;
+        _stageLoader.LoadStageScene(data.stageName, () => StartCoroutine(OnStageAssetLoaded()));
     }
 
+    /// <summary>
+    /// The same steps as story mode's stage load: the stage scene is made active and injected, the
+    /// players are spawned with their lives, then the stage starts at the entry index.
+    /// </summary>
     private System.Collections.IEnumerator OnStageAssetLoaded() {
-        yield break;
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName(_data.stageName));
+        Stage stage = FindObjectOfType<Stage>();
+        loadedStages.Add(stage);
+
+        var stageContainer = _container.CreateSubContainer();
+        stageContainer.InjectGameObject(stage.gameObject);
+
+        for (int i = 0; i < _data.players.Length; i++)
+        {
+            var player = _stageLoader.InstantiateObject(_playerPrefab, stageContainer);
+            _container.Bind<PlayerInputController>().WithId(i).FromInstance(player);
+            _container.Bind<PlayerInputController>().FromInstance(player);
+            _players.Add(player);
+
+            player.transform.position = stage.defaultSpawnPoint.position;
+            player.entity.properties.GetObjectOfType<Damageable>().healthStat.baseValue = _data.players[i].lives;
+        }
+        _playerLivesUICounter.lives = _data.players[0].lives;
+
+        stage.InitializeBindings();
+        stage.Initialize();
+
+        yield return new WaitForEndOfFrame();
+
+        stage.StartStage(_data.entryIndex);
     }
 
     public void SetStageEntryForCurrentStageData(int index)

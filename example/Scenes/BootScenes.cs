@@ -21,6 +21,10 @@ namespace Example
             EngineHost.RegisterScene(StoryBoot, BuildStoryBoot);
             EngineHost.RegisterScene(StoryModeScene.Name, StoryModeScene.Build);
             EngineHost.RegisterScene(MainMenuScene.Name, MainMenuScene.Build);
+            EngineHost.RegisterScene(PreintroScene.Name, PreintroScene.Build);
+            EngineHost.RegisterScene(LaifuScene.Name, LaifuScene.Build);
+            EngineHost.RegisterScene(BossPvpScenes.Boot, BossPvpScenes.BuildBoot);
+            EngineHost.RegisterScene(BossPvpScenes.Name, BossPvpScenes.Build);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Example
             menu.Set("_canvasUIFadeable", menuPanel)
                 .Set("_inputEventListener", listener)
                 .Set("_playerParticleSystem", Ui.Node("PlayerParticles", root, typeof(ParticleSystem)).transform)
-                .Set("_backgroundMusic", AudioClip.Create("MainMenuMusic", 44100 * 120, 2, 44100, false))
+                .Set("_backgroundMusic", Clips.Silent("MainMenuMusic", 120f))
                 .Set("_streamerWarning", warning);
 
             // The menu's buttons, as the scene wires them to the manager.

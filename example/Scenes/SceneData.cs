@@ -32,6 +32,16 @@ namespace Example
     public static class DialogueData
     {
         public static YarnProgram GlobalProgram() => YarnProgram.FromSource("Global", "");
+
+        /// <summary>A program whose named nodes exist and hold nothing.</summary>
+        public static YarnProgram Placeholder(string name, params string[] nodes) =>
+            YarnProgram.FromSource(name, string.Concat(System.Array.ConvertAll(nodes, node => $"title: {node}\n---\n===\n")));
+    }
+
+    /// <summary>Sound clips: silent placeholders of the clip's length (no audio is played here).</summary>
+    public static class Clips
+    {
+        public static AudioClip Silent(string name, float seconds) => AudioClip.Create(name, (int)(44100 * seconds), 2, 44100, false);
     }
 
     /// <summary>The four files the game writes for Lumi, as the LumiFileManager's list holds them (blank contents).</summary>
@@ -39,7 +49,7 @@ namespace Example
     {
         public static LumiFileManager.LumiFile[] Files()
         {
-            string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            string desktop = Install.DesktopFolder;
             LumiFileManager.LumiFile Text(string name, bool onStart) => new LumiFileManager.LumiFile
             {
                 name = name,

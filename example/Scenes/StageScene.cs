@@ -10,7 +10,8 @@ namespace Example
         /// <summary>The main camera with its controller, brain and the virtual camera that follows the target group.</summary>
         public static CameraController Camera(Transform stageRoot, string name = "Main Camera")
         {
-            var cameraObject = new GameObject(name, typeof(Camera), typeof(CinemachineBrain), typeof(Animator));
+            var cameraObject = new GameObject(name, typeof(Camera), typeof(CinemachineBrain), typeof(Animator),
+                typeof(UnityEngine.Experimental.Rendering.Universal.PixelPerfectCamera));
             cameraObject.transform.SetParent(stageRoot, false);
             cameraObject.tag = "MainCamera";
             var camera = cameraObject.GetComponent<Camera>();

@@ -24,7 +24,10 @@ namespace Example
             "Lumi and Ofelia 2", "Laifu", "Truth", "Desktop 4", "Ending"
         };
 
-        public static void Build(Scene scene)
+        public static void Build(Scene scene) => Create();
+
+        /// <summary>Creates the scene's objects and returns its story-mode manager, which references the rest.</summary>
+        public static StoryModeManager Create()
         {
             // The scene context wakes first, as Unity's script order makes it.
             var context = new GameObject("SceneContext").AddComponent<SceneContext>();
@@ -58,6 +61,7 @@ namespace Example
             runner.variableStorage = storage;
             bound.Add(runner);
 
+            new GameObject("EventSystem", typeof(UnityEngine.EventSystems.EventSystem));
             var canvas = new GameObject("Canvas", typeof(RectTransform), typeof(Canvas), typeof(CanvasScaler));
             Transform ui = canvas.transform;
             DialogueUI bigDialogue = Dialogue<DialogueUI>("BigDialogue", ui);
@@ -76,7 +80,7 @@ namespace Example
             var startGlobalDialogue = Manager<StartDialogue>("GlobalDialogue");
             startGlobalDialogue.yarnProgram = DialogueData.GlobalProgram();
 
-            var commands = new GameObject("YarnStaticCommands").AddComponent<YarnStaticCommands>();
+            var commands = Manager<YarnStaticCommands>("YarnStaticCommands");
             commands.dialogueRunner = runner;
             commands.dialogueUI = router;
             commands.audioManager = audioManager;
@@ -160,7 +164,13 @@ namespace Example
             desktopInputCamera.SetActive(false);
             var virtualDesktop = Manager<VirtualDesktopManager>("VirtualDesktopManager")
                 .Set("_desktopWindowPrefab", DesktopWindowPrefab())
-                .Set("_taskbarColliderPrefab", EngineHost.CreatePrefab("Taskbar", root => root.AddComponent<BoxCollider2D>()).GetComponent<BoxCollider2D>())
+                .Set("_taskbarColliderPrefab", EngineHost.CreatePrefab("Taskbar", root =>
+                {
+                    root.AddComponent<SpriteRenderer>();
+                    root.AddComponent<SpriteMask>();
+                    root.AddComponent<Platform>();
+                    root.AddComponent<BoxCollider2D>();
+                }).GetComponent<BoxCollider2D>())
                 .Set("_mainCanvasScaler", canvas.GetComponent<CanvasScaler>())
                 .Set("_desktopInputCamera", desktopInputCamera.GetComponent<Camera>());
             virtualDesktop.windowController = windowController;
@@ -168,6 +178,8 @@ namespace Example
             var lumiFiles = Manager<LumiFileManager>("LumiFileManager")
                 .Set("glitchParticleSystemPrefab", EngineHost.CreatePrefab("Glitch", root => root.AddComponent<ParticleSystem>()).GetComponent<ParticleSystem>());
             lumiFiles.lumiFiles = LumiFilesData.Files();
+
+            Manager<MemoryLoaderProcessManager>("MemoryLoader").Set("_transitionInImage", Ui.Image("MemoryTransition", ui));
 
             var clownNose = new GameObject("ClownNoseColors").AddComponent<ClownNoseColorChanger>();
             clownNose.clownNoseMaterial = new Material(Shader.Find("ClownNose"));
@@ -201,6 +213,7 @@ namespace Example
             var baseTypes = context.gameObject.AddComponent<ZenjectBinding>();
             baseTypes.Components = new Component[] { storage };
             baseTypes.BindType = ZenjectBinding.BindTypes.BaseType;
+            return storyMode;
         }
 
         static T Dialogue<T>(string name, Transform parent) where T : DialogueUI

@@ -19,6 +19,15 @@ namespace UnityEngine
 
         public static bool quitRequested { get; internal set; }
 
+        /// <summary>
+        /// When set, each frame also takes <see cref="frameTime"/> of wall-clock time, as a running game does, so that
+        /// other processes (the helper programs) keep pace with the game's clock. Game time stays the fixed step.
+        /// </summary>
+        public static bool paceToRealTime;
+
+        static readonly System.Diagnostics.Stopwatch _wallClock = System.Diagnostics.Stopwatch.StartNew();
+        static double _nextFrameAt;
+
         // Hooks for other stand-ins of this assembly (tweens, audio clocks, input state).
         internal static event Action beforeUpdate;
         internal static event Action afterUpdate;
@@ -83,6 +92,12 @@ namespace UnityEngine
         /// <summary>One frame: starts, fixed updates, updates, coroutines, late updates, end of frame, destruction.</summary>
         public static void Step()
         {
+            if (paceToRealTime)
+            {
+                double now = _wallClock.Elapsed.TotalSeconds;
+                if (_nextFrameAt > now) System.Threading.Thread.Sleep(TimeSpan.FromSeconds(_nextFrameAt - now));
+                _nextFrameAt = Math.Max(now, _nextFrameAt) + frameTime;
+            }
             Time.frameCount++;
             Time.unscaledDeltaTime = frameTime;
             Time.deltaTime = frameTime * Time.timeScale;
@@ -143,6 +158,7 @@ namespace UnityEngine
             _fixedAccumulator = 0f;
             _nextBuildIndex = 0;
             quitRequested = false;
+            paceToRealTime = false;
             errors.Clear();
             Time.Reset();
             Random.InitState(0);

@@ -312,7 +312,7 @@ public partial class SaveManager : MonoBehaviour
                 _dialogueRunner?.variableStorage.ResetToDefaults();                
             }
 
-            var idleSavePath = _gameSavePath.Substring(0, _gameSavePath.LastIndexOf("/Outcore")) + "/Idle game/free.me";
+            var idleSavePath = _gameSavePath.Substring(0, _gameSavePath.LastIndexOf("/Outcore")) + "/Idle Game/free.me";
             if (File.Exists(idleSavePath))
             {
                 File.Delete(idleSavePath); // Eventually this won't make sense as Idle Game will be within the same game, but Festival Demo build needs this

@@ -1,0 +1,266 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Example;
+using Steamworks;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Yarn.Unity;
+using Zenject;
+
+namespace Tests
+{
+    /// <summary>
+    /// Fresh engine world as EngineTestBase gives it, with the persistent data folder named as the
+    /// game's is (SaveManager finds the idle game's folder beside the folder it names), and Steam
+    /// back to "not running" afterwards.
+    /// </summary>
+    public abstract class StoryTestBase : EngineTestBase
+    {
+        protected readonly string persistentPath;
+        protected readonly string idleSavePath;
+
+        protected StoryTestBase()
+        {
+            persistentPath = Path.Combine(tempFolder, "LocalLow", "Company", "Outcore");
+            idleSavePath = Path.Combine(tempFolder, "LocalLow", "Company", "Idle Game", "free.me");
+            Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistentPath);
+            Directory.CreateDirectory(persistentPath);
+            SteamTestHooks.Reset();
+        }
+
+        public override void Dispose()
+        {
+            SteamTestHooks.Reset();
+            base.Dispose();
+        }
+
+        protected string saveFile => Path.Combine(persistentPath, "save.me");
+        protected string settingsFile => Path.Combine(persistentPath, "help.me");
+
+        /// <summary>A localisation CSV as the game's YarnPrograms carry it: header row, then "key:text" in the text column.</summary>
+        internal static YarnTranslation Translation(string language, params (string key, string text)[] rows)
+        {
+            var csv = new StringBuilder("id,text,file,node,lineNumber\n");
+            int n = 0;
+            foreach (var row in rows)
+            {
+                csv.Append($"line:{n},\"{(row.key + ":" + row.text).Replace("\"", "\"\"")}\",file,node,{n}\n");
+                n++;
+            }
+            return new YarnTranslation { languageName = language, text = new TextAsset(csv.ToString()) };
+        }
+
+        protected static YarnProgram Program(string name, string source, params YarnTranslation[] localizations)
+        {
+            var program = YarnProgram.FromSource(name, source);
+            program.localizations = localizations;
+            return program;
+        }
+
+        protected static LocalizationService.Language Language(string code, string name = null, bool enabled = true, bool hyphenation = true) =>
+            new LocalizationService.Language { languageCode = code, name = name ?? code, localizedName = name ?? code, isEnabled = enabled, hyphenation = hyphenation };
+    }
+
+    /// <summary>
+    /// The story-mode services the save, localisation, dialogue, achievement and score jobs run on,
+    /// wired as the story-mode scene wires them, but only those: services these jobs never run sit
+    /// on an inactive holder (bound, so injection finds them, but never awake). Build, adjust the
+    /// serialized fields if a test needs to, then Start() injects, activates and initialises
+    /// localisation and the store as StoryModeManager.Initialize does.
+    /// </summary>
+    public sealed class StoryServices
+    {
+        public readonly DiContainer container = new DiContainer();
+        public readonly GameObject root;
+        readonly GameObject _dormant;
+
+        public readonly DialogueRunner runner;
+        public readonly InMemoryVariableStorage variables;
+        public readonly DialogueUI dialogueUI;
+        public readonly SuperTextMesh lineText;
+        public readonly SuperTextMesh nameText;
+        public readonly LocalizationService localization;
+        public readonly SuperTextMesh hyphenatedText;
+        /// <summary>The program whose CSVs LocalizationService parses on Initialize (UI texts such as "ScoreColon").</summary>
+        public readonly YarnProgram uiTexts;
+        public readonly SaveManager saveManager;
+        public readonly AudioManager audio;
+        public readonly ScoreService score;
+        public readonly SuperTextMesh scoreText;
+        public readonly SettingsManager settings;
+        public readonly MetaMenu metaMenu;
+        public readonly Dropdown languagesDropdown;
+        public readonly StoryModeManager storyMode;
+        public readonly PlayerCommands playerCommands;
+        public readonly LivesUICounter livesCounter;
+        public readonly SteamGameStoreService store;
+        public readonly AchievementUnlockedUI achievementUI;
+        public readonly EventMessenger events;
+        public readonly YarnStaticCommands staticCommands;
+        public readonly InputActionAsset inputActions;
+        public readonly InputAction jumpAction;
+
+        public StoryServices()
+        {
+            root = new GameObject("Story mode");
+            root.SetActive(false);
+            _dormant = new GameObject("Not running in these tests");
+            _dormant.SetActive(false);
+            Transform parent = root.transform;
+
+            inputActions = ScriptableObject.CreateInstance<InputActionAsset>();
+            jumpAction = inputActions.AddActionMap("Player").AddAction("Jump", InputActionType.Button, "<Keyboard>/space");
+
+            variables = Wiring.Add<InMemoryVariableStorage>("Dialogue variables", parent);
+            runner = variables.gameObject.AddComponent<DialogueRunner>();
+            runner.variableStorage = variables;
+
+            var box = Wiring.Add<UIFadeable>("Dialogue box", parent);
+            dialogueUI = box.gameObject.AddComponent<DialogueUI>();
+            dialogueUI.dialogueContainer = box;
+            lineText = Wiring.Add<SuperTextMesh>("Line", box.transform);
+            dialogueUI.mainText = lineText;
+            var namePlate = new GameObject("Name plate");
+            namePlate.transform.SetParent(box.transform, false);
+            nameText = Wiring.Add<SuperTextMesh>("Name", namePlate.transform);
+            dialogueUI.nameText = nameText;
+            runner.dialogueUI = dialogueUI;
+
+            localization = Wiring.Add<LocalizationService>("Localization", parent);
+            hyphenatedText = Wiring.Add<SuperTextMesh>("Main text", parent);
+            localization.languages = new System.Collections.Generic.List<LocalizationService.Language>
+            {
+                new LocalizationService.Language { languageCode = "en-us", name = "English", localizedName = "English" }
+            };
+            uiTexts = YarnProgram.FromSource("UI texts", "");
+            uiTexts.localizations = new[] { StoryTestBase.Translation("en-us", ("ScoreColon", "Score:"), ("Mouse", "Mouse"), ("Keyboard", "Keyboard")) };
+            localization.Set("localizationFiles", new[] { uiTexts }).Set("_mainTexts", new[] { hyphenatedText });
+
+            saveManager = Wiring.Add<SaveManager>("Save manager", parent);
+            saveManager.playerInputActionAsset = inputActions;
+            audio = Wiring.Add<AudioManager>("Audio", parent);
+
+            score = Wiring.Add<ScoreService>("Score", parent);
+            scoreText = Wiring.Add<SuperTextMesh>("Score label", score.transform);
+            score.Set("_scoreText", scoreText);
+
+            settings = Wiring.Add<SettingsManager>("Settings", parent);
+            settings.Set("_playerInputActions", inputActions);
+
+            metaMenu = Wiring.Add<MetaMenu>("Meta menu", parent);
+            languagesDropdown = Wiring.Add<Dropdown>("Languages", metaMenu.transform);
+            languagesDropdown.captionText = Wiring.Add<Text>("Caption", languagesDropdown.transform);
+            metaMenu.Set("_uiFadeable", metaMenu.gameObject.AddComponent<UIFadeable>())
+                .Set("_musicVolumeSlider", Wiring.Add<Slider>("Music", metaMenu.transform))
+                .Set("_sfxVolumeSlider", Wiring.Add<Slider>("SFX", metaMenu.transform))
+                .Set("_languagesDropdown", languagesDropdown);
+
+            storyMode = Wiring.Add<StoryModeManager>("Story mode manager", parent);
+            storyMode.basePlayerLives = 3;
+            livesCounter = Wiring.Add<LivesUICounter>("Lives", parent);
+            livesCounter.Set("_text", Wiring.Add<TMPro.TextMeshProUGUI>("Lives label", livesCounter.transform));
+            livesCounter.uiFadeable = livesCounter.gameObject.AddComponent<UIFadeable>();
+            storyMode.Set("_playerLivesUICounter", livesCounter);
+            playerCommands = Wiring.Add<PlayerCommands>("Player commands", parent);
+
+            achievementUI = Wiring.Add<AchievementUnlockedUI>("Achievements", parent);
+            achievementUI.Set("_popupPrefab", AchievementPopupPrefab());
+            store = Wiring.Add<SteamGameStoreService>("Store", parent);
+            store.Set("_achievementUnlockedUI", achievementUI);
+
+            events = Wiring.Add<EventMessenger>("Events", parent);
+
+            staticCommands = Wiring.Add<YarnStaticCommands>("Yarn static commands", parent);
+            staticCommands.dialogueRunner = runner;
+            staticCommands.audioManager = audio;
+        }
+
+        static AchievementUnlockedPopup AchievementPopupPrefab()
+        {
+            AchievementUnlockedPopup popup = null;
+            EngineHost.CreatePrefab("Achievement popup", go =>
+            {
+                go.AddComponent<CanvasGroup>();
+                popup = go.AddComponent<AchievementUnlockedPopup>();
+                var frame = Wiring.Add<RectTransform>("Frame", go.transform);
+                popup.Set("icon", Wiring.Add<Image>("Icon", frame.transform))
+                    .Set("nameText", Wiring.Add<SuperTextMesh>("Name", frame.transform));
+            });
+            return popup;
+        }
+
+        /// <summary>A service that the tested jobs never run: bound so injection finds it, never awake.</summary>
+        T Dormant<T>() where T : Component => Wiring.Add<T>(typeof(T).Name, _dormant.transform);
+
+        public StoryServices Start()
+        {
+            Bind(runner, localization, saveManager, audio, score, settings, metaMenu, storyMode, playerCommands,
+                livesCounter, events, staticCommands, dialogueUI);
+            container.Bind<IGameStoreService>().FromInstance(store);
+            container.Bind<TimeManager>().FromInstance(Dormant<TimeManager>());
+            container.Bind<ScreenEffectsManager>().FromInstance(Dormant<ScreenEffectsManager>());
+            container.Bind<LumiFileManager>().FromInstance(Dormant<LumiFileManager>());
+            container.Bind<VirtualDesktopManager>().FromInstance(Dormant<VirtualDesktopManager>());
+            container.Bind<ExtendedWindowController>().FromInstance(Dormant<ExtendedWindowController>());
+            container.Bind<InputFieldWindow>().FromInstance(Dormant<InputFieldWindow>());
+            container.Bind<DebugMenu>().FromInstance(Dormant<DebugMenu>());
+            container.Bind<WindowsUtilityCommunicationManager>().FromInstance(Dormant<WindowsUtilityCommunicationManager>());
+            container.InjectGameObject(root);
+
+            root.SetActive(true);
+            store.Initialize();
+            localization.Initialize();
+            EngineHost.Step();
+            return this;
+        }
+
+        void Bind(params Component[] components)
+        {
+            foreach (Component component in components)
+            {
+                typeof(StoryServices).GetMethod(nameof(BindOne), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .MakeGenericMethod(component.GetType()).Invoke(this, new object[] { component });
+            }
+        }
+
+        void BindOne<T>(T component) => container.Bind<T>().FromInstance(component);
+
+        /// <summary>
+        /// A scene object with a component of type T, wired by <paramref name="wire"/> and injected before it
+        /// awakes, as a stage scene's objects are.
+        /// </summary>
+        public T Spawn<T>(string name, Action<T> wire = null) where T : Component
+        {
+            var go = new GameObject(name);
+            go.SetActive(false);
+            T component = go.AddComponent<T>();
+            wire?.Invoke(component);
+            container.InjectGameObject(go);
+            go.SetActive(true);
+            return component;
+        }
+
+        /// <summary>Stands for a loaded stage: the story-mode data that StoryModeManager keeps while one is loaded.</summary>
+        public StoryModeManager.StoryModeData SetCurrentStage(int stageIndex, int entryIndex, Stage stage = null)
+        {
+            var data = new StoryModeManager.StoryModeData { stageIndex = stageIndex, entryIndex = entryIndex, numberOfPlayers = 1 };
+            storyMode.Set("<currentStageData>k__BackingField", data);
+            if (stage != null) storyMode.Set("<currentStage>k__BackingField", stage);
+            return data;
+        }
+
+        /// <summary>Calls LoadGameSave as a stage load does and runs frames until it calls back.</summary>
+        public (SaveManager.GameSaveData save, bool isFresh) LoadGameSave(int newStage = 0, int newEntry = 0)
+        {
+            (SaveManager.GameSaveData, bool)? result = null;
+            saveManager.LoadGameSave((save, fresh) => result = (save, fresh), newStage, newEntry);
+            EngineHost.Run(5, () => result.HasValue);
+            return result ?? throw new Xunit.Sdk.XunitException("LoadGameSave never called back");
+        }
+
+        public string ReadLog() => string.Join("\n", EngineHost.errors);
+    }
+}

@@ -3,6 +3,8 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
 {
+    /// <summary>As in Unity, a graphic lives on a RectTransform: adding one gives its object a RectTransform.</summary>
+    [RequireComponent(typeof(RectTransform))]
     public abstract class Graphic : UIBehaviour
     {
         static Material _defaultMaterial;

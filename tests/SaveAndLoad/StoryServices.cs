@@ -79,9 +79,18 @@ namespace Tests
 
         public readonly DialogueRunner runner;
         public readonly InMemoryVariableStorage variables;
+        public readonly YarnDialogueUIRouter router;
         public readonly DialogueUI dialogueUI;
         public readonly SuperTextMesh lineText;
         public readonly SuperTextMesh nameText;
+        public readonly Image portrait;
+        public readonly DialogueBubble bubble;
+        public readonly SuperTextMesh bubbleText;
+        public readonly RectTransform bubbleBody;
+        public readonly RectTransform continueMarker;
+        public readonly Camera mainCamera;
+        /// <summary>The stage StoryModeManager holds as loaded: a plain, non-desktop one that runs nothing itself.</summary>
+        public readonly Stage stage;
         public readonly LocalizationService localization;
         public readonly SuperTextMesh hyphenatedText;
         /// <summary>The program whose CSVs LocalizationService parses on Initialize (UI texts such as "ScoreColon").</summary>
@@ -118,7 +127,9 @@ namespace Tests
             runner = variables.gameObject.AddComponent<DialogueRunner>();
             runner.variableStorage = variables;
 
-            var box = Wiring.Add<UIFadeable>("Dialogue box", parent);
+            router = Wiring.Add<YarnDialogueUIRouter>("Dialogue UI", parent);
+            runner.dialogueUI = router;
+            var box = Wiring.Add<UIFadeable>("Dialogue box", router.transform);
             dialogueUI = box.gameObject.AddComponent<DialogueUI>();
             dialogueUI.dialogueContainer = box;
             lineText = Wiring.Add<SuperTextMesh>("Line", box.transform);
@@ -127,7 +138,26 @@ namespace Tests
             namePlate.transform.SetParent(box.transform, false);
             nameText = Wiring.Add<SuperTextMesh>("Name", namePlate.transform);
             dialogueUI.nameText = nameText;
-            runner.dialogueUI = dialogueUI;
+            portrait = Wiring.Add<Image>("Portrait", box.transform);
+            portrait.gameObject.AddComponent<LayoutElement>();
+            Wiring.Add<Image>("Clown nose", portrait.transform).gameObject.AddComponent<LayoutElement>();
+            dialogueUI.portraitImage = portrait;
+            dialogueUI.optionsMenu = Wiring.Add<MenuList>("Options", box.transform);
+            dialogueUI.options = new MenuListItemBase[3];
+            for (int i = 0; i < 3; i++)
+            {
+                dialogueUI.options[i] = Wiring.Add<SuperTextMesh>("Option " + (i + 1), dialogueUI.optionsMenu.transform).gameObject.AddComponent<MenuListButtonItem>();
+            }
+            (bubble, bubbleText, bubbleBody, continueMarker) = Bubble(router.transform);
+            router.Set("_bigDialogueUI", dialogueUI).Set("_dialogueBubble", bubble);
+            Wiring.Add<UnityEngine.EventSystems.EventSystem>("EventSystem", parent);
+            mainCamera = Wiring.Add<Camera>("Main Camera", parent);
+            mainCamera.tag = "MainCamera";
+            mainCamera.transform.position = new Vector3(0f, 0f, -10f);
+
+            stage = Wiring.Add<Stage>("Stage", _dormant.transform);
+            storyMode = Wiring.Add<StoryModeManager>("Story mode manager", parent);
+            storyMode.Set("<currentStage>k__BackingField", stage);
 
             localization = Wiring.Add<LocalizationService>("Localization", parent);
             hyphenatedText = Wiring.Add<SuperTextMesh>("Main text", parent);
@@ -158,7 +188,6 @@ namespace Tests
                 .Set("_sfxVolumeSlider", Wiring.Add<Slider>("SFX", metaMenu.transform))
                 .Set("_languagesDropdown", languagesDropdown);
 
-            storyMode = Wiring.Add<StoryModeManager>("Story mode manager", parent);
             storyMode.basePlayerLives = 3;
             livesCounter = Wiring.Add<LivesUICounter>("Lives", parent);
             livesCounter.Set("_text", Wiring.Add<TMPro.TextMeshProUGUI>("Lives label", livesCounter.transform));
@@ -176,6 +205,47 @@ namespace Tests
             staticCommands = Wiring.Add<YarnStaticCommands>("Yarn static commands", parent);
             staticCommands.dialogueRunner = runner;
             staticCommands.audioManager = audio;
+            staticCommands.dialogueUI = router;
+        }
+
+        /// <summary>
+        /// The speech bubble: a body (button) holding the text, the right edge (20 wide), the continue marker (10
+        /// wide) and the chupchik; two option buttons below; a canvas scaled to a 1920x1080 reference. At most 400
+        /// wide.
+        /// </summary>
+        static (DialogueBubble, SuperTextMesh, RectTransform, RectTransform) Bubble(Transform parent)
+        {
+            var canvas = Wiring.Add<RectTransform>("Bubble canvas", parent);
+            canvas.gameObject.AddComponent<CanvasScaler>().referenceResolution = new Vector2(1920f, 1080f);
+            var root = Wiring.Add<RectTransform>("Bubble", canvas);
+            root.sizeDelta = new Vector2(300f, 100f);
+            var fadeable = root.gameObject.AddComponent<UIFadeable>();
+            var bubble = root.gameObject.AddComponent<DialogueBubble>();
+            RectTransform Rect(string name, Transform under, float width)
+            {
+                var rect = Wiring.Add<RectTransform>(name, under);
+                rect.sizeDelta = new Vector2(width, 0f);
+                return rect;
+            }
+            var body = Rect("Body", root, 0f);
+            body.gameObject.AddComponent<Button>();
+            var text = Rect("Text", body, 0f).gameObject.AddComponent<SuperTextMesh>();
+            var rightEdge = Rect("Right edge", body, 20f);
+            var continueMarker = Rect("Continue", body, 10f);
+            var chupchik = Rect("Chupchik", body, 30f);
+            var options = Rect("Options", root, 0f);
+            for (int i = 1; i <= 2; i++)
+            {
+                Rect("Option " + i, options, 0f);
+                Rect("Label", options.GetChild(i - 1), 0f).gameObject.AddComponent<SuperTextMesh>();
+            }
+            bubble.dialogueContainer = fadeable;
+            bubble.mainText = text;
+            // The scene has the bubble re-measure itself as each letter prints.
+            text.onPrintEvent.AddListener(bubble.Refresh);
+            bubble.Set("bubbleOptions", options.gameObject).Set("bubbleGameObject", body.gameObject).Set("rightEdge", rightEdge)
+                .Set("continueMarker", continueMarker).Set("_chupchik", chupchik).Set("_maximumWidth", 400f);
+            return (bubble, text, body, continueMarker);
         }
 
         static AchievementUnlockedPopup AchievementPopupPrefab()
@@ -198,7 +268,7 @@ namespace Tests
         public StoryServices Start()
         {
             Bind(runner, localization, saveManager, audio, score, settings, metaMenu, storyMode, playerCommands,
-                livesCounter, events, staticCommands, dialogueUI);
+                livesCounter, events, staticCommands, router);
             container.Bind<IGameStoreService>().FromInstance(store);
             container.Bind<TimeManager>().FromInstance(Dormant<TimeManager>());
             container.Bind<ScreenEffectsManager>().FromInstance(Dormant<ScreenEffectsManager>());
@@ -208,6 +278,8 @@ namespace Tests
             container.Bind<InputFieldWindow>().FromInstance(Dormant<InputFieldWindow>());
             container.Bind<DebugMenu>().FromInstance(Dormant<DebugMenu>());
             container.Bind<WindowsUtilityCommunicationManager>().FromInstance(Dormant<WindowsUtilityCommunicationManager>());
+            container.Bind<AnalyticsManager>().FromInstance(Dormant<AnalyticsManager>());
+            container.Bind<PauseMenu>().FromInstance(Dormant<PauseMenu>());
             container.InjectGameObject(root);
 
             root.SetActive(true);
@@ -241,6 +313,24 @@ namespace Tests
             container.InjectGameObject(go);
             go.SetActive(true);
             return component;
+        }
+
+        /// <summary>
+        /// The spawned player as StoryModeManager binds it (by id 0 and without one): only the parts these jobs
+        /// read (its entity with a Damageable and its health stat), on an object that runs nothing itself.
+        /// </summary>
+        public PlayerInputController AddPlayer(int health)
+        {
+            var player = Wiring.Add<PlayerInputController>("Lumi", _dormant.transform);
+            player.entity = player.gameObject.AddComponent<Entity>();
+            var damageable = Wiring.Add<Damageable>("Hurtbox", player.transform);
+            damageable.entity = player.entity;
+            damageable.healthStat = damageable.gameObject.AddComponent<Stat>();
+            damageable.healthStat.baseValue = health;
+            damageable.gameObject.AddComponent<EntityTag>().key = "healthStat";
+            container.Bind<PlayerInputController>().WithId(0).FromInstance(player);
+            container.Bind<PlayerInputController>().FromInstance(player);
+            return player;
         }
 
         /// <summary>Stands for a loaded stage: the story-mode data that StoryModeManager keeps while one is loaded.</summary>

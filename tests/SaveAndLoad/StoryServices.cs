@@ -129,7 +129,7 @@ namespace Tests
 
             router = Wiring.Add<YarnDialogueUIRouter>("Dialogue UI", parent);
             runner.dialogueUI = router;
-            var box = Wiring.Add<UIFadeable>("Dialogue box", router.transform);
+            var box = Wiring.Add<RectTransform>("Dialogue box", router.transform).gameObject.AddComponent<UIFadeable>();
             dialogueUI = box.gameObject.AddComponent<DialogueUI>();
             dialogueUI.dialogueContainer = box;
             lineText = Wiring.Add<SuperTextMesh>("Line", box.transform);

@@ -253,9 +253,11 @@ namespace Tests
             AchievementUnlockedPopup popup = null;
             EngineHost.CreatePrefab("Achievement popup", go =>
             {
-                go.AddComponent<CanvasGroup>();
+                go.AddComponent<CanvasGroup>().alpha = 0f;
                 popup = go.AddComponent<AchievementUnlockedPopup>();
+                popup.normalIcon = UnityEngine.Sprite.Create(new Texture2D(16, 16), new Rect(0, 0, 16, 16), Vector2.zero);
                 var frame = Wiring.Add<RectTransform>("Frame", go.transform);
+                frame.anchoredPosition = new Vector2(0f, -94f);
                 popup.Set("icon", Wiring.Add<Image>("Icon", frame.transform))
                     .Set("nameText", Wiring.Add<SuperTextMesh>("Name", frame.transform));
             });

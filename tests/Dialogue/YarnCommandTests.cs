@@ -78,6 +78,41 @@ namespace Tests.Dialogue
         }
 
         [Fact]
+        public void CharacterCommandsRenameTurnAndFaceTheNamedCharacters()
+        {
+            var game = Game();
+            DialogueCharacter Character(string name, float x)
+            {
+                var character = game.Spawn<DialogueCharacter>(name, c =>
+                {
+                    c.setName = name;
+                    c.displayName = name;
+                    c.spritesData = new DialogueCharacter.DialogueCharacterData[0];
+                    c.directionComponent = c.gameObject.AddComponent<DirectionComponent>();
+                    c.characterAnimationSystem = c.gameObject.AddComponent<AnimationSystem>();
+                    c.characterAnimationSystem.Set("_spriteRenderers", new[] { c.gameObject.AddComponent<SpriteRenderer>() })
+                        .Set("_animator", c.gameObject.AddComponent<Animator>());
+                });
+                character.transform.position = new Vector3(x, 0f, 0f);
+                return character;
+            }
+            var oldMan = Character("Old Man", 5f);
+            Character("Lumi", 2f);
+            EngineHost.Step();
+            var flips = new List<bool>();
+            game.dialogueUI.onCommand.AddListener(_ => flips.Add(oldMan.characterAnimationSystem.spriteRenderers[0].flipX));
+
+            Run(game, "Turn", "<<SetCharacterName Old__Man NONE>>\nOld__Man: Hm\n<<LookAtCharacter Old__Man Lumi>>\n<<Mark>>\n" +
+                "<<LookAtCharacter Old__Man Lumi true>>\n<<Mark>>\n<<SetCharacterDirection Old__Man Left>>\n<<LookAtCharacter Old__Man Nobody>>");
+
+            Assert.Equal("", oldMan.displayName);
+            Assert.False(game.nameText.transform.parent.gameObject.activeSelf);
+            Assert.Equal(new[] { true, false }, flips);
+            Assert.Equal(Vector2.left, oldMan.directionComponent.direction);
+            Assert.Equal(new[] { "Character to look at is not registered: Nobody" }, EngineHost.errors);
+        }
+
+        [Fact]
         public void ABooleanArgumentThatIsNotTrueOrFalseStopsTheScript()
         {
             var game = Game();

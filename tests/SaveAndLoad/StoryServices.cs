@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text;
 using Example;
 using Steamworks;
@@ -166,7 +165,7 @@ namespace Tests
                 new LocalizationService.Language { languageCode = "en-us", name = "English", localizedName = "English" }
             };
             uiTexts = YarnProgram.FromSource("UI texts", "");
-            uiTexts.localizations = new[] { StoryTestBase.Translation("en-us", ("ScoreColon", "Score:"), ("Mouse", "Mouse"), ("Keyboard", "Keyboard")) };
+            uiTexts.localizations = new[] { StoryTestBase.Translation("en-us", ("ScoreColon", "Score:")) };
             localization.Set("localizationFiles", new[] { uiTexts }).Set("_mainTexts", new[] { hyphenatedText });
 
             saveManager = Wiring.Add<SaveManager>("Save manager", parent);
@@ -329,19 +328,16 @@ namespace Tests
             damageable.entity = player.entity;
             damageable.healthStat = damageable.gameObject.AddComponent<Stat>();
             damageable.healthStat.baseValue = health;
-            damageable.gameObject.AddComponent<EntityTag>().key = "healthStat";
             container.Bind<PlayerInputController>().WithId(0).FromInstance(player);
             container.Bind<PlayerInputController>().FromInstance(player);
             return player;
         }
 
         /// <summary>Stands for a loaded stage: the story-mode data that StoryModeManager keeps while one is loaded.</summary>
-        public StoryModeManager.StoryModeData SetCurrentStage(int stageIndex, int entryIndex, Stage stage = null)
+        public void SetCurrentStage(int stageIndex, int entryIndex)
         {
             var data = new StoryModeManager.StoryModeData { stageIndex = stageIndex, entryIndex = entryIndex, numberOfPlayers = 1 };
             storyMode.Set("<currentStageData>k__BackingField", data);
-            if (stage != null) storyMode.Set("<currentStage>k__BackingField", stage);
-            return data;
         }
 
         /// <summary>Calls LoadGameSave as a stage load does and runs frames until it calls back.</summary>
@@ -352,7 +348,5 @@ namespace Tests
             EngineHost.Run(5, () => result.HasValue);
             return result ?? throw new Xunit.Sdk.XunitException("LoadGameSave never called back");
         }
-
-        public string ReadLog() => string.Join("\n", EngineHost.errors);
     }
 }

@@ -23,7 +23,7 @@ namespace Tests
 
         protected StoryTestBase()
         {
-            persistentPath = Path.Combine(tempFolder, "LocalLow", "Company", "Outcore");
+            persistentPath = Path.Combine(tempFolder, "LocalLow", "Company", Example.Install.ProductName);
             idleSavePath = Path.Combine(tempFolder, "LocalLow", "Company", "Idle Game", "free.me");
             Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistentPath);
             Directory.CreateDirectory(persistentPath);

@@ -97,6 +97,8 @@ namespace UnityEngine
 
     public static class Screen
     {
+        static Screen() => EngineHost.onReset += () => SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
+
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         public static bool fullScreen { get; set; } = true;
@@ -122,6 +124,8 @@ namespace UnityEngine
 
     public static class Cursor
     {
+        static Cursor() => EngineHost.onReset += () => visible = true;
+
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
     }

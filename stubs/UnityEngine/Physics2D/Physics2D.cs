@@ -1,5 +1,6 @@
-// Stand-in for UnityEngine.Physics2D and its query types: nothing is simulated, so queries find nothing and casts return 0.
+// Stand-in for UnityEngine.Physics2D and its query types: nothing is simulated; point queries test the live colliders' shapes, rays and casts find nothing.
 using System;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -11,16 +12,28 @@ namespace UnityEngine
 
         public static SimulationMode2D simulationMode { get; set; } = SimulationMode2D.FixedUpdate;
 
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) => default;
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance) => default;
-        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask) => default;
-        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction) => new RaycastHit2D[0];
-        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results) => 0;
-        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance) => 0;
+        // A ray with a zero direction is a query at its origin, as in Unity (mouse picking): it hits the colliders
+        // whose shape holds that point. Rays with a direction are not traced.
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction) => RaycastAll(origin, direction).FirstOrDefault();
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance) => Raycast(origin, direction);
+        public static RaycastHit2D Raycast(Vector2 origin, Vector2 direction, float distance, int layerMask) =>
+            RaycastAll(origin, direction).FirstOrDefault(hit => (layerMask & (1 << hit.collider.gameObject.layer)) != 0);
+
+        public static RaycastHit2D[] RaycastAll(Vector2 origin, Vector2 direction) =>
+            direction == Vector2.zero
+                ? CollidersAt(origin).Select(c => new RaycastHit2D { collider = c, point = origin, centroid = origin }).ToArray()
+                : new RaycastHit2D[0];
+
+        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results) =>
+            Fill(RaycastAll(origin, direction), results);
+
+        public static int RaycastNonAlloc(Vector2 origin, Vector2 direction, RaycastHit2D[] results, float distance) =>
+            RaycastNonAlloc(origin, direction, results);
+
         public static RaycastHit2D CircleCast(Vector2 origin, float radius, Vector2 direction, float distance) => default;
         public static int CircleCastNonAlloc(Vector2 origin, float radius, Vector2 direction, RaycastHit2D[] results) => 0;
         public static int CircleCastNonAlloc(Vector2 origin, float radius, Vector2 direction, RaycastHit2D[] results, float distance) => 0;
-        public static Collider2D OverlapPoint(Vector2 point) => null;
+        public static Collider2D OverlapPoint(Vector2 point) => CollidersAt(point).FirstOrDefault();
         public static int OverlapCollider(Collider2D collider, ContactFilter2D contactFilter, Collider2D[] results) => 0;
 
         /// <summary>Nothing collides here, so there is nothing to ignore.</summary>
@@ -31,6 +44,17 @@ namespace UnityEngine
 
         /// <summary>Steps nothing; as Unity, a manual step is refused unless the mode is Script.</summary>
         public static bool Simulate(float step) => simulationMode == SimulationMode2D.Script;
+
+        /// <summary>The enabled colliders of active objects whose shape holds the point.</summary>
+        static Collider2D[] CollidersAt(Vector2 point) =>
+            EngineHost.FindObjects(typeof(Collider2D), false).Cast<Collider2D>().Where(c => c.OverlapPoint(point)).ToArray();
+
+        static int Fill(RaycastHit2D[] hits, RaycastHit2D[] results)
+        {
+            int count = Math.Min(hits.Length, results.Length);
+            Array.Copy(hits, results, count);
+            return count;
+        }
     }
 
     public struct RaycastHit2D

@@ -84,13 +84,13 @@ public sealed class DesktopRig
     }
 
     /// <summary>
-    /// The player, with the parts of its prefab that desktop mode touches. It stays on the inactive
-    /// holder: its own scripts would need the whole prefab to awake.
+    /// The player, with the parts of its prefab that desktop mode touches. It stays inactive (also
+    /// when it lands on a platform): its own scripts would need the whole prefab to awake.
     /// </summary>
     public PlayerInputController AddPlayer()
     {
         var root = new GameObject("Lumi");
-        root.transform.SetParent(_parked.transform, false);
+        root.SetActive(false);
         var body = root.AddComponent<Rigidbody2D>();
         var attachable = root.AddComponent<PlatformAttachable>();
         attachable.transformToAttach = root.transform;

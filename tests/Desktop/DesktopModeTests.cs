@@ -94,12 +94,7 @@ public class DesktopModeTests : HelperProgramTestBase
         // The helper's side of the channel, answering as a helper on a screen at 150 % would.
         _rig.windowsUtility.dontCreateWindowsUtilityProcess = true;
         _rig.StartWindowsUtility();
-        var helper = new ProcessCommunicationManager();
-        helper.Initialize("WindowsUtility", new ProcessCommunicationManager.Settings
-        {
-            inputMappedFileName = "outcoreToDesktopUtility",
-            outputMappedFileName = "desktopUtilityToOutcore"
-        }, (manager, message) =>
+        var helper = OpenPeer("desktopUtilityToOutcore", "outcoreToDesktopUtility", (manager, message) =>
         {
             message.data = Newtonsoft.Json.JsonConvert.SerializeObject(new GetScreenSizeMessage.ResponseData
             {
@@ -112,7 +107,6 @@ public class DesktopModeTests : HelperProgramTestBase
             });
             return ProcessCommunicationManager.MessageProcessResult.Success;
         });
-        helper.StartRunning();
 
         _stage.StartStage(0);
 

@@ -47,7 +47,8 @@ public sealed class DesktopRig
         runner = Live<DialogueRunner>("Dialogue");
         router = Live<YarnDialogueUIRouter>("Dialogue UI");
         router.Set("_bigDialogueUI", Park<DialogueUI>("Big dialogue"));
-        router.Set("_dialogueBubble", Park<DialogueBubble>("Dialogue bubble"));
+        router.Set("_dialogueBubble", Park<DialogueBubble>("Dialogue bubble")
+            .Set("continueMarker", new GameObject("Continue marker").AddComponent<RectTransform>()));
         runner.variableStorage = variables;
         runner.dialogueUI = router;
 

@@ -72,6 +72,23 @@ public abstract class HelperProgramTestBase : EngineTestBase
         return home;
     }
 
+    /// <summary>
+    /// The other end of one of the game's channels, standing in for the helper program where a test
+    /// needs a message the helper stand-in does not send; its names are the game's the other way round.
+    /// </summary>
+    protected static ProcessCommunicationManager OpenPeer(string gameInput, string gameOutput,
+        Func<ProcessCommunicationManager, MessageToClient, ProcessCommunicationManager.MessageProcessResult> onInput = null)
+    {
+        var peer = new ProcessCommunicationManager();
+        peer.Initialize("Peer", new ProcessCommunicationManager.Settings
+        {
+            inputMappedFileName = gameOutput,
+            outputMappedFileName = gameInput
+        }, onInput);
+        peer.StartRunning();
+        return peer;
+    }
+
     /// <summary>Steps frames in real time (helpers answer from other processes) until the condition holds.</summary>
     protected static bool RunUntil(Func<bool> condition, double seconds = 15)
     {

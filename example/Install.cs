@@ -41,6 +41,13 @@ namespace Example
             if (Environment.GetEnvironmentVariable("UNITY_DATA_PATH") == null)
                 Environment.SetEnvironmentVariable("UNITY_DATA_PATH", Path.Combine(temp, "Data"));
 
+            CopyStreamingAssets();
+            InstallHelperPrograms(Application.dataPath);
+        }
+
+        /// <summary>The game's StreamingAssets files (example/Data/StreamingAssets) into Application.streamingAssetsPath.</summary>
+        public static void CopyStreamingAssets()
+        {
             string source = Path.Combine(AppContext.BaseDirectory, "Data", "StreamingAssets");
             foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
@@ -48,7 +55,6 @@ namespace Example
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(file, target, true);
             }
-            InstallHelperPrograms(Application.dataPath);
         }
 
         /// <summary>Lays the helper-program stand-ins where the game's code looks for them, unless they are there already.</summary>

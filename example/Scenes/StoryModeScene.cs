@@ -204,6 +204,14 @@ namespace Example
                 .Set("_clownNoseColorChanges", clownNose);
             storyMode.basePlayerLives = 3;
 
+            // The pause menu's buttons and the stage-loaded event, as the scene wires them.
+            continueItem.onActivate.AddListener(storyMode.UnpauseGame);
+            retryItem.onActivate.AddListener(storyMode.ResetStage);
+            skipItem.onActivate.AddListener(pauseMenu.SkipBossBattle);
+            resetBossItem.onActivate.AddListener(pauseMenu.ResetBossBattle);
+            quitItem.onActivate.AddListener(storyMode.QuitGame);
+            storyMode.onStageLoaded.AddListener(pauseMenu.OnStageLoaded);
+
             // The scene's bindings, as the scene context's ZenjectBinding components list them.
             var bindings = context.gameObject.AddComponent<ZenjectBinding>();
             bindings.Components = bound.ToArray();

@@ -215,7 +215,7 @@ sealed class PlayerRig
         ability.Set("_shadowStarPrefab", StarPrefab()).Set("_characterMovementController", movement)
             .Set("_characterRenderer", characterRenderer).Set("_damageable", damageable).Set("_rotatingRoot", rotatingRoot.transform)
             .Set("_spriteRenderer", sprite).Set("_pathLineRenderer", path)
-            .Set("_ghostCloneEffect", Child<GhostClonesEffect>(root, "StarClones"))
+            .Set("_ghostCloneEffect", Clones(Child<GhostClonesEffect>(root, "StarClones")))
             .Set("_objectToResetRotationOnPrepare", characterRenderer.spriteRotationObject).Set("_dasher", dasher)
             .Set("_starRotator", rotatingRoot).Set("_retrieveEffectPrefab", EngineHost.CreatePrefab("Star retrieve effect"));
         return ability;
@@ -229,7 +229,7 @@ sealed class PlayerRig
             star = root.AddComponent<ShadowStar>();
             star.rigidbody = root.AddComponent<Rigidbody2D>();
             star.weightComponent = root.AddComponent<Weight>();
-            star._clonesEffect = root.AddComponent<GhostClonesEffect>();
+            star._clonesEffect = Clones(root.AddComponent<GhostClonesEffect>());
             star._sparks = Child<ParticleSystem>(root, "Sparks");
             star.shootingPower = new Vector2(0.3f, 0.3f);
             star.gravity = 0.01f;
@@ -240,6 +240,13 @@ sealed class PlayerRig
             Child<CircleCollider2D>(root, "Collider").isTrigger = true;
         });
         return star;
+    }
+
+    static GhostClonesEffect Clones(GhostClonesEffect effect)
+    {
+        effect.framesDelay = 2;
+        effect.clonesInfo = new List<GhostClonesEffect.CloneInfo> { new GhostClonesEffect.CloneInfo { color = Color.white } };
+        return effect;
     }
 
     static T Child<T>(GameObject parent, string name) where T : Component => Wiring.Add<T>(name, parent.transform);

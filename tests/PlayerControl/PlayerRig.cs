@@ -32,7 +32,7 @@ sealed class PlayerRig
     public Stat health => player.entity.properties.GetObjectOfTypeWithTag<Stat>("healthStat");
 
     /// <summary>The services, camera and player; <paramref name="bind"/> adds bindings before the spawn.</summary>
-    public static PlayerRig Spawn(int lives = 3, bool withStar = false, Action<PlayerRig> bind = null)
+    public static PlayerRig Spawn(int lives = 3, bool withStar = false, Action<PlayerRig> bind = null, bool routeInput = true)
     {
         var rig = new PlayerRig();
         rig.BuildActions();
@@ -54,7 +54,7 @@ sealed class PlayerRig
         rig.container.Bind<PlayerInputController>().FromInstance(rig.player);
         rig.container.Inject(rig.cameraController);
         rig.cameraController.AddCameraTarget(rig.player.transform);
-        rig.BindPlayerInput();
+        if (routeInput) rig.BindPlayerInput();
 
         rig.spawnPoint = new GameObject("Spawn point").transform;
         rig.spawnPoint.position = new Vector3(-3f, 1f, 0f);
@@ -221,7 +221,7 @@ sealed class PlayerRig
         return ability;
     }
 
-    static ShadowStar StarPrefab()
+    internal static ShadowStar StarPrefab()
     {
         ShadowStar star = null;
         EngineHost.CreatePrefab("Shadow star", root =>
@@ -242,14 +242,14 @@ sealed class PlayerRig
         return star;
     }
 
-    static GhostClonesEffect Clones(GhostClonesEffect effect)
+    internal static GhostClonesEffect Clones(GhostClonesEffect effect)
     {
         effect.framesDelay = 2;
         effect.clonesInfo = new List<GhostClonesEffect.CloneInfo> { new GhostClonesEffect.CloneInfo { color = Color.white } };
         return effect;
     }
 
-    static T Child<T>(GameObject parent, string name) where T : Component => Wiring.Add<T>(name, parent.transform);
+    internal static T Child<T>(GameObject parent, string name) where T : Component => Wiring.Add<T>(name, parent.transform);
 
     // ---- What the physics engine hands the scripts ----
 

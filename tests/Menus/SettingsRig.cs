@@ -79,7 +79,9 @@ sealed class SettingsRig
         {
             var commands = rig.dormant.AddComponent<PlayerCommands>();
             rig.container.Bind<PlayerCommands>().FromInstance(commands);
-            rig.container.Bind<LivesUICounter>().FromInstance(Wiring.Add<LivesUICounter>("Lives").Set("_text", Wiring.Add<TMPro.TextMeshProUGUI>("Lives text")));
+            var lives = Wiring.Add<LivesUICounter>("Lives").Set("_text", Wiring.Add<TMPro.TextMeshProUGUI>("Lives text"));
+            lives.uiFadeable = lives.gameObject.AddComponent<UIFadeable>();
+            rig.container.Bind<LivesUICounter>().FromInstance(lives);
             if (!rig.container.HasBinding<ScreenEffectsManager>()) PresentationRig.ScreenEffects(rig.container);
             rig.container.Inject(commands);
         }

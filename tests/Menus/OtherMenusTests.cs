@@ -163,24 +163,31 @@ public class OtherMenusTests : EngineTestBase
         var pause = Wiring.Add<PauseMenu>("Pause menu");
         pause.Set("_pauseMenuList", list).Set("_continueButton", continueButton).Set("_retryButton", retry)
             .Set("_skipButton", skip).Set("_resetBossButton", reset);
-        string Order() => string.Join(",", System.Array.ConvertAll(list.GetComponentsInChildren<MenuListButtonItem>(), b => b.name));
+        MenuListItemBase At(int index)
+        {
+            list.listIndex = index;
+            return System.Array.Find(new MenuListItemBase[] { continueButton, retry, reset, skip, settings }, item => item.selected);
+        }
 
         pause.EnableResetBossButton(9, 14);
-        Assert.Equal("Continue,Reset boss,Skip boss,Settings", Order());
-        Assert.Equal(4, list.itemsCount);
+        Assert.Equal(new MenuListItemBase[] { continueButton, reset, skip, settings }, new[] { At(0), At(1), At(2), At(3) });
         pause.SetMenuAsGameplayMode();
-        Assert.Equal(5, list.itemsCount);
-        list.listIndex = 1;
-        Assert.True(retry.selected);
+        Assert.Equal(new MenuListItemBase[] { continueButton, retry, reset, skip, settings }, new[] { At(0), At(1), At(2), At(3), At(4) });
 
         pause.DisableResetBossButton();
         pause.SetMenuAsStoryMode();
-        Assert.Equal("Continue,Settings", Order());
+        Assert.Equal(new MenuListItemBase[] { continueButton, settings }, new[] { At(0), At(1) });
+        Assert.False(reset.gameObject.activeSelf);
         pause.OnOutOfLives();
         Assert.Equal(1, list.itemsCount);
         Assert.False(continueButton.gameObject.activeSelf);
         pause.OnStageLoaded();
-        list.listIndex = 0;
-        Assert.True(continueButton.selected);
+        Assert.Same(continueButton, At(0));
+
+        pause.screenGroup = Wiring.Add<UIScreenGroup>("Pause screens");
+        var languages = Wiring.Add<UIScreen>("Languages", pause.screenGroup.transform);
+        pause.Set("_languageSelectionScreen", languages).OpenLanguageSelectionScreen();
+        EngineHost.Step();
+        Assert.True(languages.isVisible);
     }
 }

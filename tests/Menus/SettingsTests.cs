@@ -43,11 +43,10 @@ public class SettingsTests : EngineTestBase
         float sensitivity = -1f;
         rig.settings.onStarAimTypeChanged.AddListener(i => reported = i);
         rig.settings.onStarAimSensitivityChanged.AddListener(v => sensitivity = v);
-        rig.saveManager.currentSettingsData.starAimType = 1;
         rig.saveManager.currentSettingsData.aimSensitivity = 0.3f;
         rig.settings.SetStarControlValuesFromSave();
         var valueTitle = rig.aimTypeRow.transform.Find("Value").GetComponent<SuperTextMesh>();
-        Assert.Equal("Keyboard", valueTitle.text);
+        Assert.Equal("Mouse", valueTitle.text);
         Assert.Equal(0.3f, rig.sensitivityRow.value, 3);
 
         rig.screenGroup.Open(rig.settingsScreen);
@@ -61,9 +60,9 @@ public class SettingsTests : EngineTestBase
         var buttons = rig.valueSelection.GetComponentsInChildren<MenuListButtonItem>();
         Assert.Equal(new[] { "Mouse", "Keyboard" }, System.Array.ConvertAll(buttons, b => b.GetComponent<SuperTextMesh>().text));
 
-        buttons[0].ActivateEvent();
-        Assert.Equal(0, reported);
-        Assert.Equal("Mouse", valueTitle.text);
+        buttons[1].ActivateEvent();
+        Assert.Equal(1, reported);
+        Assert.Equal("Keyboard", valueTitle.text);
         Assert.False(rig.aimTypeRow.isActivated);
         EngineHost.Step();
         Assert.Same(rig.settingsScreen, rig.screenGroup.currentMenu);

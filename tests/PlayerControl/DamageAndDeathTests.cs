@@ -59,7 +59,7 @@ public class DamageAndDeathTests : EngineTestBase
     [Fact]
     public void AForcedDeathWithLivesLeftRespawnsAtTheSpawnPointAndStaysInvincibleTwoMoreSeconds()
     {
-        var rig = PlayerRig.Spawn(lives: 3);
+        var rig = PlayerRig.Spawn(lives: 2);
         var damageable = rig.Part<Damageable>();
         var death = rig.Part<PlayerDeathSequence>();
         var group = rig.cameraController.followTargetGroup;
@@ -67,7 +67,7 @@ public class DamageAndDeathTests : EngineTestBase
         death.onSequenceEndAndHasLivesLeft.AddListener(() => respawned = true);
 
         damageable.ForceDeath();
-        Assert.Equal(2, rig.health.finalValue);
+        Assert.Equal(1, rig.health.finalValue);
         Assert.DoesNotContain(group.m_Targets, t => t.target == rig.player.transform);
         EngineHost.Run(60 * 4, () => respawned);
         Assert.True(respawned);
@@ -84,7 +84,7 @@ public class DamageAndDeathTests : EngineTestBase
     }
 
     [Fact]
-    public void InvincibilityGodModeAndDyingBlockDamageAndStayingInsideHitsOnceInvincibilityEnds()
+    public void InvincibilityAndGodModeBlockDamageAndStayingInsideHitsOnceInvincibilityEnds()
     {
         var rig = PlayerRig.Spawn(lives: 3);
         var damageable = rig.Part<Damageable>();

@@ -1,4 +1,3 @@
-using System;
 using System.IO;
 using Example;
 using Newtonsoft.Json.Linq;
@@ -8,41 +7,11 @@ using UnityEngine.SceneManagement;
 using Xunit;
 
 /// <summary>The program's start: the scenes the start registers, booted as the start boots them.</summary>
-public class StartTests : HelperProgramTestBase
+public class StartTests : StoryBootTestBase
 {
-    readonly string _persistentPath;
+    public StartTests(HelperProgramsFixture helpers) : base(helpers) { }
 
-    public StartTests(HelperProgramsFixture helpers) : base(helpers)
-    {
-        UseTemporaryHome();
-        Directory.CreateDirectory(Install.DesktopFolder);
-        _persistentPath = Path.Combine(tempFolder, "config", "Company", Install.ProductName);
-        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", _persistentPath);
-        Install.CopyStreamingAssets();
-        BootScenes.RegisterAll();
-        EngineHost.paceToRealTime = true;
-    }
-
-    static StoryModeManager StoryMode => UnityEngine.Object.FindObjectOfType<StoryModeManager>();
-
-    static bool StageRunning<T>() where T : StageFunctions =>
-        StoryMode != null && StoryMode.currentStage != null && !StoryMode.isLoadingStage && StoryMode.currentStage.GetComponentInChildren<T>() != null;
-
-    JObject SavedGame() => JObject.Parse(File.ReadAllText(Path.Combine(_persistentPath, "save.me")));
-
-    static void Press(InputAction action)
-    {
-        action.Trigger(1f);
-        EngineHost.Step();
-        action.Trigger(0f);
-        RunFor(0.2);
-    }
-
-    void BootToMainMenu()
-    {
-        SceneManager.LoadSceneAsync(BootScenes.StoryBoot);
-        Assert.True(RunUntil(StageRunning<MainMenuManager>, 20), "the main menu did not come up");
-    }
+    JObject SavedGame() => JObject.Parse(File.ReadAllText(Path.Combine(persistentPath, "save.me")));
 
     [Fact]
     public void StoryModeBootsFromNoSaveToTheRunningMainMenu()

@@ -1,0 +1,62 @@
+using System;
+using System.IO;
+using Example;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.SceneManagement;
+
+/// <summary>
+/// A test through the program's start: the scenes example/ registers, booted as the start boots them, with the
+/// helper programs laid in the test data folder, a home folder of the test's own and frames paced to real time.
+/// </summary>
+public abstract class StoryBootTestBase : HelperProgramTestBase
+{
+    protected readonly string persistentPath;
+
+    protected StoryBootTestBase(HelperProgramsFixture helpers) : base(helpers)
+    {
+        UseTemporaryHome();
+        Directory.CreateDirectory(Install.DesktopFolder);
+        persistentPath = Path.Combine(tempFolder, "config", "Company", Install.ProductName);
+        Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistentPath);
+        Install.CopyStreamingAssets();
+        BootScenes.RegisterAll();
+        EngineHost.paceToRealTime = true;
+    }
+
+    protected static StoryModeManager StoryMode => UnityEngine.Object.FindObjectOfType<StoryModeManager>();
+
+    /// <summary>True once the stage whose functions are T has finished loading.</summary>
+    protected static bool StageRunning<T>() where T : StageFunctions =>
+        StoryMode != null && StoryMode.currentStage != null && !StoryMode.isLoadingStage && StoryMode.currentStage.GetComponentInChildren<T>() != null;
+
+    protected static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
+
+    protected void BootToMainMenu()
+    {
+        SceneManager.LoadSceneAsync(BootScenes.StoryBoot);
+        if (!RunUntil(StageRunning<MainMenuManager>, 20)) throw new TimeoutException("the main menu did not come up");
+    }
+
+    /// <summary>Boots to the main menu, then loads stage <paramref name="stageIndex"/> at an entry, as the game's own loads do.</summary>
+    protected T LoadStage<T>(int stageIndex, int entryIndex = 0, double seconds = 30) where T : StageFunctions
+    {
+        BootToMainMenu();
+        var data = StoryMode.currentStageData;
+        data.stageIndex = stageIndex;
+        data.entryIndex = entryIndex;
+        data.numberOfPlayers = 1;
+        StoryMode.LoadStage(data);
+        if (!RunUntil(StageRunning<T>, seconds)) throw new TimeoutException($"stage {stageIndex} did not load");
+        return Find<T>();
+    }
+
+    /// <summary>A press and release of a button action, as the player's key would make it.</summary>
+    protected static void Press(InputAction action)
+    {
+        action.Trigger(1f);
+        EngineHost.Step();
+        action.Trigger(0f);
+        RunFor(0.2);
+    }
+}

@@ -6,8 +6,9 @@ namespace Example
 {
     /// <summary>
     /// The player prefab: Lumi's body with its entity parts, a renderer with the clown nose as the main sprite's
-    /// first child, the star ability with its star prefab, the desktop character (shown on desktop stages), and the
-    /// player input wired to the controller's handlers as the prefab's PlayerInput events are.
+    /// first child, the star ability with its star prefab, the dialogue character Lumi speaks as, the desktop character
+    /// (shown on desktop stages), and the player input wired to the controller's handlers as the prefab's PlayerInput
+    /// events are.
     /// </summary>
     public static class PlayerPrefab
     {
@@ -49,7 +50,7 @@ namespace Example
                     .Set("_spriteRenderers", new[] { mainSprite, clownNose })
                     .Set("_clownNoseAnimator", clownNose.GetComponent<Animator>())
                     .Set("_headAnchor", mainSprite.transform)
-                    .Set("_animationReferences", new[] { new AnimationSystem.AnimationReference { key = "Lumi", animatorController = controllerAsset } });
+                    .Set("_animationReferences", new AnimationSystem.AnimationReference[0]);
 
                 var stat = Ui.Node("Health", root.transform).AddComponent<Stat>();
                 stat.gameObject.AddComponent<EntityTag>().key = "healthStat";
@@ -95,6 +96,12 @@ namespace Example
                     .Set("_starRotator", starRoot.gameObject.AddComponent<UpdateRotator>());
                 renderer.Set("_shadowStarAbility", starAbility);
 
+                var character = root.AddComponent<DialogueCharacter>();
+                character.setName = "Lumi";
+                character.spritesData = new DialogueCharacter.DialogueCharacterData[0];
+                character.characterAnimationSystem = animation;
+                character.directionComponent = root.GetComponent<DirectionComponent>();
+
                 var marker = Ui.Node("InteractMarker", root.transform, typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
                 var interactor = root.AddComponent<Interactor>().Set("_characterSpriteRenderer", mainSprite).Set("_interactableMarker", marker);
 
@@ -135,6 +142,7 @@ namespace Example
                     actionEvent.AddListener(handler);
                     playerInput.actionEvents.Add(actionEvent);
                 }
+                character.playerController = controller;
                 On("Move", controller.HandleMoveInput);
                 On("Jump", controller.HandleJumpInput);
                 On("Dash", controller.HandleDashInput);

@@ -580,7 +580,7 @@ public class LumiOfelia2ndCutscene : StageFunctions
 		// visit.
 		_mrTutorial.JumpObjectInArc( _mrTutorial.transform.position - new Vector3( 3, 0, 0 ), 2.5f, 0.75f, _jumpCurve, () =>
 		{
-			_ofelia.GetComponentInChildren<StretchAndSquasher>().SquashAnimation( new( 0, -5 ), 0.5f );
+			_ofelia.GetComponentInChildren<StretchAndSquasher>()?.SquashAnimation( new( 0, -5 ), 0.5f );
 			mrTutorialSpriteRenderer.GetComponent<Animator>().Play( animationNameAfterJump );
 			wait = false;
 		} );

@@ -163,7 +163,7 @@ namespace Example
             ShadowStar star = null;
             EngineHost.CreatePrefab("ShadowStar", root =>
             {
-                root.AddComponent<Rigidbody2D>();
+                var body = root.AddComponent<Rigidbody2D>();
                 root.AddComponent<CircleCollider2D>();
                 var sprite = root.AddComponent<SpriteRenderer>();
                 star = root.AddComponent<ShadowStar>()
@@ -172,6 +172,7 @@ namespace Example
                     .Set("_spriteRenderer", sprite)
                     .Set("_updateRotator", root.AddComponent<UpdateRotator>())
                     .Set("weightComponent", root.AddComponent<Weight>());
+                star.rigidbody = body;
             });
             return star;
         }

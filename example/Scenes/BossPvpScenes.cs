@@ -22,7 +22,9 @@ namespace Example
                 stageName = LaifuScene.Name,
                 players = new[] { new BossPvpManager.BossPvpData.PlayerData { lives = 3 } },
                 playerLives = 3,
-                entryIndex = 0
+                // An entry of the stage that starts no story talk: the Story mode manager holds no stage in this
+                // mode, and the dialogue router asks it for one whenever a talk ends (entry 0 starts the classroom's).
+                entryIndex = 1
             };
         }
 

@@ -10,8 +10,6 @@ public class BootyTests : StageTestBase
 {
     public BootyTests(HelperProgramsFixture helpers) : base(helpers) { }
 
-    static GameObject Named(string name) => Find<Stage>().GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
-
     static TextMeshPro ScoreText => (TextMeshPro)Find<BootyDialogueEvents>().Get("scoreText");
 
     static int Score => Find<ScoreService>().score;
@@ -54,7 +52,7 @@ public class BootyTests : StageTestBase
         Assert.True(Named("VortexScene").activeSelf);
         Assert.Equal(new Vector3(0, -5.618f, 0), Player.transform.position);
         Assert.False(Player.inputEnabled);
-        Assert.False(nodesStarted.Contains("PostLumiOfelia"));
+        Assert.DoesNotContain("PostLumiOfelia", nodesStarted);
         Assert.True(RunUntil(() => nodesStarted.Contains("PostLumiOfelia"), 4), "the talk after the memory did not start");
         Assert.Empty(EngineHost.errors);
     }
@@ -103,7 +101,7 @@ public class BootyTests : StageTestBase
         Assert.True(RunUntil(() => Named("Room2").activeSelf, 2), "the second room did not open");
         Assert.False(Named("Room1").activeSelf);
         Assert.Equal(new Vector3(0, -5.620001f, 0), Player.transform.position);
-        Assert.False(nodesStarted.Contains("BootyRoom2"));
+        Assert.DoesNotContain("BootyRoom2", nodesStarted);
         Assert.True(RunUntil(() => nodesStarted.Contains("BootyRoom2"), 3), "the second room's talk did not start");
         Assert.Empty(EngineHost.errors);
     }

@@ -7,8 +7,6 @@ public class LumiOfelia2Tests : StageTestBase
 {
     public LumiOfelia2Tests(HelperProgramsFixture helpers) : base(helpers) { }
 
-    static GameObject Named(string name) => Find<Stage>().GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
-
     static Transform Ofelia => Named("Ofelia").transform;
 
     LumiOfelia2ndCutscene LoadMemory()

@@ -76,7 +76,7 @@ public class DesktopModeTests : HelperProgramTestBase
     public void AHelperThatDoesNotAnswerIsKilledAfterTwoAndAHalfSecondsAndItsRestartAnswers()
     {
         _rig.StartWindowsUtility();
-        Process stuck = StartedProcesses().Single();
+        Process stuck = StartedProcess("WindowsUtility");
         kill(stuck.Id, SIGSTOP);
 
         _stage.StartStage(0);
@@ -84,7 +84,7 @@ public class DesktopModeTests : HelperProgramTestBase
         Assert.True(RunUntil(() => _rig.desktop.isDesktopModeActive, 20));
         Assert.True(Time.unscaledTime >= 2.5f);
         Assert.True(stuck.WaitForExit(1000));
-        Assert.Equal("WindowsUtility", StartedProcesses().Single().ProcessName);
+        Assert.NotEqual(stuck.Id, StartedProcess("WindowsUtility").Id);
         Assert.Empty(EngineHost.errors);
     }
 

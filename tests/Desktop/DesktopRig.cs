@@ -46,9 +46,12 @@ public sealed class DesktopRig
         container.Bind<VariableStorageBehaviour>().FromInstance(variables);
         runner = Live<DialogueRunner>("Dialogue");
         router = Live<YarnDialogueUIRouter>("Dialogue UI");
-        router.Set("_bigDialogueUI", Park<DialogueUI>("Big dialogue"));
-        router.Set("_dialogueBubble", Park<DialogueBubble>("Dialogue bubble")
-            .Set("continueMarker", new GameObject("Continue marker").AddComponent<RectTransform>()));
+        DialogueUI big = Park<DialogueUI>("Big dialogue");
+        big.mainText = Park<SuperTextMesh>("Big dialogue text");
+        DialogueBubble bubble = Park<DialogueBubble>("Dialogue bubble");
+        bubble.mainText = Park<SuperTextMesh>("Dialogue bubble text");
+        bubble.Set("continueMarker", new GameObject("Continue marker").AddComponent<RectTransform>());
+        router.Set("_bigDialogueUI", big).Set("_dialogueBubble", bubble);
         runner.variableStorage = variables;
         runner.dialogueUI = router;
 

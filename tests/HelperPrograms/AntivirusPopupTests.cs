@@ -41,7 +41,7 @@ public class AntivirusPopupTests : HelperProgramTestBase
         EngineHost.Step();
 
         Assert.True(opened);
-        Assert.Equal("AntivirusPopup", StartedProcesses().Single().ProcessName);
+        StartedProcess("AntivirusPopup");
         Assert.True(RunUntil(() => _closed == 1));
         // The popup read its two seconds from the settings the game passed it.
         Assert.True(clock.Elapsed.TotalSeconds >= 2);

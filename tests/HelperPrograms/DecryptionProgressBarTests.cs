@@ -41,7 +41,7 @@ public class DecryptionProgressBarTests : HelperProgramTestBase
         Assert.Equal(ticks, _rig.variables.GetValue("$initialDecryptionTime").AsString);
         Assert.Equal(ticks, _rig.saveManager.currentGameSave.stringYarnVariables["$initialDecryptionTime"]);
         Assert.True(_rig.variables.GetValue("$decryptionProgressBarOpen").AsBool);
-        Assert.StartsWith("FileDecryption", StartedProcesses().Single().ProcessName);
+        StartedProcess("FileDecryptionProgressBar");
         Assert.True(RunUntil(() => _enoughTimePassed == 1));
         Assert.Empty(EngineHost.errors);
     }

@@ -109,6 +109,22 @@ public abstract class HelperProgramTestBase : EngineTestBase
     protected List<Process> StartedProcesses() =>
         ChildProcessIds().Where(id => !_childrenBefore.Contains(id)).Select(TryGetProcess).Where(p => p != null).ToList();
 
+    /// <summary>
+    /// The started process of that name, once its launcher has handed over to it (frames do not
+    /// advance meanwhile).
+    /// </summary>
+    protected Process StartedProcess(string name)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < 10)
+        {
+            Process process = StartedProcesses().FirstOrDefault(p => p.ProcessName == name);
+            if (process != null) return process;
+            Thread.Sleep(5);
+        }
+        throw new TimeoutException("No process named " + name);
+    }
+
     public override void Dispose()
     {
         foreach (Process process in StartedProcesses())

@@ -58,7 +58,7 @@ public class IdleGameTests : HelperProgramTestBase
         _idleGame.OpenIdleGame(() => opened++);
         EngineHost.Step();
         Assert.Equal(0, opened);
-        Assert.Equal("IdleGame", StartedProcesses().Single().ProcessName);
+        StartedProcess("IdleGame");
 
         Assert.True(RunUntil(() => opened == 2));
         Assert.True(_idleGame.isRunning);
@@ -167,7 +167,7 @@ public class IdleGameTests : HelperProgramTestBase
         int closed = 0;
         _idleGame.onIdleGameClosed.AddListener(() => closed++);
         OpenAndWait();
-        var first = StartedProcesses().Single();
+        var first = StartedProcess("IdleGame");
 
         first.Kill();
         Assert.True(RunUntil(() => closed == 1));

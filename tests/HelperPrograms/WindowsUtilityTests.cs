@@ -24,7 +24,7 @@ public class WindowsUtilityTests : HelperProgramTestBase
             _rig.windowController.GetScreenInformation(info => answer = info);
 
             Assert.True(_rig.windowController.isInitialized);
-            Assert.Contains(StartedProcesses(), p => p.ProcessName == "WindowsUtility");
+            StartedProcess("WindowsUtility");
             Assert.True(RunUntil(() => answer != null));
             Assert.Equal(2560, _rig.windowController.screenInfo.mainScreen.realWidth);
             Assert.Equal(1280, answer.mainScreen.virtualWidth);
@@ -42,23 +42,22 @@ public class WindowsUtilityTests : HelperProgramTestBase
     public void AKilledHelperIsStartedAgainAndAnswersWhatWasAsked()
     {
         _rig.StartWindowsUtility();
-        int firstId = StartedProcesses().Single().Id;
+        int firstId = StartedProcess("WindowsUtility").Id;
         GetScreenSizeMessage.ResponseData answer = null;
         _rig.windowController.GetScreenInformation(info => answer = info);
 
         _rig.windowController.KillDesktopController();
 
         Assert.True(RunUntil(() => answer != null));
-        Process helper = StartedProcesses().Single();
-        Assert.NotEqual(firstId, helper.Id);
-        Assert.Equal("WindowsUtility", helper.ProcessName);
+        Assert.NotEqual(firstId, StartedProcess("WindowsUtility").Id);
+        Assert.Single(StartedProcesses());
     }
 
     [Fact]
     public void DeinitializingStopsTheHelperForGood()
     {
         _rig.StartWindowsUtility();
-        Process helper = StartedProcesses().Single();
+        Process helper = StartedProcess("WindowsUtility");
 
         _rig.windowsUtility.Deinitialize();
 

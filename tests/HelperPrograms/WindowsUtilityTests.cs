@@ -101,6 +101,36 @@ public class WindowsUtilityTests : HelperProgramTestBase
     }
 
     [Fact]
+    public void WaitingForAnExplorerWindowAsksAgainUntilOneIsInFront()
+    {
+        // The helper's side of the channel: Explorer shows the folder from the third question on.
+        _rig.windowsUtility.dontCreateWindowsUtilityProcess = true;
+        _rig.StartWindowsUtility();
+        int asked = 0;
+        var helper = OpenPeer("desktopUtilityToOutcore", "outcoreToDesktopUtility", (manager, message) =>
+        {
+            asked++;
+            message.data = asked < 3 ? "-1" : "0";
+            return ProcessCommunication.ProcessCommunicationManager.MessageProcessResult.Success;
+        });
+        bool inFront = false;
+
+        _rig.windowController.WaitForExplorerWindowToBeActive(new[]
+        {
+            new WaitForExplorerWindowToBeInFrontMessage.WindowLocation { locationName = "Lumi", locationURL = "/home/lumi" }
+        }, () => inFront = true);
+
+        Assert.True(RunUntil(() =>
+        {
+            helper.Tick();
+            return inFront;
+        }));
+        Assert.Equal(3, asked);
+        // A quarter of a second between questions.
+        Assert.True(Time.realtimeSinceStartup >= 0.5f);
+    }
+
+    [Fact]
     public void AnyProcessOfTheGivenNamesIsFound()
     {
         // A recording program here is any program under that name.

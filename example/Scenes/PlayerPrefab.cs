@@ -72,6 +72,16 @@ namespace Example
 
                 var death = root.AddComponent<PlayerDeathSequence>()
                     .Set("entity", entity).Set("damageable", damageable).Set("characterMovementController", movement).Set("characterRenderer", renderer);
+
+                // The prefab's event wiring: landing gives the dash back, the dash drives the renderer's effects, and
+                // running out of health plays the death sequence.
+                platformAttachable.onLand.AddListener(dasher.GrantDash);
+                dasher.onDash.AddListener(renderer.OnCantDash);
+                dasher.onCanDash.AddListener(renderer.OnCanDash);
+                dasher.onPreDash.AddListener(renderer.OnPreDashCallback);
+                movement.onLand.AddListener(renderer.OnLand);
+                movement.onDashCompleteOnAir.AddListener(renderer.OnDashCompleteInAir);
+                damageable.onHealthReachedZero.AddListener(death.PlayDeathSequence);
                 animation.Set("_deathSequence", death);
                 renderer.Set("_playerDeathSequence", death);
                 root.AddComponent<PlayerHittable>().Set("deathSequence", death);

@@ -49,7 +49,8 @@ public class HelperProgramsCollection : ICollectionFixture<HelperProgramsFixture
 /// <summary>
 /// A test that lets the game start helper programs: the game's data folder is the one the helpers
 /// are laid in, the channels live in this test's own folder, and every process this test started
-/// is killed at its end.
+/// is killed at its end. The game finds and kills some helpers by process name, machine-wide, so
+/// two test runs at once on one machine disturb each other's helpers.
 /// </summary>
 [Collection("HelperPrograms")]
 public abstract class HelperProgramTestBase : EngineTestBase

@@ -1,0 +1,296 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Example;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.UI;
+using Yarn;
+using Yarn.Unity;
+using Zenject;
+
+/// <summary>
+/// What the story-mode scene holds around a stage, for the boss and minigame tests: one container with the
+/// shared services, a main camera, the player's body and a Stage root that the test fills. The body's own
+/// control scripts belong to the player tests and need the whole character prefab, so its object stays
+/// inactive: the bosses read and move it, as they do. Everything is built inactive, injected, then
+/// activated, as a scene load does. Dialogue lines go to <see cref="lines"/> and complete at once.
+/// </summary>
+internal sealed class Arena
+{
+    public readonly DiContainer container = new DiContainer();
+    public readonly GameObject scene = new GameObject("Scene");
+    public readonly Transform services, dormant;
+    public readonly Stage stage;
+    public readonly Camera camera;
+    public readonly CameraController cameraController;
+    public readonly PlayerInputController player;
+    public readonly Damageable playerHealth;
+    public readonly AudioManager audio;
+    public readonly TimeManager time;
+    public readonly ScreenEffectsManager screen;
+    public readonly LocalizationService localization;
+    public readonly DialogueRunner runner;
+    public readonly InMemoryVariableStorage variables;
+    public readonly SaveManager save;
+    public readonly ScoreService score;
+    public readonly StoryModeManager story;
+    public readonly PlayerCommands playerCommands;
+    public readonly PauseMenu pause;
+    public readonly MenuList pauseList;
+    public readonly MenuListButtonItem resetBossButton, skipButton;
+    public readonly DebugMenu debugMenu;
+    public readonly VirtualDesktopManager desktop;
+    public readonly ExtendedWindowController windowController;
+    public readonly YarnDialogueUIRouter router;
+    public readonly RecordingStore store = new RecordingStore();
+    public readonly List<string> lines = new List<string>();
+    public readonly List<string> nodes = new List<string>();
+
+    public Arena(params (string key, string text)[] translations)
+    {
+        scene.SetActive(false);
+        services = new GameObject("Services").transform;
+        services.SetParent(scene.transform, false);
+        dormant = new GameObject("Dormant services").transform;
+        dormant.SetParent(scene.transform, false);
+        dormant.gameObject.SetActive(false);
+        container.Bind<IGameStoreService>().FromInstance(store);
+
+        camera = Wiring.Add<Camera>("Main Camera", scene.transform);
+        camera.gameObject.tag = "MainCamera";
+        cameraController = camera.gameObject.AddComponent<CameraController>();
+        camera.gameObject.AddComponent<Cinemachine.CinemachineBrain>();
+        cameraController.Set("targetGroup", Wiring.Add<Cinemachine.CinemachineTargetGroup>("Target group", scene.transform));
+        cameraController.Set("_mainShot", Wiring.Add<Cinemachine.CinemachineVirtualCamera>("Main shot", scene.transform));
+
+        audio = Service<AudioManager>(services);
+        time = Service<TimeManager>(services);
+        runner = Service<DialogueRunner>(services);
+        variables = services.gameObject.AddComponent<InMemoryVariableStorage>();
+        container.Bind<VariableStorageBehaviour>().FromInstance(variables);
+        runner.variableStorage = variables;
+        runner.dialogueUI = services.gameObject.AddComponent<LineLog>().Of(this);
+        runner.onNodeStart.AddListener(nodes.Add);
+
+        localization = Service<LocalizationService>(services);
+        var table = YarnProgram.FromSource("Strings", "title: Strings\n---\n===");
+        table.localizations = new[] { new YarnTranslation { languageName = "en-us", text = new TextAsset(
+            "id,text\n" + string.Join("\n", translations.Append(("ScoreColon", "Score:")).Select((t, i) => $"k{i},\"{t.Item1}:{t.Item2}\""))) } };
+        localization.languages = new List<LocalizationService.Language> { new LocalizationService.Language { name = "English", languageCode = "en-us" } };
+        localization.Set("localizationFiles", new[] { table });
+        localization.Set("_mainTexts", new SuperTextMesh[0]);
+
+        screen = Service<ScreenEffectsManager>(services);
+        screen.Set("flashImage", Fadeable("Flash"));
+        screen.Set("fadeImage", Wiring.Add<Image>("Fade", services));
+        screen.Set("transitionImage", Wiring.Add<Image>("Transition", services));
+        screen.Set("staticNoiseImage", Wiring.Add<Image>("Static", services));
+        screen.fullscreenText = Fadeable("Fullscreen text").gameObject.AddComponent<SuperTextMesh>();
+        screen.Set("playerLivesUI", Fadeable("Lives UI"));
+        screen.Set("scoreUI", Fadeable("Score UI"));
+
+        save = Service<SaveManager>(services);
+        save.currentGameSave = save.CreateNewGameSaveData();
+        save.currentSettingsData = new SaveManager.SettingsSaveData();
+        score = Service<ScoreService>(services);
+        score.Set("_scoreText", Wiring.Add<SuperTextMesh>("Score text", services));
+        playerCommands = Service<PlayerCommands>(services);
+
+        pauseList = Wiring.Add<MenuList>("Pause menu list", services);
+        pause = Service<PauseMenu>(services);
+        pause.Set("_pauseMenuList", pauseList);
+        var continueButton = Wiring.Add<MenuListButtonItem>("Continue", pauseList.transform);
+        resetBossButton = Wiring.Add<MenuListButtonItem>("Reset boss", pauseList.transform);
+        skipButton = Wiring.Add<MenuListButtonItem>("Skip boss", pauseList.transform);
+        resetBossButton.gameObject.SetActive(false);
+        skipButton.gameObject.SetActive(false);
+        pauseList.Set("_items", new List<MenuListItemBase> { continueButton });
+        pause.Set("_continueButton", continueButton);
+        pause.Set("_resetBossButton", resetBossButton);
+        pause.Set("_skipButton", skipButton);
+
+        windowController = Service<ExtendedWindowController>(services);
+        story = Service<StoryModeManager>(dormant);
+        story.basePlayerLives = 3;
+        story.Set("togglePauseMenuAction", new InputAction("Pause"));
+        story.Set("<currentStageData>k__BackingField", new StoryModeManager.StoryModeData());
+        var lives = Service<LivesUICounter>(dormant);
+        lives.Set("_text", Wiring.Add<TMPro.TextMeshProUGUI>("Lives text", dormant));
+        lives.uiFadeable = Fadeable("Lives");
+        story.Set("_playerLivesUICounter", lives);
+        debugMenu = Service<DebugMenu>(dormant);
+        desktop = Service<VirtualDesktopManager>(dormant);
+        desktop.windowController = windowController;
+        router = Service<YarnDialogueUIRouter>(dormant);
+        foreach (Type type in new[] { typeof(SettingsManager), typeof(EventMessenger), typeof(MetaMenu), typeof(StageLoader), typeof(AnalyticsManager),
+            typeof(LumiFileManager), typeof(InputFieldWindow), typeof(WindowsUtilityCommunicationManager), typeof(YarnStaticCommands) })
+        {
+            typeof(Arena).GetMethod(nameof(Service)).MakeGenericMethod(type).Invoke(this, new object[] { dormant });
+        }
+
+        player = Body();
+        playerHealth = player.GetComponent<Damageable>();
+        container.Bind<PlayerInputController>().WithId(0).FromInstance(player);
+        container.Bind<PlayerInputController>().FromInstance(player);
+        story.Set("_players", new List<PlayerInputController> { player });
+
+        stage = Wiring.Add<Stage>("Stage", scene.transform);
+        story.Set("<currentStage>k__BackingField", stage);
+    }
+
+    public T Service<T>(Transform host) where T : Component
+    {
+        var component = host.gameObject.AddComponent<T>();
+        container.Bind<T>().FromInstance(component);
+        return component;
+    }
+
+    /// <summary>A new object under the stage (or <paramref name="parent"/>) carrying T.</summary>
+    public T Add<T>(string name, Transform parent = null) where T : Component => Wiring.Add<T>(name, parent ?? stage.transform);
+
+    /// <summary>An empty object at <paramref name="position"/> (world space).</summary>
+    public Transform Point(string name, Vector3 position, Transform parent = null)
+    {
+        var point = new GameObject(name).transform;
+        point.SetParent(parent ?? stage.transform, false);
+        point.position = position;
+        return point;
+    }
+
+    public UIFadeable Fadeable(string name, Transform parent = null) => Wiring.Add<UIFadeable>(name, parent ?? services);
+
+    /// <summary>A dialogue program with the given nodes, loaded into the runner as StartDialogue would.</summary>
+    public StartDialogue Dialogue(string name, string source)
+    {
+        var starter = Add<StartDialogue>(name);
+        starter.yarnProgram = YarnProgram.FromSource(name, source);
+        starter.additionalYarnProgramsToLoad = new YarnProgram[0];
+        starter.nonDialogueYarnPrograms = new YarnProgram[0];
+        starter.clearCurrentDialogueProgram = false;
+        return starter;
+    }
+
+    /// <summary>
+    /// A boss AI as a scene configures one: a MonoStateRunner whose looping root state runs the child states
+    /// in order, each lasting its duration.
+    /// </summary>
+    public MonoStateRunner Ai(string name, Transform parent, params (string name, float duration)[] states)
+    {
+        var runner = Add<MonoStateRunner>(name, parent);
+        runner.gameObject.AddComponent<MonoState>();
+        foreach (var (stateName, duration) in states)
+        {
+            Add<MonoState>(stateName, runner.transform).duration = duration;
+        }
+        return runner;
+    }
+
+    public static MonoState State(MonoStateRunner ai, int index) => ai.transform.GetChild(index).GetComponent<MonoState>();
+
+    public static AudioClip Clip(string name) => AudioClip.Create(name, 44100, 1, 44100, false);
+
+    /// <summary>Injects and activates the scene, as the end of a scene load.</summary>
+    public void Start()
+    {
+        container.InjectGameObject(scene);
+        scene.SetActive(true);
+        localization.Initialize();
+    }
+
+    /// <summary>Steps whole frames for <paramref name="seconds"/> of game time.</summary>
+    public void Run(float seconds)
+    {
+        float end = Time.time + seconds;
+        while (Time.time < end - 1e-4f)
+        {
+            EngineHost.Step();
+        }
+    }
+
+    /// <summary>Steps until <paramref name="until"/> holds; false when <paramref name="seconds"/> of game time pass first.</summary>
+    public bool RunUntil(Func<bool> until, float seconds)
+    {
+        float end = Time.time + seconds;
+        while (!until())
+        {
+            if (Time.time > end)
+            {
+                return false;
+            }
+            EngineHost.Step();
+        }
+        return true;
+    }
+
+    PlayerInputController Body()
+    {
+        var body = Wiring.Add<PlayerInputController>("Player", scene.transform);
+        body.gameObject.SetActive(false);
+        GameObject go = body.gameObject;
+        body.entity = go.AddComponent<Entity>();
+        var health = go.AddComponent<Damageable>();
+        health.entity = body.entity;
+        health.healthStat = go.AddComponent<Stat>();
+        go.AddComponent<Despawner>().entity = body.entity;
+        body.platformAttachable = go.AddComponent<PlatformAttachable>();
+        body.platformAttachable.transformToAttach = body.transform;
+        var movement = go.AddComponent<CharacterMovementController>();
+        movement.rigidbody = go.AddComponent<Rigidbody2D>();
+        movement.platformAttachable = body.platformAttachable;
+        movement.settings = new CharacterMovementController.Settings();
+        body.characterMovementController = movement;
+        var look = Wiring.Add<SpriteRenderer>("Sprite", Point("Sprite parent", Vector3.zero, body.transform));
+        body.platformAttachable.spriteRotationObject = look.transform.parent;
+        var animation = look.gameObject.AddComponent<AnimationSystem>();
+        animation.Set("_animator", look.gameObject.AddComponent<Animator>());
+        animation.Set("_spriteRenderers", new[] { look });
+        var renderer = go.AddComponent<CharacterRenderer>();
+        renderer.animationSystem = animation;
+        renderer.spriteRenderers = new[] { look };
+        renderer.spriteRotationObject = look.transform.parent;
+        renderer.characterMovementController = movement;
+        body.characterRenderer = renderer;
+        body.playerDeathSequence = go.AddComponent<PlayerDeathSequence>();
+        return body;
+    }
+}
+
+/// <summary>The store the game is sold through, as seen by the tests: records the achievements unlocked.</summary>
+internal sealed class RecordingStore : IGameStoreService
+{
+    public readonly List<string> achievements = new List<string>();
+
+    public void Initialize() { }
+
+    public bool IsDLCEnabled(uint dlcAppID) => false;
+
+    public void UnlockAchievement(string achievementID, bool showUnlockPopup = true) => achievements.Add(achievementID);
+}
+
+/// <summary>The dialogue box as far as these tests look at it: records each line and goes on at once.</summary>
+internal sealed class LineLog : DialogueUIBehaviour
+{
+    Arena _arena;
+
+    public LineLog Of(Arena arena)
+    {
+        _arena = arena;
+        return this;
+    }
+
+    public override Dialogue.HandlerExecutionType RunLine(Line line, ILineLocalisationProvider localisationProvider, Action onLineComplete)
+    {
+        _arena.lines.Add(localisationProvider.GetLocalisedTextForLine(line));
+        return Dialogue.HandlerExecutionType.ContinueExecution;
+    }
+
+    public override void RunOptions(OptionSet optionSet, ILineLocalisationProvider localisationProvider, Action<int> onOptionSelected) =>
+        onOptionSelected(0);
+
+    public override Dialogue.HandlerExecutionType RunCommand(Command command, Action onCommandComplete)
+    {
+        _arena.lines.Add("<<" + command.Text + ">>");
+        return Dialogue.HandlerExecutionType.ContinueExecution;
+    }
+}

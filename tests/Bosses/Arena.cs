@@ -160,7 +160,7 @@ internal sealed class Arena
 
     public UIFadeable Fadeable(string name, Transform parent = null) => Wiring.Add<UIFadeable>(name, parent ?? services);
 
-    /// <summary>A dialogue program with the given nodes, loaded into the runner as StartDialogue would.</summary>
+    /// <summary>A StartDialogue holding a program of the given nodes; it starts at the first.</summary>
     public StartDialogue Dialogue(string name, string source)
     {
         var starter = Add<StartDialogue>(name);
@@ -168,6 +168,7 @@ internal sealed class Arena
         starter.additionalYarnProgramsToLoad = new YarnProgram[0];
         starter.nonDialogueYarnPrograms = new YarnProgram[0];
         starter.clearCurrentDialogueProgram = false;
+        starter.startNode = source.Split('\n')[0].Substring("title:".Length).Trim();
         return starter;
     }
 
@@ -252,6 +253,20 @@ internal sealed class Arena
         renderer.characterMovementController = movement;
         body.characterRenderer = renderer;
         body.playerDeathSequence = go.AddComponent<PlayerDeathSequence>();
+        var dashReady = Wiring.Add<ParticleSystem>("Dash ready", body.transform);
+        Wiring.Add<ParticleSystem>("Dash ready glow", dashReady.transform);
+        renderer.dashReadyParticleSystem = dashReady;
+        var trail = Wiring.Add<DashTrailRenderer>("Trail", body.transform);
+        trail.gameObject.AddComponent<TrailRenderer>();
+        renderer.Set("_trailRenderer", trail);
+        var star = go.AddComponent<ShadowStarAbility>();
+        body.Set("_shadowStarAbility", star).Set("_dasher", go.AddComponent<Dasher>()).Set("dashInputAction", new InputAction("Dash"));
+        var actions = ScriptableObject.CreateInstance<InputActionAsset>();
+        actions.AddActionMap("Player");
+        actions.AddActionMap("UI");
+        var input = go.AddComponent<PlayerInput>();
+        input.actions = actions;
+        input.SwitchCurrentActionMap("Player");
         return body;
     }
 }

@@ -63,6 +63,8 @@ internal sealed class Arena
         camera.gameObject.AddComponent<Cinemachine.CinemachineBrain>();
         cameraController.Set("targetGroup", Wiring.Add<Cinemachine.CinemachineTargetGroup>("Target group", scene.transform));
         cameraController.Set("_mainShot", Wiring.Add<Cinemachine.CinemachineVirtualCamera>("Main shot", scene.transform));
+        cameraController.weakShakeSource = camera.gameObject.AddComponent<Cinemachine.CinemachineImpulseSource>();
+        cameraController.mediumShakeSource = camera.gameObject.AddComponent<Cinemachine.CinemachineImpulseSource>();
 
         audio = Service<AudioManager>(services);
         time = Service<TimeManager>(services);

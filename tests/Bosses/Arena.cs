@@ -11,10 +11,10 @@ using Zenject;
 
 /// <summary>
 /// What the story-mode scene holds around a stage, for the boss and minigame tests: one container with the
-/// shared services, a main camera, the player's body and a Stage root that the test fills. The body's own
-/// control scripts belong to the player tests and need the whole character prefab, so its object stays
-/// inactive: the bosses read and move it, as they do. Everything is built inactive, injected, then
-/// activated, as a scene load does. Dialogue lines go to <see cref="lines"/> and complete at once.
+/// shared services, a main camera, the player's body (the parts of the character prefab the bosses use,
+/// with no input bound: nothing moves it but the game's code and the test) and a Stage root that the test
+/// fills. Everything is built inactive, injected, then activated, as a scene load does. Dialogue lines go
+/// to <see cref="lines"/> and complete at once.
 /// </summary>
 internal sealed class Arena
 {
@@ -229,7 +229,6 @@ internal sealed class Arena
     PlayerInputController Body()
     {
         var body = Wiring.Add<PlayerInputController>("Player", scene.transform);
-        body.gameObject.SetActive(false);
         GameObject go = body.gameObject;
         body.entity = go.AddComponent<Entity>();
         var health = go.AddComponent<Damageable>();
@@ -247,7 +246,9 @@ internal sealed class Arena
         body.platformAttachable.spriteRotationObject = look.transform.parent;
         var animation = look.gameObject.AddComponent<AnimationSystem>();
         animation.Set("_animator", look.gameObject.AddComponent<Animator>());
-        animation.Set("_spriteRenderers", new[] { look });
+        var nose = Wiring.Add<SpriteRenderer>("Clown nose", look.transform);
+        nose.gameObject.SetActive(false);
+        animation.Set("_spriteRenderers", new[] { look, nose });
         var renderer = go.AddComponent<CharacterRenderer>();
         renderer.animationSystem = animation;
         renderer.spriteRenderers = new[] { look };

@@ -245,7 +245,7 @@ internal sealed class Arena
         var look = Wiring.Add<SpriteRenderer>("Sprite", Point("Sprite parent", Vector3.zero, body.transform));
         body.platformAttachable.spriteRotationObject = look.transform.parent;
         var animation = look.gameObject.AddComponent<AnimationSystem>();
-        animation.Set("_animator", look.gameObject.AddComponent<Animator>());
+        animation.Set("_animator", look.gameObject.AddComponent<Animator>()).Set("directionComponent", go.AddComponent<DirectionComponent>());
         var nose = Wiring.Add<SpriteRenderer>("Clown nose", look.transform);
         nose.gameObject.SetActive(false);
         animation.Set("_spriteRenderers", new[] { look, nose });

@@ -97,6 +97,11 @@ namespace UnityEngine
 
     public static class Screen
     {
+        static Screen() => EngineHost.onReset += () =>
+        {
+            SetResolution(1920, 1080, FullScreenMode.FullScreenWindow);
+        };
+
         public static int width { get; private set; } = 1920;
         public static int height { get; private set; } = 1080;
         public static bool fullScreen { get; set; } = true;
@@ -122,6 +127,12 @@ namespace UnityEngine
 
     public static class Cursor
     {
+        static Cursor() => EngineHost.onReset += () =>
+        {
+            visible = true;
+            lockState = CursorLockMode.None;
+        };
+
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }
     }

@@ -14,7 +14,7 @@ using Zenject;
 /// shared services, a main camera, the player's body (the parts of the character prefab the bosses use,
 /// with no input bound: nothing moves it but the game's code and the test) and a Stage root that the test
 /// fills. Everything is built inactive, injected, then activated, as a scene load does. Dialogue lines go
-/// to <see cref="lines"/> and complete at once.
+/// to <see cref="lines"/> (through the game's dialogue router) and complete at once.
 /// </summary>
 internal sealed class Arena
 {
@@ -72,7 +72,11 @@ internal sealed class Arena
         variables = services.gameObject.AddComponent<InMemoryVariableStorage>();
         container.Bind<VariableStorageBehaviour>().FromInstance(variables);
         runner.variableStorage = variables;
-        runner.dialogueUI = services.gameObject.AddComponent<LineLog>().Of(this);
+        router = Service<YarnDialogueUIRouter>(services);
+        var bubble = Fadeable("Dialogue bubble").gameObject.AddComponent<DialogueBubble>();
+        bubble.gameObject.SetActive(false);
+        router.Set("_bigDialogueUI", Fadeable("Dialogue box").gameObject.AddComponent<LineLog>().Of(this)).Set("_dialogueBubble", bubble);
+        runner.dialogueUI = router;
         runner.onNodeStart.AddListener(nodes.Add);
 
         localization = Service<LocalizationService>(services);
@@ -124,7 +128,6 @@ internal sealed class Arena
         debugMenu = Service<DebugMenu>(dormant);
         desktop = Service<VirtualDesktopManager>(dormant);
         desktop.windowController = windowController;
-        router = Service<YarnDialogueUIRouter>(dormant);
         foreach (Type type in new[] { typeof(SettingsManager), typeof(EventMessenger), typeof(MetaMenu), typeof(StageLoader), typeof(AnalyticsManager),
             typeof(LumiFileManager), typeof(InputFieldWindow), typeof(WindowsUtilityCommunicationManager), typeof(YarnStaticCommands) })
         {
@@ -189,6 +192,64 @@ internal sealed class Arena
         return runner;
     }
 
+    /// <summary>
+    /// Fills the sound and music slots that the inspector would: every unset PlaySoundMonoCommand, ChangeBackgroundMusic
+    /// and AudioClip field (and array) of the components gets one, under the stage.
+    /// </summary>
+    public void Sounds(params Component[] components)
+    {
+        foreach (Component component in components)
+        {
+            for (Type type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
+                {
+                    Type element = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
+                    object value = element == typeof(AudioClip) ? Clip(field.Name)
+                        : element == typeof(PlaySoundMonoCommand) || element == typeof(ChangeBackgroundMusic) ? Add(element, field.Name) : null;
+                    if (value == null || (field.GetValue(component) is Array existing ? existing.Length > 0 : field.GetValue(component) as UnityEngine.Object != null))
+                    {
+                        continue;
+                    }
+                    if (field.FieldType.IsArray)
+                    {
+                        var array = Array.CreateInstance(element, 1);
+                        array.SetValue(value, 0);
+                        value = array;
+                    }
+                    field.SetValue(component, value);
+                }
+            }
+        }
+    }
+
+    Component Add(Type type, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(stage.transform, false);
+        var component = go.AddComponent(type);
+        if (component is PlaySoundMonoCommand sound) sound.clip = Clip(name);
+        if (component is ChangeBackgroundMusic music) music.clip = Clip(name);
+        container.InjectGameObject(go);
+        return component;
+    }
+
+    /// <summary>The desktop's screen edges and taskbar floor, as desktop mode sets them up (after Start).</summary>
+    public void ScreenColliders()
+    {
+        windowController.uniWin.OriginalWindowSize = new Vector2(Screen.width, Screen.height);
+        desktop.Set("_taskbarColliderPrefab", EngineHost.CreatePrefab("Taskbar collider", go =>
+        {
+            go.AddComponent<SpriteRenderer>();
+            go.AddComponent<SpriteMask>();
+            go.AddComponent<Platform>();
+            go.AddComponent<BoxCollider2D>();
+        }).GetComponent<BoxCollider2D>());
+        desktop.SetupScreenColliders();
+        desktop.Set("_desktopInputCamera", Add<Camera>("Desktop input camera", services)).Set("_mainCanvasScaler", Add<CanvasScaler>("Canvas", services));
+        camera.gameObject.AddComponent<UnityEngine.Experimental.Rendering.Universal.PixelPerfectCamera>();
+    }
+
     public static MonoState State(MonoStateRunner ai, int index) => ai.transform.GetChild(index).GetComponent<MonoState>();
 
     public static AudioClip Clip(string name) => AudioClip.Create(name, 44100, 1, 44100, false);
@@ -226,27 +287,30 @@ internal sealed class Arena
         return true;
     }
 
-    PlayerInputController Body()
+    /// <summary>
+    /// A character as its prefab holds one (the player, the dog): body, health, platform rider, movement,
+    /// sprite with its animation system, renderer and trail. No input is bound, so nothing moves it on its own.
+    /// </summary>
+    public CharacterRenderer Character(string name, Transform parent = null)
     {
-        var body = Wiring.Add<PlayerInputController>("Player", scene.transform);
-        GameObject go = body.gameObject;
-        body.entity = go.AddComponent<Entity>();
+        var entity = Wiring.Add<Entity>(name, parent ?? scene.transform);
+        GameObject go = entity.gameObject;
         var health = go.AddComponent<Damageable>();
-        health.entity = body.entity;
+        health.entity = entity;
         health.healthStat = go.AddComponent<Stat>();
-        go.AddComponent<Despawner>().entity = body.entity;
-        body.platformAttachable = go.AddComponent<PlatformAttachable>();
-        body.platformAttachable.transformToAttach = body.transform;
+        go.AddComponent<Despawner>().entity = entity;
+        var rider = go.AddComponent<PlatformAttachable>();
+        rider.transformToAttach = entity.transform;
         var movement = go.AddComponent<CharacterMovementController>();
         movement.rigidbody = go.AddComponent<Rigidbody2D>();
-        movement.platformAttachable = body.platformAttachable;
+        movement.platformAttachable = rider;
         movement.settings = new CharacterMovementController.Settings();
-        body.characterMovementController = movement;
-        var look = Wiring.Add<SpriteRenderer>("Sprite", Point("Sprite parent", Vector3.zero, body.transform));
-        body.platformAttachable.spriteRotationObject = look.transform.parent;
+        var look = Wiring.Add<SpriteRenderer>("Sprite", Point("Sprite parent", Vector3.zero, entity.transform));
+        rider.spriteRotationObject = look.transform.parent;
         var animation = look.gameObject.AddComponent<AnimationSystem>();
         animation.Set("_animator", look.gameObject.AddComponent<Animator>()).Set("directionComponent", go.AddComponent<DirectionComponent>());
         var nose = Wiring.Add<SpriteRenderer>("Clown nose", look.transform);
+        nose.gameObject.AddComponent<Animator>();
         nose.gameObject.SetActive(false);
         animation.Set("_spriteRenderers", new[] { look, nose });
         var renderer = go.AddComponent<CharacterRenderer>();
@@ -254,16 +318,27 @@ internal sealed class Arena
         renderer.spriteRenderers = new[] { look };
         renderer.spriteRotationObject = look.transform.parent;
         renderer.characterMovementController = movement;
-        body.characterRenderer = renderer;
-        body.playerDeathSequence = go.AddComponent<PlayerDeathSequence>();
-        var dashReady = Wiring.Add<ParticleSystem>("Dash ready", body.transform);
+        var dashReady = Wiring.Add<ParticleSystem>("Dash ready", entity.transform);
         Wiring.Add<ParticleSystem>("Dash ready glow", dashReady.transform);
         renderer.dashReadyParticleSystem = dashReady;
-        var trail = Wiring.Add<DashTrailRenderer>("Trail", body.transform);
+        var trail = Wiring.Add<DashTrailRenderer>("Trail", entity.transform);
         trail.gameObject.AddComponent<TrailRenderer>();
         renderer.Set("_trailRenderer", trail);
-        var star = go.AddComponent<ShadowStarAbility>();
-        body.Set("_shadowStarAbility", star).Set("_dasher", go.AddComponent<Dasher>()).Set("dashInputAction", new InputAction("Dash"));
+        go.AddComponent<Dasher>();
+        return renderer;
+    }
+
+    PlayerInputController Body()
+    {
+        CharacterRenderer renderer = Character("Player");
+        GameObject go = renderer.gameObject;
+        var body = go.AddComponent<PlayerInputController>();
+        body.entity = go.GetComponent<Entity>();
+        body.platformAttachable = go.GetComponent<PlatformAttachable>();
+        body.characterMovementController = go.GetComponent<CharacterMovementController>();
+        body.characterRenderer = renderer;
+        body.playerDeathSequence = go.AddComponent<PlayerDeathSequence>();
+        body.Set("_shadowStarAbility", go.AddComponent<ShadowStarAbility>()).Set("_dasher", go.GetComponent<Dasher>()).Set("dashInputAction", new InputAction("Dash"));
         var actions = ScriptableObject.CreateInstance<InputActionAsset>();
         actions.AddActionMap("Player");
         actions.AddActionMap("UI");
@@ -287,8 +362,12 @@ internal sealed class RecordingStore : IGameStoreService
 }
 
 /// <summary>The dialogue box as far as these tests look at it: records each line and goes on at once.</summary>
-internal sealed class LineLog : DialogueUIBehaviour
+internal sealed class LineLog : DialogueUI
 {
+    protected override void Awake()
+    {
+    }
+
     Arena _arena;
 
     public LineLog Of(Arena arena)

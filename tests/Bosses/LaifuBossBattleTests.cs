@@ -45,7 +45,6 @@ Try again
     readonly LaifuStage_Vortex _vortex;
     readonly LaifuBossBattle _battle;
     readonly LaifuBattleDialogueUI _box;
-    readonly YarnDialogueUIRouter _router;
     readonly MonoStateRunner _ai;
     readonly MonoState _fight, _phase, _hardPhase, _wrongAnswer;
     readonly UnityEvent _wordsFilled = new UnityEvent();
@@ -54,19 +53,6 @@ Try again
     public LaifuBossBattleTests()
     {
         _arena = new Arena(("LoveRouteUnlocked", "Love route unlocked"), ("HateRouteUnlocked", "Hate route unlocked"));
-        // The regular dialogue box, which the battle box stands in for during the fight.
-        _router = _arena.Add<YarnDialogueUIRouter>("Dialogue router");
-        var bigBox = _arena.Add<DialogueUI>("Big box", _router.transform);
-        bigBox.gameObject.AddComponent<UIFadeable>();
-        bigBox.gameObject.SetActive(false);
-        var bubble = _arena.Add<DialogueBubble>("Bubble", _router.transform);
-        bubble.gameObject.AddComponent<UIFadeable>();
-        bubble.gameObject.SetActive(false);
-        _router.Set("_bigDialogueUI", bigBox).Set("_dialogueBubble", bubble);
-        _arena.container.Unbind<YarnDialogueUIRouter>();
-        _arena.container.Bind<YarnDialogueUIRouter>().FromInstance(_router);
-        _arena.runner.dialogueUI = _router;
-
         _vortex = _arena.Add<LaifuStage_Vortex>("Vortex");
         var bossScene = _arena.Point("Boss scene", Vector3.zero, _vortex.transform).gameObject;
         _vortex.Set("_vortexScene", _arena.Point("Vortex scene", Vector3.zero, _vortex.transform).gameObject).Set("_bossScene", bossScene);
@@ -202,7 +188,7 @@ Try again
         Assert.Equal("Love route unlocked", ((SuperTextMesh)_battle.Get("_routeChangedText")).text);
         Assert.Equal(new[] { "LaifuRouteLove", "CompletedChapter3" }, _arena.store.achievements);
         Assert.Equal(25.2f, _arena.player.transform.position.x, 3);
-        Assert.Same(_router, _arena.runner.dialogueUI);
+        Assert.Same(_arena.router, _arena.runner.dialogueUI);
         Assert.False(_arena.resetBossButton.gameObject.activeSelf);
         Assert.Empty(EngineHost.errors);
     }
@@ -243,7 +229,6 @@ Try again
     [Fact]
     public void TheChosenGiftLeadsToItsDialogueAndItsAttackEndsAtTheSecondBrokenHeart()
     {
-        _arena.runner.dialogueUI = _arena.services.GetComponent<LineLog>();
         var phase = _arena.Add<LaifuBoss_GiftPhase>("Gift phase", _battle.transform);
         var gifts = new[] { "Flowers", "Teddy" }.Select(name =>
         {

@@ -163,6 +163,28 @@ internal sealed class Arena
         return point;
     }
 
+    /// <summary>An inactive object under the stage to build more of the scene in; <see cref="Activate"/> injects and shows it.</summary>
+    public Transform Holder(string name)
+    {
+        Transform holder = Point(name, Vector3.zero);
+        holder.gameObject.SetActive(false);
+        return holder;
+    }
+
+    public void Activate(Transform holder)
+    {
+        container.InjectGameObject(holder.gameObject);
+        holder.gameObject.SetActive(true);
+    }
+
+    /// <summary>A sprite with its material, as a renderer in a scene or prefab has one.</summary>
+    public static SpriteRenderer Sprite(GameObject go)
+    {
+        var sprite = go.AddComponent<SpriteRenderer>();
+        sprite.sharedMaterial = new Material(Shader.Find("Sprites/Default"));
+        return sprite;
+    }
+
     public UIFadeable Fadeable(string name, Transform parent = null) => Wiring.Add<UIFadeable>(name, parent ?? services);
 
     /// <summary>A StartDialogue holding a program of the given nodes; it starts at the first.</summary>

@@ -39,7 +39,9 @@ public class DesktopBossTests : EngineTestBase
             .Set("_energyOrbPrefab", orb.GetComponent<EnergyOrb>()).Set("_damageEffectPrefab", EngineHost.CreatePrefab("Damage", go => { }))
             .Set("_dustPrefab", EngineHost.CreatePrefab("Dust", go => { }))
             .Set("_dialogueStarter", _arena.Dialogue("Lose dialogue", "title: LosePhase1\n---\nLumi: Not yet...\n==="));
+        _desktop4.Set("_startDialogue", _arena.Dialogue("Desktop dialogue", "title: GiveUpPhase3\n---\nLumi: Let's go home.\n===\ntitle: GiveUpPhase4\n---\nLumi: Home.\n==="));
         _boss.Set("_firstPhase", _first);
+        _desktop4.Set("_desktopBoss", _boss);
         _arena.Sounds(_boss, _first, _desktop4);
         _arena.Start();
         _arena.ScreenColliders();
@@ -100,6 +102,106 @@ public class DesktopBossTests : EngineTestBase
         Assert.Equal(1f, _arena.variables.GetValue("$numberOfLoses").AsNumber);
         Assert.Equal(1f, _arena.save.currentGameSave.floatYarnVariables["$numberOfLoses"]);
         Assert.Empty(Orbs.Where(o => !o.isLocked));
+        Assert.Empty(EngineHost.errors);
+    }
+
+    DesktopBossPhase3 _phase3;
+    DesktopBossPhase3Cursor _cursor;
+    FirewallSubphase[] _walls;
+    GameObject _gameOver, _transition;
+
+    void BuildPhase3()
+    {
+        Transform holder = _arena.Holder("Phase 3 scene");
+        _phase3 = _arena.Add<DesktopBossPhase3>("Phase 3", holder);
+        _phase3.initialHealth = 2;
+        var circuit = _arena.Add<CircuitShaderController>("Circuit", holder);
+        circuit.Set("_spriteRenderer", Arena.Sprite(circuit.gameObject));
+        _cursor = _arena.Add<DesktopBossPhase3Cursor>("Cursor", holder);
+        _cursor.gameObject.AddComponent<CircleCollider2D>();
+        var glow = _arena.Add<ParticleSystem>("Cursor glow", _cursor.transform);
+        glow.gameObject.AddComponent<ParticleSystemRenderer>();
+        _cursor.Set("_mainParticles", new[] { glow }).Set("_deathExplosionParticles", new ParticleSystem[0]).Set("_hitBrickParticles", _arena.Add<ParticleSystem>("Brick dust", holder))
+            .Set("_smallBlobPrefab", EngineHost.CreatePrefab("Blob", go => { })).Set("_bulletDestroyer", _arena.Add<DesktopPhase3BulletDestroyer>("Bullet destroyer", _cursor.transform));
+        var brick = EngineHost.CreatePrefab("Brick", go => go.AddComponent<FirewallBrick>().Set("_spriteRenderer", Arena.Sprite(go))
+            .Set("_glow", new GameObject("Glow").AddComponent<SpriteRenderer>()).health = 1).GetComponent<FirewallBrick>();
+        Transform subphases = _arena.Point("Walls", Vector3.zero, holder);
+        _walls = new[] { 0, 1 }.Select(i => _arena.Add<FirewallSubphase>("Wall " + i, subphases)).ToArray();
+        foreach (FirewallSubphase wall in _walls)
+        {
+            _arena.Sounds(_arena.Add<FirewallGenerator>("Bricks", wall.transform).Set("_rectSize", new Vector2Int(2, 1)).Set("_brickPrefab", brick).Set("_halfBrickPrefab", brick));
+        }
+        _gameOver = _arena.Point("Game over", Vector3.zero, holder).gameObject;
+        _arena.Add<SuperTextMesh>("Game over text", _gameOver.transform);
+        _arena.Add<Phase3LoseButtons>("Retry button", _gameOver.transform);
+        _gameOver.SetActive(false);
+        _transition = _arena.Point("Transition", Vector3.zero, holder).gameObject;
+        _phase3.Set("_glitchBackground", Arena.Sprite(_arena.Point("Glitch", Vector3.zero, holder).gameObject)).Set("_cursor", _cursor).Set("_phaseAnimator", _arena.Add<Animator>("Phase animator", holder))
+            .Set("_subphasesParent", subphases.gameObject).Set("_backgroundController", circuit).Set("_gameOverGameObject", _gameOver)
+            .Set("_transitionGameObject", _transition).Set("_desktop4", _desktop4).Set("_blueScreenBackground", _arena.Point("Blue screen", Vector3.zero, holder))
+            .Set("_fractal3Glitch", Arena.Sprite(_arena.Point("Fractal", Vector3.zero, holder).gameObject).gameObject.AddComponent<Fractal_3>());
+        _arena.Sounds(_phase3, _cursor);
+        _arena.Activate(holder);
+    }
+
+    static void BreakWall(FirewallSubphase wall)
+    {
+        // What the cursor does to each brick its sweep crosses.
+        foreach (FirewallBrick brick in wall.GetComponentsInChildren<FirewallBrick>())
+        {
+            brick.Hit();
+        }
+    }
+
+    void HitCursor() => EngineHost.SendMessage(_arena.Add<CursorHitter>("Turret shot").gameObject, "OnTriggerEnter2D", _cursor.GetComponent<Collider2D>());
+
+    [Fact]
+    public void PhaseThreeEndsWhenTheCursorHasBrokenEveryWall()
+    {
+        BuildPhase3();
+        _phase3.StartBattleInstant();
+        Assert.True(_phase3.isRunning);
+        Assert.Equal(3, _walls[0].GetComponentsInChildren<FirewallBrick>().Length);
+        Assert.Empty(_walls[1].GetComponentsInChildren<FirewallBrick>());
+        BreakWall(_walls[0]);
+        _arena.Run(1.4f);
+        Assert.Empty(_walls[1].GetComponentsInChildren<FirewallBrick>());
+        _arena.Run(0.2f);
+        Assert.Equal(3, _walls[1].GetComponentsInChildren<FirewallBrick>().Length);
+        BreakWall(_walls[1]);
+        EngineHost.Step();
+        Assert.False(_phase3.isRunning);
+        Assert.True(_transition.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void LosingEveryCursorLifeOffersRetryFromTheSecondWallOrGivingUpBackToTheDesktop()
+    {
+        BuildPhase3();
+        _phase3.StartBattleInstant();
+        HitCursor();
+        HitCursor();
+        Assert.Equal(1, _cursor.health);
+        Assert.False(_cursor.canDestroyBricks);
+        Assert.True(_arena.RunUntil(() => _cursor.canDestroyBricks, 5));
+        HitCursor();
+        _arena.Run(2.6f);
+        Assert.True(_gameOver.activeSelf);
+        Assert.True(_gameOver.GetComponentInChildren<Phase3LoseButtons>().enabled);
+
+        _phase3.RestartBattle();
+        _arena.Run(1.1f);
+        Assert.False(_gameOver.activeSelf);
+        Assert.Equal(2, _cursor.health);
+        Assert.Equal(3, _walls[1].GetComponentsInChildren<FirewallBrick>().Length);
+
+        _phase3.GiveUpBattle();
+        Assert.True(_arena.RunUntil(() => _arena.lines.Count > 0, 5));
+        Assert.False(_phase3.gameObject.activeSelf);
+        Assert.True(_arena.desktop.isDesktopModeActive);
+        Assert.Equal("Lumi: Let's go home.", _arena.lines.Single());
+        Assert.False(_boss.dogTransformed);
         Assert.Empty(EngineHost.errors);
     }
 }

@@ -39,7 +39,7 @@ public class DesktopBossTests : EngineTestBase
             .Set("_energyOrbPrefab", orb.GetComponent<EnergyOrb>()).Set("_damageEffectPrefab", EngineHost.CreatePrefab("Damage", go => { }))
             .Set("_dustPrefab", EngineHost.CreatePrefab("Dust", go => { }))
             .Set("_dialogueStarter", _arena.Dialogue("Lose dialogue", "title: LosePhase1\n---\nLumi: Not yet...\n==="));
-        _desktop4.Set("_startDialogue", _arena.Dialogue("Desktop dialogue", "title: GiveUpPhase3\n---\nLumi: Let's go home.\n===\ntitle: GiveUpPhase4\n---\nLumi: Home.\n==="));
+        _desktop4.Set("_startDialogue", _arena.Dialogue("Desktop dialogue", "title: GiveUpPhase3\n---\nLumi: Let's go home.\n===\ntitle: GiveUpPhase4\n---\nLumi: Home.\n===\ntitle: LosePhase2\n---\nLumi: Too strong.\n===\ntitle: Phase4\n---\n<<GiveUpOnFight>>\n==="));
         _boss.Set("_firstPhase", _first);
         _desktop4.Set("_desktopBoss", _boss);
         _arena.Sounds(_boss, _first, _desktop4);
@@ -202,6 +202,78 @@ public class DesktopBossTests : EngineTestBase
         Assert.True(_arena.desktop.isDesktopModeActive);
         Assert.Equal("Lumi: Let's go home.", _arena.lines.Single());
         Assert.False(_boss.dogTransformed);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void PhaseTwoLasersNothingBlocksDrainLumisHealthAndLoseThePhase()
+    {
+        Transform holder = _arena.Holder("Phase 2 scene");
+        var phase2 = _arena.Add<DesktopBossPhaseTwo>("Phase 2", holder);
+        var bigLumi = _arena.Add<DesktopBigLumi>("Big Lumi", holder);
+        bigLumi.gameObject.AddComponent<Animator>();
+        bigLumi.gameObject.AddComponent<Vibrator>();
+        bigLumi.gameObject.AddComponent<DesktopCharacter>();
+        bigLumi.Set("_spriteAnimator", bigLumi.GetComponent<Animator>());
+        Transform attacks = _arena.Point("Attacks", Vector3.zero, holder);
+        var laser = _arena.Add<DesktopPhase2Laser>("Laser", _arena.Point("Attack 1", Vector3.zero, attacks));
+        laser.lineRenderer = laser.gameObject.AddComponent<LineRenderer>();
+        laser.lineRenderer.positionCount = 2;
+        laser.lineRenderer.SetPosition(0, new Vector3(0, -3, 0));
+        laser.lineRenderer.SetPosition(1, new Vector3(10, 5, 0));
+        laser.marker = _arena.Add<LineRenderer>("Marker", laser.transform);
+        laser.marker.positionCount = 2;
+        laser.Set("_hitEffect", _arena.Add<ParticleSystem>("Hit", laser.transform));
+        var health = _arena.Add<UnityEngine.UI.Image>("Health", holder);
+        var breaker = _arena.Add<DesktopBreakManager>("Desktop breaker", holder);
+        var hammer = _arena.Add<DesktopHammer>("Hammer", holder);
+        hammer.gameObject.SetActive(false);
+        bool lost = false;
+        phase2.onLose.AddListener(() => lost = true);
+        phase2.Set("_bigLumi", bigLumi).Set("_attacksRoot", attacks).Set("_filledHealthImage", health).Set("_dialogueStarter", _desktop4.Get("_startDialogue"))
+            .Set("_desktopHammer", hammer).Set("_energyBall", _arena.Point("Energy ball", Vector3.zero, holder).gameObject).Set("_desktopBreakManager", breaker)
+            .Set("_maskedScene", _arena.Point("Masked scene", Vector3.zero, holder).gameObject).Set("_maskedSpriteRenderer", _arena.Add<SpriteRenderer>("Masked", holder))
+            .Set("laserMaterial", new Material(Shader.Find("Laser")));
+        _arena.Sounds(phase2, bigLumi, breaker, hammer);
+        _arena.Activate(holder);
+
+        phase2.StartPhaseInstant();
+        Assert.Equal(2f, _arena.variables.GetValue("$currentPhase").AsNumber);
+        // Each physics step the beam reaches Lumi costs 1%.
+        _arena.Run(1);
+        Assert.Equal(0.5f, phase2.currentHealth, 1);
+        Assert.Equal(phase2.currentHealth, health.fillAmount);
+        Assert.True(_arena.RunUntil(() => lost, 2));
+        Assert.Equal(0f, health.fillAmount);
+        Assert.False(attacks.GetChild(0).gameObject.activeSelf);
+        Assert.True(_arena.RunUntil(() => _arena.lines.Count > 0, 4));
+        Assert.Equal("Lumi: Too strong.", _arena.lines.Single());
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void GivingUpInPhaseFourJumpsLumiDownAndReturnsToTheDesktop()
+    {
+        Transform holder = _arena.Holder("Phase 4 scene");
+        var phase4 = _arena.Add<DesktopBossPhase4>("Phase 4", holder);
+        phase4.transform.localPosition = new Vector3(0, -6, 0);
+        phase4.spawnPoint = _arena.Add<SetSpawnPointCommand>("Phase 4 spawn", holder);
+        phase4.spawnPoint.spawnPoint = _arena.Point("Cliff", new Vector3(0, 3, 0));
+        phase4._dialogueStarter = (StartDialogue)_desktop4.Get("_startDialogue");
+        phase4.jumpDownPoints = new[] { _arena.Point("Edge", new Vector3(4, 3, 0)), _arena.Point("Below", new Vector3(6, -2, 0)) };
+        phase4.desktop4 = _desktop4;
+        _arena.Sounds(phase4);
+        _arena.Activate(holder);
+
+        phase4.StartCutscene();
+        Assert.Same(phase4.spawnPoint.transform, _arena.player.transform.parent);
+        _arena.Run(4.9f);
+        Assert.Empty(_arena.lines);
+        Assert.True(_arena.RunUntil(() => _arena.lines.Count > 0, 12));
+        Assert.Equal("Lumi: Home.", _arena.lines.Single());
+        Assert.False(phase4.gameObject.activeSelf);
+        Assert.Null(_arena.player.transform.parent);
+        Assert.Equal(new Vector3(0, -6, 0), phase4.transform.localPosition);
         Assert.Empty(EngineHost.errors);
     }
 }

@@ -66,6 +66,7 @@ internal sealed class Arena
         cameraController.weakShakeSource = camera.gameObject.AddComponent<Cinemachine.CinemachineImpulseSource>();
         cameraController.mediumShakeSource = camera.gameObject.AddComponent<Cinemachine.CinemachineImpulseSource>();
 
+        services.gameObject.AddComponent<UnityEngine.EventSystems.EventSystem>();
         audio = Service<AudioManager>(services);
         time = Service<TimeManager>(services);
         runner = Service<DialogueRunner>(services);

@@ -98,4 +98,48 @@ public class DesktopIconGamesTests : EngineTestBase
         Assert.Empty(Object.FindObjectsOfType<DiggingTile>());
         Assert.Empty(EngineHost.errors);
     }
+
+    [Fact]
+    public void IconsSortedIntoTheRightBinsGiveEnergyUntilTheGameEnds()
+    {
+        var game = _arena.Add<RecycleBinIconGame>("Recycle bins", _holder);
+        var bins = new[] { 0, 1 }.Select(i => _arena.Add<RecycleBin>("Bin " + i, game.transform)).ToArray();
+        var belt = _arena.Add<RecycleBinConveyorBelt>("Belt", game.transform).Set("_edge", _arena.Add<SpriteRenderer>("Edge", game.transform))
+            .Set("_centerPart", _arena.Add<SpriteRenderer>("Belt piece", game.transform));
+        var icon = EngineHost.CreatePrefab("Icon", go => go.AddComponent<RecycleBinIcon>().Set("nameText", go.AddComponent<SuperTextMesh>())
+            .Set("shadowText", new GameObject("Shadow").AddComponent<SuperTextMesh>()).Set("_destructionEffect", new GameObject("Poof"))
+            .gameObject.AddComponent<BoxCollider2D>().gameObject.AddComponent<Rigidbody2D>());
+        game.Set("extensionTypes", new[] { ("png", "cat"), ("mp3", "song") }.Select(t => new RecycleBinIconGame.ExtensionType { extensions = new[] { t.Item1 }, fileNames = new[] { t.Item2 } }).ToArray())
+            .Set("recycleBins", bins).Set("conveyorBelts", new[] { belt }).Set("iconPrefab", icon.GetComponent<RecycleBinIcon>())
+            .Set("attacks", new[] { 0, 1 }.Select(t => new RecycleBinIconGame.AttackData { iconType = t, delay = 0.5f }).ToArray())
+            .Set("_energyNeeded", 2).Set("_energyOrbPrefab", _orb.GetComponent<EnergyOrb>());
+        _arena.Sounds(game);
+        int mistakes = 0;
+        bool finished = false;
+        game.onIncorrect.AddListener(() => mistakes++);
+        game.onFinish.AddListener(() => finished = true);
+        Start();
+
+        game.StartAttack(Marker());
+        RecycleBinIcon[] icons = null;
+        Assert.True(_arena.RunUntil(() => (icons = Object.FindObjectsOfType<RecycleBinIcon>()).Length == 2, 10));
+        Assert.Equal(new[] { "cat.png", "song.mp3" }, icons.OrderBy(i => i.index).Select(i => ((SuperTextMesh)i.Get("nameText")).text));
+        Assert.All(icons, i => Assert.Equal(belt.transform.position.y + 1, i.transform.position.y));
+        // The physics engine's call as a dropped icon falls into a bin.
+        void Drop(RecycleBin bin, int type) => EngineHost.SendMessage(bin.gameObject, "OnTriggerEnter2D",
+            Object.FindObjectsOfType<RecycleBinIcon>().First(i => i.index == type).GetComponent<Collider2D>());
+        Drop(bins[0], 1);
+        Assert.Equal(1, mistakes);
+        Drop(bins[0], 0);
+        Assert.True(_arena.RunUntil(() => Object.FindObjectsOfType<RecycleBinIcon>().Any(i => i.index == 0), 2));
+        Object.FindObjectsOfType<RecycleBinIcon>().First().transform.position = new Vector3(0, -11, 0);
+        EngineHost.Step();
+        Assert.Equal(2, mistakes);
+        Assert.True(_arena.RunUntil(() => Object.FindObjectsOfType<RecycleBinIcon>().Any(i => i.index == 1), 2));
+        Drop(bins[1], 1);
+        Assert.True(_arena.RunUntil(() => finished, 1.1f));
+        _arena.Run(0.6f);
+        Assert.False(game.gameObject.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
 }

@@ -142,4 +142,51 @@ public class DesktopIconGamesTests : EngineTestBase
         Assert.False(game.gameObject.activeSelf);
         Assert.Empty(EngineHost.errors);
     }
+
+    static byte[] Midi(params (int delta, int[] bytes)[] events)
+    {
+        var track = new System.Collections.Generic.List<byte>();
+        foreach (var (delta, bytes) in events)
+        {
+            if (delta >= 128) track.Add((byte)(0x80 | (delta >> 7)));
+            track.Add((byte)(delta & 0x7F));
+            track.AddRange(bytes.Select(b => (byte)b));
+        }
+        var file = new System.Collections.Generic.List<byte> { (byte)'M', (byte)'T', (byte)'h', (byte)'d', 0, 0, 0, 6, 0, 0, 0, 1, 0x01, 0xE0 };
+        file.AddRange(new[] { (byte)'M', (byte)'T', (byte)'r', (byte)'k', (byte)0, (byte)0, (byte)0, (byte)track.Count });
+        file.AddRange(track);
+        return file.ToArray();
+    }
+
+    [Fact]
+    public void TheMidiSongsNotesFallOntoThePianoAndAMissedNoteHurtsOnlyAfterTheFirstThreeSeconds()
+    {
+        var game = _arena.Add<AudioDesktopGame>("Piano game", _holder);
+        game.distancePerSecond = 4;
+        // 480 ticks a beat at 120 beats a minute: notes 72 at 0 s, 74 at 3.5 s and 76 at 4 s, half a second each.
+        byte[] song = Midi((0, new[] { 0xFF, 0x51, 3, 0x07, 0xA1, 0x20 }), (0, new[] { 0x90, 72, 100 }), (480, new[] { 0x80, 72, 0 }),
+            (2880, new[] { 0x90, 74, 100 }), (480, new[] { 0x80, 74, 0 }), (0, new[] { 0x90, 76, 100 }), (480, new[] { 0x80, 76, 0 }), (0, new[] { 0xFF, 0x2F, 0 }));
+        var notes = _arena.Point("Notes", Vector3.zero, game.transform);
+        game.Set("_midiAsset", TextAsset.FromBytes("Song", song)).Set("_notePrefab", EngineHost.CreatePrefab("Note", go => go.AddComponent<SpriteRenderer>()).GetComponent<SpriteRenderer>())
+            .Set("_notesRoot", notes).Set("_notePlayingParticle", _arena.Add<ParticleSystem>("Note glow", game.transform))
+            .Set("_energyOrb", Object.Instantiate(_orb, game.transform).GetComponent<EnergyOrb>()).Set("_pianoRoot", _arena.Point("Piano", Vector3.zero, game.transform));
+        _arena.Sounds(game);
+        var hits = new System.Collections.Generic.List<float>();
+        bool finished = false;
+        game.onHitPlayer.AddListener(() => hits.Add(Time.time));
+        game.onFinish.AddListener(() => finished = true);
+        Start();
+
+        game.StartAttack(Marker());
+        Assert.True(_arena.RunUntil(() => _arena.nodes.Contains("AudioGameTutorial"), 2));
+        float songStart = Time.time + 1;
+        var bars = notes.GetComponentsInChildren<SpriteRenderer>();
+        Assert.Equal(new[] { new Vector3(-1.5f, 1, 0), new Vector3(-1, 15, 0), new Vector3(-0.5f, 17, 0) }, bars.Select(b => b.transform.localPosition));
+        Assert.All(bars, b => Assert.Equal(2f, b.size.y, 3));
+        Assert.True(_arena.RunUntil(() => finished, 7));
+        Assert.Single(hits);
+        Assert.Equal(songStart + 3.6f, hits[0], 1);
+        Assert.False(game.gameObject.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
 }

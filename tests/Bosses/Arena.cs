@@ -118,6 +118,7 @@ internal sealed class Arena
         pause.Set("_skipButton", skipButton);
 
         windowController = Service<ExtendedWindowController>(services);
+        Service<WindowsUtilityCommunicationManager>(services);
         story = Service<StoryModeManager>(dormant);
         story.basePlayerLives = 3;
         story.Set("togglePauseMenuAction", new InputAction("Pause"));
@@ -130,7 +131,7 @@ internal sealed class Arena
         desktop = Service<VirtualDesktopManager>(dormant);
         desktop.windowController = windowController;
         foreach (Type type in new[] { typeof(SettingsManager), typeof(EventMessenger), typeof(MetaMenu), typeof(StageLoader), typeof(AnalyticsManager),
-            typeof(LumiFileManager), typeof(InputFieldWindow), typeof(WindowsUtilityCommunicationManager), typeof(YarnStaticCommands) })
+            typeof(LumiFileManager), typeof(InputFieldWindow), typeof(YarnStaticCommands) })
         {
             typeof(Arena).GetMethod(nameof(Service)).MakeGenericMethod(type).Invoke(this, new object[] { dormant });
         }

@@ -101,7 +101,7 @@ public class DesktopBossTests : EngineTestBase
         Assert.Equal(_arena.desktop.pointAboveBottomCollider, _arena.player.transform.position.y, 3);
         Assert.Equal(1f, _arena.variables.GetValue("$numberOfLoses").AsNumber);
         Assert.Equal(1f, _arena.save.currentGameSave.floatYarnVariables["$numberOfLoses"]);
-        Assert.Empty(Orbs.Where(o => !o.isLocked));
+        Assert.DoesNotContain(Orbs, o => !o.isLocked);
         Assert.Empty(EngineHost.errors);
     }
 

@@ -189,4 +189,59 @@ public class DesktopIconGamesTests : EngineTestBase
         Assert.False(game.gameObject.activeSelf);
         Assert.Empty(EngineHost.errors);
     }
+
+    [Fact]
+    public void TheCursorGunShootsTheMissilesAndGatheredEnergyEndsTheGame()
+    {
+        var game = _arena.Add<DesktopShootingGame>("Shooting", _holder);
+        game.attacks = new[] { new DesktopShootingGame.AttackData { delay = 0.5f, numberOfMissiles = 2, speed = 0.05f, screenViewportLeftXSpawn = 0.4f, screenViewportRightXSpawn = 0.6f } };
+        game.energyNeeded = 1;
+        var missile = EngineHost.CreatePrefab("Missile", go =>
+        {
+            var m = go.AddComponent<DesktopMissile>();
+            m.trail = go.transform;
+            m.smoke = go.AddComponent<ParticleSystem>();
+            m.projectileObject = go.AddComponent<ProjectileObject>();
+            go.AddComponent<Rigidbody2D>();
+            go.AddComponent<CircleCollider2D>();
+        });
+        var bullet = EngineHost.CreatePrefab("Bullet", go => go.AddComponent<DesktopGunBullet>().projectile = go.AddComponent<ProjectileObject>().gameObject.AddComponent<Rigidbody2D>().GetComponent<ProjectileObject>());
+        var gun = _arena.Add<DesktopGun>("Cursor gun", game.transform).Set("_gunRoot", _arena.Point("Gun root", Vector3.zero, game.transform)).Set("_shootingGame", game)
+            .Set("_bulletSpawnPoint", _arena.Point("Muzzle", Vector3.zero, game.transform)).Set("_gunSprite", _arena.Add<SpriteRenderer>("Gun", game.transform))
+            .Set("_gunBulletPrefab", bullet.GetComponent<ProjectileObject>());
+        gun.gameObject.SetActive(false);
+        var destroyer = _arena.Add<DesktopBulletDestroyer>("Lumi's shield", game.transform);
+        destroyer.gameObject.AddComponent<CircleCollider2D>();
+        game.Set("_missilePrefab", missile.GetComponent<ProjectileObject>()).Set("_glitchExplosion", EngineHost.CreatePrefab("Glitch", go => { })).Set("_cursorGun", gun.gameObject)
+            .Set("_firstPhase", _firstPhase).Set("_smallExplosionParticleSystem", _arena.Add<ParticleSystem>("Explosion", game.transform))
+            .Set("_damageTakenParticleSystems", new ParticleSystem[0]).Set("_redLine", _arena.Add<SpriteRenderer>("Red line", game.transform));
+        _arena.Sounds(game, gun);
+        int hits = 0;
+        bool finished = false;
+        game.onHitPlayer.AddListener(() => hits++);
+        game.onFinish.AddListener(() => finished = true);
+        Start();
+
+        game.StartAttack(Marker());
+        Assert.True(_arena.RunUntil(() => game.projectiles.Count == 2, 5));
+        Assert.True(gun.gameObject.activeSelf);
+        // The physics engine's calls: gun bullets meeting a missile (three take one down), missiles reaching Lumi.
+        DesktopMissile[] missiles = game.projectiles.Select(p => p.GetComponent<DesktopMissile>()).ToArray();
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.True(_arena.RunUntil(() => Object.FindObjectsOfType<DesktopGunBullet>().Length > 0, 1));
+            EngineHost.SendMessage(Object.FindObjectsOfType<DesktopGunBullet>()[0].gameObject, "OnTriggerEnter2D", missiles[0].GetComponent<Collider2D>());
+        }
+        Assert.DoesNotContain(missiles[0].projectileObject, game.projectiles);
+        EngineHost.SendMessage(missiles[1].gameObject, "OnTriggerEnter2D", destroyer.GetComponent<Collider2D>());
+        Assert.Equal(1, hits);
+        Assert.False(game.canTakeDamage);
+
+        Assert.True(_arena.RunUntil(() => Object.FindObjectsOfType<EnergyOrb>().Length > 0, 2));
+        Object.FindObjectsOfType<EnergyOrb>()[0].OnClick();
+        Assert.True(_arena.RunUntil(() => finished, 2));
+        Assert.Empty(game.projectiles);
+        Assert.False(game.gameObject.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Example;
 using UnityEngine;
 using Xunit;
@@ -85,7 +86,15 @@ public class KeyholePaintGameTests : EngineTestBase
             System.Threading.Thread.Sleep(5);
         }
         Assert.True(created);
-        var key = UnityEngine.Object.FindObjectOfType<DesktopSafeKey>();
+        // One write can raise more than one change; each rebuilds the key and the old one shrinks away.
+        for (clock.Restart(); clock.Elapsed.TotalSeconds < 0.3; System.Threading.Thread.Sleep(5))
+        {
+            EngineHost.Step();
+        }
+        safe.StopListeningToFile();
+        EngineHost.Step();
+        arena.Run(0.6f);
+        var key = UnityEngine.Object.FindObjectsOfType<DesktopSafeKey>().Single();
         Assert.Equal(1, key.spriteRenderer.sprite.GetPhysicsShapeCount());
 
         // Dragged over the hole: all of the key's pixels land on the hole's.
@@ -105,7 +114,6 @@ public class KeyholePaintGameTests : EngineTestBase
         EngineHost.Step();
         key.desktopCharacter.onStopDragging.Invoke(key.desktopCharacter);
         Assert.True(tooSmall);
-        safe.StopListeningToFile();
         Assert.Empty(EngineHost.errors);
     }
 }

@@ -23,25 +23,19 @@ internal sealed class Arena
     public readonly Transform services, dormant;
     public readonly Stage stage;
     public readonly Camera camera;
-    public readonly CameraController cameraController;
     public readonly PlayerInputController player;
     public readonly Damageable playerHealth;
     public readonly AudioManager audio;
-    public readonly TimeManager time;
-    public readonly ScreenEffectsManager screen;
-    public readonly LocalizationService localization;
     public readonly DialogueRunner runner;
     public readonly InMemoryVariableStorage variables;
     public readonly SaveManager save;
     public readonly ScoreService score;
-    public readonly StoryModeManager story;
     public readonly PlayerCommands playerCommands;
-    public readonly PauseMenu pause;
     public readonly MenuList pauseList;
     public readonly MenuListButtonItem resetBossButton, skipButton;
-    public readonly DebugMenu debugMenu;
     public readonly VirtualDesktopManager desktop;
-    public readonly ExtendedWindowController windowController;
+    readonly ExtendedWindowController windowController;
+    readonly LocalizationService localization;
     public readonly YarnDialogueUIRouter router;
     public readonly RecordingStore store = new RecordingStore();
     public readonly List<string> lines = new List<string>();
@@ -59,7 +53,7 @@ internal sealed class Arena
 
         camera = Wiring.Add<Camera>("Main Camera", scene.transform);
         camera.gameObject.tag = "MainCamera";
-        cameraController = camera.gameObject.AddComponent<CameraController>();
+        var cameraController = camera.gameObject.AddComponent<CameraController>();
         camera.gameObject.AddComponent<Cinemachine.CinemachineBrain>();
         cameraController.Set("targetGroup", Wiring.Add<Cinemachine.CinemachineTargetGroup>("Target group", scene.transform));
         cameraController.Set("_mainShot", Wiring.Add<Cinemachine.CinemachineVirtualCamera>("Main shot", scene.transform));
@@ -68,7 +62,7 @@ internal sealed class Arena
 
         services.gameObject.AddComponent<UnityEngine.EventSystems.EventSystem>();
         audio = Service<AudioManager>(services);
-        time = Service<TimeManager>(services);
+        Service<TimeManager>(services);
         runner = Service<DialogueRunner>(services);
         variables = services.gameObject.AddComponent<InMemoryVariableStorage>();
         container.Bind<VariableStorageBehaviour>().FromInstance(variables);
@@ -88,14 +82,10 @@ internal sealed class Arena
         localization.Set("localizationFiles", new[] { table });
         localization.Set("_mainTexts", new SuperTextMesh[0]);
 
-        screen = Service<ScreenEffectsManager>(services);
-        screen.Set("flashImage", Fadeable("Flash"));
-        screen.Set("fadeImage", Wiring.Add<Image>("Fade", services));
-        screen.Set("transitionImage", Wiring.Add<Image>("Transition", services));
-        screen.Set("staticNoiseImage", Wiring.Add<Image>("Static", services));
-        screen.fullscreenText = Fadeable("Fullscreen text").gameObject.AddComponent<SuperTextMesh>();
-        screen.Set("playerLivesUI", Fadeable("Lives UI"));
-        screen.Set("scoreUI", Fadeable("Score UI"));
+        Service<ScreenEffectsManager>(services).Set("flashImage", Fadeable("Flash")).Set("fadeImage", Wiring.Add<Image>("Fade", services))
+            .Set("transitionImage", Wiring.Add<Image>("Transition", services)).Set("staticNoiseImage", Wiring.Add<Image>("Static", services))
+            .Set("playerLivesUI", Fadeable("Lives UI")).Set("scoreUI", Fadeable("Score UI"))
+            .fullscreenText = Fadeable("Fullscreen text").gameObject.AddComponent<SuperTextMesh>();
 
         save = Service<SaveManager>(services);
         save.currentGameSave = save.CreateNewGameSaveData();
@@ -105,21 +95,18 @@ internal sealed class Arena
         playerCommands = Service<PlayerCommands>(services);
 
         pauseList = Wiring.Add<MenuList>("Pause menu list", services);
-        pause = Service<PauseMenu>(services);
-        pause.Set("_pauseMenuList", pauseList);
+        var pause = Service<PauseMenu>(services).Set("_pauseMenuList", pauseList);
         var continueButton = Wiring.Add<MenuListButtonItem>("Continue", pauseList.transform);
         resetBossButton = Wiring.Add<MenuListButtonItem>("Reset boss", pauseList.transform);
         skipButton = Wiring.Add<MenuListButtonItem>("Skip boss", pauseList.transform);
         resetBossButton.gameObject.SetActive(false);
         skipButton.gameObject.SetActive(false);
         pauseList.Set("_items", new List<MenuListItemBase> { continueButton });
-        pause.Set("_continueButton", continueButton);
-        pause.Set("_resetBossButton", resetBossButton);
-        pause.Set("_skipButton", skipButton);
+        pause.Set("_continueButton", continueButton).Set("_resetBossButton", resetBossButton).Set("_skipButton", skipButton);
 
         windowController = Service<ExtendedWindowController>(services);
         Service<WindowsUtilityCommunicationManager>(services);
-        story = Service<StoryModeManager>(dormant);
+        var story = Service<StoryModeManager>(dormant);
         story.basePlayerLives = 3;
         story.Set("togglePauseMenuAction", new InputAction("Pause"));
         story.Set("<currentStageData>k__BackingField", new StoryModeManager.StoryModeData());
@@ -127,11 +114,10 @@ internal sealed class Arena
         lives.Set("_text", Wiring.Add<TMPro.TextMeshProUGUI>("Lives text", dormant));
         lives.uiFadeable = Fadeable("Lives");
         story.Set("_playerLivesUICounter", lives);
-        debugMenu = Service<DebugMenu>(dormant);
         desktop = Service<VirtualDesktopManager>(dormant);
         desktop.windowController = windowController;
         foreach (Type type in new[] { typeof(SettingsManager), typeof(EventMessenger), typeof(MetaMenu), typeof(StageLoader), typeof(AnalyticsManager),
-            typeof(LumiFileManager), typeof(InputFieldWindow), typeof(YarnStaticCommands) })
+            typeof(LumiFileManager), typeof(InputFieldWindow), typeof(YarnStaticCommands), typeof(DebugMenu) })
         {
             typeof(Arena).GetMethod(nameof(Service)).MakeGenericMethod(type).Invoke(this, new object[] { dormant });
         }
@@ -229,9 +215,10 @@ internal sealed class Arena
                 foreach (var field in type.GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.DeclaredOnly))
                 {
                     Type element = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
-                    object value = element == typeof(AudioClip) ? Clip(field.Name)
+                    object value = field.GetValue(component) is Array set && set.Length > 0 || field.GetValue(component) as UnityEngine.Object != null ? null
+                        : element == typeof(AudioClip) ? Clip(field.Name)
                         : element == typeof(PlaySoundMonoCommand) || element == typeof(ChangeBackgroundMusic) ? Add(element, field.Name) : null;
-                    if (value == null || (field.GetValue(component) is Array existing ? existing.Length > 0 : field.GetValue(component) as UnityEngine.Object != null))
+                    if (value == null)
                     {
                         continue;
                     }

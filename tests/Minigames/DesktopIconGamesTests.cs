@@ -244,4 +244,47 @@ public class DesktopIconGamesTests : EngineTestBase
         Assert.False(game.gameObject.activeSelf);
         Assert.Empty(EngineHost.errors);
     }
+
+    [Fact]
+    public void TheBrushPaintsThreeTrailsTowardTheCursorBetweenRefillsThenLeaves()
+    {
+        var game = _arena.Add<IconBrushGame>("Brush game", _holder);
+        var trails = new[] { 0, 1, 2 }.Select(i => _arena.Add<LineRenderer>("Trail " + i, game.transform)).ToArray();
+        foreach (LineRenderer trail in trails)
+        {
+            trail.gameObject.AddComponent<EdgeCollider2D>();
+            trail.sharedMaterial = new Material(Shader.Find("Trail"));
+            trail.positionCount = 2;
+        }
+        GameObject brush = Arena.Sprite(_arena.Point("Brush", Vector3.zero, game.transform).gameObject).gameObject, palette = _arena.Point("Palette", Vector3.zero, game.transform).gameObject;
+        brush.AddComponent<Vibrator>();
+        palette.AddComponent<Vibrator>();
+        var colors = new[] { 0, 1, 2 }.Select(i => _arena.Add<SpriteRenderer>("Paint " + i, palette.transform)).ToArray();
+        game.Set("_brush", brush).Set("_brushTrails", trails).Set("_brushColliders", trails.Select(t => t.GetComponent<EdgeCollider2D>()).ToArray())
+            .Set("_palette", palette.AddComponent<SpriteRenderer>()).Set("_paletteColors", colors).Set("_glitchExplosion", _arena.Point("Glitch", Vector3.zero, game.transform).gameObject)
+            .Set("_cursorHitEffect", EngineHost.CreatePrefab("Hit", go => { }));
+        _arena.Sounds(game);
+        bool finished = false;
+        game.onFinish.AddListener(() => finished = true);
+        Start();
+        UnityEngine.InputSystem.Mouse.current.position.Set(new Vector2(1300, 700));
+
+        game.StartAttack(Marker());
+        Assert.True(_arena.RunUntil(() => _arena.nodes.Contains("BrushGameTutorial"), 8));
+        Assert.Equal(Vector3.zero, colors[0].transform.localScale);
+        _arena.Run(3);
+        Assert.True(trails[0].gameObject.activeSelf);
+        Assert.True(Vector2.Distance(brush.transform.position, Vector2.zero) > 1);
+        // No hit by the cursor (the cursor finds the trails through a physics query): each round ends when its trail is full.
+        var longest = new int[3];
+        Assert.True(_arena.RunUntil(() =>
+        {
+            for (int i = 0; i < 3; i++) longest[i] = System.Math.Max(longest[i], trails[i].positionCount);
+            return finished;
+        }, 60));
+        Assert.Equal(new[] { 513, 257, 257 }, longest);
+        Assert.All(trails, t => Assert.Equal(1, t.positionCount));
+        Assert.False(game.gameObject.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
 }

@@ -56,9 +56,10 @@ public class HeroBossBattleTests : EngineTestBase
         Assert.True(_ai.GetComponent<MonoState>().isRunning);
 
         _battle.GetHit();
-        EngineHost.Step();
+        _arena.Run(1.5f);
         Assert.Equal(4, Units);
         Assert.False(_won);
+        Assert.True(_ai.GetComponent<MonoState>().isRunning);
 
         _battle.GetHit();
         Assert.Equal(0.35f, Time.timeScale, 3);

@@ -62,6 +62,11 @@ public class LaifuRoomGamesTests : EngineTestBase
         _arena.Run(1);
         Assert.True(fairy.transform.position.x > 0.5f);
         _arena.variables.SetValue("$talkedWithHeart", true);
+        // Entering the line from its left side is no lap.
+        _arena.player.transform.position = new Vector3(-1, 0, 0);
+        Cross(line, PlayerRacer);
+        Assert.Equal(0, race.playerPositiveLaps);
+        _arena.player.transform.position = new Vector3(1, 0, 0);
 
         Cross(line, PlayerRacer);
         Cross(line, fairy);

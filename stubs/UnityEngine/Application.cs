@@ -124,7 +124,11 @@ namespace UnityEngine
 
     public static class Cursor
     {
-        static Cursor() => EngineHost.onReset += () => visible = true;
+        static Cursor() => EngineHost.onReset += () =>
+        {
+            visible = true;
+            lockState = CursorLockMode.None;
+        };
 
         public static bool visible { get; set; } = true;
         public static CursorLockMode lockState { get; set; }

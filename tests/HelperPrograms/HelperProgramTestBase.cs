@@ -49,7 +49,8 @@ public class HelperProgramsCollection : ICollectionFixture<HelperProgramsFixture
 /// <summary>
 /// A test that lets the game start helper programs: the game's data folder is the one the helpers
 /// are laid in, the channels live in this test's own folder, and every process this test started
-/// is killed at its end.
+/// is killed at its end. The game finds and kills some helpers by process name, machine-wide, so
+/// two test runs at once on one machine disturb each other's helpers.
 /// </summary>
 [Collection("HelperPrograms")]
 public abstract class HelperProgramTestBase : EngineTestBase
@@ -108,6 +109,22 @@ public abstract class HelperProgramTestBase : EngineTestBase
     /// <summary>The processes this test started that are still running.</summary>
     protected List<Process> StartedProcesses() =>
         ChildProcessIds().Where(id => !_childrenBefore.Contains(id)).Select(TryGetProcess).Where(p => p != null).ToList();
+
+    /// <summary>
+    /// The started process of that name, once its launcher has handed over to it (frames do not
+    /// advance meanwhile).
+    /// </summary>
+    protected Process StartedProcess(string name)
+    {
+        var clock = Stopwatch.StartNew();
+        while (clock.Elapsed.TotalSeconds < 10)
+        {
+            Process process = StartedProcesses().FirstOrDefault(p => p.ProcessName == name);
+            if (process != null) return process;
+            Thread.Sleep(5);
+        }
+        throw new TimeoutException("No process named " + name);
+    }
 
     public override void Dispose()
     {

@@ -24,7 +24,7 @@ public class WindowsUtilityTests : HelperProgramTestBase
             _rig.windowController.GetScreenInformation(info => answer = info);
 
             Assert.True(_rig.windowController.isInitialized);
-            Assert.Contains(StartedProcesses(), p => p.ProcessName == "WindowsUtility");
+            StartedProcess("WindowsUtility");
             Assert.True(RunUntil(() => answer != null));
             Assert.Equal(2560, _rig.windowController.screenInfo.mainScreen.realWidth);
             Assert.Equal(1280, answer.mainScreen.virtualWidth);
@@ -42,23 +42,22 @@ public class WindowsUtilityTests : HelperProgramTestBase
     public void AKilledHelperIsStartedAgainAndAnswersWhatWasAsked()
     {
         _rig.StartWindowsUtility();
-        int firstId = StartedProcesses().Single().Id;
+        int firstId = StartedProcess("WindowsUtility").Id;
         GetScreenSizeMessage.ResponseData answer = null;
         _rig.windowController.GetScreenInformation(info => answer = info);
 
         _rig.windowController.KillDesktopController();
 
         Assert.True(RunUntil(() => answer != null));
-        Process helper = StartedProcesses().Single();
-        Assert.NotEqual(firstId, helper.Id);
-        Assert.Equal("WindowsUtility", helper.ProcessName);
+        Assert.NotEqual(firstId, StartedProcess("WindowsUtility").Id);
+        Assert.Single(StartedProcesses());
     }
 
     [Fact]
     public void DeinitializingStopsTheHelperForGood()
     {
         _rig.StartWindowsUtility();
-        Process helper = StartedProcesses().Single();
+        Process helper = StartedProcess("WindowsUtility");
 
         _rig.windowsUtility.Deinitialize();
 
@@ -99,6 +98,36 @@ public class WindowsUtilityTests : HelperProgramTestBase
         Assert.Equal(0, hwnd);
         Assert.Equal(HotAndColdGameData.FolderStatus.none, folder.folderStatus);
         Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void WaitingForAnExplorerWindowAsksAgainUntilOneIsInFront()
+    {
+        // The helper's side of the channel: Explorer shows the folder from the third question on.
+        _rig.windowsUtility.dontCreateWindowsUtilityProcess = true;
+        _rig.StartWindowsUtility();
+        int asked = 0;
+        var helper = OpenPeer("desktopUtilityToOutcore", "outcoreToDesktopUtility", (manager, message) =>
+        {
+            asked++;
+            message.data = asked < 3 ? "-1" : "0";
+            return ProcessCommunication.ProcessCommunicationManager.MessageProcessResult.Success;
+        });
+        bool inFront = false;
+
+        _rig.windowController.WaitForExplorerWindowToBeActive(new[]
+        {
+            new WaitForExplorerWindowToBeInFrontMessage.WindowLocation { locationName = "Lumi", locationURL = "/home/lumi" }
+        }, () => inFront = true);
+
+        Assert.True(RunUntil(() =>
+        {
+            helper.Tick();
+            return inFront;
+        }));
+        Assert.Equal(3, asked);
+        // A quarter of a second between questions.
+        Assert.True(Time.realtimeSinceStartup >= 0.5f);
     }
 
     [Fact]

@@ -73,7 +73,8 @@ namespace UnityEngine
 
     public sealed class LineRenderer : Renderer
     {
-        Vector3[] _positions = new Vector3[0];
+        // A new line renderer has Unity's two default points.
+        Vector3[] _positions = { Vector3.zero, Vector3.forward };
 
         public bool useWorldSpace { get; set; } = true;
         public bool loop { get; set; }

@@ -4,7 +4,6 @@ using System.IO;
 using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Yarn.Unity;
-using Zenject;
 
 /// <summary>
 /// A story stage loaded through the start: the stage's Yarn commands run through the dialogue runner as the game's

@@ -48,8 +48,7 @@ namespace Example
                     .Set("_animator", mainSprite.GetComponent<Animator>())
                     .Set("_spriteRenderers", new[] { mainSprite, clownNose })
                     .Set("_clownNoseAnimator", clownNose.GetComponent<Animator>())
-                    .Set("_headAnchor", mainSprite.transform)
-                    .Set("_animationReferences", new[] { new AnimationSystem.AnimationReference { key = "Lumi", animatorController = controllerAsset } });
+                    .Set("_headAnchor", mainSprite.transform);
 
                 var stat = Ui.Node("Health", root.transform).AddComponent<Stat>();
                 stat.gameObject.AddComponent<EntityTag>().key = "healthStat";
@@ -68,7 +67,9 @@ namespace Example
                     .Set("dashReadyParticleSystem", dashReady)
                     .Set("characterMovementController", movement)
                     .Set("stretchAndSquatcher", squasher)
-                    .Set("_trailRenderer", trail);
+                    .Set("_trailRenderer", trail)
+                    .Set("_floorDustEffectPrefabs", new[] { Dust("SmallDust"), Dust("BigDust") });
+                root.AddComponent<CollisionEventer>();
 
                 var death = root.AddComponent<PlayerDeathSequence>()
                     .Set("entity", entity).Set("damageable", damageable).Set("characterMovementController", movement).Set("characterRenderer", renderer);
@@ -137,6 +138,12 @@ namespace Example
                     .Set("dashInputAction", actions.FindAction("Dash"))
                     .Set("platformAttachable", platformAttachable);
 
+                var lumi = root.AddComponent<DialogueCharacter>();
+                lumi.setName = "Lumi";
+                lumi.spritesData = new DialogueCharacter.DialogueCharacterData[0];
+                lumi.characterAnimationSystem = animation;
+                lumi.playerController = controller;
+
                 // The PlayerInput's events: each gameplay action calls the controller's handler, and the menu actions
                 // reach the menus through the InputEventInvoker.
                 void On(string action, UnityEngine.Events.UnityAction<InputAction.CallbackContext> handler)
@@ -159,6 +166,8 @@ namespace Example
             });
             return controller;
         }
+
+        static GameObject Dust(string name) => EngineHost.CreatePrefab(name, root => root.AddComponent<ParticleSystem>());
 
         static ShadowStar CreateStarPrefab()
         {

@@ -12,7 +12,10 @@ namespace Example
             asset.name = "PlayerInputActions";
 
             InputActionMap player = asset.AddActionMap("Player");
-            InputAction move = player.AddAction("Move", InputActionType.Value);
+            // Move as the game's asset orders it: the pad and stick bindings first, then the keyboard composite whose up,
+            // down, left and right parts are bindings 6 to 9 (the keyboard presets override those indexes).
+            InputAction move = player.AddAction("Move", InputActionType.Value, "<Gamepad>/leftStick");
+            foreach (string path in new[] { "<Gamepad>/dpad", "<Joystick>/stick", "<Gamepad>/rightStick", "<Pen>/tilt" }) move.AddBinding(path);
             move.AddCompositeBinding("2DVector").With("Up", "<Keyboard>/upArrow").With("Down", "<Keyboard>/downArrow")
                 .With("Left", "<Keyboard>/leftArrow").With("Right", "<Keyboard>/rightArrow");
             player.AddAction("Jump", InputActionType.Button, "<Keyboard>/z");
@@ -46,10 +49,10 @@ namespace Example
             {
                 Row("Jump", 0, "$jumpKey", SettingsManager.ActionBindingType.jump),
                 Row("Dash", 0, "$dashKey", SettingsManager.ActionBindingType.dash),
-                Row("Move", 1, "$upKey", SettingsManager.ActionBindingType.up),
-                Row("Move", 2, "$downKey", SettingsManager.ActionBindingType.down),
-                Row("Move", 3, "$leftKey", SettingsManager.ActionBindingType.left),
-                Row("Move", 4, "$rightKey", SettingsManager.ActionBindingType.right),
+                Row("Move", 6, "$upKey", SettingsManager.ActionBindingType.up),
+                Row("Move", 7, "$downKey", SettingsManager.ActionBindingType.down),
+                Row("Move", 8, "$leftKey", SettingsManager.ActionBindingType.left),
+                Row("Move", 9, "$rightKey", SettingsManager.ActionBindingType.right),
                 Row("MoveUp", 0, "$uiUpKey", SettingsManager.ActionBindingType.uiUp),
                 Row("MoveDown", 0, "$uiDownKey", SettingsManager.ActionBindingType.uiDown),
                 Row("MoveLeft", 0, "$uiLeftKey", SettingsManager.ActionBindingType.uiLeft),

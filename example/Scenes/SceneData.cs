@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 
 namespace Example
@@ -42,6 +43,19 @@ namespace Example
     public static class Clips
     {
         public static AudioClip Silent(string name, float seconds) => AudioClip.Create(name, (int)(44100 * seconds), 2, 44100, false);
+
+        /// <summary>Every AudioClip slot of the component still empty gets a one-second silent clip named after it.</summary>
+        public static T FillUnset<T>(T component) where T : Component
+        {
+            for (Type type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (field.FieldType == typeof(AudioClip) && field.GetValue(component) == null) field.SetValue(component, Silent(field.Name, 1f));
+                }
+            }
+            return component;
+        }
     }
 
     /// <summary>The four files the game writes for Lumi, as the LumiFileManager's list holds them (blank contents).</summary>

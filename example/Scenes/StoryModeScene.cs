@@ -140,10 +140,12 @@ namespace Example
                 .Set("scoreUI", scoreFadeable);
 
             var clamp = Ui.Node("InputFieldClamp", ui, typeof(RectTransform)).AddComponent<UIScreenSpaceClamp>();
+            var typedField = Ui.Node("InputField", ui, typeof(RectTransform)).AddComponent<TMPro.TMP_InputField>();
             var inputField = Manager<InputFieldWindow>("InputFieldWindow")
                 .Set("screenSpaceClamp", clamp)
-                .Set("_inputField", Ui.Node("InputField", ui, typeof(RectTransform)).AddComponent<TMPro.TMP_InputField>());
+                .Set("_inputField", typedField);
             inputField.uiFadeable = Ui.Fadeable("InputFieldPanel", ui);
+            typedField.onValueChanged.AddListener(inputField.OnTypeCallback);
 
             var metaMenuObject = Ui.Fadeable("MetaMenu", ui);
             var metaMenu = metaMenuObject.gameObject.AddComponent<MetaMenu>()

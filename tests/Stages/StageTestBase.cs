@@ -53,9 +53,13 @@ public abstract class StageTestBase : StoryBootTestBase
         data.numberOfPlayers = 1;
         StoryMode.LoadStage(data);
         if (!RunUntil(StageRunning<T>, 30)) throw new TimeoutException($"stage {stageIndex} did not load");
-        // A desktop stage starts once the Windows helper has told it the screen (real time) and desktop mode is on.
-        if (StoryMode.currentStage.isDesktopStage && !RunUntil(() => Find<VirtualDesktopManager>().isDesktopModeActive, 10))
-            throw new TimeoutException($"stage {stageIndex} did not enter desktop mode");
+        // A desktop stage initialises once the Windows helper has told it the screen (real time) and desktop mode is on
+        // with its windows tracked; its first frames then register its commands.
+        if (StoryMode.currentStage.isDesktopStage)
+        {
+            if (!RunUntil(() => Find<VirtualDesktopManager>().trackWindows, 20)) throw new TimeoutException($"stage {stageIndex} did not enter desktop mode");
+            Skip(0.1);
+        }
         return Find<T>();
     }
 

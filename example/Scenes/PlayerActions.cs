@@ -47,17 +47,17 @@ namespace Example
 
             return new[]
             {
-                Row("Jump", 0, "$jumpKey", SettingsManager.ActionBindingType.jump),
-                Row("Dash", 0, "$dashKey", SettingsManager.ActionBindingType.dash),
-                Row("Move", 6, "$upKey", SettingsManager.ActionBindingType.up),
-                Row("Move", 7, "$downKey", SettingsManager.ActionBindingType.down),
-                Row("Move", 8, "$leftKey", SettingsManager.ActionBindingType.left),
-                Row("Move", 9, "$rightKey", SettingsManager.ActionBindingType.right),
-                Row("MoveUp", 0, "$uiUpKey", SettingsManager.ActionBindingType.uiUp),
-                Row("MoveDown", 0, "$uiDownKey", SettingsManager.ActionBindingType.uiDown),
-                Row("MoveLeft", 0, "$uiLeftKey", SettingsManager.ActionBindingType.uiLeft),
-                Row("MoveRight", 0, "$uiRightKey", SettingsManager.ActionBindingType.uiRight),
-                Row("StarAbility", 0, "$starKey", SettingsManager.ActionBindingType.starAbility),
+                Row("Jump", 0, "jumpKey", SettingsManager.ActionBindingType.jump),
+                Row("Dash", 0, "dashKey", SettingsManager.ActionBindingType.dash),
+                Row("Move", 6, "upKey", SettingsManager.ActionBindingType.up),
+                Row("Move", 7, "downKey", SettingsManager.ActionBindingType.down),
+                Row("Move", 8, "leftKey", SettingsManager.ActionBindingType.left),
+                Row("Move", 9, "rightKey", SettingsManager.ActionBindingType.right),
+                Row("MoveUp", 0, "uiUpKey", SettingsManager.ActionBindingType.uiUp),
+                Row("MoveDown", 0, "uiDownKey", SettingsManager.ActionBindingType.uiDown),
+                Row("MoveLeft", 0, "uiLeftKey", SettingsManager.ActionBindingType.uiLeft),
+                Row("MoveRight", 0, "uiRightKey", SettingsManager.ActionBindingType.uiRight),
+                Row("StarAbility", 0, "starKey", SettingsManager.ActionBindingType.starAbility),
             };
         }
     }

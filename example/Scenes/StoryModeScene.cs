@@ -135,7 +135,7 @@ namespace Example
                 .Set("fadeImage", Ui.Image("Fade", ui))
                 .Set("transitionImage", transition)
                 .Set("staticNoiseImage", Ui.Image("StaticNoise", ui))
-                .Set("fullscreenText", Ui.Text("FullscreenText", ui))
+                .Set("fullscreenText", Ui.Fadeable("FullscreenText", ui).gameObject.AddComponent<SuperTextMesh>())
                 .Set("playerLivesUI", livesFadeable)
                 .Set("scoreUI", scoreFadeable);
 
@@ -182,6 +182,15 @@ namespace Example
             lumiFiles.lumiFiles = LumiFilesData.Files();
 
             Manager<MemoryLoaderProcessManager>("MemoryLoader").Set("_transitionInImage", Ui.Image("MemoryTransition", ui));
+
+            // The video player the stages' PlayVideo components show their videos (with subtitles) on.
+            var videoPlayer = Manager<YarnVideoPlayer>("YarnVideoPlayer");
+            var videoHolder = Ui.Node("Video", ui, typeof(RectTransform));
+            videoHolder.SetActive(false);
+            videoPlayer.Set("videoPlayer", videoPlayer.gameObject.AddComponent<UnityEngine.Video.VideoPlayer>())
+                .Set("holder", videoHolder)
+                .Set("videoRectTransform", videoHolder.GetComponent<RectTransform>())
+                .Set("_subtitlesText", Ui.Text("Subtitles", videoHolder.transform));
 
             var clownNose = new GameObject("ClownNoseColors").AddComponent<ClownNoseColorChanger>();
             clownNose.clownNoseMaterial = new Material(Shader.Find("ClownNose"));

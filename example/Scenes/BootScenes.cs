@@ -22,6 +22,7 @@ namespace Example
             EngineHost.RegisterScene(StoryModeScene.Name, StoryModeScene.Build);
             EngineHost.RegisterScene(MainMenuScene.Name, MainMenuScene.Build);
             EngineHost.RegisterScene(PreintroScene.Name, PreintroScene.Build);
+            EngineHost.RegisterScene(CaptainTutorialScene.Name, CaptainTutorialScene.Build);
             EngineHost.RegisterScene(LaifuScene.Name, LaifuScene.Build);
             EngineHost.RegisterScene(BossPvpScenes.Boot, BossPvpScenes.BuildBoot);
             EngineHost.RegisterScene(BossPvpScenes.Name, BossPvpScenes.Build);

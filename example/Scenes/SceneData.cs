@@ -58,6 +58,24 @@ namespace Example
         }
     }
 
+    /// <summary>Timelines: placeholders of the timeline's length (their tracks animate art that is not here).</summary>
+    public static class Timelines
+    {
+        public static UnityEngine.Playables.PlayableAsset Placeholder(string name, double seconds)
+        {
+            var timeline = ScriptableObject.CreateInstance<Timeline>();
+            timeline.name = name;
+            timeline.length = seconds;
+            return timeline;
+        }
+
+        class Timeline : UnityEngine.Playables.PlayableAsset
+        {
+            public double length;
+            public override double duration => length;
+        }
+    }
+
     /// <summary>The four files the game writes for Lumi, as the LumiFileManager's list holds them (blank contents).</summary>
     public static class LumiFilesData
     {

@@ -1,3 +1,4 @@
+using System.Collections;
 using Example;
 using Steamworks;
 using Steamworks.Data;
@@ -92,6 +93,320 @@ public class CaptainTutorialTests : StageTestBase
         Assert.False(player.blockHorizontalInput);
         Assert.True(new Achievement("LearnedToJump").State);
         Assert.Equal("UI", player.GetComponent<PlayerInput>().currentActionMap.name);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheCaptainBlowsTheDoorInTheWallFallsIntoTheObstacleCourseAndHeIsLiftedAway()
+    {
+        Enter();
+        var captain = Scene<Transform>("captainTutorial");
+        var rope = Scene<Transform>("obstacleCourseRope");
+        bool courseStarted = false;
+        _stage.onObstacleCourseStart.AddListener(() => courseStarted = true);
+
+        Assert.True(SayAndWait("<<CaptainTutorialEntrance1>>\n<<Confetti>>"));
+        Assert.True(captain.gameObject.activeSelf);
+        Assert.Equal(Scene<GameObject>("lumiRoomCTEntrancePosition").transform.position, captain.position);
+        Assert.False(Scene<GameObject>("lumiRoomDoor").activeSelf);
+        Assert.True(Scene<GameObject>("lumiRoomDoorBlownUp").activeSelf && Scene<GameObject>("lumiRoomConfetti").activeSelf);
+
+        Say("<<ObstacleCourseTransform>>");
+        Skip(0.5);
+        Assert.True(Player.rigidbody.isKinematic);
+        Assert.True(Skip(2, () => !Runner.IsDialogueRunning));
+        Assert.Equal(90f, Scene<GameObject>("lumiRoomWall").transform.eulerAngles.x, 2);
+        Assert.False(Player.rigidbody.isKinematic);
+        Assert.True(Scene<Cinemachine.CinemachineVirtualCamera>("obstacleCourseTransitionCamera").gameObject.activeSelf);
+
+        Assert.True(SayAndWait("<<StartObstacleCourse>>"));
+        Assert.True(courseStarted);
+        Assert.False(Scene<GameObject>("_lumiRoom").activeSelf);
+        Assert.True(Scene<GameObject>("_obstacleCourse").activeSelf);
+        Assert.False(Scene<Cinemachine.CinemachineVirtualCamera>("obstacleCourseTransitionCamera").gameObject.activeSelf);
+        Assert.True(Player.inputEnabled);
+
+        Say("<<CaptainPrototypeExit1>>");
+        Skip(2.6);
+        Assert.Same(rope, captain.parent);
+        Assert.True(Skip(3, () => !Runner.IsDialogueRunning));
+        Assert.Equal(20f, rope.position.y, 3);
+        Assert.Null(captain.parent);
+        Assert.False(captain.gameObject.activeSelf || rope.gameObject.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheBandComesInOnlyOnceLumiStandsAndFollowsHerWithTheCaptainsTheme()
+    {
+        Enter();
+        var player = Player;
+        var band = Scene<UnityEngine.Playables.PlayableDirector>("_ctBandTimeline1");
+
+        Say("<<BandEntrance1>>");
+        Skip(1);
+        Assert.False(band.gameObject.activeSelf);
+        HitFloor(player);
+        Skip(0.1);
+        Assert.True(band.gameObject.activeSelf);
+        Assert.Equal("CaptainTutorialTheme", Find<AudioManager>().currentMusic.name);
+        player.transform.position = new Vector3(5f, 0f, 0f);
+        Skip(0.1);
+        Assert.Equal(5f + 1.170756f, band.transform.position.x, 3);
+        Assert.True(Skip(6.5, () => !Runner.IsDialogueRunning));
+        Assert.False(band.gameObject.activeSelf);
+        Assert.False(Scene<GameObject>("ctBandHider1").activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheSalesChannelShowsItsCommercialAndPinballMachineAndWinningThePinballLeadsToTheSalesRoom()
+    {
+        Enter();
+        var player = Player;
+        var salesRoom = Scene<GameObject>("_salesChannelRoom");
+
+        Assert.True(SayAndWait("<<EnterSalesChannel>>\n<<EnterSalesChannel2>>"));
+        Assert.False(Scene<GameObject>("_obstacleCourse").activeSelf);
+        Assert.True(salesRoom.activeSelf && Scene<GameObject>("_salesChannel").activeSelf);
+        Assert.Equal(Scene<Transform>("_salesChannelRoomPlayerPos").position, player.transform.position);
+        Assert.Equal(Scene<Transform>("_salesChannelRoomCTPos").position, Scene<Transform>("captainTutorial").position);
+        Assert.Equal("surprised2", player.animationSystem.currentAnimation);
+
+        // The commercial: static for a second, then the video with the channel's own interface off until it ends.
+        var fakeUI = Scene<GameObject>("salesChannelFakeUI");
+        Say("<<SalesChannelCommercial>>");
+        Skip(1.2);
+        Assert.False(fakeUI.activeSelf);
+        Assert.True(Find<UnityEngine.Video.VideoPlayer>().isPlaying);
+        Assert.False(((Component)Find<ScreenEffectsManager>().Get("staticNoiseImage")).gameObject.activeSelf);
+        Assert.True(Skip(5, () => !Runner.IsDialogueRunning));
+        Assert.True(fakeUI.activeSelf);
+        Assert.Equal("CaptainTutorialTheme", Find<AudioManager>().currentMusic.name);
+
+        // The demonstration camera runs its dolly track, then hands back to the room's camera.
+        var dolly = Scene<Cinemachine.CinemachineVirtualCamera>("_salesChannelDemonstrationCamera").GetCinemachineComponent<Cinemachine.CinemachineTrackedDolly>();
+        Say("<<ShowPinballMachine>>");
+        Skip(5);
+        Assert.True(Scene<GameObject>("pinballMachine").activeSelf);
+        Assert.Equal(0.75f, dolly.m_PathPosition, 2); // half way in time on the tween's default out-quad ease
+        Assert.True(Skip(5.5, () => !Runner.IsDialogueRunning));
+        Assert.True(Scene<Cinemachine.CinemachineVirtualCamera>("_salesChannelRoomCamera").gameObject.activeSelf);
+
+        Assert.True(SayAndWait("<<StartSalesChannelFight>>"));
+        var pinball = Scene<PinballSectionManager>("_pinballSectionManager");
+        Assert.Equal(pinball.pinballSpawnPosition.position, player.transform.position);
+        Assert.False(salesRoom.activeSelf);
+        Assert.True(pinball.virtualCamera.gameObject.activeSelf);
+        Assert.True(((UIFadeable)Find<ScreenEffectsManager>().Get("scoreUI")).isVisible);
+        Find<ScoreService>().score = pinball.scoreGoal;
+        Assert.True(salesRoom.activeSelf);
+        Assert.True(Skip(1.5, () => Runner.CurrentNodeName == "AfterPinball"));
+        Assert.True(player.inputEnabled);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheHatPriceShowsItsLinesAndTheLastMovesTheCameraOntoTheFinalPrice()
+    {
+        Enter();
+        var texts = Scene<GameObject[]>("hatPriceTexts");
+        var roomCamera = Scene<Cinemachine.CinemachineVirtualCamera>("_salesChannelRoomCamera");
+        var priceCamera = Scene<Cinemachine.CinemachineVirtualCamera>("_salesChannelRoomPriceCamera");
+        SayAndWait("<<EnterSalesChannel>>\n<<EnterSalesChannel2>>");
+
+        Assert.True(SayAndWait("<<ShowHatPrice 0>>\n<<ShowHatPrice 1>>\n<<ShowHatPrice 2>>"));
+        Assert.True(Scene<GameObject>("hatPricePanel").activeSelf);
+        Assert.True(texts[0].activeSelf && texts[1].activeSelf && texts[2].activeSelf);
+        Assert.False(texts[3].activeSelf);
+        Assert.True(roomCamera.gameObject.activeSelf);
+
+        Assert.True(SayAndWait("<<ShowHatPrice 3>>"));
+        Assert.True(texts[3].activeSelf);
+        Assert.False(roomCamera.gameObject.activeSelf);
+        Assert.True(priceCamera.gameObject.activeSelf);
+        Assert.Equal(texts[4].transform.position.x, priceCamera.transform.position.x);
+        Assert.False(Camera.main.GetComponent<UnityEngine.Experimental.Rendering.Universal.PixelPerfectCamera>().enabled);
+
+        Assert.True(SayAndWait("<<FinishShowingHatPrice>>"));
+        Assert.True(roomCamera.gameObject.activeSelf);
+        Assert.False(priceCamera.gameObject.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void LeavingTheSalesChannelSetsUpTheHeroFightAndStartsIt()
+    {
+        Enter();
+        var player = Player;
+        var fight = Scene<CaptainTutorialFight>("_heroFight");
+
+        Say("<<CaptainTutorialSalesExit>>");
+        Skip(0.5);
+        Assert.True(((Component)Find<ScreenEffectsManager>().Get("staticNoiseImage")).gameObject.activeSelf);
+        Assert.True(Skip(1, () => !Runner.IsDialogueRunning));
+        Assert.Equal(Scene<Transform>("lumiFightPos").position, player.transform.position);
+        Assert.Equal(new Vector3(4f, 0f, 0f), Scene<Transform>("captainTutorial").position);
+        Assert.True(fight.gameObject.activeSelf);
+        Assert.False(Scene<GameObject>("_salesChannel").activeSelf);
+        Assert.Equal("CaptainTutorialTheme", Find<AudioManager>().currentMusic.name);
+
+        Assert.True(SayAndWait("<<StartHeroFight>>"));
+        Assert.Equal("stand", player.animationSystem.currentAnimation);
+        Assert.True(fight.GetComponentInChildren<MonoState>().isRunning);
+        Assert.True(((MenuListItemBase)Find<PauseMenu>().Get("_resetBossButton")).gameObject.activeSelf);
+        Assert.Same(fight.GetComponentInChildren<SetSpawnPointCommand>().spawnPoint, player.GetComponent<Despawner>().spawnPoint);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheFinalCutsceneHugsThrowsThePhotoLaughsAndLumiRunsOff()
+    {
+        SteamTestHooks.SetClientRunning(true);
+        Enter();
+        SteamTestHooks.AddAchievement("CompletedChapter1", "Chapter 1");
+        var player = Player;
+        var captain = Scene<Transform>("captainTutorial");
+        var captainSprite = captain.GetComponent<AnimationSystem>().spriteRenderers[0];
+        captain.gameObject.SetActive(true);
+
+        Say("<<FinalCutscene_Start>>");
+        Skip(0.1);
+        Assert.Equal(Scene<Transform>("lumiFinalPos").position, player.transform.position);
+        Assert.Equal(("Background", -10), (captainSprite.sortingLayerName, captainSprite.sortingOrder));
+        Assert.True(Scene<Transform>("ruins").gameObject.activeSelf);
+        Assert.False(captain.GetComponentInChildren<Collider2D>().enabled);
+        Assert.True(Skip(4.1, () => !Runner.IsDialogueRunning));
+        Assert.Equal(Scene<Transform>("ctFinalPos").position + new Vector3(4f, 0f, 0f), captain.position);
+        Assert.Equal(("Default", 0), (captainSprite.sortingLayerName, captainSprite.sortingOrder));
+        Assert.Equal("laugh", captain.GetComponent<AnimationSystem>().currentAnimation);
+
+        Say("<<HugDad>>");
+        Skip(0.1);
+        Assert.False(player.spriteRenderer.enabled || captainSprite.enabled);
+        Assert.True(Scene<UnityEngine.Playables.PlayableDirector>("hugTimeline").gameObject.activeSelf);
+        Assert.True(Skip(2.1, () => !Runner.IsDialogueRunning));
+        Assert.True(SayAndWait("<<FinishHug>>\n<<PrepareToLaugh>>"));
+        Assert.True(player.spriteRenderer.enabled && captainSprite.enabled);
+        Assert.Equal(Scene<UnityEngine.Playables.PlayableDirector>("hugFinishTimeline").transform.GetChild(0).position, player.transform.position);
+        Assert.Equal("standEyeShadow", player.animationSystem.currentAnimation);
+
+        Assert.True(SayAndWait("<<ThrowPhotoAtLumi>>"));
+        Assert.False(Scene<Transform>("photo").gameObject.activeSelf);
+        Assert.Equal("lookAtPhoto", player.animationSystem.currentAnimation);
+
+        // Laughing swaps each one's talk sound and the end of it gives the original back.
+        var captainVoice = captain.GetComponent<DialogueCharacter>().talkSound;
+        var lumi = player.GetComponentInChildren<DialogueCharacter>();
+        var lumiVoice = lumi.talkSound;
+        Assert.True(SayAndWait("<<CaptainTutorialLaugh>>\n<<LumiLaugh>>"));
+        Assert.Null(captain.GetComponent<DialogueCharacter>().talkSound);
+        Assert.Same(Scene<AudioClip>("lumiLaughSFX"), lumi.talkSound);
+        Assert.False(new Achievement("CompletedChapter1").State);
+        Assert.True(SayAndWait("<<CaptainTutorialFinishLaughing>>\n<<LumiFinishLaughing>>"));
+        Assert.Same(captainVoice, captain.GetComponent<DialogueCharacter>().talkSound);
+        Assert.Same(lumiVoice, lumi.talkSound);
+        Assert.True(new Achievement("CompletedChapter1").State);
+
+        float startX = player.transform.position.x;
+        Say("<<LumiLeaves>>");
+        Skip(1);
+        Assert.False(player.GetComponent<PlayerInput>().enabled);
+        Assert.False(Scene<Transform>("rightScreenCollider").gameObject.activeSelf);
+        Assert.Equal(Vector2.right, player.characterMovementController.inputDirection);
+        Assert.True(Skip(3.5, () => !Runner.IsDialogueRunning));
+        Assert.True(player.rigidbody.isKinematic);
+        Assert.True(player.GetComponent<PlayerInput>().enabled);
+        Assert.Equal("UI", player.GetComponent<PlayerInput>().currentActionMap.name);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheTransformationHidesTheCaptainForItsTimelineAndItsMusicStopsOnlyIfStillPlaying()
+    {
+        Enter();
+        var captain = Scene<Transform>("captainTutorial");
+        captain.gameObject.SetActive(true);
+        var audio = Find<AudioManager>();
+
+        Say("<<CaptainTutorialTransformation>>");
+        Skip(0.1);
+        Assert.False(captain.GetComponentInChildren<SpriteRenderer>().enabled);
+        Assert.Equal("Transformation", audio.currentMusic.name);
+        Skip(3);
+        Assert.True(captain.GetComponentInChildren<SpriteRenderer>().enabled);
+        Assert.False(Scene<UnityEngine.Playables.PlayableDirector>("transformationTimeline").gameObject.activeSelf);
+        Assert.True(Skip(2.1, () => !Runner.IsDialogueRunning));
+        Assert.Equal("Transformation", audio.currentMusic.name);
+        Skip(2.1);
+        Assert.Null(audio.currentMusic);
+
+        Assert.True(SayAndWait("<<CaptainTutorialTransformation>>"));
+        Assert.True(SayAndWait("<<PlayCaptainTutorialTheme>>"));
+        Skip(2.1);
+        Assert.Equal("CaptainTutorialTheme", audio.currentMusic.name);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheSurpriseCreditsRollWithTheirMusicAndTheDramaticTitleShowsItsWords()
+    {
+        Enter();
+        var credits = Scene<GameObject>("_creditsScreen");
+        var content = (RectTransform)Scene<Transform>("_creditsScreenMoveableObject").GetComponent<CreditsScreen>().Get("scrollableContent");
+
+        Say("<<ThankYouForPlaying>>");
+        Skip(0.1);
+        Assert.True(credits.activeSelf);
+        Assert.Equal("SurpriseCredits", Find<AudioManager>().currentMusic.name);
+        Assert.True(Skip(5.1, () => !Runner.IsDialogueRunning));
+        Assert.False(credits.activeSelf);
+        Assert.Equal(600f, content.localPosition.y, 1);
+
+        var effects = Find<ScreenEffectsManager>();
+        Say("<<DramaticTitle ItIsADeadEnd>>");
+        Skip(2.1);
+        Assert.Equal("<c=FFFFFFFF>It</c> <c=FFFFFFFF>is</c> <c=FFFFFFFF>a</c> <c=FFFFFFFF>dead</c> <c=FFFFFFFF>end</c> ",
+            ((SuperTextMesh)effects.Get("fullscreenText")).text);
+        Assert.True(Skip(1, () => !Runner.IsDialogueRunning));
+        Assert.False(effects.fullscreenTextVisibility);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    /// <summary>A stage that only starts (the next chapter's own scene is another stage's).</summary>
+    class ArrivedStage : StageFunctions
+    {
+        public override IEnumerator InitializeStage(int entryIndex)
+        {
+            yield break;
+        }
+    }
+
+    [Fact]
+    public void TheChapterEndsInTheNextChapterFromItsFirstEntry()
+    {
+        EngineHost.RegisterScene(StoryModeScene.StageSceneNames[4], scene => StageScene.Camera(StageScene.Root<ArrivedStage>("Next chapter", false).transform.parent));
+        Enter(entry: 14);
+
+        Say("<<LoadEndOfDemoScreen>>");
+        Skip(1.9);
+        Assert.True(((UnityEngine.UI.Image)Find<ScreenEffectsManager>().Get("fadeImage")).color.a > 0.9f);
+        Assert.True(RunUntil(StageRunning<ArrivedStage>, 30));
+        Assert.Equal((4, 0), (StoryMode.currentStageData.stageIndex, StoryMode.currentStageData.entryIndex));
+        Assert.Equal(4, (int)SavedGame()["stageIndex"]);
+        Assert.Null(Find<CaptainTutorialStageFunctions>());
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void AWebBuildEndsTheChapterOnTheDemosEnd()
+    {
+        _stage = Enter<CaptainTutorialStageFunctions>(2, build: StoryModeManager.BuildType.Web);
+
+        Say("<<LoadEndOfDemoScreen>>");
+
+        Assert.True(RunUntil(StageRunning<DemoEndFunctions>, 30));
+        Assert.Equal(3, StoryMode.currentStageData.stageIndex);
         Assert.Empty(EngineHost.errors);
     }
 }

@@ -38,10 +38,27 @@ public abstract class StageTestBase : StoryBootTestBase
 
     protected JObject SavedGame() => JObject.Parse(File.ReadAllText(Path.Combine(persistentPath, "save.me")));
 
-    /// <summary>Boots to the main menu, lets <paramref name="editSave"/> change the save, then loads the stage.</summary>
-    protected T Enter<T>(int stageIndex, int entryIndex = 0, Action<SaveManager.GameSaveData> editSave = null) where T : StageFunctions
+    /// <summary>
+    /// Boots a build of that type to the main menu, lets <paramref name="editSave"/> change the save, then loads the
+    /// stage.
+    /// </summary>
+    protected T Enter<T>(int stageIndex, int entryIndex = 0, Action<SaveManager.GameSaveData> editSave = null,
+        StoryModeManager.BuildType build = StoryModeManager.BuildType.regular) where T : StageFunctions
     {
-        BootToMainMenu();
+        if (build == StoryModeManager.BuildType.regular)
+        {
+            BootToMainMenu();
+        }
+        else
+        {
+            EngineHost.RegisterScene("Story mode boot, " + build, scene =>
+            {
+                BootScenes.BuildStoryBoot(scene);
+                UnityEngine.Object.FindObjectOfType<LoadStoryMode>(true).buildType = build;
+            });
+            UnityEngine.SceneManagement.SceneManager.LoadSceneAsync("Story mode boot, " + build);
+            if (!RunUntil(StageRunning<MainMenuManager>, 20)) throw new TimeoutException("the main menu did not come up");
+        }
         if (editSave != null)
         {
             editSave(Saves.currentGameSave);

@@ -25,6 +25,7 @@ namespace Example
             EngineHost.RegisterScene(CaptainTutorialScene.Name, CaptainTutorialScene.Build);
             EngineHost.RegisterScene(DemoEndScene.Name, DemoEndScene.Build);
             EngineHost.RegisterScene(LaifuScene.Name, LaifuScene.Build);
+            EngineHost.RegisterScene(TruthScene.Name, TruthScene.Build);
             EngineHost.RegisterScene(BossPvpScenes.Boot, BossPvpScenes.BuildBoot);
             EngineHost.RegisterScene(BossPvpScenes.Name, BossPvpScenes.Build);
         }

@@ -256,6 +256,11 @@ public class CaptainTutorialTests : StageTestBase
         Assert.True(fight.GetComponentInChildren<MonoState>().isRunning);
         Assert.True(((MenuListItemBase)Find<PauseMenu>().Get("_resetBossButton")).gameObject.activeSelf);
         Assert.Same(fight.GetComponentInChildren<SetSpawnPointCommand>().spawnPoint, player.GetComponent<Despawner>().spawnPoint);
+
+        var burningMan = Scene<DialogueCharacter>("burningManDialogueCharacter");
+        burningMan.talkSound = Scene<AudioClip>("fireLoopSFX");
+        Assert.True(SayAndWait("<<SetBurningManSFX>>"));
+        Assert.Null(burningMan.talkSound);
         Assert.Empty(EngineHost.errors);
     }
 

@@ -105,11 +105,16 @@ public abstract class StageTestBase : StoryBootTestBase
         return Skip(seconds, () => !Runner.IsDialogueRunning);
     }
 
-    /// <summary>The collision the physics engine raises when the player's body meets a floor.</summary>
+    /// <summary>The collision the physics engine raises when the player's body meets a floor under her.</summary>
     protected static void HitFloor(PlayerInputController player)
     {
-        var floor = PlayerRig.Ground(player.transform.position + Vector3.down);
-        var movement = player.characterMovementController;
-        PlayerRig.Collide(movement, PlayerRig.Contact(movement.collider, floor, Vector2.up, new Vector2(0f, 3f)));
+        var floor = new GameObject("Floor").AddComponent<BoxCollider2D>();
+        floor.gameObject.AddComponent<Platform>();
+        floor.size = new Vector2(20f, 1f);
+        floor.transform.position = player.transform.position + Vector3.down;
+        Collider2D body = player.characterMovementController.collider;
+        var contact = new ContactPoint2D { normal = Vector2.up, collider = floor, otherCollider = body, point = floor.transform.position };
+        var collision = new Collision2D { collider = floor, otherCollider = body, relativeVelocity = new Vector2(0f, 3f), contactPoints = new[] { contact } };
+        EngineHost.SendMessage(player.gameObject, "OnCollisionEnter2D", collision);
     }
 }

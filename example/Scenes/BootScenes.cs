@@ -24,7 +24,10 @@ namespace Example
             EngineHost.RegisterScene(PreintroScene.Name, PreintroScene.Build);
             EngineHost.RegisterScene(BootyScene.Name, BootyScene.Build);
             EngineHost.RegisterScene(LumiOfelia2Scene.Name, LumiOfelia2Scene.Build);
+            EngineHost.RegisterScene(CaptainTutorialScene.Name, CaptainTutorialScene.Build);
+            EngineHost.RegisterScene(DemoEndScene.Name, DemoEndScene.Build);
             EngineHost.RegisterScene(LaifuScene.Name, LaifuScene.Build);
+            EngineHost.RegisterScene(TruthScene.Name, TruthScene.Build);
             EngineHost.RegisterScene(BossPvpScenes.Boot, BossPvpScenes.BuildBoot);
             EngineHost.RegisterScene(BossPvpScenes.Name, BossPvpScenes.Build);
         }

@@ -69,7 +69,9 @@ namespace Example
                     .Set("dashReadyParticleSystem", dashReady)
                     .Set("characterMovementController", movement)
                     .Set("stretchAndSquatcher", squasher)
-                    .Set("_trailRenderer", trail);
+                    .Set("_trailRenderer", trail)
+                    .Set("_floorDustEffectPrefabs", new[] { Dust("SmallDust"), Dust("BigDust") });
+                root.AddComponent<CollisionEventer>();
 
                 var death = root.AddComponent<PlayerDeathSequence>()
                     .Set("entity", entity).Set("damageable", damageable).Set("characterMovementController", movement).Set("characterRenderer", renderer);
@@ -144,6 +146,12 @@ namespace Example
                     .Set("dashInputAction", actions.FindAction("Dash"))
                     .Set("platformAttachable", platformAttachable);
 
+                var lumi = root.AddComponent<DialogueCharacter>();
+                lumi.setName = "Lumi";
+                lumi.spritesData = new DialogueCharacter.DialogueCharacterData[0];
+                lumi.characterAnimationSystem = animation;
+                lumi.playerController = controller;
+
                 // The PlayerInput's events: each gameplay action calls the controller's handler, and the menu actions
                 // reach the menus through the InputEventInvoker.
                 void On(string action, UnityEngine.Events.UnityAction<InputAction.CallbackContext> handler)
@@ -167,6 +175,8 @@ namespace Example
             });
             return controller;
         }
+
+        static GameObject Dust(string name) => EngineHost.CreatePrefab(name, root => root.AddComponent<ParticleSystem>());
 
         static ShadowStar CreateStarPrefab()
         {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using UnityEngine;
 
 namespace Example
@@ -42,6 +43,37 @@ namespace Example
     public static class Clips
     {
         public static AudioClip Silent(string name, float seconds) => AudioClip.Create(name, (int)(44100 * seconds), 2, 44100, false);
+
+        /// <summary>Every AudioClip slot of the component still empty gets a one-second silent clip named after it.</summary>
+        public static T FillUnset<T>(T component) where T : Component
+        {
+            for (Type type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+            {
+                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (field.FieldType == typeof(AudioClip) && field.GetValue(component) == null) field.SetValue(component, Silent(field.Name, 1f));
+                }
+            }
+            return component;
+        }
+    }
+
+    /// <summary>Timelines: placeholders of the timeline's length (their tracks animate art that is not here).</summary>
+    public static class Timelines
+    {
+        public static UnityEngine.Playables.PlayableAsset Placeholder(string name, double seconds)
+        {
+            var timeline = ScriptableObject.CreateInstance<Timeline>();
+            timeline.name = name;
+            timeline.length = seconds;
+            return timeline;
+        }
+
+        class Timeline : UnityEngine.Playables.PlayableAsset
+        {
+            public double length;
+            public override double duration => length;
+        }
     }
 
     /// <summary>The four files the game writes for Lumi, as the LumiFileManager's list holds them (blank contents).</summary>

@@ -88,12 +88,18 @@ namespace Example
             // Screens: the pause menu, its language screen, the settings, the lives and score counters, the fades.
             var screenGroup = Manager<UIScreenGroup>("ScreenGroup");
             var pauseScreen = Ui.Node("PauseScreen", ui, typeof(RectTransform)).AddComponent<UIScreen>();
-            var continueItem = Ui.Button("Continue", pauseScreen.transform, "Continue");
-            var retryItem = Ui.Button("Retry", pauseScreen.transform, "Retry");
-            var skipItem = Ui.Button("Skip", pauseScreen.transform, "Skip");
-            var resetBossItem = Ui.Button("ResetBoss", pauseScreen.transform, "Reset boss");
-            var quitItem = Ui.Button("Quit", pauseScreen.transform, "Quit");
-            MenuList pauseList = Ui.MenuList("PauseList", pauseScreen.transform, continueItem, retryItem, skipItem, resetBossItem, quitItem);
+            // The entries in their hierarchy order; the boss's reset and skip are listed only during a boss fight.
+            MenuList pauseList = Ui.MenuList("PauseList", pauseScreen.transform);
+            var continueItem = Ui.Button("Continue", pauseList.transform, "Continue");
+            var retryItem = Ui.Button("Retry", pauseList.transform, "Retry");
+            var resetBossItem = Ui.Button("ResetBoss", pauseList.transform, "Reset boss");
+            var skipItem = Ui.Button("Skip", pauseList.transform, "Skip");
+            var quitItem = Ui.Button("Quit", pauseList.transform, "Quit");
+            pauseList.AddItem(continueItem);
+            pauseList.AddItem(retryItem);
+            pauseList.AddItem(quitItem);
+            resetBossItem.gameObject.SetActive(false);
+            skipItem.gameObject.SetActive(false);
             var languageScreen = Ui.Node("LanguageScreen", ui, typeof(RectTransform)).AddComponent<UIScreen>();
             var languageItem = EngineHost.CreatePrefab("LanguageItem", root => root.AddComponent<SuperTextMesh>()).AddComponent<MenuListButtonItem>();
             languageScreen.gameObject.AddComponent<LanguageSelectionScreen>()

@@ -6,15 +6,17 @@ namespace Example
 {
     /// <summary>
     /// The player prefab: Lumi's body with its entity parts, a renderer with the clown nose as the main sprite's
-    /// first child, the star ability with its star prefab, the desktop character (shown on desktop stages), and the
-    /// player input wired to the controller's handlers as the prefab's PlayerInput events are.
+    /// first child, the star ability with its star prefab, the desktop character (shown on desktop stages), Lumi's
+    /// dialogue character, and the player input wired to the controller's handlers as the prefab's PlayerInput events are.
     /// </summary>
     public static class PlayerPrefab
     {
         static readonly string[] AnimationStates =
         {
             "idle", "stand", "run", "walk", "jump", "fall", "dash", "spin", "float", "gatherEnergy", "standSerious",
-            "sleep", "hurt", "dead", "bark", "land"
+            "sleep", "hurt", "dead", "bark", "land", "ohGod", "useKey", "smolLumi", "sad2", "serious2", "horror",
+            "eyesClosed", "openEyes", "kneelLost", "corrupted", "wake up", "waveAtPlayer", "dragForward", "dragBackwards",
+            "dragForwardDizzy", "dragBackwardsDizzy"
         };
 
         public static PlayerInputController Create(InputActionAsset actions)
@@ -31,8 +33,10 @@ namespace Example
                 Transform spriteRotation = Ui.Node("SpriteRotation", root.transform).transform;
                 var mainSprite = Ui.Node("Sprite", spriteRotation, typeof(SpriteRenderer), typeof(Animator)).GetComponent<SpriteRenderer>();
                 var clownNose = Ui.Node("ClownNose", mainSprite.transform, typeof(SpriteRenderer), typeof(Animator)).GetComponent<SpriteRenderer>();
-                var controllerAsset = new RuntimeAnimatorController("Lumi", AnimationStates);
-                mainSprite.GetComponent<Animator>().runtimeAnimatorController = controllerAsset;
+                // Lumi's animations are a controller each, which the animation system looks up by the animation's name.
+                var references = System.Array.ConvertAll(AnimationStates, state =>
+                    new AnimationSystem.AnimationReference { key = state, animatorController = new RuntimeAnimatorController(state, new[] { state }) });
+                mainSprite.GetComponent<Animator>().runtimeAnimatorController = references[0].animatorController;
                 clownNose.GetComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController("ClownNose", AnimationStates);
                 clownNose.gameObject.SetActive(false);
 
@@ -49,7 +53,7 @@ namespace Example
                     .Set("_spriteRenderers", new[] { mainSprite, clownNose })
                     .Set("_clownNoseAnimator", clownNose.GetComponent<Animator>())
                     .Set("_headAnchor", mainSprite.transform)
-                    .Set("_animationReferences", new[] { new AnimationSystem.AnimationReference { key = "Lumi", animatorController = controllerAsset } });
+                    .Set("_animationReferences", references);
 
                 var stat = Ui.Node("Health", root.transform).AddComponent<Stat>();
                 stat.gameObject.AddComponent<EntityTag>().key = "healthStat";
@@ -111,6 +115,10 @@ namespace Example
                     .Set("feetTrigger", desktop.GetComponent<BoxCollider2D>());
                 desktop.SetActive(false);
 
+                var speaker = root.AddComponent<DialogueCharacter>();
+                speaker.setName = "Lumi";
+                speaker.characterAnimationSystem = animation;
+
                 var playerInput = root.AddComponent<PlayerInput>();
                 playerInput.actions = actions;
                 playerInput.defaultActionMap = "Player";
@@ -126,6 +134,7 @@ namespace Example
                     .Set("_interactor", interactor)
                     .Set("dashInputAction", actions.FindAction("Dash"))
                     .Set("platformAttachable", platformAttachable);
+                speaker.playerController = controller;
 
                 // The PlayerInput's events: each gameplay action calls the controller's handler, and the menu actions
                 // reach the menus through the InputEventInvoker.

@@ -58,9 +58,12 @@ namespace Example
                 textContent = new TextAsset(name),
                 targetFolderPath = desktop
             };
-            var files = new[] { Text("Lumi_1.txt", true), Text("Lumi_2.txt", false), Text("Lumi_3.txt", false), Text("Lumi_4.txt", false) };
+            var files = new[] { Text("Lumi_1.txt", true), Text("Lumi_2.txt", false), Text("Lumi's website", false), Text("Lumi_4.txt", false) };
+            // The third is a shortcut in Downloads to Lumi's website, a page among the game's files.
             files[2].isSpecialFolder = true;
             files[2].specialFolder = KnownFolder.Downloads;
+            files[2].isShortcut = true;
+            files[2].shortcutPath = Path.Combine("StreamingAssets", "Lumi's website", "Lumi's website.html");
             return files;
         }
     }

@@ -180,6 +180,7 @@ namespace Example
             lumiFiles.lumiFiles = LumiFilesData.Files();
 
             Manager<MemoryLoaderProcessManager>("MemoryLoader").Set("_transitionInImage", Ui.Image("MemoryTransition", ui));
+            Manager<IdleGameManager>("IdleGameManager");
 
             var clownNose = new GameObject("ClownNoseColors").AddComponent<ClownNoseColorChanger>();
             clownNose.clownNoseMaterial = new Material(Shader.Find("ClownNose"));

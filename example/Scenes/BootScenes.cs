@@ -23,6 +23,7 @@ namespace Example
             EngineHost.RegisterScene(MainMenuScene.Name, MainMenuScene.Build);
             EngineHost.RegisterScene(PreintroScene.Name, PreintroScene.Build);
             EngineHost.RegisterScene(LaifuScene.Name, LaifuScene.Build);
+            EngineHost.RegisterScene(IdleChapterScene.Name, IdleChapterScene.Build);
             EngineHost.RegisterScene(BossPvpScenes.Boot, BossPvpScenes.BuildBoot);
             EngineHost.RegisterScene(BossPvpScenes.Name, BossPvpScenes.Build);
         }

@@ -24,6 +24,8 @@ namespace Example
             EngineHost.RegisterScene(PreintroScene.Name, PreintroScene.Build);
             EngineHost.RegisterScene(LaifuScene.Name, LaifuScene.Build);
             EngineHost.RegisterScene(IdleChapterScene.Name, IdleChapterScene.Build);
+            EngineHost.RegisterScene(Desktop3Scene.Name, Desktop3Scene.Build);
+            EngineHost.RegisterScene(Desktop4Scene.Name, Desktop4Scene.Build);
             EngineHost.RegisterScene(BossPvpScenes.Boot, BossPvpScenes.BuildBoot);
             EngineHost.RegisterScene(BossPvpScenes.Name, BossPvpScenes.Build);
         }

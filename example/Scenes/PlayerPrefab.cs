@@ -11,7 +11,7 @@ namespace Example
     /// </summary>
     public static class PlayerPrefab
     {
-        static readonly string[] AnimationStates =
+        internal static readonly string[] AnimationStates =
         {
             "idle", "stand", "run", "walk", "jump", "fall", "dash", "spin", "float", "gatherEnergy", "standSerious",
             "sleep", "hurt", "dead", "bark", "land", "ohGod", "useKey", "smolLumi", "sad2", "serious2", "horror",

@@ -34,6 +34,7 @@ public abstract class DesktopStageTestBase : StoryBootTestBase
     {
         SteamTestHooks.Reset();
         Environment.SetEnvironmentVariable("IDLE_GAME_STAGE_INDEX", null);
+        Environment.SetEnvironmentVariable("DECRYPTION_PROGRESS_BAR_SECONDS", null);
         base.Dispose();
     }
 
@@ -71,6 +72,14 @@ public abstract class DesktopStageTestBase : StoryBootTestBase
             byte[] plain = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(data));
             File.WriteAllBytes(path, encryptor.TransformFinalBlock(plain, 0, plain.Length));
         }
+    }
+
+    /// <summary>Loads the stage at an entry from the save the main menu has, and waits for it to have started.</summary>
+    protected T Start<T>(int stageIndex, int entryIndex = 0, Action prepare = null) where T : StageFunctions
+    {
+        var functions = LoadStage<T>(stageIndex, entryIndex, prepare ?? (() => { }));
+        if (!RunUntil(StageStarted, 10)) throw new TimeoutException($"stage {stageIndex} did not start");
+        return functions;
     }
 
     /// <summary>True once the stage has finished its InitializeStage (and its entry events).</summary>

@@ -17,12 +17,7 @@ public class IdleChapterTests : DesktopStageTestBase
 
     static string WebsiteFolder => Path.Combine(Application.streamingAssetsPath, "Lumi's website");
 
-    IdleStageFunctions Load(int entry = 0, Action prepare = null)
-    {
-        var functions = LoadStage<IdleStageFunctions>(4, entry, prepare ?? (() => { }));
-        Assert.True(RunUntil(StageStarted, 10), "the chapter did not start");
-        return functions;
-    }
+    IdleStageFunctions Load(int entry = 0, Action prepare = null) => Start<IdleStageFunctions>(4, entry, prepare);
 
     /// <summary>Waits for the helper to have made the website's shortcut in Downloads (and the game to have hashed it).</summary>
     static bool WebsiteShortcutMade() =>

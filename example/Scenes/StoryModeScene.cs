@@ -135,7 +135,7 @@ namespace Example
                 .Set("fadeImage", Ui.Image("Fade", ui))
                 .Set("transitionImage", transition)
                 .Set("staticNoiseImage", Ui.Image("StaticNoise", ui))
-                .Set("fullscreenText", Ui.Text("FullscreenText", ui))
+                .Set("fullscreenText", Ui.Fadeable("FullscreenText", ui).gameObject.AddComponent<SuperTextMesh>())
                 .Set("playerLivesUI", livesFadeable)
                 .Set("scoreUI", scoreFadeable);
 

@@ -26,6 +26,7 @@ namespace Example
             EngineHost.RegisterScene(IdleChapterScene.Name, IdleChapterScene.Build);
             EngineHost.RegisterScene(Desktop3Scene.Name, Desktop3Scene.Build);
             EngineHost.RegisterScene(Desktop4Scene.Name, Desktop4Scene.Build);
+            EngineHost.RegisterScene(EndingStageScene.Name, EndingStageScene.Build);
             EngineHost.RegisterScene(BossPvpScenes.Boot, BossPvpScenes.BuildBoot);
             EngineHost.RegisterScene(BossPvpScenes.Name, BossPvpScenes.Build);
         }

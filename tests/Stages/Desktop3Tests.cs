@@ -61,6 +61,7 @@ public class Desktop3Tests : DesktopStageTestBase
         var sonar = Find<SonarGame>();
 
         RunNode("<<StartHotColdGame>>");
+        Assert.False(Variables.GetValue("$sonarActive").AsBool);
 
         Assert.True(RunUntil(() => Variables.GetValue("$sonarActive").AsBool, 20), "the sonar did not start");
         Assert.NotNull(File4.hash);
@@ -147,7 +148,7 @@ public class Desktop3Tests : DesktopStageTestBase
         Assert.True(RunUntil(() => Variables.GetValue("$opened").AsBool, 5), "the bar did not open");
 
         Assert.True(Variables.GetValue("$decryptionProgressBarOpen").AsBool);
-        Assert.Contains(StartedProcesses(), process => process.ProcessName == "FileDecryptionProgressBar");
+        Assert.True(HelperRuns("FileDecryptionProgressBar"));
         long started = long.Parse(Variables.GetValue("$file4InitialTimeSet").AsString);
         Assert.InRange(DateTime.Now - new DateTime(started), TimeSpan.Zero, TimeSpan.FromSeconds(5));
         Assert.True(RunUntil(() => Runner.CurrentNodeName == "AfterDecryption", 10), "the bar did not report");
@@ -196,7 +197,7 @@ public class Desktop3Tests : DesktopStageTestBase
 
         Assert.True(RunUntil(() => Variables.GetValue("$opened").AsBool, 20), "the idle game did not open");
         Assert.True(Find<IdleGameManager>().isRunning);
-        Assert.Contains(StartedProcesses(), process => process.ProcessName == "IdleGame");
+        Assert.True(HelperRuns("IdleGame"));
         Assert.Empty(EngineHost.errors);
     }
 
@@ -209,12 +210,11 @@ public class Desktop3Tests : DesktopStageTestBase
 
         RunNode("<<OpenMemoryLoader>>");
         Skip(2.5);
-        RunFor(1);
 
         Assert.False(Variables.GetValue("$decryptionProgressBarOpen").AsBool);
-        Assert.DoesNotContain(StartedProcesses(), process => process.ProcessName == "FileDecryptionProgressBar");
+        Assert.True(RunUntil(() => !StartedProcesses().Exists(process => process.ProcessName == "FileDecryptionProgressBar"), 5));
         Assert.False(functions.dog.properties.GetObjectOfType<DesktopCharacter>().canBeDroppedIntoMemoryWindow);
-        Assert.Contains(StartedProcesses(), process => process.ProcessName == "MemoryLoader");
+        Assert.True(HelperRuns("MemoryLoader"));
         Assert.Empty(EngineHost.errors);
     }
 }

@@ -94,6 +94,13 @@ public abstract class DesktopStageTestBase : StoryBootTestBase
         Runner.StartDialogue(name);
     }
 
+    /// <summary>
+    /// True once a helper program of that name is running for this test, false if none comes up within the time (a
+    /// helper is started through a launcher, which takes the program's name only once it has handed over to it).
+    /// </summary>
+    protected bool HelperRuns(string processName, double seconds = 5) =>
+        RunUntil(() => StartedProcesses().Exists(process => process.ProcessName == processName), seconds);
+
     /// <summary>Steps the frames of a stretch of game time without pacing them to real time (no helper involved).</summary>
     protected static void Skip(double seconds, Func<bool> until = null)
     {

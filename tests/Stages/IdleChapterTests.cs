@@ -1,7 +1,5 @@
 using System;
-using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using Steamworks;
 using Steamworks.Data;
 using UnityEngine;
@@ -97,6 +95,24 @@ public class IdleChapterTests : DesktopStageTestBase
         Assert.Empty(EngineHost.errors);
     }
 
+    [Fact]
+    public void TheChaptersIdleGameTutorialGetsTheIdleGamesAnswers()
+    {
+        Load();
+        Variables.SetValue("$succeededAutoWritingWorkerScript", true);
+        Variables.SetValue("$isIdleGameStage1GoalSelected", true);
+
+        RunNode("<<OpenIdleGame>>", "<<AddTutorialMarker 3 4>>", "<<ForceShowTutorial store>>", "<<WaitForStoreToBeOpened>>",
+            "<<StoreTutorialStep 2>>", "<<AutoFillWorkerScripts>>", "<<RemoveTutorialMarker 3 4>>", "<<ReloadCurrentIdleGameStage>>",
+            "<<set $done to true>>");
+
+        Assert.True(RunUntil(() => Variables.GetValue("$done").AsBool, 20), "the tutorial did not get its answers");
+        Assert.False(Variables.GetValue("$isIdleGameStage1GoalSelected").AsBool);
+        Assert.False(Variables.GetValue("$succeededAutoWritingWorkerScript").AsBool);
+        Assert.True(Find<YarnDialogueUIRouter>().enableDialogueInput);
+        Assert.Empty(EngineHost.errors);
+    }
+
     [Theory]
     [InlineData(1, 2, "Stage2", 2)]
     [InlineData(5, 9, null, 0)]
@@ -107,7 +123,7 @@ public class IdleChapterTests : DesktopStageTestBase
 
         RunNode("<<OpenIdleGame>>", $"<<NotifyWhenNextLevelIsPurchased {awaited}>>");
         string testNode = Runner.CurrentNodeName;
-        RunFor(3);
+        RunUntil(() => Runner.CurrentNodeName != testNode, 5);
 
         Assert.Equal(expectedNode ?? testNode, Runner.CurrentNodeName);
         Assert.Equal(expectedStage, Variables.GetValue("$idleGameCurrentStage").AsNumber);
@@ -237,9 +253,8 @@ public class IdleChapterTests : DesktopStageTestBase
 
         RunNode("<<OpenMemoryLoader>>");
         Skip(2.5);
-        RunFor(1);
 
-        Assert.Contains(StartedProcesses(), process => process.ProcessName == "MemoryLoader");
+        Assert.True(HelperRuns("MemoryLoader"));
         Assert.Empty(EngineHost.errors);
     }
 

@@ -28,6 +28,10 @@ namespace Example
             EngineHost.RegisterScene(DemoEndScene.Name, DemoEndScene.Build);
             EngineHost.RegisterScene(LaifuScene.Name, LaifuScene.Build);
             EngineHost.RegisterScene(TruthScene.Name, TruthScene.Build);
+            EngineHost.RegisterScene(IdleChapterScene.Name, IdleChapterScene.Build);
+            EngineHost.RegisterScene(Desktop3Scene.Name, Desktop3Scene.Build);
+            EngineHost.RegisterScene(Desktop4Scene.Name, Desktop4Scene.Build);
+            EngineHost.RegisterScene(EndingStageScene.Name, EndingStageScene.Build);
             EngineHost.RegisterScene(BossPvpScenes.Boot, BossPvpScenes.BuildBoot);
             EngineHost.RegisterScene(BossPvpScenes.Name, BossPvpScenes.Build);
         }

@@ -12,10 +12,18 @@ namespace Example
     /// </summary>
     public static class PlayerPrefab
     {
-        static readonly string[] AnimationStates =
+        /// <summary>The animations the game plays on Lumi by name.</summary>
+        internal static readonly string[] AnimationStates =
         {
-            "idle", "stand", "run", "walk", "jump", "fall", "dash", "spin", "float", "gatherEnergy", "standSerious",
-            "sleep", "hurt", "dead", "bark", "land"
+            "idle", "stand", "run", "walk", "jump", "fall", "dash", "spin", "float", "float fall", "floatInVoid", "gatherEnergy",
+            "standSerious", "standEyeShadow", "sleep", "hurt", "dead", "death", "land", "ohGod", "useKey", "smolLumi", "sad2",
+            "serious", "serious2", "horror", "eyesClosed", "openEyes", "kneelLost", "kneelDepressed", "kneelDepressed2",
+            "kneelDepressedLookUp", "corrupted", "wake up", "wakeUp", "waveAtPlayer", "dragForward", "dragBackwards",
+            "dragForwardDizzy", "dragBackwardsDizzy", "facePlant", "getUpFromFaceplant", "get up from faceplant",
+            "lookAtPhoto", "pickupPhoto", "throwPhoto", "throwPhotoPrepare", "prepareThrowStar", "throwStar", "happy",
+            "hands up happy", "excited2", "surprised", "surprised2", "curious", "comfort", "nod", "pet", "reversePet",
+            "readBook", "sit", "sit3", "sit4", "depressedCry", "depressedSit", "despairJump", "foundEnergy", "lookForEnergy",
+            "lose", "runSerious", "transform1", "transform3", "transformForBoss", "whimper", "grin", "laugh", "electrocute"
         };
 
         public static PlayerInputController Create(InputActionAsset actions)
@@ -32,8 +40,10 @@ namespace Example
                 Transform spriteRotation = Ui.Node("SpriteRotation", root.transform).transform;
                 var mainSprite = Ui.Node("Sprite", spriteRotation, typeof(SpriteRenderer), typeof(Animator)).GetComponent<SpriteRenderer>();
                 var clownNose = Ui.Node("ClownNose", mainSprite.transform, typeof(SpriteRenderer), typeof(Animator)).GetComponent<SpriteRenderer>();
-                var controllerAsset = new RuntimeAnimatorController("Lumi", AnimationStates);
-                mainSprite.GetComponent<Animator>().runtimeAnimatorController = controllerAsset;
+                // Lumi's animations are a controller each, which the animation system looks up by the animation's name.
+                var references = System.Array.ConvertAll(AnimationStates, state =>
+                    new AnimationSystem.AnimationReference { key = state, animatorController = new RuntimeAnimatorController(state, new[] { state }) });
+                mainSprite.GetComponent<Animator>().runtimeAnimatorController = references[0].animatorController;
                 clownNose.GetComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController("ClownNose", AnimationStates);
                 clownNose.gameObject.SetActive(false);
 
@@ -50,7 +60,7 @@ namespace Example
                     .Set("_spriteRenderers", new[] { mainSprite, clownNose })
                     .Set("_clownNoseAnimator", clownNose.GetComponent<Animator>())
                     .Set("_headAnchor", mainSprite.transform)
-                    .Set("_animationReferences", new AnimationSystem.AnimationReference[0]);
+                    .Set("_animationReferences", references);
 
                 var stat = Ui.Node("Health", root.transform).AddComponent<Stat>();
                 stat.gameObject.AddComponent<EntityTag>().key = "healthStat";
@@ -146,11 +156,7 @@ namespace Example
                     .Set("dashInputAction", actions.FindAction("Dash"))
                     .Set("platformAttachable", platformAttachable);
 
-                var lumi = root.AddComponent<DialogueCharacter>();
-                lumi.setName = "Lumi";
-                lumi.spritesData = new DialogueCharacter.DialogueCharacterData[0];
-                lumi.characterAnimationSystem = animation;
-                lumi.playerController = controller;
+                character.playerController = controller;
 
                 // The PlayerInput's events: each gameplay action calls the controller's handler, and the menu actions
                 // reach the menus through the InputEventInvoker.
@@ -160,7 +166,6 @@ namespace Example
                     actionEvent.AddListener(handler);
                     playerInput.actionEvents.Add(actionEvent);
                 }
-                character.playerController = controller;
                 On("Move", controller.HandleMoveInput);
                 On("Jump", controller.HandleJumpInput);
                 On("Dash", controller.HandleDashInput);

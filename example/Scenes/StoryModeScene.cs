@@ -188,6 +188,7 @@ namespace Example
             lumiFiles.lumiFiles = LumiFilesData.Files();
 
             Manager<MemoryLoaderProcessManager>("MemoryLoader").Set("_transitionInImage", Ui.Image("MemoryTransition", ui));
+            Manager<IdleGameManager>("IdleGameManager");
 
             // The video player the stages' PlayVideo components show their videos (with subtitles) on.
             var videoPlayer = Manager<YarnVideoPlayer>("YarnVideoPlayer");

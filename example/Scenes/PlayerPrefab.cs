@@ -15,15 +15,21 @@ namespace Example
         /// <summary>The animations the game plays on Lumi by name.</summary>
         internal static readonly string[] AnimationStates =
         {
-            "idle", "stand", "run", "walk", "jump", "fall", "dash", "spin", "float", "float fall", "floatInVoid", "gatherEnergy",
-            "standSerious", "standEyeShadow", "sleep", "hurt", "dead", "death", "land", "ohGod", "useKey", "smolLumi", "sad2",
-            "serious", "serious2", "horror", "eyesClosed", "openEyes", "kneelLost", "kneelDepressed", "kneelDepressed2",
-            "kneelDepressedLookUp", "corrupted", "wake up", "wakeUp", "waveAtPlayer", "dragForward", "dragBackwards",
-            "dragForwardDizzy", "dragBackwardsDizzy", "facePlant", "getUpFromFaceplant", "get up from faceplant",
-            "lookAtPhoto", "pickupPhoto", "throwPhoto", "throwPhotoPrepare", "prepareThrowStar", "throwStar", "happy",
-            "hands up happy", "excited2", "surprised", "surprised2", "curious", "comfort", "nod", "pet", "reversePet",
-            "readBook", "sit", "sit3", "sit4", "depressedCry", "depressedSit", "despairJump", "foundEnergy", "lookForEnergy",
-            "lose", "runSerious", "transform1", "transform3", "transformForBoss", "whimper", "grin", "laugh", "electrocute"
+            "idle", "stand", "run", "walk", "jump", "fall", "dash", "spin", "float", "float fall", "floatInVoid",
+            "gatherEnergy", "standSerious", "standEyeShadow", "sleep", "hurt", "dead", "death", "land", "ohGod",
+            "useKey", "smolLumi", "sad2", "serious", "serious2", "horror", "eyesClosed", "openEyes", "kneelLost",
+            "kneelDepressed", "kneelDepressed2", "kneelDepressedLookUp", "corrupted", "wake up", "wakeUp",
+            "waveAtPlayer", "dragForward", "dragBackwards", "dragForwardDizzy", "dragBackwardsDizzy", "facePlant",
+            "getUpFromFaceplant", "get up from faceplant", "lookAtPhoto", "pickupPhoto", "throwPhoto",
+            "throwPhotoPrepare", "prepareThrowStar", "throwStar", "happy", "hands up happy", "excited2", "surprised",
+            "surprised2", "curious", "comfort", "nod", "pet", "reversePet", "readBook", "sit", "sit3", "sit4",
+            "depressedCry", "depressedSit", "despairJump", "foundEnergy", "lookForEnergy", "lose", "runSerious",
+            "transform1", "transform3", "transformForBoss", "whimper", "grin", "laugh", "electrocute", "runHappy",
+            "standHappy", "runEyesShadow", "run_eyesShadow", "jumpEyeShadow", "jumpSerious", "bark", "barkSingle",
+            "death2", "deathMovingDown", "exhausted", "flightNormal", "flightSide", "fly", "flyLeft", "flyRight",
+            "flying", "idleMonster", "idle_normalSword", "invisible", "laugh_fly", "mrTutorialStand", "mrTutorialWorry",
+            "normal", "ofeliaComfort", "ofeliaStand", "ofeliaStandSmile", "punch_overshoot", "run_normalSword",
+            "shootLaser", "slash", "tailBlinking"
         };
 
         public static PlayerInputController Create(InputActionAsset actions)

@@ -45,10 +45,14 @@ public class BootyTests : StageTestBase
         RunUntil(() => nodesStarted.Contains("LumiOfelia1st"), 2);
         Unpaced();
 
+        var youngLumi = (RuntimeAnimatorController)Named("LumiOfelia1stCutscene").GetComponent<LumiOfelia1stCutscene>().Get("_youngLumiAnimator");
+        Assert.Same(youngLumi, Player.animationSystem.animator.runtimeAnimatorController);
+
         Yarn("<<FinishLumiOfeliaCutscene>>");
 
         Assert.True(RunUntil(() => !Named("LumiOfelia1stCutscene").activeSelf, 10), "the memory did not end");
-        Assert.Equal("Lumi", Player.animationSystem.animator.runtimeAnimatorController.name);
+        Assert.NotSame(youngLumi, Player.animationSystem.animator.runtimeAnimatorController);
+        Assert.NotEmpty(Player.animationSystem.GetCurrentAnimationReferences());
         Assert.True(Named("VortexScene").activeSelf);
         Assert.Equal(new Vector3(0, -5.618f, 0), Player.transform.position);
         Assert.False(Player.inputEnabled);

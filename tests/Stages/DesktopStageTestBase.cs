@@ -24,10 +24,6 @@ public abstract class DesktopStageTestBase : StoryBootTestBase
 
     protected static string DownloadsFolder => KnownFolders.GetPath(KnownFolder.Downloads);
 
-    protected static DialogueRunner Runner => Find<DialogueRunner>();
-
-    protected static VariableStorageBehaviour Variables => Runner.variableStorage;
-
     protected static SaveManager.GameSaveData Save => Find<SaveManager>().currentGameSave;
 
     public override void Dispose()
@@ -37,8 +33,6 @@ public abstract class DesktopStageTestBase : StoryBootTestBase
         Environment.SetEnvironmentVariable("DECRYPTION_PROGRESS_BAR_SECONDS", null);
         base.Dispose();
     }
-
-    protected JObject SavedGame() => JObject.Parse(File.ReadAllText(Path.Combine(persistentPath, "save.me")));
 
     /// <summary>
     /// Boots to the main menu, lets <paramref name="prepare"/> set up the player's save (saved before the load),

@@ -29,14 +29,10 @@ public abstract class StageFlowTestBase : StoryBootTestBase
 
     void OnLog(string text, string stackTrace, LogType type) => log.Add(text);
 
-    protected static DialogueRunner Runner => Find<DialogueRunner>();
-    protected static VariableStorageBehaviour Variables => Runner.variableStorage;
     protected static SaveManager Saves => Find<SaveManager>();
 
     /// <summary>The player the stage was given (id 0 in the stage's container).</summary>
     protected static PlayerInputController Player => StoryMode.currentStage.context.Container.ResolveId<PlayerInputController>(0);
-
-    protected JObject SavedGame() => JObject.Parse(File.ReadAllText(Path.Combine(persistentPath, "save.me")));
 
     /// <summary>
     /// Boots a build of that type to the main menu, lets <paramref name="editSave"/> change the save, then loads the

@@ -15,8 +15,6 @@ public abstract class StageTestBase : StoryBootTestBase
 
     protected StageTestBase(HelperProgramsFixture helpers) : base(helpers) { }
 
-    protected static DialogueRunner Runner => Find<DialogueRunner>();
-
     protected static PlayerInputController Player => Find<PlayerInputController>();
 
     /// <summary>An object of the stage's scene by name, shown or hidden.</summary>
@@ -45,8 +43,6 @@ public abstract class StageTestBase : StoryBootTestBase
         Runner.Add(YarnProgram.FromSource(node, $"title: {node}\n---\n{string.Join("\n", lines)}\n==="));
         Runner.StartDialogue(node);
     }
-
-    protected JObject SavedGame() => JObject.Parse(File.ReadAllText(Path.Combine(persistentPath, "save.me")));
 
     /// <summary>Steps frames for this much game time (RunFor counts real time).</summary>
     protected static void Play(double seconds) => EngineHost.Run((int)System.Math.Ceiling(seconds / EngineHost.frameTime));

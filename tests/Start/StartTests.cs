@@ -11,8 +11,6 @@ public class StartTests : StoryBootTestBase
 {
     public StartTests(HelperProgramsFixture helpers) : base(helpers) { }
 
-    JObject SavedGame() => JObject.Parse(File.ReadAllText(Path.Combine(persistentPath, "save.me")));
-
     [Fact]
     public void StoryModeBootsFromNoSaveToTheRunningMainMenu()
     {

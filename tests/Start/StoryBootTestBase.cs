@@ -32,6 +32,14 @@ public abstract class StoryBootTestBase : HelperProgramTestBase
 
     protected static T Find<T>() where T : UnityEngine.Object => UnityEngine.Object.FindObjectOfType<T>();
 
+    protected static Yarn.Unity.DialogueRunner Runner => Find<Yarn.Unity.DialogueRunner>();
+
+    protected static Yarn.Unity.VariableStorageBehaviour Variables => Runner.variableStorage;
+
+    /// <summary>The game's save file as it is on disk.</summary>
+    protected Newtonsoft.Json.Linq.JObject SavedGame() =>
+        Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(persistentPath, "save.me")));
+
     protected void BootToMainMenu()
     {
         SceneManager.LoadSceneAsync(BootScenes.StoryBoot);

@@ -16,13 +16,7 @@ internal static class Program
         var json = Encoding.UTF8.GetString(Convert.FromBase64String(args[0]));
         var popup = JsonConvert.DeserializeObject<PopupData>(json);
 
-        var manager = new ProcessCommunicationManager();
-        manager.Initialize("AntivirusPopup", new ProcessCommunicationManager.Settings
-        {
-            inputMappedFileName = "OutcoreTo" + popup.guid,
-            outputMappedFileName = popup.guid + "ToOutcore"
-        });
-        manager.StartRunning();
+        var manager = GameProcess.OpenChannel("AntivirusPopup", "OutcoreTo" + popup.guid, popup.guid + "ToOutcore");
 
         var open = Stopwatch.StartNew();
         GameProcess.RunWhileAlive(() =>

@@ -21,13 +21,7 @@ internal static class Program
             ? 10
             : double.Parse(waitText, CultureInfo.InvariantCulture));
 
-        var manager = new ProcessCommunicationManager();
-        manager.Initialize("DecryptionProgressBar", new ProcessCommunicationManager.Settings
-        {
-            inputMappedFileName = "OutcoreToDecryptionProgressBar",
-            outputMappedFileName = "DecryptionProgressBarToOutcore"
-        });
-        manager.StartRunning();
+        var manager = GameProcess.OpenChannel("DecryptionProgressBar", "OutcoreToDecryptionProgressBar", "DecryptionProgressBarToOutcore");
 
         var reported = false;
         GameProcess.RunWhileAlive(() =>

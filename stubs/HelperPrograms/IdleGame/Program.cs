@@ -23,13 +23,7 @@ internal static class Program
         var stageText = Environment.GetEnvironmentVariable(StageVariable);
         _stageIndex = string.IsNullOrEmpty(stageText) ? 0 : int.Parse(stageText, CultureInfo.InvariantCulture);
 
-        var manager = new ProcessCommunicationManager();
-        manager.Initialize("IdleGame", new ProcessCommunicationManager.Settings
-        {
-            inputMappedFileName = "outcoreToIdleGame",
-            outputMappedFileName = "idleGameToOutcore"
-        }, Answer);
-        manager.StartRunning();
+        var manager = GameProcess.OpenChannel("IdleGame", "outcoreToIdleGame", "idleGameToOutcore", Answer);
 
         GameProcess.RunWhileAlive(() =>
         {

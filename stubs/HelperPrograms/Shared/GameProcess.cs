@@ -2,6 +2,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using ProcessCommunication;
 
 /// <summary>
 /// The game starts each helper itself, so the helper's parent is the game; when the game is
@@ -12,6 +13,22 @@ public static class GameProcess
     private static readonly int _gameProcessId = ReadParentProcessId();
 
     public static bool isAlive => ReadParentProcessId() == _gameProcessId;
+
+    /// <summary>
+    /// Opens and starts this helper's end of a channel with the game: it reads the game's output and writes the game's input.
+    /// </summary>
+    public static ProcessCommunicationManager OpenChannel(string name, string inputName, string outputName,
+        Func<ProcessCommunicationManager, MessageToClient, ProcessCommunicationManager.MessageProcessResult> onInput = null)
+    {
+        var manager = new ProcessCommunicationManager();
+        manager.Initialize(name, new ProcessCommunicationManager.Settings
+        {
+            inputMappedFileName = inputName,
+            outputMappedFileName = outputName
+        }, onInput);
+        manager.StartRunning();
+        return manager;
+    }
 
     /// <summary>
     /// Calls tick about fifty times a second until it returns false or the game is gone.

@@ -25,13 +25,7 @@ internal static class Program
     {
         _screen = ReadScreen();
 
-        var manager = new ProcessCommunicationManager();
-        manager.Initialize("WindowsUtility", new ProcessCommunicationManager.Settings
-        {
-            inputMappedFileName = "outcoreToDesktopUtility",
-            outputMappedFileName = "desktopUtilityToOutcore"
-        }, Answer);
-        manager.StartRunning();
+        var manager = GameProcess.OpenChannel("WindowsUtility", "outcoreToDesktopUtility", "desktopUtilityToOutcore", Answer);
 
         GameProcess.RunWhileAlive(() =>
         {

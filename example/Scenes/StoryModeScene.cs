@@ -221,6 +221,9 @@ namespace Example
                 .Set("_desktopInputCamera", desktopInputCamera.GetComponent<Camera>())
                 .Set("_clownNoseColorChanges", clownNose);
             storyMode.basePlayerLives = 3;
+            // Placeholder app ids for the two clown-nose DLCs; the scene holds the store's own.
+            storyMode.clownDlcAppId = 1001;
+            storyMode.gamingClownDlcAppId = 1002;
 
             // The pause menu's buttons and the stage-loaded event, as the scene wires them.
             continueItem.onActivate.AddListener(storyMode.UnpauseGame);

@@ -181,6 +181,39 @@ public class BootyTests : StageTestBase
     }
 
     [Fact]
+    public void AResetReloadsAtTheSessionEntryWithoutSavingItAndASkipGoesOneEntryOnButNotPastTheLast()
+    {
+        var entriesStarted = new List<string>();
+        System.Action<string, string, LogType> onLog = (text, _, _) => { if (text.StartsWith("Analytics event: Booty_")) entriesStarted.Add(text.Substring(17)); };
+        Application.logMessageReceived += onLog;
+        try
+        {
+            Load<BootyDialogueEvents>(5, 1);
+            StoryMode.SetStageEntryForCurrentStageData(2, isSessionIndex: true);
+            StoryMode.ResetStage();
+            Assert.True(RunUntil(() => entriesStarted.Count == 2 && StageRunning<BootyDialogueEvents>(), 10), "the reset did not reload");
+            Assert.Equal((1, 1), (StoryMode.currentStageData.entryIndex, (int)SavedGame()["entryIndex"]));
+
+            StoryMode.SkipCurrentPhase();
+            Assert.True(RunUntil(() => entriesStarted.Count == 3 && StageRunning<BootyDialogueEvents>(), 10), "the skip did not reload");
+            Assert.Equal(new[] { "Booty_1", "Booty_2", "Booty_3" }, entriesStarted);
+
+            // At the last of the stage's eight entries there is no phase to skip to.
+            Stage stage = StoryMode.currentStage;
+            StoryMode.currentStageData.sessionEntryIndex = 7;
+            StoryMode.SkipCurrentPhase();
+            RunFor(0.5);
+            Assert.Same(stage, StoryMode.currentStage);
+            Assert.Equal(3, entriesStarted.Count);
+        }
+        finally
+        {
+            Application.logMessageReceived -= onLog;
+        }
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
     public void ResettingTheBossReloadsAtThePreBattleTalk()
     {
         Load<BootyDialogueEvents>(5, 7);

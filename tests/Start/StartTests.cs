@@ -37,22 +37,89 @@ public class StartTests : StoryBootTestBase
         Assert.Empty(EngineHost.errors);
     }
 
+    /// <summary>Puts the running game's save at that stage and entry, with that free-state node, and quits.</summary>
+    void SaveAndQuit(int stageIndex, int entryIndex, string freeStateNode = "Free1")
+    {
+        StoryMode.currentStageData.stageIndex = stageIndex;
+        StoryMode.currentStageData.entryIndex = entryIndex;
+        var saves = Find<SaveManager>();
+        saves.currentGameSave.states.freeState.currentDialogueNodeName = freeStateNode;
+        saves.SaveGame();
+        Application.Quit();
+    }
+
+    /// <summary>Launches a build of that type, as a new start of the program would, and waits for its main menu.</summary>
+    void RelaunchToMainMenu(StoryModeManager.BuildType build)
+    {
+        EngineHost.Reset();
+        BootScenes.RegisterAll();
+        EngineHost.paceToRealTime = true;
+        EngineHost.RegisterScene("Story mode boot, " + build, scene =>
+        {
+            BootScenes.BuildStoryBoot(scene);
+            UnityEngine.Object.FindObjectOfType<LoadStoryMode>(true).buildType = build;
+        });
+        SceneManager.LoadSceneAsync("Story mode boot, " + build);
+        Assert.True(RunUntil(StageRunning<MainMenuManager>, 20), "the main menu did not come up");
+    }
+
     [Fact]
-    public void ASavedGameResumesItsStageAndADesktopStageStartsAgainFromItsFirstEntry()
+    public void ARegularBuildResumesTheDemosEndAsTheIdleChapterFromItsFirstEntry()
     {
         BootToMainMenu();
-        StoryMode.currentStageData.stageIndex = 1;
-        StoryMode.currentStageData.entryIndex = 5;
-        UnityEngine.Object.FindObjectOfType<SaveManager>().SaveGame();
-        Application.Quit();
+        SaveAndQuit(3, 2);
         EngineHost.Reset();
         BootScenes.RegisterAll();
         EngineHost.paceToRealTime = true;
 
         SceneManager.LoadSceneAsync(BootScenes.StoryBoot);
 
-        Assert.True(RunUntil(StageRunning<PreintroFunctions>, 30), "the saved stage did not load");
-        Assert.Equal(0, StoryMode.currentStageData.entryIndex);
+        Assert.True(RunUntil(StageRunning<IdleStageFunctions>, 30), "the idle chapter did not load in place of the demo's end");
+        Assert.Equal((4, 0), (StoryMode.currentStageData.stageIndex, StoryMode.currentStageData.entryIndex));
+    }
+
+    [Fact]
+    public void ADemoBuildStartsOverOnceItsSaveReachedTheDemosEndAndAFestivalDemoAlwaysDoes()
+    {
+        BootToMainMenu();
+        SaveAndQuit(5, 2, "DemoEnd");
+
+        RelaunchToMainMenu(StoryModeManager.BuildType.demo);
+        Assert.Equal(0, (int)SavedGame()["stageIndex"]);
+        Assert.Equal("Free1", Find<SaveManager>().currentGameSave.states.freeState.currentDialogueNodeName);
+
+        SaveAndQuit(5, 2);
+        RelaunchToMainMenu(StoryModeManager.BuildType.festivalDemo);
+        Assert.Equal(0, (int)SavedGame()["stageIndex"]);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheClownNoseComesOnlyWithAnOwnedDlcAndTheGamingOneAlsoShiftsItsColours()
+    {
+        BootToMainMenu();
+        Assert.Equal((false, false), (AskYarn("IsClownNoseEnabled"), AskYarn("IsGamingClownNoseEnabled")));
+        Assert.False(Find<PlayerInputController>().characterRenderer.mainSpriteRenderer.transform.GetChild(0).gameObject.activeSelf);
+        Application.Quit();
+
+        Steamworks.SteamTestHooks.SetClientRunning(true);
+        Steamworks.SteamTestHooks.SetDlcInstalled(StoryMode.gamingClownDlcAppId, true);
+        RelaunchToMainMenu(StoryModeManager.BuildType.regular);
+
+        Assert.Equal((true, true), (AskYarn("IsClownNoseEnabled"), AskYarn("IsGamingClownNoseEnabled")));
+        Assert.True(Find<PlayerInputController>().characterRenderer.mainSpriteRenderer.transform.GetChild(0).gameObject.activeSelf);
+        Assert.True(Find<ClownNoseColorChanger>().shiftColors);
+        Assert.True(Find<YarnDialogueUIRouter>().bigDialogueUI.allowClownNose);
+    }
+
+    /// <summary>What a global Yarn function without parameters answers in a node.</summary>
+    static bool AskYarn(string function)
+    {
+        string node = "Ask" + function;
+        Runner.Add(YarnProgram.FromSource(node, $"title: {node}\n---\n<<set $answer to {function}()>>\n==="));
+        Runner.StartDialogue(node);
+        EngineHost.Step();
+        return Variables.GetValue("$answer").AsBool;
     }
 
     [Fact]

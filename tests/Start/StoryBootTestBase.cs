@@ -16,6 +16,7 @@ public abstract class StoryBootTestBase : HelperProgramTestBase
     protected StoryBootTestBase(HelperProgramsFixture helpers) : base(helpers)
     {
         UseTemporaryHome();
+        Steamworks.SteamTestHooks.Reset();
         Directory.CreateDirectory(Install.DesktopFolder);
         persistentPath = Path.Combine(tempFolder, "config", "Company", Install.ProductName);
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistentPath);

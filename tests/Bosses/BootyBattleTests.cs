@@ -62,46 +62,6 @@ public class BootyBattleTests : EngineTestBase
     }
 
     [Fact]
-    public void TheEntranceRisesTheBossInSilhouetteThenTheBattleStarts()
-    {
-        bool prebattle = false, battle = false;
-        _events.prebattleDialogueEvent.AddListener(() => prebattle = true);
-        _events.startBattleEvent.AddListener(() => battle = true);
-        _arena.runner.Add(YarnProgram.FromSource("Booty", "title: Entrance\n---\n<<StartBootyBattle>>\n===\ntitle: Fight\n---\n<<StartBattleNow>>\n==="));
-        _arena.runner.StartDialogue("Entrance");
-
-        _arena.Run(1);
-        Assert.True(_bossWorld.activeSelf);
-        Assert.False(_stateB.transform.parent.gameObject.activeSelf);
-        Assert.Equal(Color.black, _bootySprite.color);
-        Assert.True(_booty.position.y > 10);
-        Assert.True(_arena.RunUntil(() => prebattle, 30));
-        Assert.Equal(0f, _booty.position.y, 3);
-        Assert.Equal(Color.yellow, _bootySprite.color);
-
-        _arena.runner.StartDialogue("Fight");
-        Assert.True(battle);
-        Assert.True(_arena.player.inputEnabled);
-        // The faces change every five seconds, wrapping round.
-        Assert.Equal(0, _head.currentFrameIndex);
-        _arena.Run(5.1f);
-        Assert.Equal(1, _head.currentFrameIndex);
-        Assert.True(_faces[1].activeSelf);
-        Assert.False(_faces[0].activeSelf);
-        Assert.Empty(EngineHost.errors);
-    }
-
-    [Fact]
-    public void TheFightBeginningOffersTheBossResetAndSkip()
-    {
-        _events.OnBossFightBegins();
-        Assert.True(_arena.resetBossButton.gameObject.activeSelf);
-        Assert.True(_arena.skipButton.gameObject.activeSelf);
-        // Reset comes before skip, after the entries already shown.
-        Assert.Equal(new[] { "Continue", "Reset boss", "Skip boss" }, _arena.pauseList.Get("_items") is System.Collections.Generic.List<MenuListItemBase> items ? items.Select(i => i.name) : null);
-    }
-
-    [Fact]
     public void ABiteLungesTheHeadDownAndBringsItBack()
     {
         _bossWorld.SetActive(true);

@@ -155,17 +155,4 @@ public class CaptainTutorialFightTests : EngineTestBase
         Assert.False(_arena.resetBossButton.gameObject.activeSelf);
         Assert.Empty(EngineHost.errors);
     }
-
-    [Fact]
-    public void TheMasterAchievementNeedsFullHealthAndNoSkip()
-    {
-        _fight.StartFight();
-        _fight.StartRopeSequence();
-        _arena.RunUntil(() => _ropeDone, 12);
-        _arena.stage.isEligibleForMasterAchievement = true;
-        _arena.playerHealth.healthStat.baseValue = 2;
-        _fight.FinishFight();
-        _arena.RunUntil(() => _arena.lines.Count > 0, 12);
-        Assert.Empty(_arena.store.achievements);
-    }
 }

@@ -85,6 +85,7 @@ public class DesktopModeTests : HelperProgramTestBase
         Assert.True(Time.unscaledTime >= 2.5f);
         Assert.True(stuck.WaitForExit(1000));
         Assert.NotEqual(stuck.Id, StartedProcess("WindowsUtility").Id);
+        Assert.Single(StartedProcesses());
         Assert.Empty(EngineHost.errors);
     }
 

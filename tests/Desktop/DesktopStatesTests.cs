@@ -59,23 +59,6 @@ title: Free1
     }
 
     [Fact]
-    public void AStagePlayingTheFreeStateTalksInTheBubble()
-    {
-        _rig.Park<ScreenEffectsManager>("Screen effects");
-        var stageFunctions = _rig.Live<DesktopModeTests.WaitingStageFunctions>("Stage functions");
-        _rig.Activate();
-        _rig.Load("title: Free1\n---\n<<set $free to true>>\n===");
-
-        stageFunctions.PlayFreeState();
-
-        Assert.True(_rig.router.useSmallDialogueUI);
-        Assert.Same(_save.states.freeState, _rig.desktop.currentState);
-        Assert.True(_rig.variables.GetValue("$free").AsBool);
-        Assert.True(_player.entity.properties.GetObjectOfType<DesktopCharacter>().canOpenMenu);
-        Assert.Empty(EngineHost.errors);
-    }
-
-    [Fact]
     public void SetFreeStateFalseChangesTheStateWithoutDialogue()
     {
         _rig.Load(@"

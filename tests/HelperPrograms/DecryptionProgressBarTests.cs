@@ -28,25 +28,6 @@ public class DecryptionProgressBarTests : HelperProgramTestBase
     }
 
     [Fact]
-    public void TheBarStartsFromTheFirstOpeningAndSaysWhenTheTimeHasPassed()
-    {
-        DateTime start = DateTime.Now.AddMinutes(-2);
-        bool opened = false;
-
-        _progressBar.OpenProgressBar(start, () => opened = true);
-        EngineHost.Step();
-
-        Assert.True(opened);
-        string ticks = start.Ticks.ToString(CultureInfo.InvariantCulture);
-        Assert.Equal(ticks, _rig.variables.GetValue("$initialDecryptionTime").AsString);
-        Assert.Equal(ticks, _rig.saveManager.currentGameSave.stringYarnVariables["$initialDecryptionTime"]);
-        Assert.True(_rig.variables.GetValue("$decryptionProgressBarOpen").AsBool);
-        StartedProcess("FileDecryptionProgressBar");
-        Assert.True(RunUntil(() => _enoughTimePassed == 1));
-        Assert.Empty(EngineHost.errors);
-    }
-
-    [Fact]
     public void AReopenedBarCountsFromTheSavedStartNotFromNow()
     {
         _rig.variables.SetValue("$initialDecryptionTime", DateTime.Now.AddMinutes(-2).Ticks.ToString(CultureInfo.InvariantCulture));

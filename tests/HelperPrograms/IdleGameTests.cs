@@ -71,35 +71,6 @@ public class IdleGameTests : HelperProgramTestBase
     }
 
     [Fact]
-    public void EachRequestGetsTheIdleGamesAnswer()
-    {
-        Environment.SetEnvironmentVariable("IDLE_GAME_STAGE_INDEX", "2");
-        _rig.variables.SetValue("$isIdleGameStage1GoalSelected", true);
-        _rig.variables.SetValue("$turnRightCommandWasPurchased", true);
-        _rig.variables.SetValue("$succeededAutoWritingWorkerScript", true);
-        OpenAndWait();
-
-        int stage = -1, done = 0;
-        IdleGameStatsData stats = null;
-        _idleGame.GetCurrentStageIndex(index => stage = index);
-        _idleGame.WaitForPlaySessionToFinish(() => _idleGame.GetStatsAfterPlayIsDone(s => stats = s));
-        _idleGame.StoreTutorialStep(2, () => done++);
-        _idleGame.StoreTutorialStep(7, () => done++);
-        _idleGame.AutoFillWorkerScripts(() => done++);
-        _idleGame.AddTutorialMarker(new Vector2Int(3, 4), () => done++);
-
-        Assert.True(RunUntil(() => stage >= 0 && stats != null && done == 4));
-        Assert.Equal(2, stage);
-        Assert.Equal(1, stats.numberOfSessionsRan);
-        Assert.Equal(0, stats.lastPlayStats.workersStats[0].collectedItems);
-        Assert.Same(stats, _idleGame.gameStatsData);
-        Assert.False(_rig.variables.GetValue("$isIdleGameStage1GoalSelected").AsBool);
-        Assert.False(_rig.variables.GetValue("$turnRightCommandWasPurchased").AsBool);
-        Assert.False(_rig.variables.GetValue("$succeededAutoWritingWorkerScript").AsBool);
-        Assert.Empty(EngineHost.errors);
-    }
-
-    [Fact]
     public void DialogueInputIsOffWhileTheStoreIsOpen()
     {
         OpenAndWait();

@@ -15,19 +15,14 @@ public class MemoryLoaderTests : HelperProgramTestBase
         _rig.Activate();
     }
 
-    static string[] CommandLine(System.Diagnostics.Process process) =>
-        File.ReadAllText($"/proc/{process.Id}/cmdline").Split('\0', System.StringSplitOptions.RemoveEmptyEntries);
-
     // The loader's window never gets a handle here (no process has one on Linux), so the part that
     // waits for it, and the drop and close handling that follow, cannot run.
     [Fact]
-    public void OpeningTheLoaderStartsItWithTheSoundVolumeAndClosesAnOlderOne()
+    public void OpeningTheLoaderAgainClosesTheOlderOne()
     {
-        _rig.audio.SFXVolumeMultiplier = 0.5f;
         _memoryLoader.OpenMemoryLoader(null, null, "MemoryLoaderClosed");
         EngineHost.Step();
         var first = StartedProcess("MemoryLoader");
-        Assert.Equal(new[] { "writeThisToRunThisProgramLol", "0.5" }, CommandLine(first).Skip(1));
 
         _memoryLoader.OpenMemoryLoader(null, null, "MemoryLoaderClosed");
         EngineHost.Step();

@@ -13,47 +13,6 @@ public class WindowsUtilityTests : HelperProgramTestBase
     public WindowsUtilityTests(HelperProgramsFixture helpers) : base(helpers) => _rig = new DesktopRig().Activate();
 
     [Fact]
-    public void StartingTheHelperGivesTheScreenItReports()
-    {
-        Environment.SetEnvironmentVariable("WINDOWS_UTILITY_SCREEN_WIDTH", "2560");
-        Environment.SetEnvironmentVariable("WINDOWS_UTILITY_SCREEN_SCALE", "2");
-        try
-        {
-            _rig.StartWindowsUtility();
-            GetScreenSizeMessage.ResponseData answer = null;
-            _rig.windowController.GetScreenInformation(info => answer = info);
-
-            Assert.True(_rig.windowController.isInitialized);
-            StartedProcess("WindowsUtility");
-            Assert.True(RunUntil(() => answer != null));
-            Assert.Equal(2560, _rig.windowController.screenInfo.mainScreen.realWidth);
-            Assert.Equal(1280, answer.mainScreen.virtualWidth);
-            Assert.Equal(2f, answer.mainScreen.scale);
-            Assert.Empty(EngineHost.errors);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("WINDOWS_UTILITY_SCREEN_WIDTH", null);
-            Environment.SetEnvironmentVariable("WINDOWS_UTILITY_SCREEN_SCALE", null);
-        }
-    }
-
-    [Fact]
-    public void AKilledHelperIsStartedAgainAndAnswersWhatWasAsked()
-    {
-        _rig.StartWindowsUtility();
-        int firstId = StartedProcess("WindowsUtility").Id;
-        GetScreenSizeMessage.ResponseData answer = null;
-        _rig.windowController.GetScreenInformation(info => answer = info);
-
-        _rig.windowController.KillDesktopController();
-
-        Assert.True(RunUntil(() => answer != null));
-        Assert.NotEqual(firstId, StartedProcess("WindowsUtility").Id);
-        Assert.Single(StartedProcesses());
-    }
-
-    [Fact]
     public void DeinitializingStopsTheHelperForGood()
     {
         _rig.StartWindowsUtility();

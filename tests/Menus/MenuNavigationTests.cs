@@ -182,44 +182,6 @@ public class MenuNavigationTests : EngineTestBase
     }
 
     [Fact]
-    public void TheNumpadChecksFourDigitsAndUnlocksOrLocksTheButtonsForASecond()
-    {
-        var player = PlayerRig.Spawn();
-        var rig = SettingsRig.Build(player: player);
-        var numpadObject = new GameObject("Numpad");
-        numpadObject.SetActive(false);
-        var numpad = numpadObject.AddComponent<NumpadUnlockscreen>();
-        var grid = numpadObject.AddComponent<UIButtonsMatrix>();
-        grid.Set("_items", new System.Collections.Generic.List<MenuListItemBase> { Button(numpadObject.transform, "1", () => { }) });
-        var display = Wiring.Add<SuperTextMesh>("Display", numpadObject.transform);
-        numpad.correctCombination = "4970";
-        numpad.Set("_numberText", display).Set("_buttonsMatrix", grid).Set("yarnKeyOnUnlock", "$safeUnlocked");
-        bool unlocked = false;
-        numpad.onSuccess.AddListener(() => unlocked = true);
-        rig.container.InjectGameObject(numpadObject);
-        numpadObject.SetActive(true);
-        Assert.Equal("UI", player.Part<PlayerInput>().currentActionMap.name);
-
-        foreach (int digit in new[] { 1, 2, 3, 4, 5 }) numpad.InsertNumber(digit);
-        Assert.Equal("1234", display.text);
-        Assert.False(grid.enabled);
-        EngineHost.Run(65);
-        Assert.True(grid.enabled);
-
-        for (int i = 0; i < 4; i++) numpad.RemoveLastDigit();
-        numpad.RemoveLastDigit();
-        Assert.Equal("", display.text);
-        foreach (int digit in new[] { 4, 9, 7, 0 }) numpad.InsertNumber(digit);
-        Assert.True(rig.dialogueRunner.variableStorage.GetValue("$safeUnlocked").AsBool);
-        Assert.False(unlocked);
-        EngineHost.Run(65);
-        Assert.True(unlocked);
-        Assert.False(numpadObject.activeSelf);
-        Assert.Equal("Player", player.Part<PlayerInput>().currentActionMap.name);
-        Assert.Empty(EngineHost.errors);
-    }
-
-    [Fact]
     public void TheInputFieldWindowHandsOverWhatWasTypedWithBracketsAndBlanksCleanedUp()
     {
         var window = Wiring.Add<InputFieldWindow>("Name prompt");

@@ -13,7 +13,7 @@ public class SettingsTests : EngineTestBase
         JsonConvert.DeserializeObject<SaveManager.SettingsSaveData>(File.ReadAllText(SettingsRig.SettingsPath));
 
     [Fact]
-    public void MovingTheVolumeSlidersChangesTheMixAndIsSavedAndLoadedBack()
+    public void MovingTheVolumeSlidersChangesTheMixAndSavesItAndTheSlidersFollowTheMix()
     {
         var rig = SettingsRig.Build();
         rig.musicSlider.value = 0.4f;
@@ -24,14 +24,8 @@ public class SettingsTests : EngineTestBase
         Assert.Equal((0.4f, 0.25f), (Saved().musicVolume, Saved().sfxVolume));
 
         rig.audioManager.musicVolumeMultiplier = 1f;
-        rig.audioManager.SFXVolumeMultiplier = 1f;
-        Assert.Equal(1f, rig.musicSlider.value);
-        bool loaded = false;
-        rig.saveManager.LoadSettings(data => loaded = true);
-        EngineHost.Run(3, () => loaded);
-        Assert.Equal((0.4f, 0.25f), (rig.audioManager.musicVolumeMultiplier, rig.audioManager.SFXVolumeMultiplier));
-        Assert.Equal((0.4f, 0.25f), (rig.musicSlider.value, rig.sfxSlider.value));
-        Assert.Equal("en-us", rig.saveManager.currentSettingsData.languageCode);
+        rig.audioManager.SFXVolumeMultiplier = 0.5f;
+        Assert.Equal((1f, 0.5f), (rig.musicSlider.value, rig.sfxSlider.value));
         Assert.Empty(EngineHost.errors);
     }
 

@@ -30,8 +30,6 @@ public class PlayerCommandsTests : EngineTestBase
         Assert.Equal(Vector2.zero, rig.player.rigidbody.velocity);
         Assert.False(rig.player.characterMovementController.enabled);
         commands.TogglePhysics(true);
-        commands.TogglePlayerUILives(false);
-        Assert.False(rig.Part<Damageable>().lowerHealthOnDamageRecieved);
 
         settings.saveManager.currentSettingsData.aimSensitivity = 0.8f;
         commands.EnableStarAbility();

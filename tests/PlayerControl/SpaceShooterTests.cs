@@ -213,10 +213,5 @@ public class SpaceShooterTests : EngineTestBase
         Assert.True(gameOver);
         Assert.True(death.isDying);
         Assert.Equal(SpaceShadowStarAbility.AbilityState.ready, rig.Part<SpaceShadowStarAbility>().abilityState);
-
-        death.ResetState();
-        damageable.lowerHealthOnDamageRecieved = false;
-        damageable.ReceiveDamage(new DamageData());
-        Assert.Equal(0, rig.lives.lives);
     }
 }

@@ -155,8 +155,14 @@ public class BootyTests : StageTestBase
         Named("Room2").SetActive(true);
         Unpaced();
 
+        var bootySprite = Named("BootyBoss").GetComponent<SpriteRenderer>();
+        Color colour = bootySprite.color;
         Yarn("<<SummonShurikens>>", "<<StartBootyBattle>>");
+        // Booty rises in silhouette and has his colours back once he is up.
+        Play(1);
+        Assert.Equal(Color.black, bootySprite.color);
         Assert.True(RunUntil(() => nodesStarted.Contains("BootyPreBattle"), 40), "the pre-battle talk did not start");
+        Assert.Equal(colour, bootySprite.color);
         Assert.True(Named("BossWorld").activeSelf);
         Assert.False(Named("Prebooty").activeSelf);
 
@@ -164,6 +170,9 @@ public class BootyTests : StageTestBase
         Assert.True(Player.inputEnabled);
         Assert.True(Named("BootyAI").GetComponent<MonoState>().isRunning);
         Assert.True(Named("Face0").activeSelf);
+        // The faces change every five seconds.
+        Play(5.1);
+        Assert.True(Named("Face1").activeSelf && !Named("Face0").activeSelf);
 
         // The battle start set the pause menu's skip to the climb's entry.
         Find<PauseMenu>().SkipBossBattle();

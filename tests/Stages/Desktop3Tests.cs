@@ -150,6 +150,8 @@ public class Desktop3Tests : DesktopStageTestBase
         Assert.True(Variables.GetValue("$decryptionProgressBarOpen").AsBool);
         Assert.True(HelperRuns("FileDecryptionProgressBar"));
         long started = long.Parse(Variables.GetValue("$file4InitialTimeSet").AsString);
+        Assert.Equal(started.ToString(), Variables.GetValue("$initialDecryptionTime").AsString);
+        Assert.Equal(started.ToString(), Save.stringYarnVariables["$initialDecryptionTime"]);
         Assert.InRange(DateTime.Now - new DateTime(started), TimeSpan.Zero, TimeSpan.FromSeconds(5));
         Assert.True(RunUntil(() => Runner.CurrentNodeName == "AfterDecryption", 10), "the bar did not report");
         Assert.Empty(EngineHost.errors);

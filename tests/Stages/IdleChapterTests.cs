@@ -101,14 +101,16 @@ public class IdleChapterTests : DesktopStageTestBase
         Load();
         Variables.SetValue("$succeededAutoWritingWorkerScript", true);
         Variables.SetValue("$isIdleGameStage1GoalSelected", true);
+        Variables.SetValue("$turnRightCommandWasPurchased", true);
 
         RunNode("<<OpenIdleGame>>", "<<AddTutorialMarker 3 4>>", "<<ForceShowTutorial store>>", "<<WaitForStoreToBeOpened>>",
-            "<<StoreTutorialStep 2>>", "<<AutoFillWorkerScripts>>", "<<RemoveTutorialMarker 3 4>>", "<<ReloadCurrentIdleGameStage>>",
+            "<<StoreTutorialStep 2>>", "<<StoreTutorialStep 7>>", "<<AutoFillWorkerScripts>>", "<<RemoveTutorialMarker 3 4>>", "<<ReloadCurrentIdleGameStage>>",
             "<<set $done to true>>");
 
         Assert.True(RunUntil(() => Variables.GetValue("$done").AsBool, 20), "the tutorial did not get its answers");
         Assert.False(Variables.GetValue("$isIdleGameStage1GoalSelected").AsBool);
         Assert.False(Variables.GetValue("$succeededAutoWritingWorkerScript").AsBool);
+        Assert.False(Variables.GetValue("$turnRightCommandWasPurchased").AsBool);
         Assert.True(Find<YarnDialogueUIRouter>().enableDialogueInput);
         Assert.Empty(EngineHost.errors);
     }

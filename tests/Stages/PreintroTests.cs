@@ -58,6 +58,7 @@ public class PreintroTests : StageFlowTestBase
         Assert.Equal("FreeMenu1", (string)states["freeState"]["menuDialogueNodeName"]);
         Assert.False(Find<LumiFileManager>().isWaitingForFile);
         Assert.True(Find<VirtualDesktopManager>().trackWindows);
+        Assert.Same(Saves.currentGameSave.states.freeState, Find<VirtualDesktopManager>().currentState);
         Assert.True(Player.entity.properties.GetObjectOfType<DesktopCharacter>().canOpenMenu);
         Assert.True(Find<YarnDialogueUIRouter>().useSmallDialogueUI);
         Assert.Empty(EngineHost.errors);

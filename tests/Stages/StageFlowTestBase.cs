@@ -41,20 +41,7 @@ public abstract class StageFlowTestBase : StoryBootTestBase
     protected T Enter<T>(int stageIndex, int entryIndex = 0, Action<SaveManager.GameSaveData> editSave = null,
         StoryModeManager.BuildType build = StoryModeManager.BuildType.regular) where T : StageFunctions
     {
-        if (build == StoryModeManager.BuildType.regular)
-        {
-            BootToMainMenu();
-        }
-        else
-        {
-            EngineHost.RegisterScene("Story mode boot, " + build, scene =>
-            {
-                BootScenes.BuildStoryBoot(scene);
-                UnityEngine.Object.FindObjectOfType<LoadStoryMode>(true).buildType = build;
-            });
-            UnityEngine.SceneManagement.SceneManager.LoadSceneAsync("Story mode boot, " + build);
-            if (!RunUntil(StageRunning<MainMenuManager>, 20)) throw new TimeoutException("the main menu did not come up");
-        }
+        BootToMainMenu(build);
         if (editSave != null)
         {
             editSave(Saves.currentGameSave);

@@ -48,29 +48,12 @@ public class StartTests : StoryBootTestBase
         Application.Quit();
     }
 
-    /// <summary>Launches a build of that type, as a new start of the program would, and waits for its main menu.</summary>
-    void RelaunchToMainMenu(StoryModeManager.BuildType build)
-    {
-        EngineHost.Reset();
-        BootScenes.RegisterAll();
-        EngineHost.paceToRealTime = true;
-        EngineHost.RegisterScene("Story mode boot, " + build, scene =>
-        {
-            BootScenes.BuildStoryBoot(scene);
-            UnityEngine.Object.FindObjectOfType<LoadStoryMode>(true).buildType = build;
-        });
-        SceneManager.LoadSceneAsync("Story mode boot, " + build);
-        Assert.True(RunUntil(StageRunning<MainMenuManager>, 20), "the main menu did not come up");
-    }
-
     [Fact]
     public void ARegularBuildResumesTheDemosEndAsTheIdleChapterFromItsFirstEntry()
     {
         BootToMainMenu();
         SaveAndQuit(3, 2);
-        EngineHost.Reset();
-        BootScenes.RegisterAll();
-        EngineHost.paceToRealTime = true;
+        RestartEngine();
 
         SceneManager.LoadSceneAsync(BootScenes.StoryBoot);
 
@@ -84,12 +67,14 @@ public class StartTests : StoryBootTestBase
         BootToMainMenu();
         SaveAndQuit(5, 2, "DemoEnd");
 
-        RelaunchToMainMenu(StoryModeManager.BuildType.demo);
+        RestartEngine();
+        BootToMainMenu(StoryModeManager.BuildType.demo);
         Assert.Equal(0, (int)SavedGame()["stageIndex"]);
         Assert.Equal("Free1", Find<SaveManager>().currentGameSave.states.freeState.currentDialogueNodeName);
 
         SaveAndQuit(5, 2);
-        RelaunchToMainMenu(StoryModeManager.BuildType.festivalDemo);
+        RestartEngine();
+        BootToMainMenu(StoryModeManager.BuildType.festivalDemo);
         Assert.Equal(0, (int)SavedGame()["stageIndex"]);
         Assert.Empty(EngineHost.errors);
     }
@@ -104,7 +89,8 @@ public class StartTests : StoryBootTestBase
 
         Steamworks.SteamTestHooks.SetClientRunning(true);
         Steamworks.SteamTestHooks.SetDlcInstalled(StoryMode.gamingClownDlcAppId, true);
-        RelaunchToMainMenu(StoryModeManager.BuildType.regular);
+        RestartEngine();
+        BootToMainMenu();
 
         Assert.Equal((true, true), (AskYarn("IsClownNoseEnabled"), AskYarn("IsGamingClownNoseEnabled")));
         Assert.True(Find<PlayerInputController>().characterRenderer.mainSpriteRenderer.transform.GetChild(0).gameObject.activeSelf);

@@ -21,6 +21,13 @@ public abstract class StoryBootTestBase : HelperProgramTestBase
         persistentPath = Path.Combine(tempFolder, "config", "Company", Install.ProductName);
         Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", persistentPath);
         Install.CopyStreamingAssets();
+        RestartEngine();
+    }
+
+    /// <summary>A fresh engine world with the start's scenes registered and frames paced to real time, as a new start of the program has.</summary>
+    protected static void RestartEngine()
+    {
+        EngineHost.Reset();
         BootScenes.RegisterAll();
         EngineHost.paceToRealTime = true;
     }
@@ -41,9 +48,22 @@ public abstract class StoryBootTestBase : HelperProgramTestBase
     protected Newtonsoft.Json.Linq.JObject SavedGame() =>
         Newtonsoft.Json.Linq.JObject.Parse(File.ReadAllText(Path.Combine(persistentPath, "save.me")));
 
-    protected void BootToMainMenu()
+    /// <summary>Launches the story-mode boot of a build of that type and waits for its main menu.</summary>
+    protected void BootToMainMenu(StoryModeManager.BuildType build = StoryModeManager.BuildType.regular)
     {
-        SceneManager.LoadSceneAsync(BootScenes.StoryBoot);
+        if (build == StoryModeManager.BuildType.regular)
+        {
+            SceneManager.LoadSceneAsync(BootScenes.StoryBoot);
+        }
+        else
+        {
+            EngineHost.RegisterScene(BootScenes.StoryBoot + ", " + build, scene =>
+            {
+                BootScenes.BuildStoryBoot(scene);
+                UnityEngine.Object.FindObjectOfType<LoadStoryMode>(true).buildType = build;
+            });
+            SceneManager.LoadSceneAsync(BootScenes.StoryBoot + ", " + build);
+        }
         if (!RunUntil(StageRunning<MainMenuManager>, 20)) throw new TimeoutException("the main menu did not come up");
     }
 

@@ -94,6 +94,11 @@ public class MonoState : MonoBehaviour
                 {
                     _runningChild = sequence[i];
                     _runningChild.StartCommand();
+                    // A child's start may stop this state, which ends its sequence.
+                    if (_runningChild == null)
+                    {
+                        yield break;
+                    }
                     while (_runningChild.isRunning)
                     {
                         yield return null;

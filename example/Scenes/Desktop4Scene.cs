@@ -5,8 +5,8 @@ namespace Example
 {
     /// <summary>
     /// Stage 10, the fourth desktop chapter: the stage functions with the dog, Lumi's breakdown texts, the glitch
-    /// ball, her black outfit, the effects, sounds and music the chapter plays, the sonar, and the final boss with its
-    /// first phase (what starting the fight needs; the phases' own attacks are not laid out here).
+    /// ball, her black outfit, the effects, sounds and music the chapter plays, the sonar, and the final boss: its first
+    /// phase with the antivirus popups and the icon minigames, and its later phases (Desktop4Boss).
     /// </summary>
     public static class Desktop4Scene
     {
@@ -16,12 +16,14 @@ namespace Example
         {
             var functions = StageScene.Root<Desktop4>("Desktop4", true);
             Transform root = functions.transform.parent;
-            StageScene.Camera(root);
+            CameraController camera = StageScene.Camera(root);
 
             var dialogue = Ui.Node("Desktop4Dialogue", root).AddComponent<StartDialogue>();
             dialogue.yarnProgram = DialogueData.Placeholder("Desktop 4", "Chapter4Start", "Desktop4_Free1", "Desktop4_FreeMenu1",
                 "StoryMode_LookingForLumiMenu", "FreeModeMenu", "LumiFound", "AskQuestionsSavePoint", "LumiTalksAboutHerPlan",
-                "GiveUpPhase3", "GiveUpPhase4", "GiveUpPhase5", "LosePhase1");
+                "GiveUpPhase3", "GiveUpPhase4", "GiveUpPhase5", "LosePhase1", "Phase2", "HammerInstructions", "LosePhase2", "Phase4",
+                "FinalBossFinalPhase", "LosePhase5", "DiggingGameTutorial", "RecycleBinGameTutorial", "AudioGameTutorial", "ShootingGameTutorial",
+                "BrushGameTutorial");
             // Nodes started from code join the dialogue already loaded (the global program's stays).
             dialogue.clearCurrentDialogueProgram = false;
 
@@ -70,11 +72,11 @@ namespace Example
                 .Set("_cloneClownNose", Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f)))
                 .Set("_jumpSFX", Clips.Silent("Jump", 0.3f))
                 .Set("_landSFX", Clips.Silent("Land", 0.3f));
-            Boss(root, functions, dialogue);
+            Boss(root, functions, dialogue, (Camera)camera.Get("_camera"));
         }
 
         /// <summary>The final boss and its first phase, which starting the fight moves Lumi into and runs.</summary>
-        static void Boss(Transform root, Desktop4 functions, StartDialogue dialogue)
+        static void Boss(Transform root, Desktop4 functions, StartDialogue dialogue, Camera camera)
         {
             var boss = Ui.Node("DesktopBoss", root).AddComponent<DesktopBoss>();
             var phase = Ui.Node("FirstPhase", boss.transform).AddComponent<DesktopBossFirstPhase>();
@@ -93,14 +95,28 @@ namespace Example
                     .Set("_yellowGlowParticles", Ui.Node("Glow", prefab.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>());
                 prefab.AddComponent<CircleCollider2D>();
             });
-            // The tutorial attack: antivirus popups come after a while, until enough energy is collected.
-            var tutorial = new DesktopBossFirstPhase.AttackData
+            // The tutorial attack, then two more (each an icon's minigame where a desktop icon matches one, else these):
+            // antivirus popups come one after another until enough energy is collected.
+            DesktopBossFirstPhase.AttackData Attack(string name, int energy, params (int popup, float delay, float x, float y)[] popups) =>
+                new DesktopBossFirstPhase.AttackData
+                {
+                    name = name,
+                    energyRequired = energy,
+                    popupsData = Array.ConvertAll(popups, p => new DesktopBossFirstPhase.AttackData.PopupData
+                        { popupIndex = p.popup, delay = p.delay, viewportCoordinates = new Vector2(p.x, p.y) })
+                };
+            phase.attacks = new[]
             {
-                name = "Tutorial",
-                popupsData = new[] { new DesktopBossFirstPhase.AttackData.PopupData { popupIndex = 0, delay = 20f, viewportCoordinates = new Vector2(0.5f, 0.5f) } }
+                Attack("Tutorial", 15, (0, 8f, 0.5f, 0.5f), (1, 10f, 0.3f, 0.6f)),
+                Attack("Popups", 15, (2, 6f, 0.7f, 0.4f), (3, 6f, 0.4f, 0.7f)),
+                Attack("Quiz", 15, (4, 6f, 0.6f, 0.6f), (0, 5f, 0.3f, 0.3f))
             };
-            phase.attacks = new[] { tutorial };
             phase
+                .Set("_antivirusPopupControllerPrefab", EngineHost.CreatePrefab("AntivirusPopup", go => go.AddComponent<AntivirusPopupController>())
+                    .GetComponent<AntivirusPopupController>())
+                .Set("_iconAttacks", Desktop4IconGames.Build(phase.transform, phase, orb))
+                .Set("_fileMarkerPrefab", Desktop4IconGames.FileMarker())
+                .Set("_phaseTwo", Desktop4Boss.Build(boss.transform, functions, dialogue, camera))
                 .Set("_desktopBoss", boss)
                 .Set("_playerInitialPosition", start)
                 .Set("_orbSpawnPoints", new[] { orbSpawn })

@@ -189,7 +189,7 @@ namespace Example
 
         static GameObject Dust(string name) => EngineHost.CreatePrefab(name, root => root.AddComponent<ParticleSystem>());
 
-        static ShadowStar CreateStarPrefab()
+        internal static ShadowStar CreateStarPrefab()
         {
             ShadowStar star = null;
             EngineHost.CreatePrefab("ShadowStar", root =>

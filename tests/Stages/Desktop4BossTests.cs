@@ -1,0 +1,339 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Example;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using Xunit;
+using Object = UnityEngine.Object;
+
+/// <summary>
+/// Stage 10's final boss through the start, from its last save point: phase 1's antivirus popups, energy orbs and an
+/// icon's minigame, then each later phase as the one before hands over to it, with its retry and give-up branches,
+/// and the space shooter's win into stage 11. Physics is not simulated: where a hit rests on a collision the test
+/// makes the call the physics engine would.
+/// </summary>
+public class Desktop4BossTests : DesktopStageTestBase
+{
+    public Desktop4BossTests(HelperProgramsFixture helpers) : base(helpers) { }
+
+    readonly List<string> _nodes = new List<string>();
+
+    Desktop4 Fight()
+    {
+        var functions = Start<Desktop4>(10, 6);
+        Runner.onNodeStart.AddListener(_nodes.Add);
+        RunNode("<<StartFinalBossFight>>");
+        Skip(4.1);
+        return functions;
+    }
+
+    /// <summary>Skips game time until the condition holds; whether it holds.</summary>
+    static bool SkipUntil(double seconds, Func<bool> condition)
+    {
+        Skip(seconds, condition);
+        return condition();
+    }
+
+    static T Scene<T>() where T : Object => Object.FindObjectOfType<T>(true);
+
+    /// <summary>The player the stage was given (phase 5 turns her object off).</summary>
+    static PlayerInputController Player => StoryMode.currentStage.context.Container.ResolveId<PlayerInputController>(0);
+
+    static DesktopBossFirstPhase PhaseOne => Scene<DesktopBossFirstPhase>();
+
+    /// <summary>A left click at a point of the world, as the player's mouse makes it.</summary>
+    static void Click(Vector3 world)
+    {
+        Mouse.current.position.Set(Camera.main.WorldToScreenPoint(world));
+        Mouse.current.leftButton.Set(1f);
+        EngineHost.Step();
+        Mouse.current.leftButton.Set(0f);
+        EngineHost.Step();
+    }
+
+    /// <summary>Clicks the orbs Lumi's dog throws until phase 1 has the energy it wants.</summary>
+    static void GatherEnergy()
+    {
+        while (PhaseOne.energyCollected < PhaseOne.currentEnergyTarget)
+        {
+            Assert.True(SkipUntil(6, () => Object.FindObjectsOfType<EnergyOrb>().Any(o => !o.isLocked)));
+            // The orb's throw to its spot.
+            Skip(0.6);
+            EnergyOrb orb = Object.FindObjectsOfType<EnergyOrb>().First(o => !o.isLocked);
+            while (!orb.isLocked && PhaseOne.energyCollected < PhaseOne.currentEnergyTarget) Click(orb.transform.position);
+        }
+    }
+
+    /// <summary>The popup the game has open: its process and the settings it was started with.</summary>
+    static (Process process, JObject settings) OpenPopup()
+    {
+        var popup = Find<AntivirusPopupController>();
+        var process = (Process)popup.Get("_process");
+        return (process, JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(process.StartInfo.Arguments))));
+    }
+
+    [Fact]
+    public void PhaseOnePopupsHurtOnAWrongAnswerAndADesktopIconStartsItsMinigameBeforePhaseTwo()
+    {
+        File.WriteAllText(Path.Combine(Install.DesktopFolder, "song.mp3"), "");
+        Fight();
+        var phase = PhaseOne;
+        Assert.Equal(5, phase.lives);
+
+        // The tutorial's first popup asks its question with a right and a wrong answer.
+        Skip(8.1, () => Find<AntivirusPopupController>() != null);
+        Assert.True(HelperRuns("AntivirusPopup"));
+        var (process, settings) = OpenPopup();
+        Assert.Equal("Antivirus popup 1", (string)settings["descriptionText"]);
+        Assert.Equal(new[] { ("No", true), ("Yes", false) }, settings["buttons"].Select(b => ((string)b["text"], (bool)b["isCorrect"])).OrderBy(b => b.Item1));
+        string guid = (string)settings["guid"];
+        var popupWindow = OpenPeer(guid + "ToOutcore", "OutcoreTo" + guid);
+        popupWindow.SendMessage<string, string>(1, "Yes");
+        Assert.True(RunUntil(() =>
+        {
+            popupWindow.Tick();
+            return phase.lives == 4;
+        }));
+        // The right answer closes the popup; the game hears it close and Lumi keeps her lives.
+        process.Kill();
+        Assert.True(RunUntil(() => ((System.Collections.IEnumerable)phase.Get("_activePopups")).Cast<object>().Count() == 0));
+        Assert.Equal(4, phase.lives);
+
+        GatherEnergy();
+        // The next attack looks for the desktop's icons: the song's marks it and the piano game runs.
+        Skip(2.1);
+        Assert.True(RunUntil(() => Object.FindObjectOfType<FileMarker>() != null, 10));
+        Skip(5.2);
+        var piano = Find<AudioDesktopGame>();
+        Assert.NotNull(piano);
+        Assert.True(SkipUntil(3, () => _nodes.Contains("AudioGameTutorial")));
+        Assert.True(SkipUntil(10, () => !piano.gameObject.activeInHierarchy));
+        Assert.Equal(3, phase.lives);
+        Assert.True(Variables.GetValue("$playedAudioGame").AsBool);
+
+        // No other icon matches: the last attack is the popups' again, until the energy is gathered.
+        Assert.True(RunUntil(() => phase.currentEnergyTarget == 30, 10));
+        GatherEnergy();
+        Assert.True(SkipUntil(25, () => Runner.CurrentNodeName == "Phase2"));
+        Assert.False(phase.gameObject.activeSelf);
+        Assert.Equal(2, Variables.GetValue("$currentPhase").AsNumber);
+        Assert.True(Find<DesktopBigLumi>().gameObject.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void PhaseTwosLasersDrainBigLumiToALossThatIsRetriedAndItsWinStartsPhaseThree()
+    {
+        Fight();
+        PhaseOne.ForceWin();
+        Assert.True(SkipUntil(25, () => Runner.CurrentNodeName == "Phase2"));
+        var phase = Scene<DesktopBossPhaseTwo>();
+        var health = (UnityEngine.UI.Image)phase.Get("_filledHealthImage");
+        Assert.True(SkipUntil(2.1, () => phase.isRunning));
+        // The attack's defender window is a helper program; no window of its appears here to block the laser.
+        Assert.True(HelperRuns("DesktopPhase2Window"));
+        // Each physics step the laser reaches big Lumi costs 1%.
+        Skip(1);
+        Assert.Equal(0.5f, phase.currentHealth, 1);
+        Assert.Equal(phase.currentHealth, health.fillAmount);
+        Assert.True(SkipUntil(5, () => Runner.CurrentNodeName == "LosePhase2"));
+        Assert.Equal(0f, health.fillAmount);
+        Assert.False(Named("Attack1").activeSelf);
+
+        RunNode("<<StartSecondPhaseInstant>>");
+        Skip(0.1);
+        Assert.True(phase.isRunning);
+        Assert.True(Named("Attack1").activeSelf);
+        Assert.True(phase.currentHealth > 0.9f);
+
+        // Its win (no window can block a laser here, so the phase's own "Force win"): the desktop breaks and phase 3 starts.
+        phase.ForceTransition();
+        Assert.True(SkipUntil(20, () => Scene<DesktopBossPhase3>().isRunning));
+        Assert.False(phase.gameObject.activeSelf);
+        Assert.False(Find<VirtualDesktopManager>().isDesktopModeActive);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    static GameObject Named(string name) => Find<Stage>().GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
+
+    DesktopBossPhase3 PhaseThree()
+    {
+        Start<Desktop4>(10, 6);
+        Runner.onNodeStart.AddListener(_nodes.Add);
+        var phase = Scene<DesktopBossPhase3>();
+        phase.StartBattle();
+        Assert.True(SkipUntil(10.1, () => phase.isRunning));
+        return phase;
+    }
+
+    /// <summary>What the cursor's sweep does to the bricks it crosses (at most one hit a brick a frame), until the wall is down.</summary>
+    static void BreakWall(string wall)
+    {
+        for (FirewallBrick[] bricks; (bricks = Named(wall).GetComponentsInChildren<FirewallBrick>()).Length > 0; EngineHost.Step())
+        {
+            foreach (FirewallBrick brick in bricks) brick.Hit();
+        }
+    }
+
+    /// <summary>Turret shots meeting the cursor (the physics engine's call) until it has no life left.</summary>
+    static void LoseCursor(DesktopBossPhase3Cursor cursor)
+    {
+        while (cursor.health > 0)
+        {
+            Assert.True(SkipUntil(5, () => cursor.canDestroyBricks));
+            EngineHost.SendMessage(Named("TurretShot"), "OnTriggerEnter2D", cursor.GetComponent<Collider2D>());
+        }
+    }
+
+    [Fact]
+    public void PhaseThreesCursorOutOfLivesGetsTheGameOverButtonsToRetryFromTheSecondWallOrToGiveUp()
+    {
+        var phase = PhaseThree();
+        var cursor = Scene<DesktopBossPhase3Cursor>();
+        Assert.Equal(6, cursor.health);
+        Assert.Equal(7, Named("Wall1").GetComponentsInChildren<FirewallBrick>().Length);
+        // A shot takes a life, and the cursor is out of reach until it has blinked back.
+        EngineHost.SendMessage(Named("TurretShot"), "OnTriggerEnter2D", cursor.GetComponent<Collider2D>());
+        EngineHost.SendMessage(Named("TurretShot"), "OnTriggerEnter2D", cursor.GetComponent<Collider2D>());
+        Assert.Equal(5, cursor.health);
+        LoseCursor(cursor);
+        GameObject gameOver = Named("GameOver");
+        Assert.True(SkipUntil(2.6, () => gameOver.activeSelf));
+
+        Click(Named("Retry").transform.position);
+        Assert.True(SkipUntil(1.1, () => cursor.health == 6));
+        Assert.False(gameOver.activeSelf);
+        Assert.Equal(7, Named("Wall2").GetComponentsInChildren<FirewallBrick>().Length);
+
+        LoseCursor(cursor);
+        Assert.True(SkipUntil(2.6, () => gameOver.activeSelf));
+        Click(Named("GiveUp").transform.position);
+        Assert.True(SkipUntil(5, () => Runner.CurrentNodeName == "GiveUpPhase3"));
+        Assert.False(phase.gameObject.activeSelf);
+        Assert.True(Find<VirtualDesktopManager>().isDesktopModeActive);
+        Assert.False(Find<DesktopBoss>().dogTransformed);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void PhaseThreesBrokenWallsLeadToPhaseFoursCliffWhoseFightStartsThePrebattleOfPhaseFive()
+    {
+        var phase = PhaseThree();
+        BreakWall("Wall1");
+        Skip(1.4);
+        Assert.Empty(Named("Wall2").GetComponentsInChildren<FirewallBrick>());
+        Skip(0.2);
+        BreakWall("Wall2");
+        Assert.False(phase.isRunning);
+        Assert.True(Named("Transition").activeSelf);
+
+        // The end's transition hands over to phase 4: Lumi kneels on the cliff as it slides up, then it talks.
+        var phase4 = Scene<DesktopBossPhase4>();
+        Assert.True(SkipUntil(6.1, () => phase4.gameObject.activeSelf));
+        Assert.False(phase.gameObject.activeSelf);
+        Assert.Same(phase4.spawnPoint.transform, Player.transform.parent);
+        Assert.True(SkipUntil(5.1, () => Runner.CurrentNodeName == "Phase4"));
+
+        RunNode("<<PrepareToStartFinalBossFinalPhase>>");
+        Skip(5);
+        var phase5 = Scene<DesktopBossPhase5>();
+        Assert.True(phase5.gameObject.activeSelf);
+        Assert.False(phase4.gameObject.activeSelf);
+        Assert.Null(Player.transform.parent);
+        Assert.True(phase5.player.gameObject.activeSelf);
+        Assert.False(StoryMode.currentStage.isDesktopStage);
+        Assert.True(SkipUntil(5, () => Runner.CurrentNodeName == "FinalBossFinalPhase"));
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void GivingUpOnPhaseFoursCliffJumpsLumiDownAndReturnsToTheDesktop()
+    {
+        Start<Desktop4>(10, 6);
+        var phase = Scene<DesktopBossPhase4>();
+        phase.gameObject.SetActive(true);
+        phase.StartCutscene();
+        Assert.True(SkipUntil(5.1, () => Runner.CurrentNodeName == "Phase4"));
+
+        RunNode("<<GiveUpOnFight>>");
+        Assert.True(SkipUntil(12, () => Runner.CurrentNodeName == "GiveUpPhase4"));
+        Assert.False(phase.gameObject.activeSelf);
+        Assert.Null(Player.transform.parent);
+        Assert.Equal(new Vector3(0, -6, 0), phase.transform.localPosition);
+        Assert.True(Find<VirtualDesktopManager>().isDesktopModeActive);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    DesktopBossPhase5 PhaseFive()
+    {
+        var functions = Start<Desktop4>(10, 6);
+        Runner.onNodeStart.AddListener(_nodes.Add);
+        // Off the desktop, as phase 3 leaves it.
+        functions.ToggleDesktop(false);
+        var phase = Scene<DesktopBossPhase5>();
+        phase.gameObject.SetActive(true);
+        phase.Prebattle();
+        Assert.True(SkipUntil(5, () => Runner.CurrentNodeName == "FinalBossFinalPhase"));
+        RunNode("<<PreBattleToBattle>>");
+        Assert.True(SkipUntil(2.1, () => phase.player.inputEnabled));
+        return phase;
+    }
+
+    /// <summary>What the core's dash does to the space player it reaches, once a life, until the lose talk.</summary>
+    void LoseAllLives(DesktopBossPhase5 phase)
+    {
+        var damageable = phase.player.entity.properties.GetObjectOfType<Damageable>();
+        var death = phase.player.entity.properties.GetObjectOfType<SpacePlayerDeathSequence>();
+        while (damageable.healthStat.finalValue > 0)
+        {
+            Assert.True(SkipUntil(5, () => !death.isDying));
+            damageable.ForceDeath();
+        }
+        Assert.True(SkipUntil(15, () => Runner.CurrentNodeName == "LosePhase5"));
+    }
+
+    [Fact]
+    public void PhaseFivesSpaceShooterLosesItsLivesRetriesAndItsStarHitsDefeatTheCoreIntoStageEleven()
+    {
+        var phase = PhaseFive();
+        var player = phase.player;
+        var lives = Find<LivesUICounter>();
+        Assert.Equal(StoryMode.GetMaximumPlayerLives(), lives.lives);
+        Assert.Equal(new Vector3(0, 300, 0), Player.transform.position);
+        Assert.True(Player.rigidbody.isKinematic);
+        Assert.True(((MonoStateRunner)phase.Get("_ai")).GetComponent<MonoState>().isRunning);
+
+        LoseAllLives(phase);
+        Assert.Equal(0, lives.lives);
+        Assert.Equal(0.25f, Time.timeScale);
+        RunNode("<<TryAgainPhase5>>");
+        Assert.True(SkipUntil(4, () => player.inputEnabled));
+        Assert.Equal(1f, Time.timeScale);
+        Assert.Equal(StoryMode.GetMaximumPlayerLives(), lives.lives);
+
+        // The star's hits on the core (the call the physics engine makes as the thrown star meets it) end its rounds;
+        // the third is the pinch, and when it ends the core is defeated.
+        var core = ((OutcoreController)phase.Get("_outcore")).GetComponent<Hittable>();
+        void Hit()
+        {
+            Assert.True(SkipUntil(1, () => core.canBeHit));
+            core.GetAttacked();
+            Skip(0.1);
+        }
+        Hit();
+        Hit();
+        Assert.True(phase.isInPinchMode);
+        Hit();
+        Assert.False(player.inputEnabled);
+        Assert.True(((GameObject)phase.Get("_winEffect")).activeSelf);
+        Assert.True(SkipUntil(15, () => StoryMode.isLoadingStage));
+        Assert.True(RunUntil(StageRunning<EndingScene>, 30));
+        Assert.Equal(11, StoryMode.currentStageData.stageIndex);
+        Assert.Empty(EngineHost.errors);
+    }
+}

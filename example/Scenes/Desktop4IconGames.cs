@@ -89,7 +89,7 @@ namespace Example
             var burst = IdleChapterScene.Effect("DigParticles", typeof(ParticleSystem)).GetComponent<ParticleSystem>();
             var tilePrefab = EngineHost.CreatePrefab("DiggingTile", go =>
             {
-                go.AddComponent<BoxCollider2D>();
+                go.AddComponent<BoxCollider2D>().size = new Vector2(0.5f, 0.5f);
                 go.AddComponent<DiggingTile>().Set("_spriteRenderer", go.AddComponent<SpriteRenderer>()).Set("_hollowSprite", Desktop4Boss.Blank())
                     .Set("diggingParticles", new[] { burst, burst, burst, burst }).Set("_diggingDoneParticles", burst);
                 go.SetActive(false);

@@ -43,7 +43,8 @@ namespace Example
             renderer.dashReadyParticleSystem = dashReady;
             renderer.mainSpriteRenderer = sprite;
             renderer.clownNoseRenderer = nose;
-            renderer.ghostClonesEffect = Clones("Clones", root.transform, sprite);
+            GhostClonesEffect Ghosts(string name) => Clones(Wiring.Add<GhostClonesEffect>(name, root.transform).Set("_referenceSpriteRenderer", sprite));
+            renderer.ghostClonesEffect = Ghosts("Clones");
             renderer.trailRendererController = trail;
             renderer.animationSystem = animation;
             renderer.spriteRotationObject = sprite.transform;
@@ -59,10 +60,13 @@ namespace Example
             var starRoot = Wiring.Add<UpdateRotator>("StarRoot", root.transform);
             var ability = starRoot.gameObject.AddComponent<SpaceShadowStarAbility>();
             ability.maximumNumberOfUses = 1;
-            Desktop4Boss.Sounds(ability.Set("_shadowStarPrefab", PlayerPrefab.CreateStarPrefab()).Set("_characterMovementController", movement)
+            // Her star is Lumi's, with its flight's ghost trail.
+            ShadowStar star = PlayerPrefab.CreateStarPrefab();
+            Clones(star._clonesEffect);
+            Desktop4Boss.Sounds(ability.Set("_shadowStarPrefab", star).Set("_characterMovementController", movement)
                 .Set("_characterRenderer", renderer).Set("_damageable", damageable).Set("_rotatingRoot", starRoot.transform)
                 .Set("_spriteRenderer", sprite).Set("_pathLineRenderer", Wiring.Add<LineRenderer>("Path", starRoot.transform))
-                .Set("_ghostCloneEffect", Clones("StarClones", root.transform, sprite))
+                .Set("_ghostCloneEffect", Ghosts("StarClones"))
                 .Set("_objectToResetRotationOnPrepare", sprite.transform).Set("_dasher", dasher).Set("_starRotator", starRoot)
                 .Set("_starRetrieveEffectPrefab", IdleChapterScene.Effect("StarRetrieveEffect", typeof(ParticleSystem))));
             renderer._shadowStarAbility = ability;
@@ -84,9 +88,9 @@ namespace Example
             return input;
         }
 
-        static GhostClonesEffect Clones(string name, Transform parent, SpriteRenderer reference)
+        /// <summary>A ghost trail of one white clone two physics steps behind.</summary>
+        static GhostClonesEffect Clones(GhostClonesEffect clones)
         {
-            var clones = Wiring.Add<GhostClonesEffect>(name, parent).Set("_referenceSpriteRenderer", reference);
             clones.framesDelay = 2;
             clones.clonesInfo = new System.Collections.Generic.List<GhostClonesEffect.CloneInfo> { new GhostClonesEffect.CloneInfo { color = Color.white } };
             return clones;

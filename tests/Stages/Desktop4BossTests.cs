@@ -77,52 +77,90 @@ public class Desktop4BossTests : DesktopStageTestBase
         return (process, JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(process.StartInfo.Arguments))));
     }
 
+    /// <summary>
+    /// Starts the fight with a file of that name on the desktop, lets <paramref name="tutorial"/> play the first
+    /// attack's start, gathers its energy and waits for the minigame the file's icon starts after its marker.
+    /// </summary>
+    T IconGame<T>(string file, Action tutorial = null) where T : MonoBehaviour
+    {
+        File.WriteAllText(Path.Combine(Install.DesktopFolder, file), "");
+        Fight();
+        tutorial?.Invoke();
+        GatherEnergy();
+        Skip(2.1);
+        Assert.True(RunUntil(() => Object.FindObjectOfType<FileMarker>() != null, 20));
+        Skip(5.1);
+        var game = Find<T>();
+        Assert.NotNull(game);
+        return game;
+    }
+
     [Fact]
     public void PhaseOnePopupsHurtOnAWrongAnswerAndADesktopIconStartsItsMinigameBeforePhaseTwo()
     {
-        File.WriteAllText(Path.Combine(Install.DesktopFolder, "song.mp3"), "");
-        Fight();
         var phase = PhaseOne;
-        Assert.Equal(5, phase.lives);
-
-        // The tutorial's first popup asks its question with a right and a wrong answer.
-        Skip(8.1, () => Find<AntivirusPopupController>() != null);
-        Assert.True(HelperRuns("AntivirusPopup"));
-        var (process, settings) = OpenPopup();
-        Assert.Equal("Antivirus popup 1", (string)settings["descriptionText"]);
-        Assert.Equal(new[] { ("No", true), ("Yes", false) }, settings["buttons"].Select(b => ((string)b["text"], (bool)b["isCorrect"])).OrderBy(b => b.Item1));
-        string guid = (string)settings["guid"];
-        var popupWindow = OpenPeer(guid + "ToOutcore", "OutcoreTo" + guid);
-        popupWindow.SendMessage<string, string>(1, "Yes");
-        Assert.True(RunUntil(() =>
+        var piano = IconGame<AudioDesktopGame>("song.mp3", () =>
         {
-            popupWindow.Tick();
-            return phase.lives == 4;
-        }));
-        // The right answer closes the popup; the game hears it close and Lumi keeps her lives.
-        process.Kill();
-        Assert.True(RunUntil(() => ((System.Collections.IEnumerable)phase.Get("_activePopups")).Cast<object>().Count() == 0));
-        Assert.Equal(4, phase.lives);
+            Assert.Equal(5, PhaseOne.lives);
+            // The tutorial's first popup asks its question with a right and a wrong answer.
+            Skip(8.1, () => Find<AntivirusPopupController>() != null);
+            Assert.True(HelperRuns("AntivirusPopup"));
+            var (process, settings) = OpenPopup();
+            Assert.Equal("Antivirus popup 1", (string)settings["descriptionText"]);
+            Assert.Equal(new[] { ("No", true), ("Yes", false) }, settings["buttons"].Select(b => ((string)b["text"], (bool)b["isCorrect"])).OrderBy(b => b.Item1));
+            string guid = (string)settings["guid"];
+            var popupWindow = OpenPeer(guid + "ToOutcore", "OutcoreTo" + guid);
+            popupWindow.SendMessage<string, string>(1, "Yes");
+            Assert.True(RunUntil(() =>
+            {
+                popupWindow.Tick();
+                return PhaseOne.lives == 4;
+            }));
+            // The right answer closes the popup; the game hears it close and Lumi keeps her lives.
+            process.Kill();
+            Assert.True(RunUntil(() => ((System.Collections.IEnumerable)PhaseOne.Get("_activePopups")).Cast<object>().Count() == 0));
+            Assert.Equal(4, PhaseOne.lives);
+        });
+        phase = PhaseOne;
 
-        GatherEnergy();
-        // The next attack looks for the desktop's icons: the song's marks it and the piano game runs.
-        Skip(2.1);
-        Assert.True(RunUntil(() => Object.FindObjectOfType<FileMarker>() != null, 10));
-        Skip(5.2);
-        var piano = Find<AudioDesktopGame>();
-        Assert.NotNull(piano);
+        // The song's notes fall onto the piano's keys; the first missed note after three seconds hurts.
         Assert.True(SkipUntil(3, () => _nodes.Contains("AudioGameTutorial")));
+        var bars = ((Transform)piano.Get("_notesRoot")).GetComponentsInChildren<SpriteRenderer>();
+        Assert.Equal(new[] { -1.5f, -1f, -0.5f, 0f, 0.5f, 0f, -0.5f, -1f }, bars.Select(b => b.transform.localPosition.x));
+        Assert.All(bars, b => Assert.Equal(2.5f, b.size.y, 3));
         Assert.True(SkipUntil(10, () => !piano.gameObject.activeInHierarchy));
         Assert.Equal(3, phase.lives);
         Assert.True(Variables.GetValue("$playedAudioGame").AsBool);
 
         // No other icon matches: the last attack is the popups' again, until the energy is gathered.
-        Assert.True(RunUntil(() => phase.currentEnergyTarget == 30, 10));
+        Assert.True(RunUntil(() => phase.currentEnergyTarget == 30, 20));
         GatherEnergy();
         Assert.True(SkipUntil(25, () => Runner.CurrentNodeName == "Phase2"));
         Assert.False(phase.gameObject.activeSelf);
         Assert.Equal(2, Variables.GetValue("$currentPhase").AsNumber);
         Assert.True(Find<DesktopBigLumi>().gameObject.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void AtMostTwoOrbsAreOutAndTheFifthWrongAnswerFellsLumiWhoseLossIsCountedAndSaved()
+    {
+        Fight();
+        var phase = PhaseOne;
+        Skip(15);
+        Assert.Equal(2, Object.FindObjectsOfType<EnergyOrb>().Length);
+        Assert.All(Object.FindObjectsOfType<EnergyOrb>(), orb => Assert.Equal(new Vector3(3, 1, 0), orb.transform.position));
+
+        // What wrong answers do; a sixth after the last life changes nothing.
+        for (int i = 0; i < 6; i++) phase.FirstPhaseHitLumi();
+        Assert.Equal(0, phase.lives);
+        Assert.True(SkipUntil(8, () => Runner.CurrentNodeName == "LosePhase1"));
+        var desktop = Find<VirtualDesktopManager>();
+        Assert.Same(desktop.bottomCollider.transform, Player.transform.parent);
+        Assert.Equal(desktop.pointAboveBottomCollider, Player.transform.position.y, 3);
+        Assert.Equal("kneelLost", Player.animationSystem.currentAnimation);
+        Assert.Equal(1f, (float)SavedGame()["floatYarnVariables"]["$numberOfLoses"]);
+        Assert.All(Object.FindObjectsOfType<EnergyOrb>(), orb => Assert.True(orb.isLocked));
         Assert.Empty(EngineHost.errors);
     }
 
@@ -334,6 +372,186 @@ public class Desktop4BossTests : DesktopStageTestBase
         Assert.True(SkipUntil(15, () => StoryMode.isLoadingStage));
         Assert.True(RunUntil(StageRunning<EndingScene>, 30));
         Assert.Equal(11, StoryMode.currentStageData.stageIndex);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void InPhaseFiveLumiFliesDashesAndThrowsHerStarWithHerOwnInputWhichThePauseTakesOver()
+    {
+        var player = PhaseFive().player;
+        var actions = player.entity.properties.GetObjectOfType<PlayerInput>().actions;
+        InputAction move = actions.FindAction("Move"), dash = actions.FindAction("Dash"), star = actions.FindAction("StarAbility");
+        void Press(InputAction action, bool down = true)
+        {
+            action.Trigger(down ? 1f : 0f);
+            EngineHost.Step();
+        }
+        var body = player.entity.properties.GetObjectOfType<Rigidbody2D>();
+        var dasher = player._dasher;
+        var ability = player._shadowStarAbility;
+
+        // No dash without a direction; each axis with input accelerates on its own up to the maximum, speed over it
+        // decays, and an axis without input brakes.
+        Press(dash);
+        Assert.False(dasher.isDashing);
+        Press(dash, false);
+        body.velocity = new Vector2(15f, -0.3f);
+        move.Trigger(Vector2.right);
+        Skip(0.05, () => body.velocity.x < 15f);
+        Assert.Equal(13f, body.velocity.x, 3);
+        Assert.Equal(0f, body.velocity.y);
+        move.Trigger(new Vector2(-0.3f, 1f).normalized);
+        Skip(0.5);
+        Assert.Equal(new Vector2(-10f, 10f), body.velocity);
+        move.Trigger(Vector2.up);
+        Skip(0.5);
+        Assert.Equal(new Vector2(0f, 10f), body.velocity);
+        Assert.Equal("flightNormal", player.characterRenderer.animationSystem.currentAnimation);
+        move.Trigger(Vector2.left);
+        Skip(0.5);
+        Assert.Equal("flightSide", player.characterRenderer.animationSystem.currentAnimation);
+
+        float startX = player.transform.position.x;
+        Press(dash);
+        Assert.True(dasher.isDashing);
+        Skip(0.5, () => !dasher.isDashing);
+        Assert.Equal(startX - dasher.settings.dashDistance, player.transform.position.x, 3);
+        Press(dash, false);
+
+        Press(star);
+        Assert.Equal(SpaceShadowStarAbility.AbilityState.preparingShot, ability.abilityState);
+        Assert.Equal(Vector2.zero, player._movementController.speedMultiplier);
+        Press(star, false);
+        Press(star);
+        Assert.Equal(SpaceShadowStarAbility.AbilityState.afterShot, ability.abilityState);
+        Assert.Equal(Vector2.one, player._movementController.speedMultiplier);
+
+        // Released input brakes to a stop; with input off no dash goes, and the held direction waits for it.
+        move.Trigger(Vector2.zero);
+        Skip(1);
+        Assert.Equal(Vector2.zero, body.velocity);
+        Skip(2, () => dasher.numberOfDashesLeft > 0);
+        player.inputEnabled = false;
+        move.Trigger(Vector2.up);
+        Press(dash);
+        Assert.False(dasher.isDashing);
+        Assert.Equal(Vector2.zero, player._movementController.inputDirection);
+        player.inputEnabled = true;
+        Assert.Equal(Vector2.up, player._movementController.inputDirection);
+
+        // The pause takes this stage's space player's input over, and gives it back.
+        StoryMode.PauseGame();
+        Assert.Equal("UI", player.entity.properties.GetObjectOfType<PlayerInput>().currentActionMap.name);
+        StoryMode.UnpauseGame();
+        Assert.Equal("Player", player.entity.properties.GetObjectOfType<PlayerInput>().currentActionMap.name);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void DiggingFromTheTopOfTheTerrainFreesTheEnergyThatEndsTheGame()
+    {
+        var game = IconGame<DiggingGame>("Minecraft");
+        Assert.True(SkipUntil(3, () => _nodes.Contains("DiggingGameTutorial")));
+        Skip(1);
+        var tiles = (DiggingTile[])game.Get("_diggingTiles");
+        float floor = Find<VirtualDesktopManager>().pointAboveBottomCollider;
+        DiggingTile Cell(int row) => tiles.Single(t => t.gameObject.activeSelf && (Vector2)t.transform.position == new Vector2(0.25f, floor + 0.25f + row * 0.5f));
+        DiggingTile top = Cell(7), energy = Cell(6);
+        Assert.Equal((0, 3), (top.tileType, energy.tileType));
+        Assert.True(top.IsDiggable(ref tiles));
+        Assert.False(energy.IsDiggable(ref tiles));
+
+        while (!top.isHollow) Click(top.transform.position);
+        Assert.True(energy.IsDiggable(ref tiles));
+        bool complete = false;
+        game.onDiggingGameComplete.AddListener(() => complete = true);
+        while (!energy.isHollow) Click(energy.transform.position);
+        Assert.True(SkipUntil(1.1, () => complete));
+        Skip(0.7);
+        Assert.Empty(Object.FindObjectsOfType<DiggingTile>());
+        Assert.False(game.gameObject.activeInHierarchy);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheRecycleBinGamesFilesSortedIntoTheirBinsGiveItsEnergyAndAWrongBinOrADropHurts()
+    {
+        var game = IconGame<RecycleBinIconGame>("Recycle Bin");
+        var bins = (RecycleBin[])game.Get("recycleBins");
+        RecycleBinIcon Next() => SkipUntil(10, () => Object.FindObjectOfType<RecycleBinIcon>() != null) ? Object.FindObjectOfType<RecycleBinIcon>() : null;
+        // The physics engine's call as a dropped file falls into a bin.
+        void Drop(RecycleBin bin, RecycleBinIcon icon) => EngineHost.SendMessage(bin.gameObject, "OnTriggerEnter2D", icon.GetComponent<Collider2D>());
+        bool finished = false;
+        game.onFinish.AddListener(() => finished = true);
+
+        RecycleBinIcon first = Next();
+        Assert.Matches(@"^(cat|holiday)\.png$", ((SuperTextMesh)first.Get("nameText")).text);
+        Assert.Equal(Named("ConveyorBelt").transform.position.y + 1, first.transform.position.y);
+        Drop(bins[1], first);
+        Assert.Equal(4, PhaseOne.lives);
+        // A file that falls off the belt is a mistake too.
+        Next().transform.position = new Vector3(0, -11, 0);
+        Skip(0.1);
+        Assert.Equal(3, PhaseOne.lives);
+        for (int sorted = 0; sorted < 4; sorted++)
+        {
+            RecycleBinIcon icon = Next();
+            Drop(bins[icon.index], icon);
+        }
+        Assert.True(SkipUntil(1.1, () => finished));
+        Assert.Equal(3, PhaseOne.lives);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheCursorGunsBulletsTakeDownTheMissilesAMissileOnLumisShieldHurtsOnceAndTheOrbsEnergyEndsTheGame()
+    {
+        var game = IconGame<DesktopShootingGame>("doom.exe");
+        Assert.True(SkipUntil(6, () => game.projectiles.Count == 4));
+        Assert.True(Named("CursorGun").activeSelf);
+        Assert.Equal(15, PhaseOne.currentEnergyTarget);
+        // The physics engine's calls: gun bullets meeting a missile (three take it down), missiles reaching Lumi's shield.
+        DesktopMissile target = game.projectiles.First().GetComponent<DesktopMissile>();
+        for (int i = 0; i < 3; i++)
+        {
+            Assert.True(SkipUntil(1, () => Object.FindObjectsOfType<DesktopGunBullet>().Length > 0));
+            EngineHost.SendMessage(Object.FindObjectsOfType<DesktopGunBullet>()[0].gameObject, "OnTriggerEnter2D", target.GetComponent<Collider2D>());
+        }
+        Assert.DoesNotContain(target.projectileObject, game.projectiles);
+        var shield = Named("LumiShield").GetComponent<Collider2D>();
+        foreach (var missile in game.projectiles.Take(2).ToArray()) EngineHost.SendMessage(missile.gameObject, "OnTriggerEnter2D", shield);
+        Assert.Equal(4, PhaseOne.lives);
+        Assert.False(game.canTakeDamage);
+
+        bool finished = false;
+        game.onFinish.AddListener(() => finished = true);
+        GatherEnergy();
+        Assert.True(SkipUntil(2, () => finished));
+        Assert.Empty(game.projectiles);
+        Assert.False(game.gameObject.activeInHierarchy);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheBrushPaintsItsThreeTrailsBetweenRefillsThenLeaves()
+    {
+        var game = IconGame<IconBrushGame>("paint.exe");
+        var trails = (LineRenderer[])game.Get("_brushTrails");
+        // The player keeps the cursor away from the brush, which paints toward it.
+        Mouse.current.position.Set(new Vector2(1300, 700));
+        Assert.True(SkipUntil(8, () => _nodes.Contains("BrushGameTutorial")));
+        // Nothing hits the cursor here (it finds the trails through a physics query): each round ends when its trail is full.
+        var longest = new int[3];
+        bool finished = false;
+        game.onFinish.AddListener(() => finished = true);
+        Assert.True(SkipUntil(60, () =>
+        {
+            for (int i = 0; i < 3; i++) longest[i] = Math.Max(longest[i], trails[i].positionCount);
+            return finished;
+        }));
+        Assert.Equal(new[] { 513, 257, 257 }, longest);
+        Assert.All(trails, t => Assert.Equal(1, t.positionCount));
+        Assert.False(game.gameObject.activeInHierarchy);
         Assert.Empty(EngineHost.errors);
     }
 }

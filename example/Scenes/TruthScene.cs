@@ -11,8 +11,8 @@ namespace Example
     /// Stage 9, the truth: the classroom, the mirror room, the memory rooms (coins, food, the way home) with small Lumi
     /// and Ofelia, the maze and the world above, the void, the short looping memories, the glitch Lumi turns into and
     /// the fake main menu. Entry 0 starts in the classroom; entry 19, saved when Lumi has turned into the glitch, opens
-    /// the fake main menu. The rooms' own events (the stage functions' UnityEvents) lead into parts of the scene that
-    /// are art; the short memories are timelines that hand over to the next one when they end.
+    /// the fake main menu. The rooms hand over as the scene joins them (Hand-overs); the short memories are timelines
+    /// that hand over to the next one when they end.
     /// </summary>
     public static class TruthScene
     {
@@ -46,7 +46,8 @@ namespace Example
             functions._coinsMiddleSpawn = Point("CoinsMiddle", coins, 0f);
             var lumiPoints = new Transform[5];
             for (int i = 0; i < lumiPoints.Length; i++) lumiPoints[i] = Point("CoinsLumi" + i, coins, -4f + 2f * i);
-            lumiPoints[3].gameObject.AddComponent<SetSpawnPointCommand>().spawnPoint = lumiPoints[3];
+            var coinsSpawn = lumiPoints[3].gameObject.AddComponent<SetSpawnPointCommand>();
+            coinsSpawn.spawnPoint = lumiPoints[3];
             var rockRenderers = new SpriteRenderer[2];
             var rockPoints = new Transform[2];
             for (int i = 0; i < 2; i++)
@@ -133,11 +134,69 @@ namespace Example
                 .Set("_voidMusic", Clips.Silent("VoidMusic", 60f));
             Clips.FillUnset(functions);
 
+            HandOvers(functions, root, coinsSpawn);
+
             var entries = new UnityEvent[20];
             for (int i = 0; i < entries.Length; i++) entries[i] = new UnityEvent();
             entries[0].AddListener(functions.EnterToIntroClass);
             entries[19].AddListener(functions.EnableMainMenu);
             root.GetComponent<Stage>().onStageStartedEntryIndex = entries;
+        }
+
+        /// <summary>
+        /// How the rooms follow one another: the Booty teleport takes Lumi to Booty's battle, whose vortex she falls
+        /// into for the reverse fall; its end and each
+        /// memory's end bring her back to the mirror room, where a mirror she walks into takes her into the coins,
+        /// food or way-home memory; the end of the short memories puts her in her bed and moves the mirror room out;
+        /// walking into the maze's dead end locks it and reveals the truth.
+        /// </summary>
+        static void HandOvers(TruthStageFunctions functions, Transform root, SetSpawnPointCommand coinsSpawn)
+        {
+            SetSpawnPointCommand Spawn(string name, Transform parent)
+            {
+                var spawn = Point(name, parent, 0f).gameObject.AddComponent<SetSpawnPointCommand>();
+                spawn.spawnPoint = spawn.transform;
+                return spawn;
+            }
+            void Wall(string name, Transform parent, float x, params UnityAction[] actions)
+            {
+                var wall = Ui.Node(name, parent, typeof(BoxCollider2D)).AddComponent<CollisionTriggerWithPlayer>();
+                wall.transform.localPosition = new Vector3(x, 0f, 0f);
+                wall.invokeOnce = true;
+                foreach (UnityAction action in actions) wall.onCollisionEnter.AddListener(_ => action());
+            }
+
+            SetSpawnPointCommand booty = Spawn("BootyBattleSpawn", root), mirrors = Spawn("MirrorRoomSpawn", functions.mirrorRoom.transform);
+            functions.TeleportToBootyBattleEvent.AddListener(booty.PlacePlayerAtSpawn);
+            Wall("VortexFall", root, 0f, functions.SetUpReverseFall);
+            functions.ReverseFallEndEvent.AddListener(functions.RevertReverseDialogue);
+            // A memory's small Lumi and its cameras go with it.
+            GameObject smallLumi = functions._smallLumi.gameObject, statueCamera = functions._coinStatueVCam.gameObject,
+                coinsCamera = ((Component)functions.Get("_coinSceneVirtualCamera")).gameObject, homeCamera = ((Component)functions.Get("_goHomeCenterVcam")).gameObject;
+            foreach (UnityEvent back in new[] { functions.ReverseFallEndEvent, functions.coinsToMirrorRoom2Event, functions.foodToMirrorRoom3Event, functions.goHomeToMirrors4Event })
+            {
+                back.AddListener(() =>
+                {
+                    smallLumi.SetActive(false);
+                    statueCamera.SetActive(false);
+                    coinsCamera.SetActive(false);
+                    homeCamera.SetActive(false);
+                    functions.playerCommands.TogglePhysics(true);
+                });
+                back.AddListener(mirrors.PlacePlayerAtSpawn);
+                back.AddListener(functions.EnterMirrorRoom);
+            }
+            Wall("CoinsMirror", functions.mirrorRoom.transform, -3f, coinsSpawn.PlacePlayerAtSpawn, () =>
+            {
+                smallLumi.SetActive(true);
+                statueCamera.SetActive(true);
+                coinsCamera.SetActive(true);
+            }, functions.EnterCoinScene);
+            Wall("FoodMirror", functions.mirrorRoom.transform, 0f, functions.EnterFoodRoom);
+            Wall("WayHomeMirror", functions.mirrorRoom.transform, 3f, functions.EnterGoHomeScene);
+            functions.miniLoopsOverEvent.AddListener(functions.MoveMirrorRoomTheFuckOut);
+            functions.miniLoopsOverEvent.AddListener(functions.ThisIsHowTheStoryBegins);
+            Wall("DeadEnd", functions.mazeSection.transform, 5f, functions.LockDeadEnd, functions.RevealTruthCutscene);
         }
 
         static GameObject Off(string name, Transform parent)

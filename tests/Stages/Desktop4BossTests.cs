@@ -197,8 +197,6 @@ public class Desktop4BossTests : DesktopStageTestBase
         Assert.Empty(EngineHost.errors);
     }
 
-    static GameObject Named(string name) => Find<Stage>().GetComponentsInChildren<Transform>(true).First(t => t.name == name).gameObject;
-
     DesktopBossPhase3 PhaseThree()
     {
         Start<Desktop4>(10, 6);

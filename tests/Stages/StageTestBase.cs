@@ -17,10 +17,6 @@ public abstract class StageTestBase : StoryBootTestBase
 
     protected static PlayerInputController Player => Find<PlayerInputController>();
 
-    /// <summary>An object of the stage's scene by name, shown or hidden.</summary>
-    protected static GameObject Named(string name) =>
-        System.Linq.Enumerable.First(Find<Stage>().GetComponentsInChildren<Transform>(true), t => t.name == name).gameObject;
-
     /// <summary>Boots, runs <paramref name="beforeLoad"/>, loads the stage and records from then on the nodes its dialogue starts.</summary>
     protected T Load<T>(int stageIndex, int entryIndex = 0, System.Action beforeLoad = null) where T : StageFunctions
     {

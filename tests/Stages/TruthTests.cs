@@ -44,6 +44,74 @@ public class TruthTests : StageFlowTestBase
         Assert.Empty(EngineHost.errors);
     }
 
+    /// <summary>The call the physics engine makes as Lumi's body meets a wall of the scene by that name.</summary>
+    static void WalkInto(string wall)
+    {
+        Collider2D body = Player.characterMovementController.collider;
+        var collision = new Collision2D { collider = body, otherCollider = Named(wall).GetComponent<Collider2D>(), contactPoints = new ContactPoint2D[0] };
+        EngineHost.SendMessage(Named(wall), "OnCollisionEnter2D", collision);
+    }
+
+    /// <summary>Back in the mirror room as a memory ends: Lumi is on its floor, on her feet, and its talk starts again.</summary>
+    void BackInTheMirrorRoom()
+    {
+        Assert.True(Skip(1.1, () => Player.transform.position == Named("MirrorRoomSpawn").transform.position));
+        Assert.False(Player.rigidbody.isKinematic);
+        Assert.True(Skip(3.1, () => Runner.CurrentNodeName == "MirrorRoom_1"));
+        Assert.True(SayAndWait("<<OfeliaRunOff>>"));
+    }
+
+    [Fact]
+    public void TheRoomsFollowOneAnotherFromTheClassroomThroughTheMirrorsMemoriesAndMazeToTheFakeMainMenu()
+    {
+        Enter();
+        var player = Player;
+        Assert.True(Skip(3.2, () => Runner.CurrentNodeName == "Class_Start"));
+
+        Assert.True(SayAndWait("<<TeleportToBootyBattle>>"));
+        Assert.Equal(Named("BootyBattleSpawn").transform.position, player.transform.position);
+        WalkInto("VortexFall");
+        Assert.Equal("floatInVoid", player.animationSystem.currentAnimation);
+        Assert.True(Skip(4.1, () => Runner.CurrentNodeName == "ReverseFall"));
+        Assert.True(SayAndWait("<<FinishReverseFall>>"));
+        Assert.Equal(Vector3.one, Find<YarnDialogueUIRouter>().bigDialogueUI.transform.localScale);
+        BackInTheMirrorRoom();
+
+        WalkInto("CoinsMirror");
+        Assert.Equal(Named("CoinsLumi3").transform.position, player.transform.position);
+        Assert.True(_stage._smallLumi.gameObject.activeSelf && _stage._coinStatueVCam.gameObject.activeSelf);
+        Assert.True(Skip(0.1, () => Runner.CurrentNodeName == "LumiOfelia_Coins"));
+        Assert.True(SayAndWait("<<FinishCoinsCutscene>>"));
+        BackInTheMirrorRoom();
+
+        WalkInto("FoodMirror");
+        Assert.True(Skip(3.1, () => Runner.CurrentNodeName == "LumiOfelia_Food"));
+        Assert.True(SayAndWait("<<PeopleStartEating true>>\n<<FinishFoodScene>>"));
+        BackInTheMirrorRoom();
+
+        WalkInto("WayHomeMirror");
+        Assert.True(Skip(0.1, () => Runner.CurrentNodeName == "LumiOfelia_WalkHome"));
+        Assert.True(SayAndWait("<<OfeliaReveal>>"));
+        BackInTheMirrorRoom();
+
+        // The last mirror talk skips through the short memories; then Lumi wakes into her story, in her bed.
+        Assert.True(SayAndWait("<<QuickTimeSkip 0 1 2>>"));
+        Assert.Equal(new Vector3(-500, -500, 0), _stage.mirrorRoom.transform.position);
+        Skip(1.1);
+        Assert.Equal(Scene<Transform>("lumiRoomBedPoint").position, player.transform.position);
+        Assert.Equal("sleep", player.animationSystem.currentAnimation);
+
+        WalkInto("DeadEnd");
+        Assert.Same(_stage.tile, _stage.mazeTilemap.GetTile(new Vector3Int(26, 37, 0)));
+        Assert.True(Skip(20, () => Runner.CurrentNodeName == "TruthReveal"));
+        Assert.True(_stage.worldAboveSection.activeSelf);
+        Assert.True(Skip(1, () => !Runner.IsDialogueRunning));
+        Assert.True(SayAndWait("<<PlayVoidParticles>>\n<<LumiJumpsIntoTheVoid>>\n<<LumiBreakingApart 4>>\n<<TransformToGlitch>>"));
+        Assert.True(_stage.mainMenu.gameObject.activeSelf);
+        Assert.Equal(19, (int)SavedGame()["entryIndex"]);
+        Assert.Empty(EngineHost.errors);
+    }
+
     [Fact]
     public void TheReverseFallTurnsTheDialogueUpsideDownAndItsEndAndTheBootyTeleportRaiseTheirEvents()
     {
@@ -91,13 +159,10 @@ public class TruthTests : StageFlowTestBase
         Assert.Equal(ofeliaX + 3, _stage.ofeliaAnimator.transform.position.x, 3);
         Assert.True(Player.inputEnabled);
 
-        // The coins room shows small Lumi and its cameras as the scene enters it.
-        _stage.EnterCoinScene();
+        // Its mirror leads into the coins room, which shows small Lumi and its cameras.
+        WalkInto("CoinsMirror");
         Assert.True(Skip(0.1, () => Runner.CurrentNodeName == "LumiOfelia_Coins"));
         Assert.False(Player.inputEnabled);
-        smallLumi.gameObject.SetActive(true);
-        _stage._coinStatueVCam.gameObject.SetActive(true);
-        Scene<CinemachineVirtualCamera>("_coinSceneVirtualCamera").gameObject.SetActive(true);
         Assert.True(SayAndWait("<<MoveSmallLumiToCoinsSpawn>>"));
         Assert.Equal(_stage._coinsMiddleSpawn.position.x, smallLumi.transform.position.x, 3);
         Assert.False(_stage._coinStatueVCam.gameObject.activeSelf);

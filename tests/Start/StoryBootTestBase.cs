@@ -42,6 +42,10 @@ public abstract class StoryBootTestBase : HelperProgramTestBase
 
     protected static Yarn.Unity.DialogueRunner Runner => Find<Yarn.Unity.DialogueRunner>();
 
+    /// <summary>An object of the stage's scene by name, shown or hidden.</summary>
+    protected static GameObject Named(string name) =>
+        System.Linq.Enumerable.First(Find<Stage>().GetComponentsInChildren<Transform>(true), t => t.name == name).gameObject;
+
     protected static Yarn.Unity.VariableStorageBehaviour Variables => Runner.variableStorage;
 
     /// <summary>The game's save file as it is on disk.</summary>

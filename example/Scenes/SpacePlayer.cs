@@ -6,14 +6,15 @@ namespace Example
     /// <summary>
     /// Lumi in the final boss's last phase, a scene object of stage 10 (phase 5 takes her under itself): she flies
     /// with her own movement, dasher, star ability, renderer and death sequence, and her player input is wired to her
-    /// handlers as its events are. She waits inactive in the scene until phase 5 brings her in (the pause, which looks
-    /// her input up on this stage, is off while the stage is a desktop one, which phase 5 ends).
+    /// handlers as its events are. She waits in the scene, far below it, until phase 5 brings her in (the pause and the
+    /// debug menu's god mode look her up on this stage).
     /// </summary>
     internal static class SpacePlayer
     {
         public static SpacePlayerInputController Create(Transform parent)
         {
-            var root = StageNodes.Off("SpaceLumi", parent);
+            var root = Ui.Node("SpaceLumi", parent);
+            root.transform.position = new Vector3(0f, -100f, 0f);
             var entity = root.AddComponent<Entity>();
             var input = root.AddComponent<SpacePlayerInputController>();
             var body = root.AddComponent<Rigidbody2D>();

@@ -107,6 +107,9 @@ namespace UnityEngine
             beforeUpdate?.Invoke();
 
             ProcessSceneOperations();
+            // As Unity's preloading step does, a finished load hands on to the code waiting for it before the loaded
+            // scene's objects start.
+            ResumeCoroutines(Coroutine.Wait.Async);
             RunPendingStarts();
 
             _fixedAccumulator += Time.deltaTime;

@@ -305,9 +305,10 @@ public class Desktop4BossTests : DesktopStageTestBase
         Assert.Empty(EngineHost.errors);
     }
 
-    DesktopBossPhase5 PhaseFive()
+    DesktopBossPhase5 PhaseFive(Action onDesktop = null)
     {
         var functions = Start<Desktop4>(10, 6);
+        onDesktop?.Invoke();
         Runner.onNodeStart.AddListener(_nodes.Add);
         // Off the desktop, as phase 3 leaves it.
         functions.ToggleDesktop(false);
@@ -370,6 +371,29 @@ public class Desktop4BossTests : DesktopStageTestBase
         Assert.True(SkipUntil(15, () => StoryMode.isLoadingStage));
         Assert.True(RunUntil(StageRunning<EndingScene>, 30));
         Assert.Equal(11, StoryMode.currentStageData.stageIndex);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void GodModeReachesTheWaitingSpacePlayerAndGivingUpPhaseFiveAfterItsLossReturnsToTheDesktop()
+    {
+        var phase = PhaseFive(() =>
+        {
+            var debug = Find<DebugMenu>();
+            debug.ToggleGodMode(true);
+            Assert.True(Scene<SpacePlayerInputController>().entity.properties.GetObjectOfType<Damageable>().isGodmode);
+            debug.ToggleGodMode(false);
+        });
+        LoseAllLives(phase);
+
+        RunNode("<<GiveUpPhase5>>");
+        Assert.True(SkipUntil(5, () => Runner.CurrentNodeName == "GiveUpPhase5"));
+        Assert.False(phase.gameObject.activeSelf);
+        Assert.True(((Camera)phase.Get("_desktopCamera")).gameObject.activeSelf);
+        Assert.True(Player.gameObject.activeSelf);
+        Assert.True(StoryMode.currentStage.isDesktopStage);
+        Assert.True(Find<VirtualDesktopManager>().isDesktopModeActive);
+        Assert.Equal(1f, Time.timeScale);
         Assert.Empty(EngineHost.errors);
     }
 

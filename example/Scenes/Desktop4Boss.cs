@@ -1,10 +1,8 @@
 using System;
-using System.Linq;
 using System.Reflection;
 using Cinemachine;
 using UnityEngine;
 using UnityEngine.Rendering;
-using UnityEngine.UI;
 using static Example.StageNodes;
 
 namespace Example

@@ -98,7 +98,6 @@ public class Desktop4BossTests : DesktopStageTestBase
     [Fact]
     public void PhaseOnePopupsHurtOnAWrongAnswerAndADesktopIconStartsItsMinigameBeforePhaseTwo()
     {
-        var phase = PhaseOne;
         var piano = IconGame<AudioDesktopGame>("song.mp3", () =>
         {
             Assert.Equal(5, PhaseOne.lives);
@@ -121,7 +120,7 @@ public class Desktop4BossTests : DesktopStageTestBase
             Assert.True(RunUntil(() => ((System.Collections.IEnumerable)PhaseOne.Get("_activePopups")).Cast<object>().Count() == 0));
             Assert.Equal(4, PhaseOne.lives);
         });
-        phase = PhaseOne;
+        var phase = PhaseOne;
 
         // The song's notes fall onto the piano's keys; the first missed note after three seconds hurts.
         Assert.True(SkipUntil(3, () => _nodes.Contains("AudioGameTutorial")));

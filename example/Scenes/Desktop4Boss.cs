@@ -38,8 +38,10 @@ namespace Example
             var lumiSprite = bigLumi.gameObject.AddComponent<SpriteRenderer>();
             Animator lumiAnimator = Animated(bigLumi.gameObject, "BigLumi", "Lumi enters screen", "Hold energy", "Prepare attack", "Smash taskbar",
                 "Smash to hold", "Final attack", "defeated");
+            var lumiBody = bigLumi.gameObject.AddComponent<Rigidbody2D>();
+            lumiBody.isKinematic = true;
             bigLumi.gameObject.AddComponent<DesktopCharacter>().Set("_characterRootTransform", bigLumi.transform)
-                .Set("_renderer", lumiSprite).Set("_spriteRenderer", lumiSprite).Set("_normalColliders", new Collider2D[0]);
+                .Set("_renderer", lumiSprite).Set("_spriteRenderer", lumiSprite).Set("_rigidbody", lumiBody).Set("_normalColliders", new Collider2D[0]);
             bigLumi.Set("_spriteAnimator", lumiAnimator).Set("_spriteRenderer", lumiSprite).Set("_desktopBreakManager", breaker)
                 .Set("_vibrator", bigLumi.GetComponent<Vibrator>()).Set("_finalAttackFlares", new[] { Wiring.Add<ParticleSystem>("FinalFlare", p) });
 

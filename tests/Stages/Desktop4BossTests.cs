@@ -169,8 +169,15 @@ public class Desktop4BossTests : DesktopStageTestBase
         Fight();
         PhaseOne.ForceWin();
         Assert.True(SkipUntil(25, () => Runner.CurrentNodeName == "Phase2"));
+        Assert.Equal(2, Variables.GetValue("$currentPhase").AsNumber);
         var phase = Scene<DesktopBossPhaseTwo>();
         var health = (UnityEngine.UI.Image)phase.Get("_filledHealthImage");
+        // Big Lumi's menu is closed during the fight unless the talk allows it.
+        var bigLumi = Find<DesktopBigLumi>().GetComponent<DesktopCharacter>();
+        Assert.False(bigLumi.canOpenMenu);
+        RunNode("<<AllowBigLumiToOpenMenu true>>");
+        Skip(0.1);
+        Assert.True(bigLumi.canOpenMenu && bigLumi.enabled);
         Assert.True(SkipUntil(2.1, () => phase.isRunning));
         // The attack's defender window is a helper program; no window of its appears here to block the laser.
         Assert.True(HelperRuns("DesktopPhase2Window"));

@@ -1,4 +1,4 @@
-// Stand-in for Yarn Spinner 1.x's Yarn.Dialogue: runs a node's lines, commands and <<set>> statements in order.
+// Stand-in for Yarn Spinner 1.x's Yarn.Dialogue: runs a node's lines, commands and <<set>> statements in order, then offers its options.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -10,14 +10,14 @@ namespace Yarn
     /// <summary>A node of a program: its statements in order.</summary>
     internal sealed class Node
     {
-        internal enum Kind { Line, Command, Set }
+        internal enum Kind { Line, Command, Set, Option }
 
         internal struct Statement
         {
             internal Kind kind;
-            // The line ID, the command text, or the expression of a set.
+            // The line ID (of a line or an option), the command text, or the expression of a set.
             internal string text;
-            // The variable a set writes.
+            // The variable a set writes, or the node an option leads to.
             internal string variable;
         }
 
@@ -34,7 +34,9 @@ namespace Yarn
         // Each handler gets the continuation to call when it returns StopExecution.
         internal Func<Line, Action, HandlerExecutionType> lineHandler;
         internal Func<Command, Action, HandlerExecutionType> commandHandler;
-        internal Func<string, Action, HandlerExecutionType> nodeCompleteHandler;
+        // Gets the node's name and the node an option chose next (null when none).
+        internal Func<string, string, Action, HandlerExecutionType> nodeCompleteHandler;
+        internal Action<OptionSet, Action<int>> optionsHandler;
         internal Action<string> nodeStartHandler;
         internal Action dialogueCompleteHandler;
         internal VariableStorageBehaviour variableStorage;
@@ -46,6 +48,9 @@ namespace Yarn
 
         Node _node;
         int _index;
+        // The options met in the node so far (offered at its end), and the node the chosen one leads to.
+        readonly List<(Line line, string destination)> _options = new List<(Line, string)>();
+        string _next;
         bool _waiting;
         bool _running;
         // Raised on every wait, start and stop, so a continuation from an earlier wait does nothing.
@@ -76,13 +81,20 @@ namespace Yarn
 
         internal void Start(string nodeName)
         {
-            _node = _nodes[nodeName];
-            _index = 0;
             _waiting = false;
             _waitToken++;
+            Enter(nodeName);
+            Run();
+        }
+
+        void Enter(string nodeName)
+        {
+            _node = _nodes[nodeName];
+            _index = 0;
+            _options.Clear();
+            _next = null;
             currentNode = nodeName;
             nodeStartHandler?.Invoke(nodeName);
-            Run();
         }
 
         /// <summary>Ends a running dialogue where it is, without completing its node, and reports it complete.</summary>
@@ -114,10 +126,29 @@ namespace Yarn
                     {
                         Execute(_node.statements[_index++]);
                     }
+                    else if (_index == _node.statements.Count && _options.Count > 0)
+                    {
+                        var offered = _options.ToArray();
+                        _options.Clear();
+                        var set = new OptionSet { Options = offered.Select(o => new OptionSet.Option { Line = o.line }).ToArray() };
+                        Wait(done =>
+                        {
+                            optionsHandler(set, chosen =>
+                            {
+                                _next = offered[chosen].destination;
+                                done();
+                            });
+                            return HandlerExecutionType.StopExecution;
+                        });
+                    }
                     else if (_index++ == _node.statements.Count)
                     {
                         string nodeName = _node.name;
-                        Wait(done => nodeCompleteHandler(nodeName, done));
+                        Wait(done => nodeCompleteHandler(nodeName, _next, done));
+                    }
+                    else if (_next != null)
+                    {
+                        Enter(_next);
                     }
                     else
                     {
@@ -144,6 +175,9 @@ namespace Yarn
                     break;
                 case Node.Kind.Set:
                     variableStorage.SetValue(statement.variable, Evaluate(statement.text));
+                    break;
+                case Node.Kind.Option:
+                    _options.Add((new Line(statement.text), statement.variable));
                     break;
             }
         }

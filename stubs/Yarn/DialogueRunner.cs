@@ -34,10 +34,11 @@ namespace Yarn.Unity
             _dialogue.lineHandler = (line, onComplete) => dialogueUI.RunLine(line, this, onComplete);
             _dialogue.commandHandler = HandleCommand;
             _dialogue.nodeStartHandler = nodeName => onNodeStart.Invoke(nodeName);
-            _dialogue.nodeCompleteHandler = (nodeName, onComplete) =>
+            _dialogue.optionsHandler = (options, onSelected) => dialogueUI.RunOptions(options, this, onSelected);
+            _dialogue.nodeCompleteHandler = (nodeName, nextNode, onComplete) =>
             {
                 onNodeComplete.Invoke(nodeName);
-                return dialogueUI.NodeComplete(null, onComplete);
+                return dialogueUI.NodeComplete(nextNode, onComplete);
             };
             _dialogue.dialogueCompleteHandler = () =>
             {

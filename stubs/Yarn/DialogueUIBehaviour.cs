@@ -24,7 +24,7 @@ namespace Yarn.Unity
         /// <summary>Gets the commands that no handler or [YarnCommand] method takes. StopExecution holds the dialogue until onCommandComplete.</summary>
         public abstract Dialogue.HandlerExecutionType RunCommand(Command command, Action onCommandComplete);
 
-        /// <summary>Called when a node's end is reached; nextNode is null, as no node jumps to another here.</summary>
+        /// <summary>Called when a node's end is reached; nextNode is the node the chosen option leads to, or null.</summary>
         public virtual Dialogue.HandlerExecutionType NodeComplete(string nextNode, Action onComplete) => Dialogue.HandlerExecutionType.ContinueExecution;
 
         /// <summary>Called when the dialogue completes or is stopped.</summary>

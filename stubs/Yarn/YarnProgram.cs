@@ -22,6 +22,7 @@ public class YarnProgram : ScriptableObject
     internal readonly List<Node> nodes = new List<Node>();
 
     static readonly Regex _set = new Regex(@"^set\s+(\$\w+)\s+to\s+(.+)$");
+    static readonly Regex _option = new Regex(@"^\[\[(.+)\|\s*(\S+)\s*\]\]$");
 
     /// <summary>
     /// Not Yarn API. Builds a program named <paramref name="name"/> from nodes written as in a .yarn file:
@@ -35,7 +36,8 @@ public class YarnProgram : ScriptableObject
     /// </code>
     /// Header lines before "---" are "key: value" (only title is used). In the body each non-blank line is a line
     /// of dialogue, a &lt;&lt;command&gt;&gt;, or &lt;&lt;set $variable to value&gt;&gt; where value is a number, "string",
-    /// true, false, null, $variable or Function(arguments). No other Yarn syntax. A line's ID is
+    /// true, false, null, $variable or Function(arguments), or an option [[text|Node]]: the node's options are offered
+    /// when its end is reached, and the chosen one's node runs next. No other Yarn syntax. A line's (or option's) ID is
     /// "line:&lt;node&gt;-&lt;n&gt;", n counting the node's lines from 0; its text goes to the base string table.
     /// </summary>
     public static YarnProgram FromSource(string name, string source)
@@ -93,7 +95,16 @@ public class YarnProgram : ScriptableObject
             else if (text.Length > 0)
             {
                 string id = $"line:{node.name}-{lineCount++}";
-                node.statements.Add(new Node.Statement { kind = Node.Kind.Line, text = id });
+                Match option = _option.Match(text);
+                if (option.Success)
+                {
+                    text = option.Groups[1].Value.Trim();
+                    node.statements.Add(new Node.Statement { kind = Node.Kind.Option, text = id, variable = option.Groups[2].Value });
+                }
+                else
+                {
+                    node.statements.Add(new Node.Statement { kind = Node.Kind.Line, text = id });
+                }
                 table.Append(string.Join(",", new[] { id, text, name, node.name, (i + 1).ToString() }.Select(Csv.Quote))).Append('\n');
             }
         }

@@ -94,7 +94,7 @@ public class BossPvpManager : MonoBehaviour
         {
             var player = _stageLoader.InstantiateObject(_playerPrefab, stageContainer);
             _container.Bind<PlayerInputController>().WithId(i).FromInstance(player);
-            _container.Bind<PlayerInputController>().FromInstance(player);
+            if (i == 0) _container.Bind<PlayerInputController>().FromInstance(player);
             _players.Add(player);
 
             player.transform.position = stage.defaultSpawnPoint.position;

@@ -66,12 +66,12 @@ public class StageLoader : MonoBehaviour
 	}
 
 	/// <summary>
-	/// The instance is also bound, so later resolutions of T in this container return it.
+	/// The first instance is also bound, so later resolutions of T in this container return it.
 	/// </summary>
 	public T InstantiateObject<T>(T prefab, DiContainer stageContainer) where T : MonoBehaviour
 	{
 		T _object = stageContainer.InstantiatePrefabForComponent<T>(prefab);
-		stageContainer.Bind<T>().FromInstance(_object);
+		if (!stageContainer.HasBinding<T>()) stageContainer.Bind<T>().FromInstance(_object);
 
 		return _object;
 	}

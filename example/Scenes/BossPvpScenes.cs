@@ -20,7 +20,7 @@ namespace Example
             boot.data = new BossPvpManager.BossPvpData
             {
                 stageName = LaifuScene.Name,
-                players = new[] { new BossPvpManager.BossPvpData.PlayerData { lives = 3 } },
+                players = new[] { new BossPvpManager.BossPvpData.PlayerData { lives = 3 }, new BossPvpManager.BossPvpData.PlayerData { lives = 3 } },
                 playerLives = 3,
                 // An entry of the stage that starts no story talk: the Story mode manager holds no stage in this
                 // mode, and the dialogue router asks it for one whenever a talk ends (entry 0 starts the classroom's).
@@ -39,6 +39,13 @@ namespace Example
                 .Set("_playerLivesUICounter", storyMode.Get("_playerLivesUICounter"))
                 .Set("togglePauseMenuAction", new InputAction("TogglePause", InputActionType.Button, "<Keyboard>/escape"))
                 .Set("_stageLoader", storyMode.Get("_stageLoader"));
+            // The mode's dialogue UI fades out when the stage resets, and a difficulty change resets the PvP stage.
+            var runner = (Yarn.Unity.DialogueRunner)storyMode.Get("_dialogueRunner");
+            runner.dialogueUI.gameObject.AddComponent<CanvasGroup>();
+            runner.dialogueUI.gameObject.AddComponent<UIFadeable>();
+            var difficulty = Object.FindObjectsOfType<DifficultyService>(true).First(d => d.gameObject.scene == scene);
+            difficulty.onDifficultyChanged.RemoveListener(storyMode.OnDifficultyChangedCallback);
+            difficulty.onDifficultyChanged.AddListener(pvp.OnDifficultyChangedCallback);
             var context = Object.FindObjectsOfType<SceneContext>(true).First(c => c.gameObject.scene == scene);
             var binding = context.gameObject.AddComponent<ZenjectBinding>();
             binding.Components = new Component[] { pvp };

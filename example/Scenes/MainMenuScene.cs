@@ -36,7 +36,11 @@ namespace Example
             listener.onUIProceed.AddListener(list.HandleConfirmSelectInput);
             listener.onUIMoveDown.AddListener(list.HandleDownInput);
             listener.onUIMoveUp.AddListener(list.HandleUpInput);
-            warningListener.onUIProceed.AddListener(_ => menu.CloseStreamerWarning());
+            // Closed on the key's release, as the menu's buttons are pressed: a press would hand its release to the menu.
+            warningListener.onUIProceed.AddListener(context =>
+            {
+                if (context.action.WasReleasedThisFrame()) menu.CloseStreamerWarning();
+            });
         }
 
         static MenuListButtonItem Button(string label, Transform parent, UnityEngine.Events.UnityAction onActivate)

@@ -71,6 +71,8 @@ namespace Example
                 .Set("_bigDialogueUI", bigDialogue).Set("_dialogueBubble", bubble).Set("_laifuBattleDialogueUI", laifuDialogue);
             runner.dialogueUI = router;
             bound.Add(router);
+            runnerObject.AddComponent<InputEventListener>().onUIProceed.AddListener(router.HandleInput);
+            OptionsInput(bigDialogue);
 
             var localization = Manager<LocalizationService>("LocalizationService")
                 .Set("localizationFiles", new[] { LocalizationData.Load() })
@@ -94,17 +96,26 @@ namespace Example
             var retryItem = Ui.Button("Retry", pauseList.transform, "Retry");
             var resetBossItem = Ui.Button("ResetBoss", pauseList.transform, "Reset boss");
             var skipItem = Ui.Button("Skip", pauseList.transform, "Skip");
+            var settingsItem = Ui.Button("Settings", pauseList.transform, "Settings");
+            var languageItemButton = Ui.Button("Language", pauseList.transform, "Language");
+            var discordItem = Ui.Button("Discord", pauseList.transform, "Discord");
             var quitItem = Ui.Button("Quit", pauseList.transform, "Quit");
             pauseList.AddItem(continueItem);
             pauseList.AddItem(retryItem);
+            pauseList.AddItem(settingsItem);
+            pauseList.AddItem(languageItemButton);
+            pauseList.AddItem(discordItem);
             pauseList.AddItem(quitItem);
+            ListInput(pauseScreen, pauseList);
             resetBossItem.gameObject.SetActive(false);
             skipItem.gameObject.SetActive(false);
             var languageScreen = Ui.Node("LanguageScreen", ui, typeof(RectTransform)).AddComponent<UIScreen>();
             var languageItem = EngineHost.CreatePrefab("LanguageItem", root => root.AddComponent<SuperTextMesh>()).AddComponent<MenuListButtonItem>();
+            MenuList languageList = Ui.MenuList("Languages", languageScreen.transform);
             languageScreen.gameObject.AddComponent<LanguageSelectionScreen>()
                 .Set("_itemPrefab", languageItem)
-                .Set("_languagesMenuList", Ui.MenuList("Languages", languageScreen.transform));
+                .Set("_languagesMenuList", languageList);
+            ListInput(languageScreen, languageList);
             var pauseMenu = pauseScreen.gameObject.AddComponent<PauseMenu>()
                 .Set("_pauseMenuList", pauseList)
                 .Set("_continueButton", continueItem)
@@ -115,17 +126,61 @@ namespace Example
             pauseMenu.screenGroup = screenGroup;
             bound.Add(pauseMenu);
 
+            // The settings screen: the volume sliders and the keybinding list, whose star rows (rebind, sensitivity, aim
+            // type) are listed once the star is unlocked, then a row for each key, the reset and the difficulty.
+            var settingsScreen = Ui.Node("SettingsScreen", ui, typeof(RectTransform)).AddComponent<UIScreen>();
+            MenuList keybindingsList = Ui.MenuList("Keybindings", settingsScreen.transform);
+            var musicSlider = Ui.Slider("MusicVolume", settingsScreen.transform);
+            var sfxSlider = Ui.Slider("SFXVolume", settingsScreen.transform);
+            var starRebind = KeybindingRow("StarRebind", keybindingsList.transform, actions, "StarAbility", 0, SettingsManager.ActionBindingType.starAbility);
+            var starSensitivity = Ui.Node("StarSensitivity", keybindingsList.transform, typeof(RectTransform)).AddComponent<MenuListSliderItem>();
+            starSensitivity.Set("_title", Ui.Text("Title", starSensitivity.transform)).Set("_slider", Ui.Slider("Slider", starSensitivity.transform));
+            var starControlType = ValueSelector(ui, keybindingsList.transform, screenGroup);
+            starRebind.gameObject.SetActive(false);
+            starSensitivity.gameObject.SetActive(false);
+            starControlType.gameObject.SetActive(false);
             var settings = Manager<SettingsManager>("SettingsManager")
                 .Set("_keybindingData", PlayerActions.Keybindings(actions))
                 .Set("_playerInputActions", actions)
-                .Set("_keybindingsMenuList", Ui.MenuList("Keybindings", ui))
-                .Set("_musicVolumeSlider", Ui.Slider("MusicVolume", ui))
-                .Set("_sfxVolumeSlider", Ui.Slider("SFXVolume", ui))
-                .Set("_starRebindButton", Ui.Node("StarRebind", ui, typeof(RectTransform)).AddComponent<MenuListKeybindingItem>()
-                    .Set("_title", Ui.Text("Title", ui)).Set("_currentKeyTitle", Ui.Text("Key", ui)))
-                .Set("_starSensitivitySlider", Ui.Node("StarSensitivity", ui, typeof(RectTransform)).AddComponent<MenuListSliderItem>()
-                    .Set("_title", Ui.Text("Title", ui)).Set("_slider", Ui.Slider("Slider", ui)))
-                .Set("_starControlTypeValueSelector", ValueSelector(ui, screenGroup));
+                .Set("_keybindingsMenuList", keybindingsList)
+                .Set("_musicVolumeSlider", musicSlider)
+                .Set("_sfxVolumeSlider", sfxSlider)
+                .Set("_starRebindButton", starRebind)
+                .Set("_starSensitivitySlider", starSensitivity)
+                .Set("_starControlTypeValueSelector", starControlType);
+            musicSlider.onValueChanged.AddListener(settings.ChangeMusicVolume);
+            sfxSlider.onValueChanged.AddListener(settings.ChangeSFXVolume);
+            // A key's row also moves the menus' key for the same direction (the jump key confirms); a mouse button stays
+            // out of the menus.
+            keybindingsList.AddItem(KeybindingRow("Jump", keybindingsList.transform, actions, "Jump", 0, SettingsManager.ActionBindingType.jump, "Proceed"));
+            keybindingsList.AddItem(KeybindingRow("Dash", keybindingsList.transform, actions, "Dash", 0, SettingsManager.ActionBindingType.dash));
+            keybindingsList.AddItem(KeybindingRow("Up", keybindingsList.transform, actions, "Move", 6, SettingsManager.ActionBindingType.up, "MoveUp"));
+            keybindingsList.AddItem(KeybindingRow("Down", keybindingsList.transform, actions, "Move", 7, SettingsManager.ActionBindingType.down, "MoveDown"));
+            keybindingsList.AddItem(KeybindingRow("Left", keybindingsList.transform, actions, "Move", 8, SettingsManager.ActionBindingType.left, "MoveLeft"));
+            keybindingsList.AddItem(KeybindingRow("Right", keybindingsList.transform, actions, "Move", 9, SettingsManager.ActionBindingType.right, "MoveRight"));
+            var resetKeys = Ui.Button("ResetKeybindings", keybindingsList.transform, "Reset keys");
+            resetKeys.onActivate.AddListener(settings.ResetKeybindings);
+            keybindingsList.AddItem(resetKeys);
+            var settingsInput = ListInput(settingsScreen, keybindingsList);
+            settingsInput.onUILeftUp.AddListener(keybindingsList.HandleLeftInput);
+            settingsInput.onUIRightUp.AddListener(keybindingsList.HandleRightInput);
+            settingsItem.onActivate.AddListener(() => screenGroup.Open(settingsScreen));
+            languageItemButton.onActivate.AddListener(pauseMenu.OpenLanguageSelectionScreen);
+            discordItem.onActivate.AddListener(pauseMenu.OpenDiscordServer);
+
+            // The difficulty: its rows in the settings, the service, and the relay of the level to what listens for it.
+            var difficulty = Manager<DifficultyService>("DifficultyService");
+            var difficultyRelay = new GameObject("DifficultyEventRelay").AddComponent<DifficultyEventRelay>();
+            difficulty.onDifficultyChanged.AddListener(difficultyRelay.RelayEvent);
+            void DifficultyRow(string level, UnityEngine.Events.UnityAction choose)
+            {
+                var row = Ui.Button(level, keybindingsList.transform, level);
+                row.onActivate.AddListener(choose);
+                keybindingsList.AddItem(row);
+            }
+            DifficultyRow("Easy", difficulty.SetDifficultyToEasy);
+            DifficultyRow("Normal", difficulty.SetDifficultyToNormal);
+            DifficultyRow("Hard", difficulty.SetDifficultyToHard);
 
             var livesFadeable = Ui.Fadeable("Lives", ui);
             var lives = livesFadeable.gameObject.AddComponent<LivesUICounter>().Set("_text", Ui.TmpText("Count", livesFadeable.transform));
@@ -137,7 +192,7 @@ namespace Example
             var transition = Ui.Image("Transition", ui);
             transition.material = new Material(Shader.Find("Dissolve"));
             var screenEffects = Manager<ScreenEffectsManager>("ScreenEffects")
-                .Set("flashImage", Ui.Fadeable("Flash", ui))
+                .Set("flashImage", FlashImage(ui))
                 .Set("fadeImage", Ui.Image("Fade", ui))
                 .Set("transitionImage", transition)
                 .Set("staticNoiseImage", Ui.Image("StaticNoise", ui))
@@ -154,12 +209,17 @@ namespace Example
             typedField.onValueChanged.AddListener(inputField.OnTypeCallback);
 
             var metaMenuObject = Ui.Fadeable("MetaMenu", ui);
+            var metaMusic = Ui.Slider("Music", metaMenuObject.transform);
+            var metaSfx = Ui.Slider("SFX", metaMenuObject.transform);
             var metaMenu = metaMenuObject.gameObject.AddComponent<MetaMenu>()
                 .Set("_uiFadeable", metaMenuObject)
-                .Set("_musicVolumeSlider", Ui.Slider("Music", metaMenuObject.transform))
-                .Set("_sfxVolumeSlider", Ui.Slider("SFX", metaMenuObject.transform))
+                .Set("_musicVolumeSlider", metaMusic)
+                .Set("_sfxVolumeSlider", metaSfx)
                 .Set("_uiScreenSpaceClamp", metaMenuObject.gameObject.AddComponent<UIScreenSpaceClamp>())
                 .Set("_languagesDropdown", LanguagesDropdown(metaMenuObject.transform));
+            // The meta menu's sliders set the mix; the menu saves the settings when it closes.
+            metaMusic.onValueChanged.AddListener(metaMenu.ChangeMusicVolume);
+            metaSfx.onValueChanged.AddListener(metaMenu.ChangeSFXVolume);
             bound.Add(metaMenu);
 
             var debugMenu = Manager<DebugMenu>("DebugMenu")
@@ -167,6 +227,14 @@ namespace Example
                 .Set("_stageDropDown", Ui.Node("Stages", ui, typeof(RectTransform)).AddComponent<TMPro.TMP_Dropdown>())
                 .Set("_uiScreenGroup", screenGroup)
                 .Set("_versionText", Ui.Text("Version", ui));
+            // The menu opens its own screen; its button jumps to the entry typed in, of the stage chosen in the list.
+            debugMenu.gameObject.AddComponent<UIScreen>();
+            Ui.Node("LoadEntry", debugMenu.transform, typeof(RectTransform)).AddComponent<Button>().onClick.AddListener(debugMenu.LoadEntryPoint);
+
+            // The store's achievement popups.
+            var achievementUI = Ui.Node("AchievementUnlockedUI", ui, typeof(RectTransform)).AddComponent<AchievementUnlockedUI>()
+                .Set("_popupPrefab", AchievementPopupPrefab());
+            store.Set("_achievementUnlockedUI", achievementUI);
 
             var desktopInputCamera = new GameObject("DesktopInputCamera", typeof(Camera));
             desktopInputCamera.SetActive(false);
@@ -232,6 +300,7 @@ namespace Example
             resetBossItem.onActivate.AddListener(pauseMenu.ResetBossBattle);
             quitItem.onActivate.AddListener(storyMode.QuitGame);
             storyMode.onStageLoaded.AddListener(pauseMenu.OnStageLoaded);
+            difficulty.onDifficultyChanged.AddListener(storyMode.OnDifficultyChangedCallback);
 
             // The scene's bindings, as the scene context's ZenjectBinding components list them.
             var bindings = context.gameObject.AddComponent<ZenjectBinding>();
@@ -266,7 +335,8 @@ namespace Example
             dialogue.dialogueContainer = container;
             dialogue.portraitImage = Ui.Image("Portrait", container.transform);
             dialogue.supplementaryImage = Ui.Image("Supplementary", container.transform);
-            dialogue.nameText = Ui.Text("Name", container.transform);
+            // The name sits on its plate, which is hidden for a line without a speaker.
+            dialogue.nameText = Ui.Text("Name", Ui.Node("NamePlate", container.transform, typeof(RectTransform)).transform);
             dialogue.mainText = Ui.Text("Text", container.transform);
             var optionsRoot = Ui.Node("OptionsRoot", container.transform, typeof(RectTransform));
             var options = new MenuListItemBase[] { Ui.Button("Option1", optionsRoot.transform, ""), Ui.Button("Option2", optionsRoot.transform, ""), Ui.Button("Option3", optionsRoot.transform, "") };
@@ -284,19 +354,91 @@ namespace Example
             return dropdown;
         }
 
-        static MenuListValueSelectorItem ValueSelector(Transform ui, UIScreenGroup screenGroup)
+        /// <summary>The screen's listener of the menu keys, moving and confirming in its list while the screen is shown.</summary>
+        static InputEventListener ListInput(UIScreen screen, MenuList list)
+        {
+            var listener = screen.gameObject.AddComponent<InputEventListener>();
+            listener.enabled = false;
+            screen.onShow.AddListener(() => listener.enabled = true);
+            screen.onHide.AddListener(() => listener.enabled = false);
+            listener.onUIProceed.AddListener(list.HandleConfirmSelectInput);
+            listener.onUIMoveDown.AddListener(list.HandleDownInput);
+            listener.onUIMoveUp.AddListener(list.HandleUpInput);
+            return listener;
+        }
+
+        /// <summary>The dialogue's option slots: the menu keys move through them and each picks its option.</summary>
+        static void OptionsInput(DialogueUI dialogue)
+        {
+            MenuList list = dialogue.optionsMenu;
+            list.acceptInputDuringPause = false;
+            var listener = dialogue.gameObject.AddComponent<InputEventListener>();
+            listener.onUIProceed.AddListener(list.HandleConfirmSelectInput);
+            listener.onUIMoveDown.AddListener(list.HandleDownInput);
+            listener.onUIMoveUp.AddListener(list.HandleUpInput);
+            for (int i = 0; i < dialogue.options.Length; i++)
+            {
+                int option = i;
+                ((MenuListButtonItem)dialogue.options[i]).onActivate.AddListener(() => dialogue.SelectOption(option));
+            }
+        }
+
+        /// <summary>A row rebinding a key, which copies the new key to the secondary actions unless it is a mouse button.</summary>
+        static MenuListKeybindingItem KeybindingRow(string name, Transform list, InputActionAsset actions, string action, int binding,
+            SettingsManager.ActionBindingType type, params string[] secondaryActions)
+        {
+            SettingsManager.RebindingData Rebinding(string actionName, int index) =>
+                new SettingsManager.RebindingData { actionReference = InputActionReference.Create(actions.FindAction(actionName)), actionBindingIndex = index };
+
+            var row = Ui.Node(name, list, typeof(RectTransform)).AddComponent<MenuListKeybindingItem>();
+            return row.Set("_title", Ui.Text("Title", row.transform))
+                .Set("_currentKeyTitle", Ui.Text("Key", row.transform))
+                .Set("primaryActionToRebind", Rebinding(action, binding))
+                .Set("_primaryActionType", type)
+                .Set("_actionsToBind", System.Array.ConvertAll(secondaryActions, secondary => Rebinding(secondary, 0)))
+                .Set("bindingPathsToIgnoreForSecondaryActions", new[] { "<Mouse>/leftButton", "<Mouse>/rightButton", "<Mouse>/middleButton" })
+                .Set("_audioOnRebind", Clips.Silent("Rebind", 0.2f));
+        }
+
+        static UIFadeable FlashImage(Transform ui)
+        {
+            UIFadeable flash = Ui.Fadeable("Flash", ui);
+            flash.gameObject.AddComponent<Image>();
+            return flash;
+        }
+
+        /// <summary>A popup whose frame starts below the screen, with the icon and the achievement's name.</summary>
+        static AchievementUnlockedPopup AchievementPopupPrefab()
+        {
+            AchievementUnlockedPopup popup = null;
+            EngineHost.CreatePrefab("AchievementPopup", root =>
+            {
+                root.AddComponent<RectTransform>();
+                root.AddComponent<CanvasGroup>().alpha = 0f;
+                popup = root.AddComponent<AchievementUnlockedPopup>();
+                popup.normalIcon = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
+                var frame = Ui.Node("Frame", root.transform, typeof(RectTransform)).GetComponent<RectTransform>();
+                frame.anchoredPosition = new Vector2(0f, -94f);
+                popup.Set("icon", Ui.Image("Icon", frame)).Set("nameText", Ui.Text("Name", frame));
+            });
+            return popup;
+        }
+
+        static MenuListValueSelectorItem ValueSelector(Transform ui, Transform list, UIScreenGroup screenGroup)
         {
             var screenFade = Ui.Fadeable("ValueSelection", ui);
             var buttonPrefab = EngineHost.CreatePrefab("ValueButton", root => root.AddComponent<SuperTextMesh>()).AddComponent<MenuListButtonItem>();
+            MenuList values = Ui.MenuList("Values", screenFade.transform);
             var selection = screenFade.gameObject.AddComponent<ValueSelectionScreen>()
                 .Set("_buttonPrefab", buttonPrefab)
                 .Set("_titleText", Ui.Text("Title", screenFade.transform))
                 .Set("_uiFadeable", screenFade)
-                .Set("_menuList", Ui.MenuList("Values", screenFade.transform));
-            screenFade.gameObject.AddComponent<UIScreen>();
-            return Ui.Node("StarControlType", ui, typeof(RectTransform)).AddComponent<MenuListValueSelectorItem>()
-                .Set("_title", Ui.Text("Title", ui))
-                .Set("_valueTitle", Ui.Text("Value", ui))
+                .Set("_menuList", values);
+            ListInput(screenFade.gameObject.AddComponent<UIScreen>(), values);
+            var selector = Ui.Node("StarControlType", list, typeof(RectTransform)).AddComponent<MenuListValueSelectorItem>();
+            selector.titleKey = "AimType";
+            return selector.Set("_title", Ui.Text("Title", selector.transform))
+                .Set("_valueTitle", Ui.Text("Value", selector.transform))
                 .Set("_valueSelectionScreen", selection)
                 .Set("_uiScreenGroup", screenGroup);
         }

@@ -156,8 +156,9 @@ public class BossPvpManager : MonoBehaviour
 
         yield return SceneManager.UnloadSceneAsync(SceneManager.GetActiveScene());
 
-        // Dropped from the container so later resolves don't return a destroyed player.
+        // Dropped from the container, with and without their ids, so later resolves don't return a destroyed player.
         _container.Unbind<PlayerInputController>();
+        for (int i = 0; i < _data.players.Length; i++) _container.UnbindId<PlayerInputController>(i);
 
         isGameover = false;
 

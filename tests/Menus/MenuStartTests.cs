@@ -40,17 +40,18 @@ public class MenuStartTests : StageFlowTestBase
     static string KeyLabel(string row) => Row<Transform>(row).Find("Key").GetComponent<SuperTextMesh>().text;
 
     /// <summary>The Captain's stage, paused with the player's pause key.</summary>
-    void Pause()
+    void Pause(System.Action beforePause = null)
     {
         Enter<CaptainTutorialStageFunctions>(2);
+        beforePause?.Invoke();
         Press((InputAction)StoryMode.Get("togglePauseMenuAction"));
         Assert.True(StoryMode.isPaused);
     }
 
     /// <summary>Continue, Retry, [Settings], Language, Discord, Quit.</summary>
-    void OpenSettings()
+    void OpenSettings(System.Action beforePause = null)
     {
-        Pause();
+        Pause(beforePause);
         Keys("MoveDown", "MoveDown", "Proceed");
         Assert.Equal("SettingsScreen", CurrentScreen);
     }
@@ -156,11 +157,12 @@ public class MenuStartTests : StageFlowTestBase
     [Fact]
     public void TheStarRowsComeFirstOnceTheStarIsUnlockedAndRebindTuneAndChooseTheAim()
     {
-        Enter<CaptainTutorialStageFunctions>(2);
-        Find<PlayerCommands>().EnableStarAbility();
-        Find<PlayerCommands>().EnableStarAbility();
-        Press((InputAction)StoryMode.Get("togglePauseMenuAction"));
-        Keys("MoveDown", "MoveDown", "Proceed");
+        // As the Laifu stage's star room unlocks it (a second unlock lists nothing twice).
+        OpenSettings(() =>
+        {
+            Find<PlayerCommands>().EnableStarAbility();
+            Find<PlayerCommands>().EnableStarAbility();
+        });
         Assert.Equal(13, Keybindings.itemsCount);
         Assert.True(Row<MenuListKeybindingItem>("StarRebind").selected);
 

@@ -105,11 +105,15 @@ public class StoryModeSceneTests : StageFlowTestBase
         var players = (System.Collections.Generic.List<PlayerInputController>)Find<BossPvpManager>().Get("_players");
         Assert.Equal(2, Object.FindObjectsOfType<PlayerInputController>().Length);
         Assert.Same(players[0], stage.Get("_player"));
+        var mode = Object.FindObjectsOfType<Zenject.SceneContext>().Single(c => c.gameObject.scene.name == BossPvpScenes.Name);
+        Assert.Same(players[0], mode.Container.Resolve<PlayerInputController>());
 
         Find<BossPvpManager>().isBattleOngoing = true;
         Find<DifficultyService>().SetDifficultyToHard();
         Assert.True(RunUntil(() => Find<Stage>() != stage && Find<Stage>()?.isInitialized == true, 20), "the PvP stage did not start again");
         Assert.Equal(2, Object.FindObjectsOfType<PlayerInputController>().Length);
+        Assert.Same(players[0], mode.Container.ResolveId<PlayerInputController>(0));
+        Assert.Same(players[1], mode.Container.ResolveId<PlayerInputController>(1));
         Assert.Empty(EngineHost.errors);
     }
 }

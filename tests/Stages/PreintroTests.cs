@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Example;
@@ -75,6 +76,108 @@ public class PreintroTests : StageFlowTestBase
         Assert.Equal("LumiTheme", Find<AudioManager>().currentMusic.name);
         Assert.Equal("PaintMiniGame2", Saves.currentGameSave.states.storyState.currentDialogueNodeName);
         Assert.Equal("StoryMenu_SafeGame", Saves.currentGameSave.states.storyState.menuDialogueNodeName);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    /// <summary>Lumi's file deleted while the glitch ball waits for it: its node plays and the game quits.</summary>
+    [Fact]
+    public void DeletingLumisFilePlaysItsNodeAndQuits()
+    {
+        Enter<PreintroFunctions>(1);
+        Assert.True(Skip(20, () => Find<LumiFileManager>().isWaitingForFile));
+        var nodes = new List<string>();
+        Runner.onNodeStart.AddListener(nodes.Add);
+
+        // The game writes the file under a name joined with a backslash (beside the Desktop folder here) and watches
+        // the name in the Desktop folder: a file deleted there is the one it sees go.
+        string watched = Path.Combine(Install.DesktopFolder, "Lumi_1.txt");
+        File.WriteAllText(watched, "");
+        File.Delete(watched);
+
+        Assert.True(RunUntil(() => EngineHost.quitRequested, 10));
+        Assert.Equal(new[] { "LumiFiledDeleted" }, nodes);
+        Assert.Same(GameObject.Find("LumiGlitchBall").transform, Player.transform.parent);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    /// <summary>A picture of width x height, white but for a black square of side <paramref name="painted"/> in the middle.</summary>
+    static byte[] Picture(int width, int height, int painted)
+    {
+        var pixels = new Color32[width * height];
+        for (int i = 0; i < pixels.Length; i++)
+        {
+            int x = i % width - (width - painted) / 2, y = i / width - (height - painted) / 2;
+            pixels[i] = x >= 0 && x < painted && y >= 0 && y < painted ? new Color32(0, 0, 0, 255) : new Color32(255, 255, 255, 255);
+        }
+        var texture = new Texture2D(width, height, TextureFormat.RGBA32, false);
+        texture.SetPixels32(pixels);
+        return texture.EncodeToPNG();
+    }
+
+    /// <summary>
+    /// The first paint puzzle: the safe makes a key of the picture painted into its file on the Desktop; a picture too
+    /// big for the screen and a key too small for the keyhole each get their node, and a key that fills the keyhole,
+    /// dragged onto it, lights the level's bulb and goes on to the next puzzle. Then the safe explodes.
+    /// </summary>
+    [Fact]
+    public void APaintedKeyThatFitsTheKeyholeOpensTheSafeAndTheSafeExplodes()
+    {
+        Enter<PreintroFunctions>(1, 5);
+        var safe = Find<KeyholePaintGame>();
+        var nodes = new List<string>();
+        Runner.onNodeStart.AddListener(nodes.Add);
+        Say("<<StartListeningToCurrentPuzzleFileChanges>>");
+        Assert.Equal(Path.Combine(Install.DesktopFolder, "Lumi_safe_key.png"), safe.filePath);
+        Assert.True(File.Exists(safe.filePath));
+        Assert.Null(Find<DesktopSafeKey>());
+
+        DesktopSafeKey Paint(byte[] picture, System.Func<bool> answered)
+        {
+            nodes.Clear();
+            File.WriteAllBytes(safe.filePath, picture);
+            Assert.True(RunUntil(answered, 10));
+            // One write can raise more than one change; each rebuilds the key and the old one shrinks away.
+            RunFor(0.5);
+            return (DesktopSafeKey)safe.Get("_safeKey");
+        }
+
+        void DropOnKeyhole(DesktopSafeKey key)
+        {
+            key.transform.position = safe.keyholeSpriteRenderer.transform.position;
+            Skip(0.1);
+            key.desktopCharacter.onStopDragging.Invoke(key.desktopCharacter);
+            Skip(0.1);
+        }
+
+        Assert.Null(Paint(Picture(1800, 4, 0), () => nodes.Contains("PaintMiniGameKeyIsTooBig")));
+
+        // The first key made plays its node once.
+        DropOnKeyhole(Paint(Picture(60, 60, 24), () => nodes.Contains("PaintMiniGame1B")));
+        Assert.Equal(Color.green, safe.keyholeIndicatorRenderer.color);
+        Assert.Equal("PaintMiniGameKeyIsTooSmall", nodes.Last());
+
+        var key = Paint(Picture(60, 60, 45), () => nodes.Count == 0 && safe.Get("_safeKey") != null && (int)safe.Get("_numberOfKeyPixels") > 800);
+        Assert.Equal(1, key.spriteRenderer.sprite.GetPhysicsShapeCount());
+        // Half over the hole's edge it fits only partly.
+        key.transform.position = safe.keyholeSpriteRenderer.transform.position + new Vector3(0.5f, 0f, 0f);
+        Skip(0.1);
+        Assert.Equal(Color.yellow, safe.keyholeIndicatorRenderer.color);
+        DropOnKeyhole(key);
+        Assert.Same(safe.lightTurnedOnSprite, safe.finishedLightbulbs[0].sprite);
+        Assert.Null(safe.finishedLightbulbs[1].sprite);
+        Assert.Equal("PaintMiniGame2", nodes.Last());
+        Assert.Equal("PaintMiniGame2", Find<VirtualDesktopManager>().currentState.currentDialogueNodeName);
+        Skip(0.1);
+        Assert.Null(Find<DesktopSafeKey>());
+
+        Say("<<SafeExplode>>");
+        Skip(1.1);
+        Assert.Null(Find<KeyholePaintGame>());
+        Assert.NotNull(GameObject.Find("SafeExplosion(Clone)"));
+        Assert.Equal("surprised2", Player.animationSystem.currentAnimation);
+        Assert.True(Skip(20, () => !Runner.IsDialogueRunning));
+        Assert.Null(GameObject.Find("SafeExplosion(Clone)"));
+        Assert.Equal("happy", Player.animationSystem.currentAnimation);
         Assert.Empty(EngineHost.errors);
     }
 

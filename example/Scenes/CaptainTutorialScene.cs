@@ -23,7 +23,7 @@ namespace Example
             Transform root = functions.transform.parent;
             StageScene.Camera(root);
 
-            YarnProgram program = DialogueData.Placeholder("CaptainTutorial", "CaptainTutorialStart", "AfterPinball");
+            YarnProgram program = DialogueData.Placeholder("CaptainTutorial", "CaptainTutorialStart", "AfterPinball", "AfterHeroFight");
             var dialogue = Ui.Node("ChapterDialogue", root).AddComponent<StartDialogue>();
             dialogue.yarnProgram = program;
             dialogue.startNode = "CaptainTutorialStart";
@@ -41,7 +41,8 @@ namespace Example
                 .Set("_animator", captain.AddComponent<Animator>())
                 .Set("_spriteRenderers", new[] { captainSprite.GetComponent<SpriteRenderer>() });
             captain.GetComponent<Animator>().runtimeAnimatorController =
-                new RuntimeAnimatorController("Captain", new[] { "idle", "laugh", "jump", "punch_overshoot" });
+                new RuntimeAnimatorController("Captain", new[] { "idle", "laugh", "jump", "punch_overshoot", "laugh_fly", "fly", "flyLeft",
+                    "flyRight", "prepareThrowStarLeft", "prepareThrowStarRight", "throwStarLeft", "throwStarRight" });
             Ui.Node("Body", captain.transform, typeof(BoxCollider2D));
             DialogueCharacter captainCharacter = Character(captain, "CaptainTutorial", captainLook);
             captainCharacter.talkSound = Clips.Silent("CaptainTalk", 0.1f);
@@ -69,6 +70,7 @@ namespace Example
             var ctFightPos = Ui.Node("CaptainFightPos", fight.transform).AddComponent<TeleportObject>();
             ctFightPos.defaultData = new TeleportObject.Data { targetToTeleport = captain.transform, teleportPos = Point("CaptainFightSpot", fight.transform, new Vector3(4f, 0f, 0f)) };
 
+            Transform ruins = Off("Ruins", root).transform;
             var creditsScreen = Off("CreditsScreen", root);
             var credits = Ui.Node("Credits", creditsScreen.transform, typeof(RectTransform), typeof(CanvasGroup)).AddComponent<CreditsScreen>();
             credits.Set("scrollableContent", Ui.Node("Content", credits.transform, typeof(RectTransform)).GetComponent<RectTransform>())
@@ -119,14 +121,14 @@ namespace Example
                 .Set("hatPriceTexts", hatPriceTexts)
                 .Set("_pinballVcam", pinballCamera)
                 .Set("_pinballSectionManager", Pinball(root, pinballCamera, salesRoomCamera, salesRoom, salesRoomPlayerPos, program))
-                .Set("_heroFight", HeroFight(fight, functions, captain.transform))
+                .Set("_heroFight", HeroFightScene.Build(fight, functions, captain.transform, ruins, program))
                 .Set("_heroFightCamera", Vcam("HeroFightCamera", fight.transform))
                 .Set("lumiFightPos", lumiFightPos)
                 .Set("ctFightPos", ctFightPos)
                 .Set("_virtualCameras", new GameObject[0])
                 .Set("lumiFinalPos", Point("LumiFinal", root, new Vector3(-2f, 0f, 0f)))
                 .Set("ctFinalPos", Point("CaptainFinal", root, new Vector3(2f, 0f, 0f)))
-                .Set("ruins", Off("Ruins", root).transform)
+                .Set("ruins", ruins)
                 .Set("jumpAnimationCurve", AnimationCurve.EaseInOut(0, 0, 1, 1))
                 .Set("hugTimeline", Timeline("HugTimeline", root, 2))
                 .Set("hugFinishTimeline", hugFinish)
@@ -233,20 +235,6 @@ namespace Example
             pinball._postSalesDialogue.startNode = "AfterPinball";
             pinball.gateVortexSFX = Clips.Silent("GateVortex", 2f);
             return pinball;
-        }
-
-        /// <summary>The hero fight as far as the stage starts it: its AI, spawn point and orbs' rotator.</summary>
-        static CaptainTutorialFight HeroFight(CaptainTutorialFight fight, CaptainTutorialStageFunctions functions, Transform captain)
-        {
-            var ai = Ui.Node("CaptainAI", fight.transform).AddComponent<MonoStateRunner>();
-            ai.gameObject.AddComponent<MonoState>();
-            var spawn = Ui.Node("BattleSpawnPoint", fight.transform).AddComponent<SetSpawnPointCommand>();
-            spawn.spawnPoint = spawn.transform;
-            return fight.Set("_aiRunner", ai)
-                .Set("battleSpawnPoint", spawn)
-                .Set("orbsRotator", Ui.Node("OrbsRotator", fight.transform).AddComponent<Rotator>())
-                .Set("captainTutorial", captain)
-                .Set("stageFunctions", functions);
         }
     }
 }

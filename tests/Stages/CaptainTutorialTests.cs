@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Linq;
 using Example;
 using Steamworks;
 using Steamworks.Data;
@@ -261,6 +262,93 @@ public class CaptainTutorialTests : StageFlowTestBase
         burningMan.talkSound = Scene<AudioClip>("fireLoopSFX");
         Assert.True(SayAndWait("<<SetBurningManSFX>>"));
         Assert.Null(burningMan.talkSound);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    /// <summary>
+    /// The Captain's fight: his AI throws his orbs, fires the laser and dashes; each strike on him ends a phase: three
+    /// orbs spread on their chains, the rope lift (he cannot be struck while lifted) and star spears from the swinging
+    /// rope, pinch mode, and the finish in the ruins with the post-fight dialogue and the master achievement.
+    /// </summary>
+    [Fact]
+    public void TheCaptainsFightRunsItsAttacksRopeAndPinchModeToItsFinish()
+    {
+        SteamTestHooks.SetClientRunning(true);
+        Enter();
+        SteamTestHooks.AddAchievement("TutorialMaster", "Master");
+        var fight = Scene<CaptainTutorialFight>("_heroFight");
+        var captain = Scene<Transform>("captainTutorial");
+        var body = captain.GetComponentInChildren<Hittable>(true);
+        var rotator = (Rotator)fight.Get("orbsRotator");
+        Transform ai = fight.transform.Find("CaptainAI");
+        bool Running(string state) => ai.Find(state).GetComponent<MonoState>().isRunning;
+        void Strike()
+        {
+            // What the player's hitter does on touching him.
+            Assert.True(body.canBeHit);
+            body.GetAttacked();
+            Skip(0.3);
+        }
+        // Back from the obstacle course's rope, as the chapter's timelines show him.
+        captain.gameObject.SetActive(true);
+        Assert.True(SayAndWait("<<CaptainTutorialSalesExit>>\n<<StartHeroFight>>"));
+
+        // A chain per star: the dash granter (hidden), five links, the star, all under the star's orb.
+        Assert.All(fight.chains, chain => Assert.Equal(7, chain.Count));
+        Assert.All(fight.chains, chain => Assert.All(chain, link => Assert.Same(chain[6].parent, link.parent)));
+        Assert.False(fight.chains[0][0].gameObject.activeSelf);
+        Assert.True(Skip(1, () => fight.amountOfOrbsActive == 2));
+        Assert.False(rotator.transform.GetChild(2).gameObject.activeSelf);
+        Assert.Equal(-1.35f, fight.chains[1][6].localPosition.x, 4);
+        // Two orbs are harmless for half a second.
+        Assert.False(fight.stars[0].GetComponent<Collider2D>().enabled);
+        Assert.True(Skip(0.55, () => fight.stars[0].GetComponent<Collider2D>().enabled));
+
+        Assert.True(Running("OrbsPhase/Orbs"));
+        Assert.True(Skip(4, () => fight.stars[0].transform.parent == null));
+        Assert.Equal(180f, rotator.transform.GetChild(1).localEulerAngles.z, 2);
+        Assert.True(Skip(15, () => Running("OrbsPhase/Laser")));
+        Assert.Same(fight.chains[0][5].parent, fight.stars[0].transform.parent);
+        Assert.True(Skip(2, () => GameObject.Find("Fire(Clone)") != null));
+        Assert.True(Skip(2, () => Running("OrbsPhase/Dash")));
+        var leftBuilding = (CaptainTutorialBuilding)fight.transform.Find("DashAttack").GetComponent<CaptainTutorialDashAttack>().Get("leftBuilding");
+        Assert.True(Skip(3, () => leftBuilding.peopleDropped == 1));
+        Assert.Equal(-6f, captain.position.x, 3);
+
+        Strike();
+        Assert.True(Running("ChainsPhase/RotatingOrbs"));
+        Assert.Equal(3, fight.amountOfOrbsActive);
+        Skip(3.5);
+        Assert.Equal(8f, fight.currentOrbsDistance, 2);
+        Assert.Equal(Vector3.one, fight.chains[2][3].localScale);
+
+        Strike();
+        Assert.True(Running("RopePhase/Lift"));
+        Assert.False(body.canBeHit);
+        Transform hook = Scene<CaptainTutorialFight>("_heroFight").transform.Find("Rope/Hook");
+        Assert.True(Skip(12, () => body.canBeHit));
+        Assert.Same(hook, captain.parent);
+        Assert.Equal(7.5f, rotator.rotationPerFrame.z, 3);
+        // A star leaves its orb and lands on the ground as a spear of its chain.
+        Assert.True(Skip(10, () => fight.chains[0][0].gameObject.activeSelf && fight.chains[0][0].parent == null));
+
+        Strike();
+        Assert.Same(fight.chainParents[0], fight.chains[0][0].parent);
+        var glow = (SpriteRenderer)fight.Get("pinchGlow");
+        Assert.True(Skip(1, () => glow.color.a > 0.5f));
+        Assert.True(Running("PinchPhase/Spears"));
+
+        Strike();
+        Assert.True(fight.isFightFinishing);
+        Assert.True(Player.entity.properties.GetObjectOfType<Damageable>().isInvincible);
+        Assert.True(Skip(6, () => Scene<Transform>("ruins").gameObject.activeSelf));
+        Assert.Equal(new Vector3(0f, -10f, 0f), captain.position);
+        Assert.False(fight.transform.Find("Rope").gameObject.activeSelf);
+        Assert.True(fight.stars.All(star => !star.gameObject.activeSelf));
+        Assert.Equal("UI", Player.GetComponent<PlayerInput>().currentActionMap.name);
+        Assert.True(Skip(6, () => Runner.CurrentNodeName == "AfterHeroFight"));
+        Assert.True(new Achievement("TutorialMaster").State);
+        Assert.False(((MenuListItemBase)Find<PauseMenu>().Get("_resetBossButton")).gameObject.activeSelf);
         Assert.Empty(EngineHost.errors);
     }
 

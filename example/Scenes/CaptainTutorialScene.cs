@@ -73,8 +73,9 @@ namespace Example
             Transform ruins = Off("Ruins", root).transform;
             var creditsScreen = Off("CreditsScreen", root);
             var credits = Ui.Node("Credits", creditsScreen.transform, typeof(RectTransform), typeof(CanvasGroup)).AddComponent<CreditsScreen>();
-            credits.Set("scrollableContent", Ui.Node("Content", credits.transform, typeof(RectTransform)).GetComponent<RectTransform>())
-                .Set("canvasGroup", credits.GetComponent<CanvasGroup>());
+            var creditsContent = Ui.Node("Content", credits.transform, typeof(RectTransform)).GetComponent<RectTransform>();
+            creditsContent.sizeDelta = new Vector2(800f, 1200f);
+            credits.Set("scrollableContent", creditsContent).Set("canvasGroup", credits.GetComponent<CanvasGroup>()).Set("scrollSpeedPerSecond", 100f);
 
             PlayableDirector bandTimeline2 = Timeline("CTBandTimeline2", root, 6.4);
             Ui.Node("Music", bandTimeline2.transform).AddComponent<AudioSource>().clip = Clips.Silent("CaptainTutorialTheme", 120f);
@@ -215,12 +216,13 @@ namespace Example
             return screen;
         }
 
-        /// <summary>The pinball section: its camera, spawn and gate, ending in the sales room with its dialogue.</summary>
+        /// <summary>The pinball section: its camera, spawn, moving targets and high striker gate, ending in the sales room with its dialogue.</summary>
         static PinballSectionManager Pinball(Transform root, CinemachineVirtualCamera camera, CinemachineVirtualCamera salesRoomCamera,
             GameObject salesRoom, Transform salesRoomPlayerPos, YarnProgram program)
         {
             var pinball = Ui.Node("PinballSection", root).AddComponent<PinballSectionManager>();
-            pinball.pinballMachine = Ui.Node("PinballArea", pinball.transform);
+            pinball.pinballMachine = Off("PinballArea", pinball.transform);
+            pinball.onStartedPlaying.AddListener(() => pinball.pinballMachine.SetActive(true));
             pinball.highStrikerGate = Point("HighStrikerGate", pinball.transform, new Vector3(0f, 6f, 0f));
             pinball.pinballSpawnPosition = Point("PinballSpawn", pinball.transform, new Vector3(0f, -4f, 0f));
             pinball.spawnPosition = Ui.Node("PinballSpawnPoint", pinball.transform).AddComponent<SetSpawnPointCommand>();
@@ -234,6 +236,7 @@ namespace Example
             pinball._postSalesDialogue.yarnProgram = program;
             pinball._postSalesDialogue.startNode = "AfterPinball";
             pinball.gateVortexSFX = Clips.Silent("GateVortex", 2f);
+            PinballScene.Build(pinball);
             return pinball;
         }
     }

@@ -26,6 +26,14 @@ public class CaptainTutorialTests : StageFlowTestBase
 
     void Enter(int entry = 0) => _stage = Enter<CaptainTutorialStageFunctions>(2, entry);
 
+    /// <summary>Enters with the store's client running and these achievements to unlock.</summary>
+    void EnterWithAchievements(params string[] achievements)
+    {
+        SteamTestHooks.SetClientRunning(true);
+        Enter();
+        foreach (string achievement in achievements) SteamTestHooks.AddAchievement(achievement, achievement);
+    }
+
     [Fact]
     public void TheChapterStartsWithLumiAsleepAndTheIntroCardWaitsForAKeyboardPreset()
     {
@@ -58,10 +66,7 @@ public class CaptainTutorialTests : StageFlowTestBase
     [Fact]
     public void LumiWakesUpThenLearnsToWalkAndToJumpWithTheKeyShown()
     {
-        SteamTestHooks.SetClientRunning(true);
-        Enter();
-        SteamTestHooks.AddAchievement("LearnedToWalk", "Walk");
-        SteamTestHooks.AddAchievement("LearnedToJump", "Jump");
+        EnterWithAchievements("LearnedToWalk", "LearnedToJump");
         var player = Player;
 
         Say("<<LumiWakeUp>>\n<<WaitForPlayerToMove>>\n<<WaitForPlayerToJump>>");
@@ -200,10 +205,103 @@ public class CaptainTutorialTests : StageFlowTestBase
         Assert.False(salesRoom.activeSelf);
         Assert.True(pinball.virtualCamera.gameObject.activeSelf);
         Assert.True(((UIFadeable)Find<ScreenEffectsManager>().Get("scoreUI")).isVisible);
+        Assert.Same(Camera.main.transform, pinball.background.parent);
         Find<ScoreService>().score = pinball.scoreGoal;
         Assert.True(salesRoom.activeSelf);
         Assert.True(Skip(1.5, () => Runner.CurrentNodeName == "AfterPinball"));
         Assert.True(player.inputEnabled);
+        // The goal is reached once.
+        Assert.True(Skip(1, () => !Runner.IsDialogueRunning));
+        Find<ScoreService>().score = pinball.scoreGoal + 100;
+        Skip(1.5);
+        Assert.False(Runner.IsDialogueRunning);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    /// <summary>The collision the physics engine raises on <paramref name="target"/> when the player's body runs into it.</summary>
+    static void Bump(GameObject target) =>
+        EngineHost.SendMessage(target, "OnCollisionEnter2D", new Collision2D { collider = Player.characterMovementController.collider, otherCollider = target.GetComponent<Collider2D>() });
+
+    /// <summary>
+    /// The pinball's gate takes Lumi into the high striker room. Hitting its pad after a low jump misses; after a jump
+    /// over the top the puck rises, it pays the jackpot in coins worth their score, and she goes back to the pinball.
+    /// </summary>
+    [Fact]
+    public void TheHighStrikerPaysOutAfterAJumpAndAHit()
+    {
+        EnterWithAchievements("HighStriker");
+        var player = Player;
+        var pinball = Scene<PinballSectionManager>("_pinballSectionManager");
+        Find<ScoreService>().score = 70;
+        Assert.True(SayAndWait("<<StartSalesChannelFight>>"));
+        Assert.Equal(0, Find<ScoreService>().score);
+
+        Bump(pinball.highStrikerGate.gameObject);
+        Assert.False(player.enabled);
+        Assert.True(Skip(3, () => Find<HighStrikerMachine>() != null && player.gameObject.activeSelf));
+        var machine = Find<HighStrikerMachine>();
+        Assert.True(machine.isPlaying);
+        Assert.Equal(Vector3.one, player.transform.localScale);
+        // The segments share the machine's height by their weights; each shows what it pays, the jackpot on top.
+        var segments = machine.GetComponentsInChildren<HighStrikerSegment>();
+        Assert.Equal(new[] { 0f, 4f, 8f, 10f }, segments.Select(segment => segment.transform.localPosition.y));
+        Assert.Equal(new[] { "0", "50", "200", "" }, segments.Select(segment => ((SuperTextMesh)segment.Get("coinsText")).text));
+        var puck = (Transform)machine.Get("movingPart");
+        GameObject pad = machine.transform.parent.Find("Pad").gameObject;
+
+        void JumpAndHit(float height)
+        {
+            player.transform.position += Vector3.up * height;
+            Skip(0.05);
+            player.transform.position -= Vector3.up * height;
+            Bump(pad);
+        }
+        JumpAndHit(5f);
+        Skip(2);
+        Assert.Equal(0f, puck.localPosition.y);
+        Assert.True(machine.listenToPlayerHit);
+
+        JumpAndHit(30f);
+        Skip(2);
+        Assert.Equal(10f, puck.localPosition.y, 2);
+        Assert.True(new Achievement("HighStriker").State);
+        Assert.True(Skip(6, () => machine.GetComponentsInChildren<ScoreGranter>().Length == 23));
+        var coin = machine.GetComponentsInChildren<ScoreGranter>().First();
+        coin.GetComponent<Hittable>().GetHit();
+        Assert.Equal(10, Find<ScoreService>().score);
+        Assert.Equal("<w>10", Find<ScoreGainText>().GetComponent<SuperTextMesh>().text);
+
+        Assert.True(Skip(12, () => Find<HighStrikerMachine>() == null));
+        Assert.Equal(pinball.pinballSpawnPosition.position + new Vector3(0f, 0.01f, 0f), player.transform.position);
+        Assert.True(Skip(2, () => player.inputEnabled));
+        Assert.Empty(EngineHost.errors);
+    }
+
+    /// <summary>Once the pinball starts, its conveyors scroll their coins, enemies and spikes, the farthest going as a new one comes.</summary>
+    [Fact]
+    public void TheMovingTargetsScrollThroughThePinball()
+    {
+        Enter();
+        Assert.True(SayAndWait("<<StartSalesChannelFight>>"));
+        var machine = Find<MovingTargetsMachine>();
+        var belt = machine.conveyers[0];
+        float[] Xs() => belt.itemGameObjects.Select(item => item.transform.localPosition.x).ToArray();
+        EngineHost.Step();
+        // Laid out a step apart away from the belt's start, in its pattern's order.
+        Assert.Equal(new[] { "Coin", "Coin", "Enemy", "Coin", "Spike", "LargeCoin" }, belt.itemGameObjects.Select(item => item.name.Replace("(Clone)", "")));
+        float[] xs = Xs();
+        Assert.All(xs.Zip(xs.Skip(1)), pair => Assert.Equal(-machine.distnacePerItem, pair.Second - pair.First, 3));
+        var initial = belt.itemGameObjects.ToList();
+
+        Skip(0.5);
+        Assert.True(Xs()[0] < xs[0] - 0.5f);
+        // The farthest goes past the boundary, and new ones come at the start, the pattern going on from its beginning.
+        Assert.True(Skip(2, () => initial[5] == null && !initial.Contains(belt.itemGameObjects[0])));
+        Assert.Equal("Coin", belt.itemGameObjects[0].name.Replace("(Clone)", ""));
+        Assert.All(Xs(), x => Assert.True(x >= -machine.boundryDistance));
+        // Both conveyors keep their items coming.
+        Skip(10);
+        Assert.All(machine.conveyers, conveyer => Assert.True(conveyer.itemGameObjects.Count >= machine.numberOfItemsCoexisting - 1));
         Assert.Empty(EngineHost.errors);
     }
 
@@ -273,9 +371,7 @@ public class CaptainTutorialTests : StageFlowTestBase
     [Fact]
     public void TheCaptainsFightRunsItsAttacksRopeAndPinchModeToItsFinish()
     {
-        SteamTestHooks.SetClientRunning(true);
-        Enter();
-        SteamTestHooks.AddAchievement("TutorialMaster", "Master");
+        EnterWithAchievements("TutorialMaster");
         var fight = Scene<CaptainTutorialFight>("_heroFight");
         var captain = Scene<Transform>("captainTutorial");
         var body = captain.GetComponentInChildren<Hittable>(true);
@@ -355,9 +451,7 @@ public class CaptainTutorialTests : StageFlowTestBase
     [Fact]
     public void TheFinalCutsceneHugsThrowsThePhotoLaughsAndLumiRunsOff()
     {
-        SteamTestHooks.SetClientRunning(true);
-        Enter();
-        SteamTestHooks.AddAchievement("CompletedChapter1", "Chapter 1");
+        EnterWithAchievements("CompletedChapter1");
         var player = Player;
         var captain = Scene<Transform>("captainTutorial");
         var captainSprite = captain.GetComponent<AnimationSystem>().spriteRenderers[0];
@@ -442,7 +536,7 @@ public class CaptainTutorialTests : StageFlowTestBase
     }
 
     [Fact]
-    public void TheSurpriseCreditsRollWithTheirMusicAndTheDramaticTitleShowsItsWords()
+    public void TheSurpriseCreditsRollWithTheirMusicTheCreditsLoopAndTheDramaticTitleShowsItsWords()
     {
         Enter();
         var credits = Scene<GameObject>("_creditsScreen");
@@ -455,6 +549,14 @@ public class CaptainTutorialTests : StageFlowTestBase
         Assert.True(Skip(5.1, () => !Runner.IsDialogueRunning));
         Assert.False(credits.activeSelf);
         Assert.Equal(600f, content.localPosition.y, 1);
+
+        // The looping credits scroll their content's height at their speed, then fade back to the start and go round again.
+        content.GetComponentInParent<CreditsScreen>(true).ResetThenStartScrollAndLoop();
+        Skip(6);
+        Assert.Equal(600f, content.localPosition.y, 0);
+        Assert.True(Skip(7.5, () => content.localPosition.y < 20f));
+        Skip(1);
+        Assert.InRange(content.localPosition.y, 50f, 150f);
 
         var effects = Find<ScreenEffectsManager>();
         Say("<<DramaticTitle ItIsADeadEnd>>");

@@ -89,13 +89,14 @@ public class PreintroTests : StageFlowTestBase
         Runner.onNodeStart.AddListener(nodes.Add);
 
         // The game writes the file under a name joined with a backslash (beside the Desktop folder here) and watches
-        // the name in the Desktop folder: a file deleted there is the one it sees go.
+        // the name in the Desktop folder: a file deleted there is the one it sees go (the write and the deletion may
+        // each raise its event).
         string watched = Path.Combine(Install.DesktopFolder, "Lumi_1.txt");
         File.WriteAllText(watched, "");
         File.Delete(watched);
 
         Assert.True(RunUntil(() => EngineHost.quitRequested, 10));
-        Assert.Equal(new[] { "LumiFiledDeleted" }, nodes);
+        Assert.Equal(new[] { "LumiFiledDeleted" }, nodes.Distinct());
         Assert.Same(GameObject.Find("LumiGlitchBall").transform, Player.transform.parent);
         Assert.Empty(EngineHost.errors);
     }

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using Cinemachine;
 using UnityEngine;
 using UnityEngine.Tilemaps;
@@ -84,7 +86,8 @@ namespace Example
             _camera = camera;
             _program = DialogueData.Placeholder("Laifu", "IntroClassroom", "EscapeRoom_1", "AfterInsertingCorrectCodeToTheMastermindRoom",
                 "MastermindRoom_1", "PostFinalHeroFight", "VillainsRoom", "PreLaifuFight_2", "LaifuBossRoot", "PostLaifuFight",
-                "Hero1Won", "Hero2Won", "Hero3Won");
+                "Hero1Won", "Hero2Won", "Hero3Won", "WrongAnswer", "ChocolateGift", "PlushieGift", "FlowersGift", "LoseRace_Once", "LoseRace_Twice",
+                "LoseRace_ThreeTimes", "WinRace_Cheated", "WinRace_1stAnd2ndTry", "WinRace_LastTry", "EscapeRoom_Escape");
             _canvas = Ui.Node("StageCanvas", root, typeof(RectTransform), typeof(Canvas)).transform;
             _playerCommands = Ui.Node("PlayerCommands", root).AddComponent<PlayerCommands>();
         }
@@ -125,6 +128,15 @@ namespace Example
             return character;
         }
 
+        /// <summary>Ground Lumi lands on (a floor; the sea of letters, which she rides once it has risen).</summary>
+        static BoxCollider2D Ground(string name, Transform parent, float x, float y)
+        {
+            var ground = Point(name, parent, x, y).gameObject.AddComponent<BoxCollider2D>();
+            ground.gameObject.AddComponent<Platform>();
+            ground.size = new Vector2(40f, 1f);
+            return ground;
+        }
+
         static ChangeBackgroundMusic Music(string name, Transform parent)
         {
             var music = Add<ChangeBackgroundMusic>(name, parent);
@@ -153,7 +165,12 @@ namespace Example
             var unit = EngineHost.CreatePrefab("HealthUnit", go => { go.AddComponent<RectTransform>(); go.AddComponent<Image>(); });
             var health = bar.AddComponent<BossHealthUI>().Set("verticalLayoutGroup", units).Set("_healthUnitPrefab", unit.GetComponent<Image>());
             bar.SetActive(false);
-            if (hero.GetComponentInChildren<Collider2D>(true) == null) Add<BoxCollider2D>("Hurtbox", hero.transform);
+            // The hero's hurtbox: a hit on it (the star's, or Lumi's strike) costs the hero a hit point.
+            var hurtbox = Add<BoxCollider2D>("Hurtbox", hero.transform);
+            hurtbox.isTrigger = true;
+            var hittable = hurtbox.gameObject.AddComponent<Hittable>();
+            hittable.spriteRenderers = new[] { hero.GetComponent<SpriteRenderer>() };
+            hittable.onHit.AddListener(battle.GetHit);
             if (hero.GetComponent<LookAtPlayerDirection>() == null)
                 hero.gameObject.AddComponent<LookAtPlayerDirection>().Set("direction", hero.GetComponent<DirectionComponent>() ?? hero.gameObject.AddComponent<DirectionComponent>());
             var ai = Add<MonoStateRunner>(name + "AI", battle.transform);
@@ -292,7 +309,7 @@ namespace Example
                 Add<Instantiator>("Dust", friend.transform).objectPrefab = EngineHost.CreatePrefab("FriendDust", go => go.AddComponent<SpriteRenderer>());
                 return friend;
             }
-            return basement
+            return Clips.FillUnset(basement)
                 .Set("_stage", stage)
                 .Set("_mistermind", Character("BasementMistermind", b))
                 .Set("_screen", Off("BasementScreen", b))
@@ -336,7 +353,10 @@ namespace Example
             var contestant = EngineHost.CreatePrefab("Contestant", go => { go.AddComponent<RaceContestant>(); go.AddComponent<CircleCollider2D>(); });
             race._fairyTheme = Music("RaceFairyTheme", r);
             race._raceTheme = Music("RaceTheme", r);
-            return race
+            var finishLine = Point("FinishLine", r, 0.5f, 0f).gameObject.AddComponent<RaceFinishLine>();
+            finishLine.race = race;
+            finishLine.gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
+            return Clips.FillUnset(race)
                 .Set("_startDialogue", Dialogue("RaceTalk", r, "Hero2Won"))
                 .Set("_lakeFairy", fairy)
                 .Set("_lakeFairyRigidbody", fairy.gameObject.AddComponent<Rigidbody2D>())
@@ -367,6 +387,12 @@ namespace Example
             var toMastermind = Portal("ToMastermindRoom", c, c.gameObject, mastermind.gameObject, Point("MastermindArrival", mastermind.transform, 0f, 0f));
             toMastermind.onSwitchEnd.AddListener(mastermind.StartCutscene);
             enterRoom.onInteract.AddListener(toMastermind.StartRoomTransition);
+            Ground("CorridorsFloor", c, 30f, -1f);
+            var enterCode = Point("EnterCode", c, 32f, 0f).gameObject.AddComponent<Interactable>();
+            enterCode.gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
+            var pad = Numpad();
+            enterCode.onInteract.AddListener(() => pad.gameObject.SetActive(true));
+            pad.onSuccess.AddListener(corridors.UnlockmastermindRoom);
             return corridors
                 .Set("_startDialogue", Dialogue("CorridorsDialogue", c, "AfterInsertingCorrectCodeToTheMastermindRoom"))
                 .Set("_doorVirtualCamera", Off("DoorCamera", c).AddComponent<CinemachineVirtualCamera>())
@@ -374,7 +400,7 @@ namespace Example
                 .Set("_darkner", Add<SpriteRenderer>("CorridorsDarkner", c))
                 .Set("_laifu", laifu)
                 .Set("_mistermind", Character("CorridorMistermind", c))
-                .Set("_enterCodeInteractable", Add<Interactable>("EnterCode", c))
+                .Set("_enterCodeInteractable", enterCode)
                 .Set("_enterMastermindRoomInteractable", enterRoom)
                 .Set("_corridorsMusic", Music("CorridorsMusic", c))
                 .Set("_eyesShot", Off("EyesShot", c))
@@ -512,9 +538,16 @@ namespace Example
             bossSpawn = Spawn("BossSpawn", bossScene.transform, 20f, 0f);
             var beam = Off("TransitionBeam", v).AddComponent<Animator>();
             beam.runtimeAnimatorController = new RuntimeAnimatorController("Beam", new[] { "Teleport beam" });
-            var battle = LaifuBattle(bossScene.transform);
+            var bossVcam = Add<CinemachineVirtualCamera>("BossCamera", bossScene.transform);
+            var battle = LaifuBattle(bossScene.transform, bossVcam);
             afterFight = Dialogue("AfterFightDialogue", v, "PostLaifuFight");
-            battle.onFightOver.AddListener(afterFight.RunDialogue);
+            // The fight ends inside its talk's command; the talk after it starts when that talk has ended.
+            void RunAfterFight()
+            {
+                afterFight.dialogueRunner.onDialogueComplete.RemoveListener(RunAfterFight);
+                afterFight.RunDialogue();
+            }
+            battle.onFightOver.AddListener(() => afterFight.dialogueRunner.onDialogueComplete.AddListener(RunAfterFight));
             return vortex
                 .Set("_startDialogue", Dialogue("VortexDialogue", v, "PreLaifuFight_2"))
                 .Set("_vortexBackgroundMusicCommand", Music("VortexMusic", v))
@@ -529,19 +562,67 @@ namespace Example
                 .Set("_blackner", Off("VortexBlackner", v).AddComponent<SpriteRenderer>())
                 .Set("_bossSpawnPoint", bossSpawn)
                 .Set("_bossDialogueVcam", Add<CinemachineVirtualCamera>("BossDialogueCamera", bossScene.transform))
-                .Set("_bossVcam", Add<CinemachineVirtualCamera>("BossCamera", bossScene.transform))
-                .Set("_laifuBoss", Character("LaifuBoss", bossScene.transform))
+                .Set("_bossVcam", bossVcam)
+                .Set("_laifuBoss", battle.Get("_laifu"))
                 .Set("_laifuBossPos", Point("LaifuBossPos", bossScene.transform, 24f, 2f))
                 .Set("_laifuBossBattle", battle);
         }
 
-        /// <summary>The Laifu battle (its phases are the boss's own): what its start needs, with its battle dialogue box.</summary>
-        LaifuBossBattle LaifuBattle(Transform parent)
+        /// <summary>A boss AI state that loops its one attack until another state is chosen.</summary>
+        static MonoState Attack(string name, Transform parent, string attack = "Attack")
         {
-            var battle = Add<LaifuBossBattle>("LaifuBossBattle", parent);
-            var ai = Add<MonoStateRunner>("LaifuAI", battle.transform);
+            var state = Add<MonoState>(name, parent);
+            Add<MonoState>(attack, state.transform).duration = 2f;
+            return state;
+        }
+
+        /// <summary>A phase of the Laifu battle: its attack (and hard attack) in the fight and the slots its words appear in.</summary>
+        static LaifuBossBattle.PhaseData Phase(string name, Transform fight, Transform room, MonoState state, MonoState hardState = null, params int[] lockedWords)
+        {
+            var slots = Ui.Node(name + "Words", room).transform;
+            return new LaifuBossBattle.PhaseData
+            {
+                name = name, phaseMonoState = state ?? Attack(name + "Attack", fight), hardModePhaseMonoState = hardState, hideWordsOnCollect = true,
+                wordsContainer = new[] { 16f, 20f, 24f, 28f }.Select((x, i) => Point("Slot" + i, slots, x, 2f)).ToArray(),
+                onWordsFilled = new UnityEngine.Events.UnityEvent(), lockedWordsIndices = lockedWords
+            };
+        }
+
+        /// <summary>
+        /// The Laifu battle in the boss room: the boss dancing on her dancer, the floor, the AI (a fight state holding each
+        /// phase's attacks), the words and their collector, the phases (sentences; gifts; the admirer's confession; the love
+        /// letters), the wrong-answer attack, the demon ending, with the battle's dialogue box.
+        /// </summary>
+        LaifuBossBattle LaifuBattle(Transform room, CinemachineVirtualCamera bossVcam)
+        {
+            var battle = Add<LaifuBossBattle>("LaifuBossBattle", room);
+            Transform b = battle.transform;
+            var dancer = Animated("Dancer", room, "dance");
+            var laifu = Character("LaifuBoss", dancer.transform, true, "idle", "Fall");
+            laifu.transform.localPosition = new Vector3(24f, 2f, 0f);
+            var floor = Ui.Node("Floor", room);
+            Ground("BossFloor", floor.transform, 22f, -3f);
+
+            StartDialogue talk = Dialogue("LaifuBattleDialogue", b, "LaifuBossRoot");
+            var ai = Add<MonoStateRunner>("LaifuAI", b);
             var rootState = ai.gameObject.AddComponent<MonoState>();
-            Add<MonoState>("Fight", ai.transform).duration = 3f;
+            Transform fight = Add<MonoState>("Fight", ai.transform).transform;
+            var sentences = Phase("Sentences", fight, room, Attack("SentenceAttack", fight), Attack("SentenceAttackHard", fight), 3);
+            var gifts = Phase("Gifts", fight, room, Gifts(battle, talk, fight, room));
+            var confession = Phase("Confession", fight, room, null);
+            var letters = LoveLetters(battle, fight, room, laifu, ai, floor, bossVcam);
+            var lettersPhase = Phase("LoveLetters", fight, room, (MonoState)letters.Get("_loveLettersEasyState"), (MonoState)letters.Get("_loveLettersHardState"));
+
+            var wrongAnswer = Add<MonoState>("WrongAnswer", fight);
+            wrongAnswer.loop = false;
+            var sweeps = Add<LaifuBoss_WrongAnswerPhase>("WrongAnswerSweeps", b)
+                .Set("_leftToRight", Spawner("LeftToRight", room, 14f)).Set("_rightToLeft", Spawner("RightToLeft", room, 30f));
+            var sweep = Add<MonoState>("Sweep", wrongAnswer.transform);
+            sweep.duration = sweeps.movementTime;
+            sweep.onStart.AddListener(sweeps.StartBothSides);
+            sweep.onStop.AddListener(sweeps.StopPhase);
+            Add<MonoState>("Restore", wrongAnswer.transform).onStart.AddListener(battle.RestoreLastPhase);
+
             var box = Ui.Fadeable("LaifuBattleBox", _canvas).gameObject.AddComponent<LaifuBattleDialogueUI>();
             box.dialogueContainer = Ui.Fadeable("Container", box.transform);
             box.mainText = Ui.Text("Text", box.transform);
@@ -549,25 +630,188 @@ namespace Example
             var routeText = Ui.Text("RouteText", _canvas);
             Ui.Text("Outline", routeText.transform);
             routeText.gameObject.SetActive(false);
-            var lower = Spawn("LowerSpawn", parent, 20f, -2f);
-            StartDialogue talk = Dialogue("LaifuBattleDialogue", battle.transform, "LaifuBossRoot");
-            return battle
-                .Set("_phasesData", new LaifuBossBattle.PhaseData[0])
+            var textbox = Off("BigTextbox", room).AddComponent<BoxCollider2D>();
+            textbox.gameObject.AddComponent<Platform>();
+            var word = EngineHost.CreatePrefab("Word", go =>
+            {
+                var w = go.AddComponent<LaifuBoss_Word>();
+                w.textMesh = go.AddComponent<SuperTextMesh>();
+                w.shadowTextMesh = Ui.Node("Shadow", go.transform).AddComponent<SuperTextMesh>();
+                w._collider = go.AddComponent<BoxCollider2D>();
+                w._collider.isTrigger = true;
+                w.Set("_toggelableObject", Toggled(go, 0.2f));
+            });
+            var collector = EngineHost.CreatePrefab("WordCollector", go => go.AddComponent<CircleCollider2D>().isTrigger = true);
+            Confession(battle, room, laifu);
+            DemonEnding(battle, room);
+            return Clips.FillUnset(battle)
+                .Set("_phasesData", new[] { sentences, gifts, confession, lettersPhase })
                 .Set("_aiRunner", ai)
                 .Set("_rootMonoState", rootState)
+                .Set("_wrongAnswerState", wrongAnswer)
                 .Set("_laifuBattleDialogueUI", box)
-                .Set("_wordCollectorPrefab", EngineHost.CreatePrefab("WordCollector", go => go.AddComponent<WordCollector>()).GetComponent<WordCollector>())
+                .Set("_wordPrefab", word.GetComponent<LaifuBoss_Word>())
+                .Set("_wordCollectorPrefab", collector.AddComponent<WordCollector>())
+                .Set("_laifu", laifu)
                 .Set("_bossDialogue", talk)
                 .Set("_startDialogue", talk)
                 .Set("_routeChangedText", routeText)
-                .Set("_danceAnimator", Add<Animator>("Dancer", battle.transform))
-                .Set("_admirerFollowTarget", Add<FollowTarget>("Admirer", battle.transform))
-                .Set("_lowerSpawnPoint", lower)
-                .Set("_upperSpawnPoint", Spawn("UpperSpawn", parent, 20f, 4f))
-                .Set("_laifuBossMusic", Music("LaifuBossTheme", battle.transform));
+                .Set("_bigTextboxCollider", textbox)
+                .Set("_danceAnimator", dancer)
+                .Set("_lowerSpawnPoint", Spawn("LowerSpawn", room, 20f, -2f))
+                .Set("_upperSpawnPoint", Spawn("UpperSpawn", room, 20f, 4f))
+                .Set("_laifuBossMusic", Music("LaifuBossTheme", b));
         }
 
-        /// <summary>The escape room, entered through its portal from the store (its puzzle is the minigame's own).</summary>
+        /// <summary>A shape that grows in and shrinks out (a word, a gift).</summary>
+        static ToggelableObject Toggled(GameObject go, float seconds)
+        {
+            var toggle = go.AddComponent<ToggelableObject>();
+            toggle.data.entranceSize = Vector3.one;
+            toggle.data.enterTime = toggle.data.exitTime = seconds;
+            return toggle;
+        }
+
+        static Instantiator Spawner(string name, Transform room, float x)
+        {
+            var spawner = Point(name, room, x, 4f).gameObject.AddComponent<Instantiator>();
+            spawner.objectPrefab = EngineHost.CreatePrefab("FallingHeart", go => { go.AddComponent<SpriteRenderer>(); go.AddComponent<CircleCollider2D>().isTrigger = true; });
+            return spawner;
+        }
+
+        /// <summary>
+        /// The gift phase: gifts that Lumi picks by touching one (its talk follows), the gifts' own attack AI and the two
+        /// big hearts, each struck down by a hit, with an easy and a hard AI apiece. The phase's state starts its AI.
+        /// </summary>
+        MonoState Gifts(LaifuBossBattle battle, StartDialogue talk, Transform fight, Transform room)
+        {
+            var phase = Add<LaifuBoss_GiftPhase>("GiftPhase", room);
+            Transform g = phase.transform;
+            var gifts = new[] { "Chocolate", "Plushie", "Flowers" }.Select((name, i) =>
+            {
+                var gift = Point(name, g, 18f + 4f * i, 0f).gameObject.AddComponent<LaifuBoss_Gift>();
+                gift.gameObject.AddComponent<SpriteRenderer>();
+                gift.gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
+                gift.onCollectDialogueNode = name + "Gift";
+                var toggle = Toggled(gift.gameObject, 0.3f);
+                gift.onShow.AddListener(toggle.StartEntranceAnimation);
+                gift.onHide.AddListener(toggle.StartExitAnimation);
+                gift.gameObject.AddComponent<CollisionTriggerWithPlayer>().onTriggerEnter.AddListener(_ => gift.OnPlayerCollision());
+                return gift;
+            }).ToArray();
+            MonoStateRunner Ai(string name, params string[] states)
+            {
+                var runner = Add<MonoStateRunner>(name, g);
+                runner.gameObject.AddComponent<MonoState>();
+                foreach (string state in states) Add<MonoState>(state, runner.transform).duration = 2f;
+                return runner;
+            }
+            var giftAi = Ai("GiftAI", "GiftRain", "GiftHearts");
+            var hearts = new SpriteRenderer[2];
+            for (int i = 0; i < hearts.Length; i++)
+            {
+                hearts[i] = Add<SpriteRenderer>("BigHeart", Point("BigHeartHolder" + i, g, 18f + 8f * i, 6f));
+                hearts[i].gameObject.AddComponent<CircleCollider2D>().isTrigger = true;
+                var hittable = hearts[i].gameObject.AddComponent<Hittable>();
+                hittable.spriteRenderers = new[] { hearts[i] };
+                int index = i;
+                hittable.onHit.AddListener(() => phase.OnHeartDestroyed(index));
+            }
+            Clips.FillUnset(phase)
+                .Set("_laifuBossBattle", battle).Set("_startDialogue", talk).Set("_gifts", gifts).Set("_ai", giftAi)
+                .Set("_subphases", new[] { giftAi.transform.GetChild(0).GetComponent<MonoState>(), giftAi.transform.GetChild(1).GetComponent<MonoState>() })
+                .Set("_explosion", EngineHost.CreatePrefab("PlushieExplosion", go => go.AddComponent<ParticleSystem>()))
+                .Set("_bigHeartsAI", new[] { Ai("BigHeartAI0", "Chase"), Ai("BigHeartAI1", "Chase"), Ai("BigHeartHardAI0", "Chase"), Ai("BigHeartHardAI1", "Chase") })
+                .Set("_bigHeartsSpriteRenderers", hearts);
+            var state = Attack("GiftsAttack", fight, "Wait");
+            state.onStart.AddListener(phase.Initialize);
+            state.onStart.AddListener(giftAi.Run);
+            state.onStop.AddListener(giftAi.Stop);
+            return state;
+        }
+
+        /// <summary>
+        /// The love letters: the locker, the sea of letters rising under the room's floor, the easy and hard letter attacks
+        /// in the fight (their state readies the phase's commands).
+        /// </summary>
+        LaifuBoss_LoveLettersPhase LoveLetters(LaifuBossBattle battle, Transform fight, Transform room, DialogueCharacter laifu, MonoStateRunner ai,
+            GameObject floor, CinemachineVirtualCamera bossVcam)
+        {
+            var phase = Add<LaifuBoss_LoveLettersPhase>("LoveLettersPhase", room);
+            Transform l = phase.transform;
+            MonoState Letters(string name, string opening)
+            {
+                var state = Add<MonoState>(name, fight);
+                Add<MonoState>(opening, state.transform).duration = 1f;
+                Add<MonoState>(name + "Rain", state.transform).duration = 2f;
+                state.onStart.AddListener(phase.Initialize);
+                return state;
+            }
+            var easy = Letters("LoveLetters", "LettersOpening");
+            var hard = Letters("LoveLettersHard", "LettersOpeningHard");
+            var locker = Animated("Locker", l, "idle", "open");
+            locker.transform.localPosition = new Vector3(30f, -8f, 0f);
+            return Clips.FillUnset(phase)
+                .Set("_laifuBossBattle", battle)
+                .Set("_laifuBoss", laifu)
+                .Set("_lockerAnimator", locker)
+                .Set("_lockerEntrancePos", Point("LockerEntrance", l, 30f, -2f))
+                .Set("_lockerSidePos", Point("LockerSide", l, 36f, -2f))
+                .Set("_lettersStreamParticles", Add<ParticleSystem>("LettersStream", l))
+                .Set("_fightVcam", bossVcam)
+                .Set("_shakeVcam", Off("ShakeCamera", l).AddComponent<CinemachineVirtualCamera>())
+                .Set("_seaOfLetters", Ground("SeaOfLetters", l, 0f, -20f).transform)
+                .Set("_seaOfLettersPos", Point("SeaTop", l, 0f, -8f))
+                .Set("_centerPos", Point("Centre", l, 24f, 0f))
+                .Set("_floorColliderParent", floor)
+                .Set("_aiRunner", ai)
+                .Set("_loveLettersEasyState", easy)
+                .Set("_loveLettersInitialEasySubstate", easy.transform.GetChild(0).GetComponent<MonoState>())
+                .Set("_loveLettersHardState", hard)
+                .Set("_loveLettersInitialHardSubstate", hard.transform.GetChild(0).GetComponent<MonoState>())
+                .Set("_laifuBossPinchMusic", Music("LaifuPinchTheme", l));
+        }
+
+        /// <summary>The admirer's confession: the admirer entering from either side, the heart it turns into (which follows its target), the hearts' props.</summary>
+        void Confession(LaifuBossBattle battle, Transform room, DialogueCharacter laifu)
+        {
+            var container = Off("Confession", room);
+            Transform c = container.transform;
+            var admirer = Character("Admirer", c);
+            admirer.transform.localPosition = new Vector3(34f, 0f, 0f);
+            var heart = Off("AdmirerHeart", c);
+            heart.transform.localPosition = new Vector3(30f, 0f, 0f);
+            heart.AddComponent<SpriteRenderer>();
+            heart.AddComponent<CircleCollider2D>().isTrigger = true;
+            var follow = heart.AddComponent<FollowTarget>();
+            follow.transformToMove = heart.transform;
+            follow.targetToFollow = admirer.transform;
+            var props = Off("ConfessionHearts", c).AddComponent<MassToggler>();
+            Toggled(Ui.Node("Hearts", props.transform), 0.3f);
+            battle.Set("_confessionPhaseContainer", container).Set("_admirer", admirer).Set("_admirerHeart", heart).Set("_admirerFollowTarget", follow)
+                .Set("_admirerRightEntrancePos", Point("AdmirerRight", c, 30f, 0f)).Set("_admirerLeftEntrancePos", Point("AdmirerLeft", c, 14f, 0f))
+                .Set("_loveConfessionMassToggler", props);
+        }
+
+        /// <summary>The demon route's ending: Booty's store bursting in, the charm Laifu buys and its banishing burst.</summary>
+        void DemonEnding(LaifuBossBattle battle, Transform room)
+        {
+            var booty = Animated("DemonSceneBooty", room, "idle", "demonCutscene_enter", "demonCutscene_exit");
+            booty.gameObject.SetActive(false);
+            var charm = Off("DemonCharm", room);
+            charm.AddComponent<SpriteRenderer>();
+            charm.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController("Charm", new[] { "idle", "demonCharmMoveToLaifu" });
+            Add<ParticleSystem>("CharmBurst", charm.transform);
+            Ui.Text("CharmText", charm.transform);
+            battle.Set("_demonSceneBooty", booty).Set("_charm", charm.transform)
+                .Set("_bootyStoreZoomInVCam", Off("BootyStoreZoomCamera", room).AddComponent<CinemachineVirtualCamera>());
+        }
+
+        /// <summary>
+        /// The escape room, entered through its portal from the store: Lumi's first-person body (its camera, whose own brain
+        /// the room's shots drive until the game starts, with the button pointer on it; the main camera is off until the
+        /// exit), the buttons on the walls, the weight plate that lifts the door's bars, and the win (pressing escape).
+        /// </summary>
         public LaifuStage_EscapeRoom EscapeRoom()
         {
             GameObject room = Off("EscapeRoom", _root);
@@ -575,20 +819,90 @@ namespace Example
             Transform e = room.transform;
             var entrance = Portal("ToEscapeRoom", _storeRoom.transform, _storeRoom, room, Point("EscapeArrival", e, 0f, 0f));
             entrance.onSwitchEnd.AddListener(escape.Initialize);
+            var mainCamera = _camera.GetComponent<Camera>();
+            escape.onEscapeRoomEnter.AddListener(() => mainCamera.gameObject.SetActive(false));
+
+            var body = Ui.Node("FirstPersonBody", e).AddComponent<FirstPersonController>();
+            var eyes = Add<Camera>("FirstPersonCamera", body.transform);
+            var pointer = Add<EscapeRoomButtonInteractor>("ButtonInteractor", eyes.transform);
+            pointer.enabled = false;
+            body.Set("_camera", eyes).Set("_rigidbody", body.gameObject.AddComponent<Rigidbody>())
+                .Set("_rotationPerPixel", new Vector2(0.1f, 0.1f)).Set("_movementSpeed", new Vector2(0.05f, 0.05f));
+            var input = body.gameObject.AddComponent<InputEventListener>();
+            input.onPlayerLookAround.AddListener(body.FeedLookAroundInput);
+            input.onPlayerFirstPersonWalk.AddListener(body.WalkInput);
+            input.onPlayerLeftClick.AddListener(pointer.OnClick);
+            var sounds = new List<EscapeRoomButtonInteractor.AudioClipsCollection>();
+            foreach (var (name, at) in new[] { ("Ahead", new Vector3(0f, 0f, 0.5f)), ("Right", new Vector3(0.5f, 0f, 0f)), ("Left", new Vector3(-0.5f, 0f, 0f)) })
+            {
+                var button = Add<EscapeRoomButton>("Button" + name, e);
+                button.transform.localPosition = at;
+                button.gameObject.AddComponent<BoxCollider>().size = new Vector3(0.2f, 0.2f, 0.2f);
+                var off = new Material(Shader.Find("Unlit"));
+                button.Set("_meshRenderer", button.gameObject.AddComponent<MeshRenderer>()).Set("activatedMaterial", new Material(Shader.Find("Unlit")))
+                    .Set("deactivatedMaterial", off).GetComponent<MeshRenderer>().sharedMaterial = off;
+                sounds.Add(new EscapeRoomButtonInteractor.AudioClipsCollection { collection = new List<AudioClip> { Clips.Silent(name + "Beep", 0.2f), Clips.Silent(name + "Boop", 0.2f) } });
+            }
+            pointer.Set("_buttonAudioClips", sounds);
+            var bars = Ui.Node("DoorBars", e, typeof(SpriteRenderer), typeof(BoxCollider2D), typeof(Platform));
+            var plate = Point("WeightPlate", e, 1f, -1f).gameObject.AddComponent<WeightButton>();
+            plate.gameObject.AddComponent<BoxCollider2D>();
+            plate.onPress.AddListener(() => plate.DisableConnectedGameObject(bars));
+            Point("Weight", e, 2f, -1f).gameObject.AddComponent<Weight>().gameObject.AddComponent<BoxCollider2D>();
+            Clips.FillUnset(plate);
             return escape
                 .Set("_startDialogue", Dialogue("EscapeDialogue", e, "EscapeRoom_1"))
-                .Set("_mainCamera", _camera.GetComponent<Camera>())
+                .Set("_mainCamera", mainCamera)
                 .Set("_npc1vcam", Off("Npc1Camera", e).AddComponent<CinemachineVirtualCamera>())
                 .Set("_npc2vcam", Off("Npc2Camera", e).AddComponent<CinemachineVirtualCamera>())
                 .Set("_laifuvcam", Off("LaifuCamera", e).AddComponent<CinemachineVirtualCamera>())
-                .Set("_playerVcam", Add<CinemachineVirtualCamera>("EscapePlayerCamera", e))
-                .Set("_cameraBrain", _camera.GetComponent<CinemachineBrain>())
-                .Set("_buttonInteractor", Off("ButtonInteractor", e).AddComponent<EscapeRoomButtonInteractor>())
+                .Set("_playerVcam", Add<CinemachineVirtualCamera>("EscapePlayerCamera", body.transform))
+                .Set("_cameraBrain", eyes.gameObject.AddComponent<CinemachineBrain>())
+                .Set("_buttonInteractor", pointer)
                 .Set("togglePauseMenuAction", new UnityEngine.InputSystem.InputAction("EscapeRoomPause", UnityEngine.InputSystem.InputActionType.Button, "<Keyboard>/escape"))
                 .Set("_winParent", Off("Win", e))
                 .Set("_baloonsParent", Off("Balloons", e))
                 .Set("_exitPortal", Portal("OutOfEscapeRoom", e, room, _storeRoom, Point("StoreReturn", _storeRoom.transform, 2f, 0f)))
                 .Set("_crosshair", Off("Crosshair", _canvas));
+        }
+
+        /// <summary>
+        /// The mastermind door's code pad on the stage canvas (hidden until the corridors' EnterCode shows it): the display,
+        /// the keys in a 3 by 4 grid (1 to 9, then delete, 0 and leave) that the menu input moves through, the code and the
+        /// Yarn key it sets.
+        /// </summary>
+        NumpadUnlockscreen Numpad()
+        {
+            GameObject screen = Ui.Node("Numpad", _canvas, typeof(RectTransform));
+            screen.SetActive(false);
+            var pad = screen.AddComponent<NumpadUnlockscreen>();
+            var keys = Ui.Node("Keys", screen.transform, typeof(RectTransform)).AddComponent<UIButtonsMatrix>();
+            keys.gridSize = new Vector2Int(3, 4);
+            var items = new List<MenuListItemBase>();
+            void Key(string label, UnityEngine.Events.UnityAction press)
+            {
+                MenuListButtonItem key = Ui.Button("Key" + label, keys.transform, label);
+                key.onActivate.AddListener(press);
+                items.Add(key);
+            }
+            for (int d = 1; d <= 9; d++)
+            {
+                int digit = d;
+                Key(d.ToString(), () => pad.InsertNumber(digit));
+            }
+            Key("Delete", pad.RemoveLastDigit);
+            Key("0", () => pad.InsertNumber(0));
+            Key("Leave", pad.ExitScreen);
+            keys.Set("_items", items);
+            var input = screen.AddComponent<InputEventListener>();
+            input.onUIProceed.AddListener(keys.HandleConfirmSelectInput);
+            input.onUIMoveUp.AddListener(keys.HandleUpInput);
+            input.onUIMoveDown.AddListener(keys.HandleDownInput);
+            input.onUILeftUp.AddListener(keys.HandleLeftInput);
+            input.onUIRightUp.AddListener(keys.HandleRightInput);
+            pad.correctCombination = "3141";
+            return Clips.FillUnset(pad).Set("_numberText", Ui.Text("Display", screen.transform)).Set("_buttonsMatrix", keys)
+                .Set("yarnKeyOnUnlock", "$mastermindRoomUnlocked");
         }
     }
 }

@@ -23,6 +23,11 @@ namespace Example
             player.AddAction("StarAbility", InputActionType.Button, "<Mouse>/leftButton");
             player.AddAction("Interact", InputActionType.Button, "<Keyboard>/c");
             player.AddAction("MouseMove", InputActionType.Value, "<Mouse>/delta");
+            // The first-person escape room's look, walk and click.
+            player.AddAction("LookAround", InputActionType.Value, "<Mouse>/delta");
+            player.AddAction("FirstPersonWalk", InputActionType.Value).AddCompositeBinding("2DVector").With("Up", "<Keyboard>/w")
+                .With("Down", "<Keyboard>/s").With("Left", "<Keyboard>/a").With("Right", "<Keyboard>/d");
+            player.AddAction("LeftClick", InputActionType.Button, "<Mouse>/leftButton");
 
             InputActionMap ui = asset.AddActionMap("UI");
             ui.AddAction("Proceed", InputActionType.Button, "<Keyboard>/enter");

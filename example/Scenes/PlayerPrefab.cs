@@ -183,6 +183,9 @@ namespace Example
                 On("MoveDown", invoker.InvokeUI_MoveDown);
                 On("MoveLeft", invoker.InvokeUI_MoveLeft);
                 On("MoveRight", invoker.InvokeUI_MoveRight);
+                On("LookAround", invoker.InvokePlayer_LookAround);
+                On("FirstPersonWalk", invoker.InvokePlayer_FirstPersonWalk);
+                On("LeftClick", invoker.InvokePlayer_LeftClick);
             });
             return controller;
         }

@@ -95,9 +95,6 @@ public abstract class StageFlowTestBase : StoryBootTestBase
         floor.gameObject.AddComponent<Platform>();
         floor.size = new Vector2(20f, 1f);
         floor.transform.position = player.transform.position + Vector3.down;
-        Collider2D body = player.characterMovementController.collider;
-        var contact = new ContactPoint2D { normal = Vector2.up, collider = floor, otherCollider = body, point = floor.transform.position };
-        var collision = new Collision2D { collider = floor, otherCollider = body, relativeVelocity = new Vector2(0f, 3f), contactPoints = new[] { contact } };
-        EngineHost.SendMessage(player.gameObject, "OnCollisionEnter2D", collision);
+        Land(player, floor);
     }
 }

@@ -80,6 +80,15 @@ public abstract class StoryBootTestBase : HelperProgramTestBase
         return Find<T>();
     }
 
+    /// <summary>The collision the physics engine raises when the player's body comes down on this floor.</summary>
+    protected static void Land(PlayerInputController player, Collider2D floor)
+    {
+        Collider2D body = player.characterMovementController.collider;
+        var contact = new ContactPoint2D { normal = Vector2.up, collider = floor, otherCollider = body, point = player.transform.position + Vector3.down };
+        var collision = new Collision2D { collider = floor, otherCollider = body, relativeVelocity = new Vector2(0f, 3f), contactPoints = new[] { contact } };
+        EngineHost.SendMessage(player.gameObject, "OnCollisionEnter2D", collision);
+    }
+
     /// <summary>A press and release of a button action, as the player's key would make it.</summary>
     protected static void Press(InputAction action)
     {

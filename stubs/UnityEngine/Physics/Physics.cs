@@ -1,9 +1,23 @@
-// Stand-in for UnityEngine's 3D physics that the scripts touch (Physics, Rigidbody, Collider, Ray, RaycastHit): no simulation, queries find nothing.
+// Stand-in for UnityEngine's 3D physics that the scripts touch (Physics, Rigidbody, Collider, BoxCollider, Ray, RaycastHit): no simulation; rays test the live colliders' shapes.
+using System;
+using System.Linq;
+
 namespace UnityEngine
 {
     public static class Physics
     {
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance) => 0;
+        /// <summary>The enabled colliders of active objects that the ray meets within maxDistance (unsorted, as Unity's).</summary>
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance)
+        {
+            RaycastHit[] hits = EngineHost.FindObjects(typeof(Collider), false).Cast<Collider>()
+                .Select(c => (collider: c, distance: c.enabled ? c.RayDistance(ray) : null))
+                .Where(h => h.distance <= maxDistance)
+                .Select(h => new RaycastHit { collider = h.collider, distance = h.distance.Value, point = ray.origin + ray.direction * h.distance.Value })
+                .ToArray();
+            int count = Math.Min(hits.Length, results.Length);
+            Array.Copy(hits, results, count);
+            return count;
+        }
     }
 
     public struct Ray
@@ -32,6 +46,36 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
+
+        /// <summary>How far along the ray its shape begins (0 from inside), or null when the ray misses it.</summary>
+        internal virtual float? RayDistance(Ray ray) => null;
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center { get; set; }
+        public Vector3 size { get; set; } = Vector3.one;
+
+        internal override float? RayDistance(Ray ray)
+        {
+            // In local space the box is axis-aligned; a world unit along the ray maps to this local step.
+            Vector3 origin = transform.InverseTransformPoint(ray.origin) - center;
+            Vector3 step = transform.InverseTransformPoint(ray.origin + ray.direction) - transform.InverseTransformPoint(ray.origin);
+            float enter = float.NegativeInfinity, exit = float.PositiveInfinity;
+            for (int axis = 0; axis < 3; axis++)
+            {
+                float half = size[axis] * 0.5f;
+                if (Mathf.Abs(step[axis]) < 1e-6f)
+                {
+                    if (Mathf.Abs(origin[axis]) > half) return null;
+                    continue;
+                }
+                float a = (-half - origin[axis]) / step[axis], b = (half - origin[axis]) / step[axis];
+                enter = Mathf.Max(enter, Mathf.Min(a, b));
+                exit = Mathf.Min(exit, Mathf.Max(a, b));
+            }
+            return enter <= exit && exit >= 0f ? Mathf.Max(enter, 0f) : (float?)null;
+        }
     }
 
     public class Rigidbody : Component

@@ -94,6 +94,11 @@ public class MonoState : MonoBehaviour
                 {
                     _runningChild = sequence[i];
                     _runningChild.StartCommand();
+                    // A child's start can stop this state (its onStart may switch the sequence): this run ends there.
+                    if (_runningChild != sequence[i])
+                    {
+                        yield break;
+                    }
                     while (_runningChild.isRunning)
                     {
                         yield return null;

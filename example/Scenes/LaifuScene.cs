@@ -541,13 +541,7 @@ namespace Example
             var bossVcam = Add<CinemachineVirtualCamera>("BossCamera", bossScene.transform);
             var battle = LaifuBattle(bossScene.transform, bossVcam);
             afterFight = Dialogue("AfterFightDialogue", v, "PostLaifuFight");
-            // The fight ends inside its talk's command; the talk after it starts when that talk has ended.
-            void RunAfterFight()
-            {
-                afterFight.dialogueRunner.onDialogueComplete.RemoveListener(RunAfterFight);
-                afterFight.RunDialogue();
-            }
-            battle.onFightOver.AddListener(() => afterFight.dialogueRunner.onDialogueComplete.AddListener(RunAfterFight));
+            battle.onFightOver.AddListener(afterFight.RunDialogue);
             return vortex
                 .Set("_startDialogue", Dialogue("VortexDialogue", v, "PreLaifuFight_2"))
                 .Set("_vortexBackgroundMusicCommand", Music("VortexMusic", v))
@@ -691,12 +685,12 @@ namespace Example
             {
                 var gift = Point(name, g, 18f + 4f * i, 0f).gameObject.AddComponent<LaifuBoss_Gift>();
                 gift.gameObject.AddComponent<SpriteRenderer>();
-                gift.gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
+                gift.gameObject.AddComponent<BoxCollider2D>();
                 gift.onCollectDialogueNode = name + "Gift";
                 var toggle = Toggled(gift.gameObject, 0.3f);
                 gift.onShow.AddListener(toggle.StartEntranceAnimation);
                 gift.onHide.AddListener(toggle.StartExitAnimation);
-                gift.gameObject.AddComponent<CollisionTriggerWithPlayer>().onTriggerEnter.AddListener(_ => gift.OnPlayerCollision());
+                gift.gameObject.AddComponent<CollisionTriggerWithPlayer>().onCollisionEnter.AddListener(_ => gift.OnPlayerCollision());
                 return gift;
             }).ToArray();
             MonoStateRunner Ai(string name, params string[] states)

@@ -73,21 +73,24 @@ namespace Yarn.Unity
         /// <summary>Reads the program's strings again, from its table for the current language if it has one.</summary>
         public void UpdateStringTableForProgram(YarnProgram program) => LoadStrings(program);
 
+        /// <summary>
+        /// Starts the node. Started while a dialogue runs (the game's commands start the next talk from inside one), it
+        /// takes the dialogue over: the running node stops where it is, its pending continuations lapse, and the
+        /// dialogue goes on from the new node.
+        /// </summary>
         public void StartDialogue(string startNode)
         {
-            if (IsDialogueRunning)
-            {
-                Debug.LogError($"Can't start node {startNode}: a dialogue is already running");
-                return;
-            }
             if (!_dialogue.NodeExists(startNode))
             {
                 Debug.LogError($"No node named {startNode} has been loaded");
                 return;
             }
-            IsDialogueRunning = true;
-            _dialogue.variableStorage = variableStorage;
-            dialogueUI.DialogueStarted();
+            if (!IsDialogueRunning)
+            {
+                IsDialogueRunning = true;
+                _dialogue.variableStorage = variableStorage;
+                dialogueUI.DialogueStarted();
+            }
             _dialogue.Start(startNode);
         }
 

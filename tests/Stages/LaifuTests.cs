@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Linq;
 using Cinemachine;
 using UnityEngine;
@@ -30,6 +31,27 @@ public class LaifuTests : StageTestBase
     static void Finish(double seconds)
     {
         Assert.True(PlayUntil(() => !Runner.IsDialogueRunning, seconds), "the commands did not finish");
+    }
+
+    /// <summary>A press and release of one of the player's actions (or a move held, then let go), a few frames apart.</summary>
+    static void Tap(string action, object value = null)
+    {
+        var input = Player.GetComponent<UnityEngine.InputSystem.PlayerInput>().actions.FindAction(action);
+        input.Trigger(value ?? 1f);
+        Play(0.05);
+        input.Trigger(value is Vector2 ? Vector2.zero : 0f);
+        Play(0.05);
+    }
+
+    /// <summary>Lumi aims and throws the star; it flies through the target (the physics engine's call), then back into her.</summary>
+    static void ThrowStarThrough(Collider2D target)
+    {
+        Tap("StarAbility");
+        Tap("StarAbility");
+        GameObject star = Find<ShadowStar>().gameObject;
+        EngineHost.SendMessage(star, "OnTriggerEnter2D", target);
+        EngineHost.SendMessage(star, "OnTriggerEnter2D", Player.characterMovementController.collider);
+        Play(0.3);
     }
 
     [Fact]
@@ -140,7 +162,7 @@ public class LaifuTests : StageTestBase
     }
 
     [Fact]
-    public void TheHeartPowerGrantsTheStarAndTheFirstHeroFightOpensTheVillageWhenTheHeroFaints()
+    public void TheHeartPowerGrantsTheStarWhoseHitsWinTheFirstHeroFightAndTheVillageOpensWhenTheHeroFaints()
     {
         LoadLaifu();
         Assert.False(Variable("$hasStarAbility").AsBool);
@@ -161,6 +183,32 @@ public class LaifuTests : StageTestBase
         Assert.Equal(20, Named("Hero1BattleHealth").GetComponentInChildren<UnityEngine.UI.VerticalLayoutGroup>().transform.childCount);
         Assert.True(In<MonoState>("Hero1BattleAI").isRunning);
         Assert.Equal("ReinboTheme", Music);
+
+        // Each of the star's hits on the hero's hurtbox costs a hit point (four bar units); the fifth wins, in slow
+        // motion until the hero, kicked away from Lumi, lands 2.25 further on the ground.
+        var hurtbox = In<BoxCollider2D>("Hurtbox");
+        var hero = Named("Hero1").transform;
+        hero.position = Player.transform.position + new Vector3(2f, 0f, 0f);
+        Vector3 kickedTo = hero.position + new Vector3(2.25f, 0f, 0f);
+        var units = Named("Hero1BattleHealth").GetComponentInChildren<UnityEngine.UI.VerticalLayoutGroup>().transform;
+        ThrowStarThrough(hurtbox);
+        Play(0.5);
+        Assert.Equal(16, units.childCount);
+        for (int hit = 2; hit <= 4; hit++) ThrowStarThrough(hurtbox);
+        Assert.DoesNotContain("Hero1Won", nodesStarted);
+        hero.position = Player.transform.position + new Vector3(2f, 0f, 0f);
+        ThrowStarThrough(hurtbox);
+        Assert.Equal(0.35f, Time.timeScale, 3);
+        Assert.False(In<MonoState>("Hero1BattleAI").isRunning);
+        Assert.False(hurtbox.enabled);
+        Assert.True(PlayUntil(() => nodesStarted.Contains("Hero1Won"), 3), "the talk after the win did not start");
+        Assert.Equal(1f, Time.timeScale);
+        Assert.Equal(new Vector3(kickedTo.x, Named("Ground").transform.position.y, hero.position.z), hero.position);
+        // Hits past zero win nothing more.
+        Finish(1);
+        In<HeroBossBattle>("Hero1Battle").GetHit();
+        Play(2);
+        Assert.Single(nodesStarted, "Hero1Won");
 
         var village = In<Tilemap>("Village");
         Yarn("<<HeroFaints>>");
@@ -185,6 +233,17 @@ public class LaifuTests : StageTestBase
         Assert.True(PlayUntil(() => started, 6), "the second hero fight did not start");
         Assert.True(In<MonoState>("Hero2BattleAI").isRunning);
 
+        // The hero turns demon, charges (the start clip, then its loop) and is stopped, then turns back and faints.
+        var hero = In<Animator>("Hero2");
+        Yarn("<<HeroDemonAwakens>>", "<<HeroDemonChargeAttack>>");
+        Finish(8);
+        Assert.True(hero.GetCurrentAnimatorStateInfo(0).IsName("bunnyDemon_charge"));
+        Assert.True(In<ParticleSystem>("DemonCharge").isPlaying);
+        Yarn("<<StopChargeAttack>>", "<<RevertDemon>>");
+        Finish(5);
+        Assert.False(In<ParticleSystem>("DemonCharge").isPlaying);
+        Assert.True(hero.GetCurrentAnimatorStateInfo(0).IsName("faint"));
+
         Yarn("<<TransitionToRace>>");
         Finish(2);
         Assert.False(Named("Basement").activeSelf);
@@ -199,16 +258,35 @@ public class LaifuTests : StageTestBase
     }
 
     [Fact]
-    public void TheCodeOpensTheMastermindDoorAndGoingInStartsTheRoomsCutscene()
+    public void TheCodePadRefusesAWrongCodeAndTheRightOneOpensTheMastermindDoorAndGoingInStartsTheRoomsCutscene()
     {
         Load<LaifuStageFunctions>(8, 22);
-        var corridors = In<LaifuStage_Corridors>("Corridors");
         Assert.Equal(Named("CorridorsSpawn").transform.position, Player.transform.position);
         Assert.Equal("CorridorsMusic", Music);
         Unpaced();
 
-        // What the code pad does on the right code.
-        corridors.UnlockmastermindRoom();
+        // Lumi, standing by the door's pad (the physics engine's call as her interactor's trigger meets it), interacts.
+        Land(Player, In<BoxCollider2D>("CorridorsFloor"));
+        EngineHost.SendMessage(Player.GetComponentInChildren<Interactor>().gameObject, "OnTriggerEnter2D", In<Collider2D>("EnterCode"));
+        Tap("Interact");
+        Assert.True(Named("Numpad").activeSelf);
+        var input = Player.GetComponent<UnityEngine.InputSystem.PlayerInput>();
+        Assert.Equal("UI", input.currentActionMap.name);
+        // A wrong code stays on the display and locks the keys for a second.
+        var keys = In<UIButtonsMatrix>("Keys");
+        TypeOnPad("3142");
+        Assert.Equal("3142", In<SuperTextMesh>("Display").text);
+        Assert.False(keys.enabled);
+        Play(1.05);
+        Assert.True(keys.enabled);
+        Assert.False(Variable("$mastermindRoomUnlocked").AsBool);
+        Assert.DoesNotContain("AfterInsertingCorrectCodeToTheMastermindRoom", nodesStarted);
+        // The right one sets its Yarn key, and a second later the pad closes and the door opens.
+        TypeOnPad("<<<<3141");
+        Assert.True(Variable("$mastermindRoomUnlocked").AsBool);
+        Play(1.05);
+        Assert.False(Named("Numpad").activeSelf);
+        Assert.Equal("Player", input.currentActionMap.name);
         Assert.Contains("AfterInsertingCorrectCodeToTheMastermindRoom", nodesStarted);
         Assert.True(In<Animator>("MastermindDoor").GetCurrentAnimatorStateInfo(0).IsName("doorOpen"));
         Assert.False(Named("EnterCode").activeSelf);
@@ -290,6 +368,54 @@ public class LaifuTests : StageTestBase
     }
 
     [Fact]
+    public void TheRaceCountsLapsToItsWinAndLossTalks()
+    {
+        Steamworks.SteamTestHooks.SetClientRunning(true);
+        LoadLaifu();
+        Steamworks.SteamTestHooks.AddAchievement("NoTimeToWaste", "No time to waste");
+        Yarn("<<TransitionToRace>>");
+        var race = In<LaifuStage_Race>("RaceRoom");
+        Assert.True(PlayUntil(() => race.isRacing, 40), "the race did not start");
+        GameObject line = Named("FinishLine");
+        Collider2D lumi = Player.GetComponentInChildren<RaceContestant>().GetComponent<Collider2D>(), fairy = In<Collider2D>("RaceFairy");
+        // A racer's collider entering (or leaving) the finish line: the physics engine's call.
+        void Cross(Collider2D racer, bool enter = true) => EngineHost.SendMessage(line, enter ? "OnTriggerEnter2D" : "OnTriggerExit2D", racer);
+        void RaceAgain()
+        {
+            Finish(1);
+            In<RoomPortal>("ToRace").StartRoomTransition();
+            Assert.True(PlayUntil(() => race.isRacing, 10), "the race did not start again");
+        }
+
+        // The fairy's three laps first: the first loss's talk, back by the lake.
+        Cross(lumi);
+        for (int lap = 0; lap < 3; lap++) Cross(fairy);
+        Assert.Equal("1/ 3", In<TMPro.TextMeshProUGUI>("LumiLaps").text);
+        Assert.True(PlayUntil(() => nodesStarted.Contains("LoseRace_Once"), 3), "the loss's talk did not start");
+        Assert.True(Named("Basement").activeSelf);
+
+        // Again (straight to the count): crossing back over the line makes Lumi's three laps a cheat.
+        RaceAgain();
+        Cross(lumi, false);
+        for (int lap = 0; lap < 3; lap++) Cross(lumi);
+        Assert.True(PlayUntil(() => nodesStarted.Contains("WinRace_Cheated"), 3), "the cheat's talk did not start");
+
+        // A fair win, Lumi having talked with her heart on the way; entering the line from its left is no lap.
+        RaceAgain();
+        Variables.SetValue("$talkedWithHeart", true);
+        Player.transform.position = line.transform.position + Vector3.left;
+        Cross(lumi);
+        Assert.Equal(0, race.playerPositiveLaps);
+        Player.transform.position = line.transform.position + Vector3.right;
+        for (int lap = 0; lap < 3; lap++) Cross(lumi);
+        Assert.True(PlayUntil(() => nodesStarted.Contains("WinRace_1stAnd2ndTry"), 3), "the win's talk did not start");
+        Assert.True(new Steamworks.Data.Achievement("NoTimeToWaste").State);
+        Assert.Equal(Named("LakeSpawn").transform.position, Player.transform.position);
+        Assert.Equal(Named("FairyRests").transform.position, Named("RaceFairy").transform.position);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
     public void TheCheatedRouteGoesFromTheMastermindRoomStraightIntoTheBossRoom()
     {
         LoadLaifu();
@@ -335,6 +461,156 @@ public class LaifuTests : StageTestBase
         Assert.Empty(EngineHost.errors);
     }
 
+    int? _chosen;
+
+    /// <summary>What Yarn does with a node's options: hands their lines to the battle's box, whose callback picks one.</summary>
+    void Offer(params string[] options)
+    {
+        string node = "Options" + System.Guid.NewGuid().ToString("N");
+        Runner.Add(YarnProgram.FromSource(node, $"title: {node}\n---\n{string.Join("\n", options)}\n==="));
+        _chosen = null;
+        var set = new Yarn.OptionSet { Options = options.Select((_, i) => new Yarn.OptionSet.Option { Line = new Yarn.Line($"line:{node}-{i}") }).ToArray() };
+        In<LaifuBattleDialogueUI>("LaifuBattleBox").RunOptions(set, Runner, i => _chosen = i);
+        Play(0.05);
+    }
+
+    /// <summary>Types on the code pad as the player would: the arrows to each key ('&lt;' deletes; right and down wrap around the 3 by 4 grid), then Proceed.</summary>
+    static void TypeOnPad(string keys)
+    {
+        var matrix = In<UIButtonsMatrix>("Keys");
+        foreach (char key in keys)
+        {
+            int cell = key == '<' ? 9 : key == '0' ? 10 : key - '1';
+            while (matrix.index2D.x != cell % 3) Tap("MoveRight");
+            while (matrix.index2D.y != cell / 3) Tap("MoveDown");
+            Tap("Proceed");
+        }
+    }
+
+    static LaifuBoss_Word[] Words => Object.FindObjectsOfType<LaifuBoss_Word>().OrderBy(w => w.wordIndex).ToArray();
+
+    /// <summary>The physics engine's call as the collector Lumi carries touches a word.</summary>
+    static void Collect(LaifuBoss_Word word) =>
+        EngineHost.SendMessage(Player.GetComponentInChildren<WordCollector>().gameObject, "OnTriggerEnter2D", word._collider);
+
+    [Fact]
+    public void TheLaifuBossWordsFillTheBlanksAndChooseTheHateRouteThroughItsPhasesIntoTheTalkAfterTheFight()
+    {
+        Steamworks.SteamTestHooks.SetClientRunning(true);
+        Load<LaifuStageFunctions>(8, 1, () => Variables.SetValue("$hasStarAbility", true));
+        Unpaced();
+        foreach (string id in new[] { "LaifuRouteHate", "CompletedChapter3", "LoveMaster" }) Steamworks.SteamTestHooks.AddAchievement(id, id);
+        Yarn("<<VortexEnter>>", "<<EnterLaifuToVortex>>", "<<LaifuBossRoomTransform>>");
+        Finish(5);
+        Yarn("<<StartLaifuBattle>>");
+        Assert.True(PlayUntil(() => nodesStarted.Contains("LaifuBossRoot"), 2), "the battle's talk did not start");
+        Finish(1);
+        var box = In<LaifuBattleDialogueUI>("LaifuBattleBox");
+        var floor = In<BoxCollider2D>("BossFloor");
+        Land(Player, floor);
+
+        // A line's blanks and words: the words appear in the phase's slots, a locked one as "???" out of reach.
+        Yarn("<<SetPhase 0>>", "I ___ you, I ___ you|love|hate|adore|hug");
+        Play(0.5);
+        Assert.Equal("I <c=#FF00A5>[___]</c> you, I <c=#FF00A5>[___]</c> you", box.mainText.text);
+        var words = Words;
+        Assert.Equal(new[] { "love", "hate", "adore", "???" }, words.Select(w => w.textMesh.text));
+        Assert.False(words[3]._collider.enabled);
+        Assert.True(In<MonoState>("SentenceAttack").isRunning);
+        Offer("1 + 2", "2 + 1", "0");
+        Collect(words[0]);
+        Play(0.3);
+        Assert.Contains("<c=#FF00A5>love</c>", box.mainText.text);
+        Collect(words[1]);
+        Assert.False(In<MonoState>("SentenceAttack").isRunning);
+        // The words chosen pick the option that lists them, once Lumi stands on the floor.
+        Assert.True(PlayUntil(() => _chosen != null, 4));
+        Assert.Equal(0, _chosen);
+        Assert.Empty(Words);
+        // Words no option lists pick the wrong option.
+        Yarn("___ and ___|love|hate");
+        Play(0.5);
+        Offer("1 + 2", "0");
+        words = Words;
+        Collect(words[1]);
+        Collect(words[0]);
+        Assert.True(PlayUntil(() => _chosen != null, 4));
+        Assert.Equal(1, _chosen);
+
+        // <<WrongAnswer Retry>> runs the WrongAnswer talk, whose attack sweeps hearts across the room, then the node named.
+        Runner.Add(YarnProgram.FromSource("Retry", "title: Retry\n---\n<<SetPhase 1>>\n==="));
+        Yarn("<<WrongAnswer Retry>>");
+        Assert.Contains("WrongAnswer", nodesStarted);
+        Finish(1);
+        // The WrongAnswer talk's command: the attack holds the talk until it has run.
+        Yarn("<<StartWrongAnswerPhase>>");
+        Assert.True(PlayUntil(() => In<MonoState>("Sweep").isRunning, 1));
+        Assert.True(Runner.IsDialogueRunning);
+        Assert.True(PlayUntil(() => nodesStarted.Contains("Retry"), 5), "the fight did not go back to its node");
+        Assert.Contains(Object.FindObjectsOfType<SpriteRenderer>(), r => r.name.StartsWith("FallingHeart"));
+        Assert.True(In<MonoState>("GiftsAttack").isRunning);
+
+        // The gifts: the one Lumi bumps into is chosen (its talk follows), the others go; its attack ends at the second big heart struck.
+        Yarn("<<ShowGifts>>");
+        Play(0.5);
+        Assert.Equal(Vector3.one, Named("Plushie").transform.localScale);
+        var bump = new Collision2D { collider = Player.characterMovementController.collider };
+        EngineHost.SendMessage(Named("Plushie"), "OnCollisionEnter2D", bump);
+        Assert.Contains("PlushieGift", nodesStarted);
+        Finish(1);
+        Yarn("<<GiftAttack 1>>", "<<PlushieSelfDestruct>>");
+        Assert.True(In<MonoState>("GiftHearts").isRunning);
+        ThrowStarThrough(Named("BigHeartHolder0").GetComponentInChildren<Collider2D>());
+        Assert.True(In<MonoState>("BigHeartAI0").isRunning);
+        ThrowStarThrough(Named("BigHeartHolder1").GetComponentInChildren<Collider2D>());
+        Finish(1);
+        Assert.DoesNotContain(Object.FindObjectsOfType<LaifuBoss_Gift>(), g => g.name == "Plushie");
+
+        // The admirer comes in, turns into a heart and follows Lumi.
+        Yarn("<<SetPhase 2>>", "<<AdmirerEnter>>", "<<AdmirerTransform>>", "<<ToggleLoveConfessionPhaseRunning true>>");
+        Finish(2);
+        Assert.True(Named("Confession").activeSelf);
+        Assert.Equal(Named("AdmirerRight").transform.position.x, Named("Admirer").transform.position.x, 3);
+        Assert.True(In<FollowTarget>("AdmirerHeart").isFollowing);
+        Assert.Same(Player.spriteRenderer.transform.parent, In<FollowTarget>("AdmirerHeart").targetToFollow);
+        Yarn("<<ToggleLoveConfessionPhaseRunning false>>");
+        Assert.False(In<FollowTarget>("AdmirerHeart").isFollowing);
+
+        // The hate route: every phase from here runs its hard attack, and the route pays its achievements, the master's too.
+        Yarn("<<SetRouteTo Hate>>", "<<ShowRouteUnlockedText>>", "<<SetPhase 3>>", "<<LockerAppear>>", "<<DoorOpen>>", "<<StartPhaseAttack>>", "<<LettersFlood>>");
+        Assert.True(PlayUntil(() => In<MonoState>("LettersOpeningHard").isRunning, 3));
+        Assert.Equal("Hate route unlocked", In<SuperTextMesh>("RouteText").text);
+        Assert.True(new Steamworks.Data.Achievement("LoveMaster").State);
+        Assert.True(new Steamworks.Data.Achievement("CompletedChapter3").State);
+        // The sea of letters rises over the floor, which goes; Lumi rides it.
+        Assert.True(PlayUntil(() => !Player.inputEnabled, 4));
+        Assert.True(PlayUntil(() => Player.characterMovementController.enabled, 2), "Lumi was not run to the centre");
+        Land(Player, In<BoxCollider2D>("SeaOfLetters"));
+        Finish(4);
+        Assert.Equal(Named("SeaTop").transform.position.y, Named("SeaOfLetters").transform.position.y, 3);
+        Assert.False(Named("Floor").activeSelf);
+        Assert.True(Player.inputEnabled);
+        Yarn("<<PreFinishLoveLettersPhase>>", "<<FinishLoveLettersPhase>>");
+        Assert.True(PlayUntil(() => Named("Floor").activeSelf, 1));
+        Land(Player, floor);
+        // The fight's end runs Lumi to her mark, gives the dialogue back to the story's box and starts the talk after it.
+        Assert.True(PlayUntil(() => nodesStarted.Contains("PostLaifuFight"), 12), "the talk after the fight did not start");
+        Assert.Equal(-13.75f, Named("SeaOfLetters").transform.localPosition.y, 3);
+        Assert.Equal(25.2f, Player.transform.position.x, 3);
+        Assert.IsType<YarnDialogueUIRouter>(Runner.dialogueUI);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void AnOptionMatchesOnlyTheWordsItListsInOrder()
+    {
+        var option = new LaifuBossBattle.OptionData { wordIndices = new List<int> { 2, 1 } };
+        Assert.True(option.Validate(new List<int> { 2, 1 }));
+        Assert.True(option.Validate(new List<int> { 2, 1, 3 }));
+        Assert.False(option.Validate(new List<int> { 1, 2 }));
+        Assert.True(new LaifuBossBattle.OptionData().Validate(new List<int> { 3 }));
+    }
+
     [Fact]
     public void TheBossResetStartsTheTalkBeforeTheFightAndTheWorldAboveIsStageNine()
     {
@@ -363,6 +639,37 @@ public class LaifuTests : StageTestBase
         Assert.True(Player.rigidbody.isKinematic);
         Assert.False(Player.inputEnabled);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Assert.False(Named("Main Camera").activeSelf);
+
+        // The game: Lumi looks about (the mouse turns her first-person body) and clicks the button her pointer is on; each
+        // button's first click gives it the next set of sounds.
+        Yarn("<<StartEscapeRoomGameplay>>");
+        Finish(2);
+        Assert.True(Named("Crosshair").activeSelf);
+        Assert.False(In<CinemachineBrain>("FirstPersonCamera").enabled);
+        Play(0.1);
+        EscapeRoomButton ahead = In<EscapeRoomButton>("ButtonAhead"), right = In<EscapeRoomButton>("ButtonRight");
+        bool Lit(EscapeRoomButton button) => button.GetComponent<MeshRenderer>().sharedMaterial == (Material)button.Get("activatedMaterial");
+        Assert.True(Lit(ahead));
+        Tap("LeftClick");
+        Assert.Equal("AheadBeep", ahead.sounds[0].name);
+        var look = Player.GetComponent<UnityEngine.InputSystem.PlayerInput>().actions.FindAction("LookAround");
+        look.Trigger(new Vector2(10f, 0f));
+        Assert.True(PlayUntil(() => Lit(right), 3), "turning right did not point at the right button");
+        look.Trigger(Vector2.zero);
+        Assert.False(Lit(ahead));
+        Tap("LeftClick");
+        Assert.Equal("RightBeep", right.sounds[0].name);
+        // The weight set on the plate (the physics engine's call) lifts the bars off the door.
+        EngineHost.SendMessage(Named("WeightPlate"), "OnCollisionEnter2D", new Collision2D { collider = In<Collider2D>("Weight") });
+        Assert.False(Named("DoorBars").activeSelf);
+        // Escape is the way out: the win, then the escape's talk.
+        ((UnityEngine.InputSystem.InputAction)In<LaifuStage_EscapeRoom>("EscapeRoom").Get("togglePauseMenuAction")).Trigger(1f);
+        Play(0.1);
+        Assert.True(Named("Win").activeSelf);
+        Assert.False(Named("Crosshair").activeSelf);
+        Assert.True(PlayUntil(() => nodesStarted.Contains("EscapeRoom_Escape"), 4), "the escape's talk did not start");
+        Finish(1);
 
         Yarn("<<GrantExactAmountOfMoney>>", "<<CalculateScorePointsNeeded>>", "<<EscapeRoomExit>>");
         Finish(3);
@@ -372,6 +679,7 @@ public class LaifuTests : StageTestBase
         Play(1.5);
         Assert.True(Named("TreasureAndStore").activeSelf);
         Assert.False(Named("EscapeRoom").activeSelf);
+        Assert.True(Named("Main Camera").activeSelf);
         Assert.Equal(CursorLockMode.None, Cursor.lockState);
         Assert.Empty(EngineHost.errors);
     }

@@ -16,7 +16,8 @@ namespace Example
     /// portal lands, the villains' lair through the roof's cave portal, the mastermind room's cutscene through the
     /// corridors' door, the escape room through its portal from the store. Entry 0 starts the classroom talk, entry 22
     /// (the door password seen) puts Lumi in the corridors, entry 27 (the boss reset) runs the talk before the Laifu
-    /// fight, entry 44 (the boss skip) the talk after it. The hero fights and the Laifu battle are wired to start.
+    /// fight, entry 44 (the boss skip) the talk after it. The hero fights and the Laifu battle are built to be played
+    /// through, and the corridors' code pad opens the mastermind room.
     /// </summary>
     public static class LaifuScene
     {
@@ -341,7 +342,7 @@ namespace Example
                 .Set("_fairyTheme", Music("FairyTheme", b));
         }
 
-        /// <summary>The race against the lake fairy (its lap game is the minigame's own): what its start needs.</summary>
+        /// <summary>The race against the lake fairy: its start, the finish line that counts the laps, the talks after it.</summary>
         LaifuStage_Race Race(GameObject room)
         {
             var race = room.AddComponent<LaifuStage_Race>();

@@ -33,13 +33,13 @@ public class LaifuTests : StageTestBase
         Assert.True(PlayUntil(() => !Runner.IsDialogueRunning, seconds), "the commands did not finish");
     }
 
-    /// <summary>A press and release of one of the player's actions (or a move held, then let go), a few frames apart.</summary>
-    static void Tap(string action, object value = null)
+    /// <summary>A press and release of one of the player's button actions, a few frames apart.</summary>
+    static void Tap(string action)
     {
         var input = Player.GetComponent<UnityEngine.InputSystem.PlayerInput>().actions.FindAction(action);
-        input.Trigger(value ?? 1f);
+        input.Trigger(1f);
         Play(0.05);
-        input.Trigger(value is Vector2 ? Vector2.zero : 0f);
+        input.Trigger(0f);
         Play(0.05);
     }
 

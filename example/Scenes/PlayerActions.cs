@@ -20,9 +20,10 @@ namespace Example
                 .With("Left", "<Keyboard>/leftArrow").With("Right", "<Keyboard>/rightArrow");
             player.AddAction("Jump", InputActionType.Button, "<Keyboard>/z");
             player.AddAction("Dash", InputActionType.Button, "<Keyboard>/x");
+            player.AddAction("Parry", InputActionType.Button, "<Keyboard>/v");
             player.AddAction("StarAbility", InputActionType.Button, "<Mouse>/leftButton");
             player.AddAction("Interact", InputActionType.Button, "<Keyboard>/c");
-            player.AddAction("MouseMove", InputActionType.Value, "<Mouse>/delta");
+            player.AddAction("MouseMove", InputActionType.PassThrough, "<Mouse>/delta");
 
             InputActionMap ui = asset.AddActionMap("UI");
             ui.AddAction("Proceed", InputActionType.Button, "<Keyboard>/enter");

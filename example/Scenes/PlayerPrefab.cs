@@ -7,8 +7,8 @@ namespace Example
     /// <summary>
     /// The player prefab: Lumi's body with its entity parts, a renderer with the clown nose as the main sprite's
     /// first child, the star ability with its star prefab, the dialogue character Lumi speaks as, the desktop character
-    /// (shown on desktop stages), and the player input wired to the controller's handlers as the prefab's PlayerInput
-    /// events are.
+    /// (shown on desktop stages), the strike and the parry, and the player input wired to the controller's handlers (and
+    /// the parrier) as the prefab's PlayerInput events are.
     /// </summary>
     public static class PlayerPrefab
     {
@@ -39,6 +39,10 @@ namespace Example
             {
                 root.tag = "Player";
                 var entity = root.AddComponent<Entity>();
+                // The tag a hazard looks up above the collider it touches; on a desktop stage a click on Lumi's colliders
+                // is not let through to the desktop.
+                root.AddComponent<EntityTag>().key = "player";
+                root.AddComponent<BlockDesktopClickthrough>();
                 var rigidbody = root.AddComponent<Rigidbody2D>();
                 var collider = root.AddComponent<BoxCollider2D>();
                 root.AddComponent<DirectionComponent>();
@@ -58,6 +62,11 @@ namespace Example
                 var dasher = root.AddComponent<Dasher>().Set("rigidbodyToMove", rigidbody).Set("activeCollider", collider);
                 var movement = root.AddComponent<CharacterMovementController>()
                     .Set("_dasher", dasher).Set("rigidbody", rigidbody).Set("collider", collider).Set("platformAttachable", platformAttachable);
+                movement.settings = new CharacterMovementController.Settings
+                {
+                    movementAcceleration = 60f, groundMovementDeacceleration = 0.5f, airMovementDeacceleration = 0.25f, movementSpeed = 8f,
+                    desktopGroundMovementDeacceleration = 0.5f, desktopAirMovementDeacceleration = 0.05f, jumpSpeed = 12f, rotateSpeed = 1f
+                };
 
                 var animation = root.AddComponent<AnimationSystem>()
                     .Set("renderers", new Renderer[] { mainSprite, clownNose })
@@ -86,30 +95,35 @@ namespace Example
                     .Set("characterMovementController", movement)
                     .Set("stretchAndSquatcher", squasher)
                     .Set("_trailRenderer", trail)
-                    .Set("_floorDustEffectPrefabs", new[] { Dust("SmallDust"), Dust("BigDust") });
+                    .Set("_floorDustEffectPrefabs", new[] { Effect("SmallDust"), Effect("BigDust") });
+                renderer.jumpAnimationName = "jump";
+                renderer.jumpEndAnimationName = "fall";
                 root.AddComponent<CollisionEventer>();
 
                 var death = root.AddComponent<PlayerDeathSequence>()
                     .Set("entity", entity).Set("damageable", damageable).Set("characterMovementController", movement).Set("characterRenderer", renderer);
 
                 // The prefab's event wiring: landing gives the dash back, the dash drives the renderer's effects, and
-                // running out of health plays the death sequence.
+                // every hit plays the death sequence (which respawns her while a life is left, and ends the game otherwise).
                 platformAttachable.onLand.AddListener(dasher.GrantDash);
                 dasher.onDash.AddListener(renderer.OnCantDash);
                 dasher.onCanDash.AddListener(renderer.OnCanDash);
                 dasher.onPreDash.AddListener(renderer.OnPreDashCallback);
                 movement.onLand.AddListener(renderer.OnLand);
                 movement.onDashCompleteOnAir.AddListener(renderer.OnDashCompleteInAir);
-                damageable.onHealthReachedZero.AddListener(death.PlayDeathSequence);
+                damageable.onDamaageReceived.AddListener(death.PlayDeathSequence);
                 animation.Set("_deathSequence", death);
                 renderer.Set("_playerDeathSequence", death);
-                root.AddComponent<PlayerHittable>().Set("deathSequence", death);
+                // The hurtbox: the trigger that hazards hit and the stuck star is picked up by.
+                var hurtbox = Ui.Node("Hurtbox", root.transform).AddComponent<BoxCollider2D>();
+                hurtbox.isTrigger = true;
+                hurtbox.gameObject.AddComponent<PlayerHittable>().Set("deathSequence", death);
                 root.AddComponent<Despawner>().Set("entity", entity);
 
                 var star = CreateStarPrefab();
                 var starRoot = Ui.Node("StarRoot", root.transform).transform;
                 var pathLine = Ui.Node("StarPath", root.transform, typeof(LineRenderer)).GetComponent<LineRenderer>();
-                var ghosts = Ui.Node("Ghosts", root.transform).AddComponent<GhostClonesEffect>().Set("_referenceSpriteRenderer", mainSprite);
+                var ghosts = Ghosts(root.transform, mainSprite);
                 var starAbility = root.AddComponent<ShadowStarAbility>()
                     .Set("_shadowStarPrefab", star)
                     .Set("_characterMovementController", movement)
@@ -121,7 +135,10 @@ namespace Example
                     .Set("_ghostCloneEffect", ghosts)
                     .Set("_objectToResetRotationOnPrepare", spriteRotation)
                     .Set("_dasher", dasher)
-                    .Set("_starRotator", starRoot.gameObject.AddComponent<UpdateRotator>());
+                    .Set("_starRotator", starRoot.gameObject.AddComponent<UpdateRotator>())
+                    .Set("_retrieveEffectPrefab", Effect("StarRetrieveEffect"));
+                starAbility.maximumNumberOfUses = 1;
+                Clips.FillUnset(starAbility);
                 renderer.Set("_shadowStarAbility", starAbility);
 
                 var character = root.AddComponent<DialogueCharacter>();
@@ -164,6 +181,13 @@ namespace Example
 
                 character.playerController = controller;
 
+                // The main collider's strike on hittables, and the dash refills it collects.
+                root.AddComponent<Hitter>()
+                    .Set("_player", controller).Set("dasher", dasher).Set("_characterRenderer", renderer)
+                    .Set("slashEffectPrefab", Effect("SlashEffect"))
+                    .Set("playSoundCommand", Clips.FillUnset(root.AddComponent<PlaySoundMonoCommand>()));
+                root.AddComponent<DashAmmoCollector>().dasher = dasher;
+
                 // The PlayerInput's events: each gameplay action calls the controller's handler, and the menu actions
                 // reach the menus through the InputEventInvoker.
                 void On(string action, UnityEngine.Events.UnityAction<InputAction.CallbackContext> handler)
@@ -178,6 +202,9 @@ namespace Example
                 On("StarAbility", controller.HandleStarAbilityInput);
                 On("Interact", controller.HandleInteractInput);
                 On("MouseMove", controller.HandleMouseMove);
+                // The parry takes the press only (Parry itself does not check whether a parry may start).
+                var parrier = root.AddComponent<Parrier>();
+                On("Parry", context => { if (context.performed && parrier.canParry) parrier.Parry(); });
                 On("Proceed", invoker.InvokeUI_Proceed);
                 On("MoveUp", invoker.InvokeUI_MoveUp);
                 On("MoveDown", invoker.InvokeUI_MoveDown);
@@ -187,7 +214,17 @@ namespace Example
             return controller;
         }
 
-        static GameObject Dust(string name) => EngineHost.CreatePrefab(name, root => root.AddComponent<ParticleSystem>());
+        /// <summary>The trail of ghost clones that follows a sprite: one clone, two frames behind.</summary>
+        static GhostClonesEffect Ghosts(Transform parent, SpriteRenderer reference)
+        {
+            var ghosts = Ui.Node("Ghosts", parent).AddComponent<GhostClonesEffect>().Set("_referenceSpriteRenderer", reference);
+            ghosts.framesDelay = 2;
+            ghosts.clonesInfo = new System.Collections.Generic.List<GhostClonesEffect.CloneInfo> { new GhostClonesEffect.CloneInfo { color = Color.white } };
+            return ghosts;
+        }
+
+        /// <summary>A particle effect prefab (dust, slash, the star's hit and return).</summary>
+        static GameObject Effect(string name) => EngineHost.CreatePrefab(name, root => root.AddComponent<ParticleSystem>());
 
         static ShadowStar CreateStarPrefab()
         {
@@ -198,12 +235,15 @@ namespace Example
                 root.AddComponent<CircleCollider2D>();
                 var sprite = root.AddComponent<SpriteRenderer>();
                 star = root.AddComponent<ShadowStar>()
-                    .Set("_clonesEffect", Ui.Node("Ghosts", root.transform).AddComponent<GhostClonesEffect>().Set("_referenceSpriteRenderer", sprite))
+                    .Set("_clonesEffect", Ghosts(root.transform, sprite))
                     .Set("_sparks", Ui.Node("Sparks", root.transform, typeof(ParticleSystem)).GetComponent<ParticleSystem>())
                     .Set("_spriteRenderer", sprite)
                     .Set("_updateRotator", root.AddComponent<UpdateRotator>())
-                    .Set("weightComponent", root.AddComponent<Weight>());
+                    .Set("weightComponent", root.AddComponent<Weight>())
+                    .Set("_onHitEffectPrefab", Effect("StarHitEffect").GetComponent<ParticleSystem>());
                 star.rigidbody = body;
+                star.shootingPower = new Vector2(0.3f, 0.3f);
+                star.gravity = 0.01f;
             });
             return star;
         }

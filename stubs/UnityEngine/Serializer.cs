@@ -129,6 +129,17 @@ namespace UnityEngine
         {
             if (listener.Target is Object target && map.TryGetValue(target, out Object clone))
                 return Delegate.CreateDelegate(listener.GetType(), clone, listener.Method);
+            // A lambda stands for a persistent call with its own arguments: the objects it names inside the clone are their copies.
+            if (listener.Target != null && listener.Target.GetType().IsDefined(typeof(CompilerGeneratedAttribute), false))
+            {
+                object closure = RuntimeHelpers.GetUninitializedObject(listener.Target.GetType());
+                foreach (FieldInfo f in listener.Target.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    object value = f.GetValue(listener.Target);
+                    f.SetValue(closure, value is Object o && map.TryGetValue(o, out Object copy) ? copy : value);
+                }
+                return Delegate.CreateDelegate(listener.GetType(), closure, listener.Method);
+            }
             return listener;
         }
     }

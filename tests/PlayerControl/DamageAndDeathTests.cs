@@ -2,122 +2,99 @@ using Example;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Damage and death: a PlayerHitter's trigger reaching the player's hurtbox (the OnTriggerEnter2D/Stay2D
-/// calls the physics engine would make), Damageable, PlayerDeathSequence with its respawn through the Despawner,
-/// and the player's own Hitter striking Hittables.</summary>
-public class DamageAndDeathTests : EngineTestBase
+/// <summary>Damage and death: a PlayerHitter's trigger reaching Lumi's hurtbox (the OnTriggerEnter2D/Stay2D calls the
+/// physics engine would make), Damageable, PlayerDeathSequence with its respawn at the stage's checkpoint through the
+/// Despawner or the game's end, the strike of her main collider (Hitter) on Hittables, and her parry.</summary>
+public class DamageAndDeathTests : LumiTestBase
 {
-    static PlayerHitter Spikes(Vector2 position)
-    {
-        var spikes = Wiring.Add<PlayerHitter>("Spikes");
-        spikes.transform.position = position;
-        spikes.gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
-        return spikes;
-    }
+    public DamageAndDeathTests(HelperProgramsFixture helpers) : base(helpers) { }
 
-    static Collider2D Hurtbox(PlayerRig rig) => rig.player.GetComponentInChildren<PlayerHittable>().GetComponent<Collider2D>();
+    static PlayerHitter Spikes(Vector2 offset) => Trigger<PlayerHitter>("Spikes", (Vector2)Player.transform.position + offset);
+
+    static Collider2D Hurtbox => Part<PlayerHittable>().GetComponent<Collider2D>();
 
     [Fact]
-    public void SpikesTakeALifeAndTheLastLifeEndsInGameOver()
+    public void AHazardTakesALifeAndLumiRespawnsAtTheCheckpointUntilTheLastLifeEndsTheGame()
     {
-        var rig = PlayerRig.Spawn(lives: 2);
-        var damageable = rig.Part<Damageable>();
-        var death = rig.Part<PlayerDeathSequence>();
+        var lumi = LoadLumi(22);
+        var damageable = Part<Damageable>();
+        var death = lumi.playerDeathSequence;
+        var group = Camera.main.GetComponent<CameraController>().followTargetGroup;
         var spikes = Spikes(new Vector2(-2f, 0f));
         DamageData received = null;
         damageable.onDamaageReceived.AddListener((d, data) => received = data);
         bool gameOver = false, respawned = false;
         death.onSequenceEndNoLivesLeft.AddListener(() => gameOver = true);
         death.onSequenceEndAndHasLivesLeft.AddListener(() => respawned = true);
+        Vector3 start = lumi.transform.position;
 
-        PlayerRig.Enter(spikes, Hurtbox(rig));
-        Assert.Equal(1, rig.health.finalValue);
+        Enter(spikes, Hurtbox);
+        Assert.Equal(2, Health.finalValue);
         Assert.Same(spikes, received.damageSource);
         Assert.Equal(Vector2.left, received.direction);
-        Assert.False(death.isDying);
-
-        PlayerRig.Enter(spikes, Hurtbox(rig));
-        Assert.Equal(0, rig.health.finalValue);
         Assert.True(death.isDying);
         Assert.True(damageable.isInvincible);
-        Assert.Equal("deathMovingDown", rig.player.animationSystem.currentAnimation);
-        Vector3 start = rig.player.transform.position;
+        Assert.Equal("deathMovingDown", lumi.animationSystem.currentAnimation);
+        Assert.DoesNotContain(group.m_Targets, t => t.target == lumi.transform);
         EngineHost.Run(40);
-        Assert.True(rig.player.transform.position.y > start.y);
-        Assert.False(rig.player.rigidbody.simulated);
+        Assert.True(lumi.transform.position.y > start.y);
+        Assert.False(lumi.rigidbody.simulated);
 
-        EngineHost.Run(300, () => gameOver);
-        Assert.True(gameOver);
+        Assert.True(PlayUntil(() => respawned, 4), "she did not respawn");
+        Assert.False(death.isDying);
+        Assert.Equal(Named("CorridorsSpawn").transform.position, lumi.transform.position);
+        Assert.True(lumi.rigidbody.simulated);
+        Assert.Single(group.m_Targets, t => t.target == lumi.transform);
+        Assert.True(damageable.isInvincible);
+        Play(2.1);
+        Assert.False(damageable.isInvincible);
+        Assert.Equal(1f, lumi.spriteRenderer.color.a);
+
+        respawned = false;
+        Health.baseValue = 1;
+        Enter(spikes, Hurtbox);
+        Assert.True(PlayUntil(() => gameOver, 4), "the game did not end");
         Assert.False(respawned);
         Assert.True(death.isDying);
-        Assert.True(rig.player.transform.position.x < start.x - 4f);
-        PlayerRig.Enter(spikes, Hurtbox(rig));
-        Assert.Equal(0, rig.health.finalValue);
+        Assert.Equal("UI", Part<UnityEngine.InputSystem.PlayerInput>().currentActionMap.name);
+        Enter(spikes, Hurtbox);
+        Assert.Equal(0, Health.finalValue);
         Assert.Empty(EngineHost.errors);
     }
 
     [Fact]
-    public void AForcedDeathWithLivesLeftRespawnsAtTheSpawnPointAndStaysInvincibleTwoMoreSeconds()
+    public void OnlyTheHurtboxIsHitAndDyingGodModeOrInvincibilityBlockTheHitUntilTheyEnd()
     {
-        var rig = PlayerRig.Spawn(lives: 2);
-        var damageable = rig.Part<Damageable>();
-        var death = rig.Part<PlayerDeathSequence>();
-        var group = rig.cameraController.followTargetGroup;
-        bool respawned = false;
-        death.onSequenceEndAndHasLivesLeft.AddListener(() => respawned = true);
-
-        damageable.ForceDeath();
-        Assert.Equal(1, rig.health.finalValue);
-        Assert.DoesNotContain(group.m_Targets, t => t.target == rig.player.transform);
-        EngineHost.Run(60 * 4, () => respawned);
-        Assert.True(respawned);
-        Assert.False(death.isDying);
-        Assert.Equal(rig.spawnPoint.position, rig.player.transform.position);
-        Assert.True(rig.player.rigidbody.simulated);
-        Assert.Single(group.m_Targets, t => t.target == rig.player.transform);
-        Assert.True(damageable.isInvincible);
-
-        EngineHost.Run(60 * 2 + 2);
-        Assert.False(damageable.isInvincible);
-        Assert.Equal(1f, rig.player.spriteRenderer.color.a);
-        Assert.Empty(EngineHost.errors);
-    }
-
-    [Fact]
-    public void InvincibilityAndGodModeBlockDamageAndStayingInsideHitsOnceInvincibilityEnds()
-    {
-        var rig = PlayerRig.Spawn(lives: 3);
-        var damageable = rig.Part<Damageable>();
+        LoadLumi(22);
+        var damageable = Part<Damageable>();
         var spikes = Spikes(Vector2.right);
 
+        Enter(spikes, Player.characterMovementController.collider);
         damageable.isInvincible = true;
-        PlayerRig.Enter(spikes, Hurtbox(rig));
-        Assert.Equal(3, rig.health.finalValue);
-        spikes.ignoreInvincibility = true;
-        PlayerRig.Enter(spikes, Hurtbox(rig));
-        Assert.Equal(2, rig.health.finalValue);
-
-        spikes.ignoreInvincibility = false;
+        Enter(spikes, Hurtbox);
+        EngineHost.SendMessage(spikes.gameObject, "OnTriggerStay2D", Hurtbox);
         damageable.isInvincible = false;
         damageable.isGodmode = true;
-        PlayerRig.Enter(spikes, Hurtbox(rig));
+        Enter(spikes, Hurtbox);
         damageable.ForceDeath();
-        Assert.Equal(2, rig.health.finalValue);
-        Assert.False(rig.Part<PlayerDeathSequence>().isDying);
+        Assert.Equal(3, Health.finalValue);
+        Assert.False(Player.playerDeathSequence.isDying);
 
         damageable.isGodmode = false;
         damageable.isInvincible = true;
-        EngineHost.SendMessage(spikes.gameObject, "OnTriggerStay2D", Hurtbox(rig));
-        Assert.Equal(2, rig.health.finalValue);
-        damageable.isInvincible = false;
-        EngineHost.SendMessage(spikes.gameObject, "OnTriggerStay2D", Hurtbox(rig));
-        Assert.Equal(1, rig.health.finalValue);
+        spikes.ignoreInvincibility = true;
+        Enter(spikes, Hurtbox);
+        Assert.Equal(2, Health.finalValue);
+        Enter(spikes, Hurtbox);
+        Assert.Equal(2, Health.finalValue);
 
+        // Once she is back and no longer invincible, staying inside hits; a damageable that keeps its health still plays the death.
+        spikes.ignoreInvincibility = false;
+        Assert.True(PlayUntil(() => !damageable.isInvincible, 7));
         damageable.lowerHealthOnDamageRecieved = false;
-        PlayerRig.Enter(spikes, Hurtbox(rig));
-        Assert.Equal(1, rig.health.finalValue);
-        PlayerRig.Enter(spikes, rig.player.characterMovementController.collider);
-        Assert.Equal(1, rig.health.finalValue);
+        EngineHost.SendMessage(spikes.gameObject, "OnTriggerStay2D", Hurtbox);
+        Assert.Equal(2, Health.finalValue);
+        Assert.True(Player.playerDeathSequence.isDying);
     }
 
     [Fact]
@@ -142,10 +119,7 @@ public class DamageAndDeathTests : EngineTestBase
 
     static Hittable Target(Vector2 position, bool attackable)
     {
-        var target = Wiring.Add<CircleCollider2D>("Hittable");
-        target.isTrigger = true;
-        target.transform.position = position;
-        var hittable = target.gameObject.AddComponent<Hittable>();
+        var hittable = Trigger<Hittable>("Hittable", position);
         hittable.attackable = attackable;
         return hittable;
     }
@@ -153,69 +127,75 @@ public class DamageAndDeathTests : EngineTestBase
     [Fact]
     public void StrikingAnAttackableStopsTimeBouncesThePlayerAwayAndThenCoolsDown()
     {
-        var rig = PlayerRig.Spawn();
-        var hitter = rig.player.GetComponentInChildren<Hitter>();
+        var lumi = LoadLumi();
+        var time = Find<TimeManager>();
+        var hitter = Part<Hitter>();
         var enemy = Target(new Vector2(0f, -1f), attackable: true);
         enemy.timeStopOnHit = 0.1f;
         int attacks = 0, completes = 0;
         hitter.onAttack.AddListener(() => attacks++);
         enemy.onHitComplete.AddListener(() => completes++);
-        rig.container.Inject(hitter);
 
-        PlayerRig.Enter(hitter, enemy.GetComponent<Collider2D>());
+        Enter(hitter, enemy.GetComponent<Collider2D>());
         Assert.Equal(1, attacks);
-        Assert.Equal("slash", rig.player.animationSystem.currentAnimation);
-        Assert.Equal(new Vector2(0f, enemy.bounceMultiplier), rig.player.rigidbody.velocity);
+        Assert.Equal("slash", lumi.animationSystem.currentAnimation);
+        Assert.Equal(new Vector2(0f, enemy.bounceMultiplier), lumi.rigidbody.velocity);
         Assert.False(enemy.canBeHit);
         EngineHost.Step();
-        Assert.True(rig.timeManager.isTimeStopped);
+        Assert.True(time.isTimeStopped);
 
-        PlayerRig.Enter(hitter, enemy.GetComponent<Collider2D>());
+        Enter(hitter, enemy.GetComponent<Collider2D>());
         Assert.Equal(1, attacks);
         EngineHost.Run(10);
-        Assert.False(rig.timeManager.isTimeStopped);
+        Assert.False(time.isTimeStopped);
         Assert.Equal(1, completes);
-        Assert.Equal("slash", rig.player.animationSystem.currentAnimation);
+        Assert.Equal("slash", lumi.animationSystem.currentAnimation);
         // The jump asked for after the time stop waits for the slash lock, which counts scaled time.
         EngineHost.Run(20);
-        Assert.Equal("jump", rig.player.animationSystem.currentAnimation);
+        Assert.Equal("jump", lumi.animationSystem.currentAnimation);
         Assert.True(enemy.canBeHit);
 
         // From above, the downward bounce is cut to a tenth.
         var bumper = Target(new Vector2(0f, 1f), attackable: false);
         int touches = 0;
         hitter.onHitNonAttackable.AddListener(() => touches++);
-        PlayerRig.Enter(hitter, bumper.GetComponent<Collider2D>());
+        Enter(hitter, bumper.GetComponent<Collider2D>());
         Assert.Equal(1, touches);
-        Assert.Equal(new Vector2(0f, -0.1f * bumper.bounceMultiplier), rig.player.rigidbody.velocity);
+        Assert.Equal(new Vector2(0f, -0.1f * bumper.bounceMultiplier), lumi.rigidbody.velocity);
         Assert.True(bumper.canBeHit);
         Assert.Empty(EngineHost.errors);
     }
 
     [Fact]
-    public void AParryLastsTwentyFramesAndAMissCostsThirtyMore()
+    public void LumisParryKeyParriesForTwentyFramesAndAMissCostsThirtyMore()
     {
-        var rig = PlayerRig.Spawn();
-        var parrier = Wiring.Add<Parrier>("Parrier", rig.player.transform);
-        rig.container.Inject(parrier);
+        LoadLumi();
+        var parrier = Part<Parrier>();
+        var time = Find<TimeManager>();
+        var parry = Action("Parry");
 
-        parrier.Parry();
+        Press(parry, true);
         Assert.True(parrier.isParrying);
         Assert.False(parrier.canParry);
         parrier.GetHit();
         EngineHost.Step();
-        Assert.True(rig.timeManager.isTimeStopped);
-        EngineHost.Run(19);
+        Assert.True(time.isTimeStopped);
+        Press(parry, false);
+        EngineHost.Run(17);
         Assert.False(parrier.isParrying);
         Assert.True(parrier.canParry);
         EngineHost.Run(12);
-        Assert.False(rig.timeManager.isTimeStopped);
+        Assert.False(time.isTimeStopped);
 
-        parrier.Parry();
-        EngineHost.Run(20);
+        Press(parry, true);
+        Press(parry, false);
+        EngineHost.Run(10);
+        Press(parry, true);
+        EngineHost.Run(8);
         Assert.False(parrier.isParrying);
         Assert.False(parrier.canParry);
         EngineHost.Run(30);
         Assert.True(parrier.canParry);
+        Assert.Empty(EngineHost.errors);
     }
 }

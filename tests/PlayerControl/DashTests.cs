@@ -1,37 +1,43 @@
-using Example;
 using UnityEngine;
 using Xunit;
 
 /// <summary>The dash: input buffering in PlayerInputController, the Dasher's steps and refills, the three dash
 /// collision handlers, GrantDashDashableCallback and DashAmmoCollector/DashAmmoPowerup. Casts find nothing here,
 /// so a handler gets the hit a cast would have returned, as Dasher hands it over.</summary>
-public class DashTests : EngineTestBase
+public class DashTests : LumiTestBase
 {
+    public DashTests(HelperProgramsFixture helpers) : base(helpers) { }
+
     [Fact]
-    public void DashRightCarriesTheDashDistanceAndLandingGivesTheDashBack()
+    public void LumiDashesInAllEightDirectionsAndLandingGivesTheDashBack()
     {
-        var rig = PlayerRig.Spawn();
-        var dasher = rig.Part<Dasher>();
-        var ground = PlayerRig.Ground(new Vector2(0f, -1f));
-        rig.Land(ground);
-        float startX = rig.player.transform.position.x;
+        var lumi = LoadLumi();
+        var dasher = Part<Dasher>();
+        var dash = Action("Dash");
+        var ground = GroundUnderLumi();
+        Land(ground);
 
-        rig.move.Trigger(Vector2.right);
-        PlayerRig.Press(rig.dash);
-        EngineHost.Run(30, () => dasher.isDashing);
-        Assert.True(dasher.isDashing);
+        // Off the ground diagonally, at once; then each way round, a dash given back before each.
+        Vector2[] directions = { new Vector2(1f, 1f), Vector2.up, new Vector2(-1f, 1f), Vector2.left, new Vector2(-1f, -1f), Vector2.down, new Vector2(1f, -1f), Vector2.right };
+        foreach (Vector2 direction in directions)
+        {
+            if (direction != directions[0]) dasher.GrantDash();
+            Vector2 start = lumi.transform.position;
+            Hold("Move", direction);
+            Press(dash, true);
+            EngineHost.Run(30, () => dasher.isDashing);
+            Assert.False(lumi.platformAttachable.isOnGround);
+            EngineHost.Run(30, () => !dasher.isDashing);
+            Press(dash, false);
+            Assert.Equal(direction.normalized * dasher.settings.dashDistance, (Vector2)lumi.transform.position - start, new VectorComparer(0.001f));
+        }
+        Assert.Equal(dasher.settings.postDashSpeed, lumi.rigidbody.velocity.x, 3);
         Assert.Equal(0, dasher.numberOfDashesLeft);
-        EngineHost.Run(30, () => !dasher.isDashing);
-        Assert.Equal(startX + dasher.settings.dashDistance, rig.player.transform.position.x, 3);
-        Assert.Equal(dasher.settings.postDashSpeed, rig.player.rigidbody.velocity.x, 3);
 
-        PlayerRig.Press(rig.dash, false);
-        PlayerRig.Press(rig.dash);
+        Press(dash, true);
         EngineHost.Run(10);
         Assert.False(dasher.isDashing);
-
-        rig.player.platformAttachable.DeattachPlatform();
-        rig.Land(ground);
+        Land(ground);
         Assert.Equal(1, dasher.numberOfDashesLeft);
         Assert.Empty(EngineHost.errors);
     }
@@ -39,54 +45,37 @@ public class DashTests : EngineTestBase
     [Fact]
     public void WithNoDirectionTheDashGoesTheWayThePlayerFacesUnlessHorizontalInputIsBlocked()
     {
-        var rig = PlayerRig.Spawn();
-        var dasher = rig.Part<Dasher>();
-        rig.player.characterRenderer.Flip(true);
-        float startX = rig.player.transform.position.x;
-        PlayerRig.Press(rig.dash);
+        var lumi = LoadLumi();
+        var dasher = Part<Dasher>();
+        lumi.characterRenderer.Flip(true);
+        float startX = lumi.transform.position.x;
+        Press(Action("Dash"), true);
         EngineHost.Run(40, () => dasher.numberOfDashesLeft == 0 && !dasher.isDashing);
-        Assert.Equal(startX - dasher.settings.dashDistance, rig.player.transform.position.x, 3);
-        Assert.Equal(Vector2.zero, rig.player.characterMovementController.inputDirection);
+        Assert.Equal(startX - dasher.settings.dashDistance, lumi.transform.position.x, 3);
+        Assert.Equal(Vector2.zero, lumi.characterMovementController.inputDirection);
 
         dasher.GrantDash();
-        rig.player.blockHorizontalInput = true;
-        PlayerRig.Press(rig.dash, false);
-        PlayerRig.Press(rig.dash);
+        lumi.blockHorizontalInput = true;
+        Press(Action("Dash"), false);
+        Press(Action("Dash"), true);
         EngineHost.Run(20);
         Assert.Equal(1, dasher.numberOfDashesLeft);
     }
 
     [Fact]
-    public void ADiagonalDashStartsAtOnceAndLeavesThePlatform()
-    {
-        var rig = PlayerRig.Spawn();
-        var dasher = rig.Part<Dasher>();
-        rig.Land(PlayerRig.Ground(new Vector2(0f, -1f)));
-        rig.move.Trigger(new Vector2(1f, 1f));
-        PlayerRig.Press(rig.dash);
-        Assert.True(dasher.isDashing);
-        Assert.False(rig.player.platformAttachable.isOnGround);
-        EngineHost.Run(30, () => !dasher.isDashing);
-        Vector2 travelled = (Vector2)rig.player.transform.position;
-        Assert.Equal(dasher.settings.dashDistance, travelled.magnitude, 3);
-        Assert.Equal(travelled.x, travelled.y, 3);
-    }
-
-    [Fact]
     public void ADashThatCannotCompleteIsGivenBackOnTheGroundOnly()
     {
-        var rig = PlayerRig.Spawn();
-        var dasher = rig.Part<Dasher>();
-        var movement = rig.player.characterMovementController;
+        var lumi = LoadLumi();
+        var dasher = Part<Dasher>();
         int completedInAir = 0;
-        movement.onDashCompleteOnAir.AddListener(() => completedInAir++);
+        lumi.characterMovementController.onDashCompleteOnAir.AddListener(() => completedInAir++);
 
         // What Dasher raises when a solid collider without handlers blocks the dash.
         dasher.Dash(Vector2.right);
         dasher.onCantComplete.Invoke();
         Assert.Equal((0, 1), (dasher.numberOfDashesLeft, completedInAir));
 
-        rig.Land(PlayerRig.Ground(new Vector2(0f, -1f)));
+        Land(GroundUnderLumi());
         dasher.Dash(Vector2.right);
         dasher.onCantComplete.Invoke();
         Assert.Equal((1, 1), (dasher.numberOfDashesLeft, completedInAir));
@@ -101,9 +90,9 @@ public class DashTests : EngineTestBase
     [Fact]
     public void AHardSurfaceBouncesTheDashOffOrStopsItAndAnEffectorOnlyCountsFromAbove()
     {
-        var rig = PlayerRig.Spawn();
-        var dasher = rig.Part<Dasher>();
-        var wall = Wiring.Add<BoxCollider2D>("Wall");
+        LoadLumi();
+        var dasher = Part<Dasher>();
+        var wall = new GameObject("Wall").AddComponent<BoxCollider2D>();
         wall.transform.position = new Vector3(3f, 0f, 0f);
         var hard = wall.gameObject.AddComponent<HardSurfaceDashCollisionHandler>();
         var hit = Hit(wall, new Vector2(2.5f, 0f), Vector2.left, 2.5f);
@@ -128,7 +117,7 @@ public class DashTests : EngineTestBase
         hard.HandleCollision(dasher, hit, ref point);
         Assert.Equal((new Vector2(2.5f, 0f), new Vector2(dasher.settings.postDashSpeed, 0f), 0f), (point.position, point.velocity, point.distanceLeft));
 
-        var oneWay = Wiring.Add<BoxCollider2D>("One-way platform");
+        var oneWay = new GameObject("One-way platform").AddComponent<BoxCollider2D>();
         oneWay.transform.position = new Vector3(0f, -2f, 0f);
         oneWay.gameObject.AddComponent<PlatformEffector2D>();
         var oneWayHandler = oneWay.gameObject.AddComponent<HardSurfaceDashCollisionHandler>();
@@ -142,9 +131,9 @@ public class DashTests : EngineTestBase
     [Fact]
     public void APassThroughObstacleOnlyTakesTheDashWhenItPlacesOnItsEdgeAndEndsItThere()
     {
-        var rig = PlayerRig.Spawn();
-        var dasher = rig.Part<Dasher>();
-        var block = Wiring.Add<BoxCollider2D>("Block");
+        LoadLumi();
+        var dasher = Part<Dasher>();
+        var block = new GameObject("Block").AddComponent<BoxCollider2D>();
         var passThrough = block.gameObject.AddComponent<PassThroughDashCollisionHandler>();
         var hit = Hit(block, new Vector2(2f, 0.5f), Vector2.left, 2f);
         Assert.False(passThrough.CanProcessCollision(dasher, dasher.activeCollider, hit, Vector2.right, 4f));
@@ -169,18 +158,17 @@ public class DashTests : EngineTestBase
     [Fact]
     public void DashAmmoIsGivenOnTouchOrAfterADashIntoItOnlyWhenTheDasherLacksADash()
     {
-        var rig = PlayerRig.Spawn();
-        var dasher = rig.Part<Dasher>();
-        var collector = rig.player.GetComponentInChildren<DashAmmoCollector>();
-        var pickup = Wiring.Add<CircleCollider2D>("Dash refill");
-        pickup.isTrigger = true;
-        var powerup = pickup.gameObject.AddComponent<DashAmmoPowerup>();
+        LoadLumi();
+        var dasher = Part<Dasher>();
+        var collector = Part<DashAmmoCollector>();
+        var powerup = Trigger<DashAmmoPowerup>("Dash refill", Vector2.zero);
+        var pickup = powerup.GetComponent<Collider2D>();
         var callback = pickup.gameObject.AddComponent<GrantDashDashableCallback>();
         callback.dashAmmoPowerup = powerup;
-        rig.container.Inject(callback);
+        Container.Inject(callback);
 
         dasher.Dash(Vector2.up);
-        PlayerRig.Enter(collector, pickup);
+        Enter(collector, pickup);
         Assert.Equal(0, dasher.numberOfDashesLeft);
 
         callback.OnAfterDash(dasher, default);
@@ -190,7 +178,7 @@ public class DashTests : EngineTestBase
         dasher.Dash(Vector2.up);
         powerup.grantOnTrigger = true;
         powerup.destroyOnCollection = true;
-        PlayerRig.Collide(collector, PlayerRig.Contact(rig.player.characterMovementController.collider, pickup, Vector2.up, Vector2.zero));
+        Touch(collector, pickup, Vector2.up, Vector2.zero);
         Assert.Equal(1, dasher.numberOfDashesLeft);
         EngineHost.Step();
         Assert.True(pickup == null);

@@ -3,36 +3,32 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>Interact: Interactor keeps the interactables whose triggers it is in (the OnTriggerEnter2D/Exit2D
-/// calls the physics engine would make) and interacts with the nearest one in front; RoomPortal moves the player
-/// to the next room behind a fade.</summary>
-public class InteractTests : EngineTestBase
+/// calls the physics engine would make) and interacts with the nearest one in front; RoomPortal moves Lumi to the
+/// next room behind a fade.</summary>
+public class InteractTests : LumiTestBase
 {
-    static Interactable Interactable(string name, float x)
-    {
-        var interactable = Wiring.Add<Interactable>(name);
-        interactable.transform.position = new Vector3(x, 0f, 0f);
-        interactable.gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
-        return interactable;
-    }
+    public InteractTests(HelperProgramsFixture helpers) : base(helpers) { }
+
+    static Interactable Interactable(string name, float x) => Trigger<Interactable>(name, Player.transform.position + new Vector3(x, 0f, 0f));
 
     [Fact]
     public void PressingInteractNearAnInteractableInFrontRaisesItsEvent()
     {
-        var rig = PlayerRig.Spawn();
-        var interactor = rig.Part<Interactor>();
-        var marker = interactor.transform.Find("Marker");
-        rig.Land(PlayerRig.Ground(new Vector2(0f, -1f)));
+        LoadLumi();
+        var interactor = Part<Interactor>();
+        var marker = ((SpriteRenderer)interactor.Get("_interactableMarker")).transform;
+        Land(GroundUnderLumi());
         var sign = Interactable("Sign", 1f);
         int interactions = 0;
         sign.onInteract.AddListener(() => interactions++);
 
-        PlayerRig.Enter(interactor, sign.GetComponent<Collider2D>());
+        Enter(interactor, sign.GetComponent<Collider2D>());
         Assert.Same(sign, interactor.closestInteractable);
         Assert.True(marker.gameObject.activeSelf);
         Assert.Same(sign.transform, marker.parent);
         Assert.Equal((Vector3)sign.interactIconOffset, marker.localPosition);
 
-        PlayerRig.Press(rig.interact);
+        Press(Action("Interact"), true);
         Assert.Equal(1, interactions);
         Assert.Empty(EngineHost.errors);
     }
@@ -40,68 +36,64 @@ public class InteractTests : EngineTestBase
     [Fact]
     public void OnlyTheNearestInteractableOnTheFacingSideIsChosenAndOnlyOnTheGround()
     {
-        var rig = PlayerRig.Spawn();
-        var interactor = rig.Part<Interactor>();
+        var lumi = LoadLumi();
+        var interactor = Part<Interactor>();
+        var marker = ((SpriteRenderer)interactor.Get("_interactableMarker")).gameObject;
         var behind = Interactable("Behind", -0.5f);
         var near = Interactable("Near", 1f);
         var far = Interactable("Far", 3f);
         int nearUses = 0;
         near.onInteract.AddListener(() => nearUses++);
-        foreach (var i in new[] { far, behind, near }) PlayerRig.Enter(interactor, i.GetComponent<Collider2D>());
+        foreach (var i in new[] { far, behind, near }) Enter(interactor, i.GetComponent<Collider2D>());
         Assert.Same(near, interactor.closestInteractable);
 
-        PlayerRig.Press(rig.interact);
+        Press(Action("Interact"), true);
         Assert.Equal(0, nearUses);
 
-        rig.player.characterRenderer.Flip(true);
+        lumi.characterRenderer.Flip(true);
         interactor.RefreshInteracablesUI();
         Assert.Same(behind, interactor.closestInteractable);
 
-        PlayerRig.Exit(interactor, behind.GetComponent<Collider2D>());
+        Exit(interactor, behind.GetComponent<Collider2D>());
         Assert.Null(interactor.closestInteractable);
-        Assert.False(interactor.transform.Find("Marker") != null && interactor.transform.Find("Marker").gameObject.activeSelf);
+        Assert.False(marker.activeSelf);
     }
 
     [Fact]
-    public void ARoomPortalSwapsTheRoomsBehindTheFadeAndGivesTheInputBack()
+    public void TheBasementsPortalSwapsTheRoomsBehindTheFadeAndTheRacesCountdownGivesLumiTheInputBack()
     {
-        var rig = PlayerRig.Spawn(bind: r => PresentationRig.ScreenEffects(r.container));
-        var fade = (UnityEngine.UI.Image)rig.container.Resolve<ScreenEffectsManager>().Get("fadeImage");
-        var roomA = new GameObject("Room A");
-        var roomB = new GameObject("Room B");
-        roomB.SetActive(false);
-        var spawn = new GameObject("Room B spawn").transform;
-        spawn.position = new Vector3(20f, 5f, 0f);
-        var portal = Wiring.Add<RoomPortal>("Door", roomA.transform);
-        portal.gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
-        portal.Set("_currentRoom", roomA).Set("_nextRoom", roomB).Set("_spawnPoint", spawn);
-        rig.container.Inject(portal);
-        bool midSwitch = false, ended = false;
-        portal.onMidSwitch.AddListener(() => midSwitch = true);
+        var lumi = LoadLumi();
+        var portal = Named("ToRace").GetComponent<RoomPortal>();
+        var fade = (UnityEngine.UI.Image)Find<ScreenEffectsManager>().Get("fadeImage");
+        Vector3 arrival = Named("RaceArrival").transform.position;
+        lumi.transform.position = new Vector3(-5f, 2f, 0f);
+        lumi.rigidbody.velocity = new Vector2(3f, 1f);
+        int starts = 0;
+        bool ended = false;
+        (Vector3 position, Vector2 velocity, float fade, bool basement, bool race)? midSwitch = null;
+        portal.onSwitchStart.AddListener(() => starts++);
+        portal.onMidSwitch.AddListener(() => midSwitch = (lumi.transform.position, lumi.rigidbody.velocity, fade.color.a, Named("Basement").activeSelf, Named("RaceRoom").activeSelf));
         portal.onSwitchEnd.AddListener(() => ended = true);
-        rig.player.characterMovementController.rigidbody.velocity = new Vector2(3f, 1f);
 
-        PlayerRig.Enter(portal, rig.player.characterMovementController.collider);
+        Enter(portal, lumi.characterMovementController.collider);
         Assert.True(portal.isSwitching);
-        Assert.False(rig.player.inputEnabled);
-        EngineHost.Run(20);
-        Assert.False(midSwitch);
-        Assert.True(roomA.activeSelf);
-
-        PlayerRig.Enter(portal, rig.player.characterMovementController.collider);
-        EngineHost.Run(60, () => midSwitch);
-        Assert.Equal(1f, fade.color.a, 3);
-        Assert.False(roomA.activeSelf);
-        Assert.True(roomB.activeSelf);
-        Assert.Equal(spawn.position, rig.player.transform.position);
-        Assert.Equal(Vector2.zero, rig.player.rigidbody.velocity);
-        Assert.Equal(new Vector3(20f, 5f, 0f), rig.cameraController.transform.position);
+        Assert.False(lumi.inputEnabled);
+        Play(0.2);
+        Enter(portal, lumi.characterMovementController.collider);
+        Assert.True(PlayUntil(() => midSwitch != null, 1), "the rooms were not swapped");
+        Assert.Equal((arrival, Vector2.zero, 1f, false, true), midSwitch.Value);
+        Assert.Equal(1, starts);
+        Assert.Equal((Vector2)arrival, (Vector2)Camera.main.transform.position);
         Assert.False(ended);
 
-        EngineHost.Run(60, () => ended);
+        Assert.True(PlayUntil(() => ended, 1), "the switch did not end");
         Assert.Equal(0f, fade.color.a, 3);
-        Assert.True(rig.player.inputEnabled);
         Assert.False(portal.isSwitching);
+        // The race room's arrival puts her on her mark and holds the input through its intro and countdown.
+        Assert.Equal(Named("PlayerStart").transform.position, lumi.transform.position);
+        Assert.False(lumi.inputEnabled);
+        Assert.True(PlayUntil(() => lumi.inputEnabled, 40), "the input did not come back");
+        Assert.True(Named("RaceRoom").GetComponent<LaifuStage_Race>().isRacing);
         Assert.Empty(EngineHost.errors);
     }
 }

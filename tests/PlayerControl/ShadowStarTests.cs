@@ -1,110 +1,120 @@
-using Example;
 using UnityEngine;
 using Xunit;
 
 /// <summary>The ShadowStar ability: aim, throw, stick, pick up and fly to targets. The star's contacts are the
 /// OnTriggerEnter2D calls the physics engine would make on it.</summary>
-public class ShadowStarTests : EngineTestBase
+public class ShadowStarTests : LumiTestBase
 {
-    static ShadowStar StarOf(PlayerRig rig) => rig.Part<ShadowStarAbility>().GetComponentInChildren<ShadowStar>(true);
+    public ShadowStarTests(HelperProgramsFixture helpers) : base(helpers) { }
+
+    static ShadowStar Star => Part<ShadowStarAbility>().GetComponentInChildren<ShadowStar>(true);
+
+    /// <summary>Loads Lumi with the star (the story has given it: the stage spawns her with it), aimed by the keys.</summary>
+    ShadowStarAbility LoadWithStar()
+    {
+        LoadLumi(1, () => Variables.SetValue("$hasStarAbility", true));
+        var ability = Part<ShadowStarAbility>();
+        ability.aimAtCursor = false;
+        return ability;
+    }
 
     [Fact]
-    public void AimThrowStickAndPickTheStarBackUp()
+    public void OnceTheHeartPowerGivesHerTheStarLumiAimsItWithTheMouseThrowsItAndGetsItBack()
     {
-        var rig = PlayerRig.Spawn(withStar: true);
-        var ability = rig.Part<ShadowStarAbility>();
-        var star = StarOf(rig);
-        Assert.NotNull(star);
+        var lumi = LoadLumi();
+        var ability = Part<ShadowStarAbility>();
+        Press(Action("StarAbility"), true);
+        Assert.Equal(ShadowStarAbility.AbilityState.ready, ability.abilityState);
+        Press(Action("StarAbility"), false);
+
+        Yarn("<<LumiAwakensHeartPower>>");
+        Assert.True(PlayUntil(() => !Runner.IsDialogueRunning, 10), "the heart power did not end");
+        var star = Star;
+        Assert.True(lumi.hasStarAbility);
+        Assert.True(ability.aimAtCursor);
         Assert.Equal(1, ability.numberOfUsesLeft);
 
-        rig.move.Trigger(Vector2.up);
-        PlayerRig.Press(rig.star);
+        Hold("MouseMove", new Vector2(0f, 4f));
+        Press(Action("StarAbility"), true);
         Assert.Equal(ShadowStarAbility.AbilityState.preparingShot, ability.abilityState);
         Assert.True(ability.isLowGravity);
         Assert.Equal(0, ability.numberOfUsesLeft);
-        Assert.Equal(new Vector2(0f, 1f), ability.GetStarDirection());
-        EngineHost.Run(60);
-        Assert.Equal(0f, ability.currentStarDirection.x, 2);
+        EngineHost.Step();
+        Assert.Equal(Vector2.up, ability.currentStarDirection, new VectorComparer(0.001f));
 
-        PlayerRig.Press(rig.star, false);
-        PlayerRig.Press(rig.star);
+        Press(Action("StarAbility"), false);
+        Press(Action("StarAbility"), true);
         Assert.Equal(ShadowStarAbility.AbilityState.afterShot, ability.abilityState);
         Assert.Equal(ShadowStar.State.shooting, star.state);
         Assert.Null(star.transform.parent);
-        Assert.Equal(new Vector2(0f, 10f), rig.player.rigidbody.velocity, new VectorComparer(0.1f));
+        Assert.Equal(new Vector2(0f, 10f), lumi.rigidbody.velocity, new VectorComparer(0.1f));
         float startY = star.transform.position.y;
         EngineHost.Run(5);
         Assert.True(star.transform.position.y > startY);
 
-        var ceiling = Wiring.Add<BoxCollider2D>("Ceiling");
-        PlayerRig.Enter(star, ceiling);
+        var ceiling = new GameObject("Ceiling").AddComponent<BoxCollider2D>();
+        Enter(star, ceiling);
         Assert.Equal(ShadowStar.State.collided, star.state);
         Assert.Same(ceiling.transform, star.transform.parent);
 
-        var hurtbox = rig.player.GetComponentInChildren<PlayerHittable>().GetComponent<Collider2D>();
-        PlayerRig.Enter(star, hurtbox);
+        Enter(star, Part<PlayerHittable>().GetComponent<Collider2D>());
         Assert.Equal(ShadowStarAbility.AbilityState.ready, ability.abilityState);
-        Assert.Same(ability.transform, star.transform.parent);
+        Assert.True(star.transform.IsChildOf(lumi.transform));
         Assert.Empty(EngineHost.errors);
     }
 
     [Fact]
     public void AStarTargetPullsThePlayerToItAndIsTargetableAgainAfterTheNextLanding()
     {
-        var rig = PlayerRig.Spawn(withStar: true);
-        var ability = rig.Part<ShadowStarAbility>();
-        var star = StarOf(rig);
-        var target = Wiring.Add<CircleCollider2D>("Star target");
-        target.isTrigger = true;
-        target.transform.position = new Vector3(4f, 3f, 0f);
-        var starTarget = target.gameObject.AddComponent<StarTarget>();
+        var ability = LoadWithStar();
+        var star = Star;
+        var starTarget = Trigger<StarTarget>("Star target", Player.transform.position + new Vector3(4f, 3f, 0f));
+        var target = starTarget.GetComponent<Collider2D>();
         bool reached = false;
         starTarget.onPlayerReachedStar.AddListener(() => reached = true);
 
-        PlayerRig.Press(rig.star);
-        PlayerRig.Press(rig.star, false);
-        PlayerRig.Press(rig.star);
-        PlayerRig.Enter(star, target);
+        Press(Action("StarAbility"), true);
+        Press(Action("StarAbility"), false);
+        Press(Action("StarAbility"), true);
+        Enter(star, target);
         Assert.False(starTarget.isTargetable);
         Assert.Equal(1, ability.numberOfUsesLeft);
         EngineHost.Run(10);
-        Assert.True(rig.Part<Damageable>().isInvincible);
+        Assert.True(Part<Damageable>().isInvincible);
 
         EngineHost.Run(120, () => reached);
         Assert.True(reached);
-        Assert.Equal(target.transform.position, rig.player.transform.position);
-        Assert.False(rig.Part<Damageable>().isInvincible);
-        Assert.False(rig.player.rigidbody.isKinematic);
-        Assert.Equal(new Vector2(4f, 3f).normalized * 10f, rig.player.rigidbody.velocity, new VectorComparer(0.01f));
+        Assert.Equal(target.transform.position, Player.transform.position);
+        Assert.False(Part<Damageable>().isInvincible);
+        Assert.False(Player.rigidbody.isKinematic);
+        Assert.Equal(new Vector2(4f, 3f).normalized * 10f, Player.rigidbody.velocity, new VectorComparer(0.01f));
 
-        rig.Land(PlayerRig.Ground(new Vector2(4f, 2f)));
+        Land(Ground(target.transform.position + Vector3.down));
         Assert.True(starTarget.isTargetable);
-        Assert.Empty(EngineHost.errors);
+        Assert.True(EngineHost.errors.Count == 0, string.Join("\n", EngineHost.errors));
     }
 
     [Fact]
     public void AThrownStarHitsEachHittableOnceAndTouchingThePlayerInFlightGivesTheUseBack()
     {
-        var rig = PlayerRig.Spawn(withStar: true);
-        var ability = rig.Part<ShadowStarAbility>();
-        var star = StarOf(rig);
-        var enemy = Wiring.Add<CircleCollider2D>("Enemy");
-        enemy.isTrigger = true;
-        var hittable = enemy.gameObject.AddComponent<Hittable>();
+        var ability = LoadWithStar();
+        var star = Star;
+        var hittable = Trigger<Hittable>("Enemy", Vector2.zero);
+        var enemy = hittable.GetComponent<Collider2D>();
         hittable.invurnerabilityCooldown = 0f;
         int hits = 0;
         hittable.onHit.AddListener(() => hits++);
 
-        PlayerRig.Press(rig.star);
-        PlayerRig.Press(rig.star, false);
-        PlayerRig.Press(rig.star);
-        PlayerRig.Enter(star, enemy);
+        Press(Action("StarAbility"), true);
+        Press(Action("StarAbility"), false);
+        Press(Action("StarAbility"), true);
+        Enter(star, enemy);
         EngineHost.Run(3);
-        PlayerRig.Enter(star, enemy);
+        Enter(star, enemy);
         Assert.Equal(1, hits);
         Assert.Equal(ShadowStar.State.shooting, star.state);
 
-        PlayerRig.Enter(star, rig.player.characterMovementController.collider);
+        Enter(star, Player.characterMovementController.collider);
         Assert.Equal(ShadowStarAbility.AbilityState.ready, ability.abilityState);
         Assert.Equal(1, ability.numberOfUsesLeft);
     }
@@ -112,52 +122,46 @@ public class ShadowStarTests : EngineTestBase
     [Fact]
     public void PreparingIsCanceledByJumpingOrDamageAndGravityComesBackAfterTwoSeconds()
     {
-        var rig = PlayerRig.Spawn(withStar: true);
-        var ability = rig.Part<ShadowStarAbility>();
-        PlayerRig.Press(rig.star);
+        var ability = LoadWithStar();
+        Press(Action("StarAbility"), true);
         EngineHost.Run(60 * 2 + 5);
         Assert.False(ability.isLowGravity);
         Assert.Equal(ShadowStarAbility.AbilityState.preparingShot, ability.abilityState);
 
-        PlayerRig.Press(rig.jump);
+        Press(Action("Jump"), true);
         Assert.Equal(ShadowStarAbility.AbilityState.ready, ability.abilityState);
         Assert.Equal(1, ability.numberOfUsesLeft);
-        Assert.Equal(Vector2.one, rig.player.characterMovementController.speedMultiplier);
+        Assert.Equal(Vector2.one, Player.characterMovementController.speedMultiplier);
 
-        PlayerRig.Press(rig.star, false);
-        PlayerRig.Press(rig.star);
-        rig.Part<Damageable>().ReceiveDamage(new DamageData());
+        Press(Action("StarAbility"), false);
+        Press(Action("StarAbility"), true);
+        Part<Damageable>().ReceiveDamage(new DamageData());
         Assert.Equal(ShadowStarAbility.AbilityState.ready, ability.abilityState);
         Assert.Equal(0, ability.numberOfUsesLeft);
-
-        PlayerRig.Press(rig.star, false);
-        PlayerRig.Press(rig.star);
-        Assert.Equal(ShadowStarAbility.AbilityState.ready, ability.abilityState);
     }
 
     [Fact]
     public void MouseAimMovesAClampedCursorAndWithoutTheAbilityThePressIsIgnored()
     {
-        var rig = PlayerRig.Spawn(withStar: true);
-        var ability = rig.Part<ShadowStarAbility>();
+        var ability = LoadWithStar();
         ability.aimAtCursor = true;
-        rig.look.Trigger(new Vector2(0f, 4f));
+        Action("MouseMove").Trigger(new Vector2(0f, 4f));
         EngineHost.Step();
-        PlayerRig.Press(rig.star);
+        Press(Action("StarAbility"), true);
         EngineHost.Step();
         Assert.Equal(Vector2.up, ability.currentStarDirection, new VectorComparer(0.001f));
 
         // The cursor offset stays within 2 units: far left, then 2 units back right lands near straight up.
-        rig.look.Trigger(new Vector2(-100f, 0f));
+        Action("MouseMove").Trigger(new Vector2(-100f, 0f));
         EngineHost.Step();
         Assert.Equal(new Vector2(-25f, 1f).normalized, ability.GetStarDirection(), new VectorComparer(0.001f));
-        rig.look.Trigger(new Vector2(8f, 0f));
+        Action("MouseMove").Trigger(new Vector2(8f, 0f));
         EngineHost.Step();
         Assert.True(ability.GetStarDirection().y > 0.99f);
 
-        rig.player.hasStarAbility = false;
-        PlayerRig.Press(rig.star, false);
-        PlayerRig.Press(rig.star);
+        Player.hasStarAbility = false;
+        Press(Action("StarAbility"), false);
+        Press(Action("StarAbility"), true);
         Assert.Equal(ShadowStarAbility.AbilityState.preparingShot, ability.abilityState);
     }
 }

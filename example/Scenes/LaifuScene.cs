@@ -539,7 +539,8 @@ namespace Example
             bossSpawn = Spawn("BossSpawn", bossScene.transform, 20f, 0f);
             var beam = Off("TransitionBeam", v).AddComponent<Animator>();
             beam.runtimeAnimatorController = new RuntimeAnimatorController("Beam", new[] { "Teleport beam" });
-            var bossVcam = Add<CinemachineVirtualCamera>("BossCamera", bossScene.transform);
+            // The boss room's shots frame the room.
+            var bossVcam = Point("BossCamera", bossScene.transform, 22f, 1f).gameObject.AddComponent<CinemachineVirtualCamera>();
             var battle = LaifuBattle(bossScene.transform, bossVcam);
             afterFight = Dialogue("AfterFightDialogue", v, "PostLaifuFight");
             battle.onFightOver.AddListener(afterFight.RunDialogue);
@@ -556,7 +557,7 @@ namespace Example
                 .Set("mountainDialogueCharacters", new[] { Character("Daughter0", vortexScene.transform), Character("Daughter1", vortexScene.transform) })
                 .Set("_blackner", Off("VortexBlackner", v).AddComponent<SpriteRenderer>())
                 .Set("_bossSpawnPoint", bossSpawn)
-                .Set("_bossDialogueVcam", Add<CinemachineVirtualCamera>("BossDialogueCamera", bossScene.transform))
+                .Set("_bossDialogueVcam", Point("BossDialogueCamera", bossScene.transform, 22f, 1f).gameObject.AddComponent<CinemachineVirtualCamera>())
                 .Set("_bossVcam", bossVcam)
                 .Set("_laifuBoss", battle.Get("_laifu"))
                 .Set("_laifuBossPos", Point("LaifuBossPos", bossScene.transform, 24f, 2f))
@@ -686,12 +687,12 @@ namespace Example
             {
                 var gift = Point(name, g, 18f + 4f * i, 0f).gameObject.AddComponent<LaifuBoss_Gift>();
                 gift.gameObject.AddComponent<SpriteRenderer>();
-                gift.gameObject.AddComponent<BoxCollider2D>();
+                gift.gameObject.AddComponent<BoxCollider2D>().isTrigger = true;
                 gift.onCollectDialogueNode = name + "Gift";
                 var toggle = Toggled(gift.gameObject, 0.3f);
                 gift.onShow.AddListener(toggle.StartEntranceAnimation);
                 gift.onHide.AddListener(toggle.StartExitAnimation);
-                gift.gameObject.AddComponent<CollisionTriggerWithPlayer>().onCollisionEnter.AddListener(_ => gift.OnPlayerCollision());
+                gift.gameObject.AddComponent<CollisionTriggerWithPlayer>().onTriggerEnter.AddListener(_ => gift.OnPlayerCollision());
                 return gift;
             }).ToArray();
             MonoStateRunner Ai(string name, params string[] states)

@@ -550,12 +550,11 @@ public class LaifuTests : StageTestBase
         Assert.Contains(Object.FindObjectsOfType<SpriteRenderer>(), r => r.name.StartsWith("FallingHeart"));
         Assert.True(In<MonoState>("GiftsAttack").isRunning);
 
-        // The gifts: the one Lumi bumps into is chosen (its talk follows), the others go; its attack ends at the second big heart struck.
+        // The gifts: the one Lumi touches is chosen (its talk follows), the others go; its attack ends at the second big heart struck.
         Yarn("<<ShowGifts>>");
         Play(0.5);
         Assert.Equal(Vector3.one, Named("Plushie").transform.localScale);
-        var bump = new Collision2D { collider = Player.characterMovementController.collider };
-        EngineHost.SendMessage(Named("Plushie"), "OnCollisionEnter2D", bump);
+        EngineHost.SendMessage(Named("Plushie"), "OnTriggerEnter2D", Player.GetComponentInChildren<PlayerHittable>().GetComponent<Collider2D>());
         Assert.Contains("PlushieGift", nodesStarted);
         Finish(1);
         Yarn("<<GiftAttack 1>>", "<<PlushieSelfDestruct>>");

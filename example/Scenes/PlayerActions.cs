@@ -20,9 +20,15 @@ namespace Example
                 .With("Left", "<Keyboard>/leftArrow").With("Right", "<Keyboard>/rightArrow");
             player.AddAction("Jump", InputActionType.Button, "<Keyboard>/z");
             player.AddAction("Dash", InputActionType.Button, "<Keyboard>/x");
+            player.AddAction("Parry", InputActionType.Button, "<Keyboard>/v");
             player.AddAction("StarAbility", InputActionType.Button, "<Mouse>/leftButton");
             player.AddAction("Interact", InputActionType.Button, "<Keyboard>/c");
-            player.AddAction("MouseMove", InputActionType.Value, "<Mouse>/delta");
+            player.AddAction("MouseMove", InputActionType.PassThrough, "<Mouse>/delta");
+            // The first-person escape room's look, walk and click.
+            player.AddAction("LookAround", InputActionType.PassThrough, "<Mouse>/delta");
+            player.AddAction("FirstPersonWalk", InputActionType.Value).AddCompositeBinding("2DVector").With("Up", "<Keyboard>/w")
+                .With("Down", "<Keyboard>/s").With("Left", "<Keyboard>/a").With("Right", "<Keyboard>/d");
+            player.AddAction("LeftClick", InputActionType.Button, "<Mouse>/leftButton");
 
             InputActionMap ui = asset.AddActionMap("UI");
             ui.AddAction("Proceed", InputActionType.Button, "<Keyboard>/enter");

@@ -94,8 +94,8 @@ public class MonoState : MonoBehaviour
                 {
                     _runningChild = sequence[i];
                     _runningChild.StartCommand();
-                    // A child's start may stop this state, which ends its sequence.
-                    if (_runningChild == null)
+                    // A child's start can stop this state (its onStart may switch the sequence): this run ends there.
+                    if (_runningChild != sequence[i])
                     {
                         yield break;
                     }

@@ -44,8 +44,7 @@ namespace Example
             renderer.dashReadyParticleSystem = dashReady;
             renderer.mainSpriteRenderer = sprite;
             renderer.clownNoseRenderer = nose;
-            GhostClonesEffect Ghosts(string name) => Clones(Wiring.Add<GhostClonesEffect>(name, root.transform).Set("_referenceSpriteRenderer", sprite));
-            renderer.ghostClonesEffect = Ghosts("Clones");
+            renderer.ghostClonesEffect = PlayerPrefab.Ghosts(root.transform, sprite);
             renderer.trailRendererController = trail;
             renderer.animationSystem = animation;
             renderer.spriteRotationObject = sprite.transform;
@@ -61,13 +60,10 @@ namespace Example
             var starRoot = Wiring.Add<UpdateRotator>("StarRoot", root.transform);
             var ability = starRoot.gameObject.AddComponent<SpaceShadowStarAbility>();
             ability.maximumNumberOfUses = 1;
-            // Her star is Lumi's, with its flight's ghost trail.
-            ShadowStar star = PlayerPrefab.CreateStarPrefab();
-            Clones(star._clonesEffect);
-            Desktop4Boss.Sounds(ability.Set("_shadowStarPrefab", star).Set("_characterMovementController", movement)
+            Desktop4Boss.Sounds(ability.Set("_shadowStarPrefab", PlayerPrefab.CreateStarPrefab()).Set("_characterMovementController", movement)
                 .Set("_characterRenderer", renderer).Set("_damageable", damageable).Set("_rotatingRoot", starRoot.transform)
                 .Set("_spriteRenderer", sprite).Set("_pathLineRenderer", Wiring.Add<LineRenderer>("Path", starRoot.transform))
-                .Set("_ghostCloneEffect", Ghosts("StarClones"))
+                .Set("_ghostCloneEffect", PlayerPrefab.Ghosts(root.transform, sprite))
                 .Set("_objectToResetRotationOnPrepare", sprite.transform).Set("_dasher", dasher).Set("_starRotator", starRoot)
                 .Set("_starRetrieveEffectPrefab", IdleChapterScene.Effect("StarRetrieveEffect", typeof(ParticleSystem))));
             renderer._shadowStarAbility = ability;
@@ -87,14 +83,6 @@ namespace Example
                 playerInput.actionEvents.Add(actionEvent);
             }
             return input;
-        }
-
-        /// <summary>A ghost trail of one white clone two physics steps behind.</summary>
-        static GhostClonesEffect Clones(GhostClonesEffect clones)
-        {
-            clones.framesDelay = 2;
-            clones.clonesInfo = new System.Collections.Generic.List<GhostClonesEffect.CloneInfo> { new GhostClonesEffect.CloneInfo { color = Color.white } };
-            return clones;
         }
     }
 }

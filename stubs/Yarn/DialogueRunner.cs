@@ -34,10 +34,11 @@ namespace Yarn.Unity
             _dialogue.lineHandler = (line, onComplete) => dialogueUI.RunLine(line, this, onComplete);
             _dialogue.commandHandler = HandleCommand;
             _dialogue.nodeStartHandler = nodeName => onNodeStart.Invoke(nodeName);
-            _dialogue.nodeCompleteHandler = (nodeName, onComplete) =>
+            _dialogue.optionsHandler = (options, onSelected) => dialogueUI.RunOptions(options, this, onSelected);
+            _dialogue.nodeCompleteHandler = (nodeName, nextNode, onComplete) =>
             {
                 onNodeComplete.Invoke(nodeName);
-                return dialogueUI.NodeComplete(null, onComplete);
+                return dialogueUI.NodeComplete(nextNode, onComplete);
             };
             _dialogue.dialogueCompleteHandler = () =>
             {
@@ -73,21 +74,24 @@ namespace Yarn.Unity
         /// <summary>Reads the program's strings again, from its table for the current language if it has one.</summary>
         public void UpdateStringTableForProgram(YarnProgram program) => LoadStrings(program);
 
+        /// <summary>
+        /// Starts the node. Started while a dialogue runs (the game's commands start the next talk from inside one), it
+        /// takes the dialogue over: the running node stops where it is, its pending continuations lapse, and the
+        /// dialogue goes on from the new node.
+        /// </summary>
         public void StartDialogue(string startNode)
         {
-            if (IsDialogueRunning)
-            {
-                Debug.LogError($"Can't start node {startNode}: a dialogue is already running");
-                return;
-            }
             if (!_dialogue.NodeExists(startNode))
             {
                 Debug.LogError($"No node named {startNode} has been loaded");
                 return;
             }
-            IsDialogueRunning = true;
-            _dialogue.variableStorage = variableStorage;
-            dialogueUI.DialogueStarted();
+            if (!IsDialogueRunning)
+            {
+                IsDialogueRunning = true;
+                _dialogue.variableStorage = variableStorage;
+                dialogueUI.DialogueStarted();
+            }
             _dialogue.Start(startNode);
         }
 

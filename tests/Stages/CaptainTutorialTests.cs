@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Linq;
 using Example;
 using Steamworks;
 using Steamworks.Data;
@@ -24,6 +25,14 @@ public class CaptainTutorialTests : StageFlowTestBase
     static InputAction Action(string name) => Saves.playerInputActionAsset.FindAction(name);
 
     void Enter(int entry = 0) => _stage = Enter<CaptainTutorialStageFunctions>(2, entry);
+
+    /// <summary>Enters with the store's client running and these achievements to unlock.</summary>
+    void EnterWithAchievements(params string[] achievements)
+    {
+        SteamTestHooks.SetClientRunning(true);
+        Enter();
+        foreach (string achievement in achievements) SteamTestHooks.AddAchievement(achievement, achievement);
+    }
 
     [Fact]
     public void TheChapterStartsWithLumiAsleepAndTheIntroCardWaitsForAKeyboardPreset()
@@ -57,10 +66,7 @@ public class CaptainTutorialTests : StageFlowTestBase
     [Fact]
     public void LumiWakesUpThenLearnsToWalkAndToJumpWithTheKeyShown()
     {
-        SteamTestHooks.SetClientRunning(true);
-        Enter();
-        SteamTestHooks.AddAchievement("LearnedToWalk", "Walk");
-        SteamTestHooks.AddAchievement("LearnedToJump", "Jump");
+        EnterWithAchievements("LearnedToWalk", "LearnedToJump");
         var player = Player;
 
         Say("<<LumiWakeUp>>\n<<WaitForPlayerToMove>>\n<<WaitForPlayerToJump>>");
@@ -199,10 +205,103 @@ public class CaptainTutorialTests : StageFlowTestBase
         Assert.False(salesRoom.activeSelf);
         Assert.True(pinball.virtualCamera.gameObject.activeSelf);
         Assert.True(((UIFadeable)Find<ScreenEffectsManager>().Get("scoreUI")).isVisible);
+        Assert.Same(Camera.main.transform, pinball.background.parent);
         Find<ScoreService>().score = pinball.scoreGoal;
         Assert.True(salesRoom.activeSelf);
         Assert.True(Skip(1.5, () => Runner.CurrentNodeName == "AfterPinball"));
         Assert.True(player.inputEnabled);
+        // The goal is reached once.
+        Assert.True(Skip(1, () => !Runner.IsDialogueRunning));
+        Find<ScoreService>().score = pinball.scoreGoal + 100;
+        Skip(1.5);
+        Assert.False(Runner.IsDialogueRunning);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    /// <summary>The collision the physics engine raises on <paramref name="target"/> when the player's body runs into it.</summary>
+    static void Bump(GameObject target) =>
+        EngineHost.SendMessage(target, "OnCollisionEnter2D", new Collision2D { collider = Player.characterMovementController.collider, otherCollider = target.GetComponent<Collider2D>() });
+
+    /// <summary>
+    /// The pinball's gate takes Lumi into the high striker room. Hitting its pad after a low jump misses; after a jump
+    /// over the top the puck rises, it pays the jackpot in coins worth their score, and she goes back to the pinball.
+    /// </summary>
+    [Fact]
+    public void TheHighStrikerPaysOutAfterAJumpAndAHit()
+    {
+        EnterWithAchievements("HighStriker");
+        var player = Player;
+        var pinball = Scene<PinballSectionManager>("_pinballSectionManager");
+        Find<ScoreService>().score = 70;
+        Assert.True(SayAndWait("<<StartSalesChannelFight>>"));
+        Assert.Equal(0, Find<ScoreService>().score);
+
+        Bump(pinball.highStrikerGate.gameObject);
+        Assert.False(player.enabled);
+        Assert.True(Skip(3, () => Find<HighStrikerMachine>() != null && player.gameObject.activeSelf));
+        var machine = Find<HighStrikerMachine>();
+        Assert.True(machine.isPlaying);
+        Assert.Equal(Vector3.one, player.transform.localScale);
+        // The segments share the machine's height by their weights; each shows what it pays, the jackpot on top.
+        var segments = machine.GetComponentsInChildren<HighStrikerSegment>();
+        Assert.Equal(new[] { 0f, 4f, 8f, 10f }, segments.Select(segment => segment.transform.localPosition.y));
+        Assert.Equal(new[] { "0", "50", "200", "" }, segments.Select(segment => ((SuperTextMesh)segment.Get("coinsText")).text));
+        var puck = (Transform)machine.Get("movingPart");
+        GameObject pad = machine.transform.parent.Find("Pad").gameObject;
+
+        void JumpAndHit(float height)
+        {
+            player.transform.position += Vector3.up * height;
+            Skip(0.05);
+            player.transform.position -= Vector3.up * height;
+            Bump(pad);
+        }
+        JumpAndHit(5f);
+        Skip(2);
+        Assert.Equal(0f, puck.localPosition.y);
+        Assert.True(machine.listenToPlayerHit);
+
+        JumpAndHit(30f);
+        Skip(2);
+        Assert.Equal(10f, puck.localPosition.y, 2);
+        Assert.True(new Achievement("HighStriker").State);
+        Assert.True(Skip(6, () => machine.GetComponentsInChildren<ScoreGranter>().Length == 23));
+        var coin = machine.GetComponentsInChildren<ScoreGranter>().First();
+        coin.GetComponent<Hittable>().GetHit();
+        Assert.Equal(10, Find<ScoreService>().score);
+        Assert.Equal("<w>10", Find<ScoreGainText>().GetComponent<SuperTextMesh>().text);
+
+        Assert.True(Skip(12, () => Find<HighStrikerMachine>() == null));
+        Assert.Equal(pinball.pinballSpawnPosition.position + new Vector3(0f, 0.01f, 0f), player.transform.position);
+        Assert.True(Skip(2, () => player.inputEnabled));
+        Assert.Empty(EngineHost.errors);
+    }
+
+    /// <summary>Once the pinball starts, its conveyors scroll their coins, enemies and spikes, the farthest going as a new one comes.</summary>
+    [Fact]
+    public void TheMovingTargetsScrollThroughThePinball()
+    {
+        Enter();
+        Assert.True(SayAndWait("<<StartSalesChannelFight>>"));
+        var machine = Find<MovingTargetsMachine>();
+        var belt = machine.conveyers[0];
+        float[] Xs() => belt.itemGameObjects.Select(item => item.transform.localPosition.x).ToArray();
+        EngineHost.Step();
+        // Laid out a step apart away from the belt's start, in its pattern's order.
+        Assert.Equal(new[] { "Coin", "Coin", "Enemy", "Coin", "Spike", "LargeCoin" }, belt.itemGameObjects.Select(item => item.name.Replace("(Clone)", "")));
+        float[] xs = Xs();
+        Assert.All(xs.Zip(xs.Skip(1)), pair => Assert.Equal(-machine.distnacePerItem, pair.Second - pair.First, 3));
+        var initial = belt.itemGameObjects.ToList();
+
+        Skip(0.5);
+        Assert.True(Xs()[0] < xs[0] - 0.5f);
+        // The farthest goes past the boundary, and new ones come at the start, the pattern going on from its beginning.
+        Assert.True(Skip(2, () => initial[5] == null && !initial.Contains(belt.itemGameObjects[0])));
+        Assert.Equal("Coin", belt.itemGameObjects[0].name.Replace("(Clone)", ""));
+        Assert.All(Xs(), x => Assert.True(x >= -machine.boundryDistance));
+        // Both conveyors keep their items coming.
+        Skip(10);
+        Assert.All(machine.conveyers, conveyer => Assert.True(conveyer.itemGameObjects.Count >= machine.numberOfItemsCoexisting - 1));
         Assert.Empty(EngineHost.errors);
     }
 
@@ -264,12 +363,95 @@ public class CaptainTutorialTests : StageFlowTestBase
         Assert.Empty(EngineHost.errors);
     }
 
+    /// <summary>
+    /// The Captain's fight: his AI throws his orbs, fires the laser and dashes; each strike on him ends a phase: three
+    /// orbs spread on their chains, the rope lift (he cannot be struck while lifted) and star spears from the swinging
+    /// rope, pinch mode, and the finish in the ruins with the post-fight dialogue and the master achievement.
+    /// </summary>
+    [Fact]
+    public void TheCaptainsFightRunsItsAttacksRopeAndPinchModeToItsFinish()
+    {
+        EnterWithAchievements("TutorialMaster");
+        var fight = Scene<CaptainTutorialFight>("_heroFight");
+        var captain = Scene<Transform>("captainTutorial");
+        var body = captain.GetComponentInChildren<Hittable>(true);
+        var rotator = (Rotator)fight.Get("orbsRotator");
+        Transform ai = fight.transform.Find("CaptainAI");
+        bool Running(string state) => ai.Find(state).GetComponent<MonoState>().isRunning;
+        void Strike()
+        {
+            // What the player's hitter does on touching him.
+            Assert.True(body.canBeHit);
+            body.GetAttacked();
+            Skip(0.3);
+        }
+        // Back from the obstacle course's rope, as the chapter's timelines show him.
+        captain.gameObject.SetActive(true);
+        Assert.True(SayAndWait("<<CaptainTutorialSalesExit>>\n<<StartHeroFight>>"));
+
+        // A chain per star: the dash granter (hidden), five links, the star, all under the star's orb.
+        Assert.All(fight.chains, chain => Assert.Equal(7, chain.Count));
+        Assert.All(fight.chains, chain => Assert.All(chain, link => Assert.Same(chain[6].parent, link.parent)));
+        Assert.False(fight.chains[0][0].gameObject.activeSelf);
+        Assert.True(Skip(1, () => fight.amountOfOrbsActive == 2));
+        Assert.False(rotator.transform.GetChild(2).gameObject.activeSelf);
+        Assert.Equal(-1.35f, fight.chains[1][6].localPosition.x, 4);
+        // Two orbs are harmless for half a second.
+        Assert.False(fight.stars[0].GetComponent<Collider2D>().enabled);
+        Assert.True(Skip(0.55, () => fight.stars[0].GetComponent<Collider2D>().enabled));
+
+        Assert.True(Running("OrbsPhase/Orbs"));
+        Assert.True(Skip(4, () => fight.stars[0].transform.parent == null));
+        Assert.Equal(180f, rotator.transform.GetChild(1).localEulerAngles.z, 2);
+        Assert.True(Skip(15, () => Running("OrbsPhase/Laser")));
+        Assert.Same(fight.chains[0][5].parent, fight.stars[0].transform.parent);
+        Assert.True(Skip(2, () => GameObject.Find("Fire(Clone)") != null));
+        Assert.True(Skip(2, () => Running("OrbsPhase/Dash")));
+        var leftBuilding = (CaptainTutorialBuilding)fight.transform.Find("DashAttack").GetComponent<CaptainTutorialDashAttack>().Get("leftBuilding");
+        Assert.True(Skip(3, () => leftBuilding.peopleDropped == 1));
+        Assert.Equal(-6f, captain.position.x, 3);
+
+        Strike();
+        Assert.True(Running("ChainsPhase/RotatingOrbs"));
+        Assert.Equal(3, fight.amountOfOrbsActive);
+        Skip(3.5);
+        Assert.Equal(8f, fight.currentOrbsDistance, 2);
+        Assert.Equal(Vector3.one, fight.chains[2][3].localScale);
+
+        Strike();
+        Assert.True(Running("RopePhase/Lift"));
+        Assert.False(body.canBeHit);
+        Transform hook = Scene<CaptainTutorialFight>("_heroFight").transform.Find("Rope/Hook");
+        Assert.True(Skip(12, () => body.canBeHit));
+        Assert.Same(hook, captain.parent);
+        Assert.Equal(7.5f, rotator.rotationPerFrame.z, 3);
+        // A star leaves its orb and lands on the ground as a spear of its chain.
+        Assert.True(Skip(10, () => fight.chains[0][0].gameObject.activeSelf && fight.chains[0][0].parent == null));
+
+        Strike();
+        Assert.Same(fight.chainParents[0], fight.chains[0][0].parent);
+        var glow = (SpriteRenderer)fight.Get("pinchGlow");
+        Assert.True(Skip(1, () => glow.color.a > 0.5f));
+        Assert.True(Running("PinchPhase/Spears"));
+
+        Strike();
+        Assert.True(fight.isFightFinishing);
+        Assert.True(Player.entity.properties.GetObjectOfType<Damageable>().isInvincible);
+        Assert.True(Skip(6, () => Scene<Transform>("ruins").gameObject.activeSelf));
+        Assert.Equal(new Vector3(0f, -10f, 0f), captain.position);
+        Assert.False(fight.transform.Find("Rope").gameObject.activeSelf);
+        Assert.True(fight.stars.All(star => !star.gameObject.activeSelf));
+        Assert.Equal("UI", Player.GetComponent<PlayerInput>().currentActionMap.name);
+        Assert.True(Skip(6, () => Runner.CurrentNodeName == "AfterHeroFight"));
+        Assert.True(new Achievement("TutorialMaster").State);
+        Assert.False(((MenuListItemBase)Find<PauseMenu>().Get("_resetBossButton")).gameObject.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
+
     [Fact]
     public void TheFinalCutsceneHugsThrowsThePhotoLaughsAndLumiRunsOff()
     {
-        SteamTestHooks.SetClientRunning(true);
-        Enter();
-        SteamTestHooks.AddAchievement("CompletedChapter1", "Chapter 1");
+        EnterWithAchievements("CompletedChapter1");
         var player = Player;
         var captain = Scene<Transform>("captainTutorial");
         var captainSprite = captain.GetComponent<AnimationSystem>().spriteRenderers[0];
@@ -354,7 +536,7 @@ public class CaptainTutorialTests : StageFlowTestBase
     }
 
     [Fact]
-    public void TheSurpriseCreditsRollWithTheirMusicAndTheDramaticTitleShowsItsWords()
+    public void TheSurpriseCreditsRollWithTheirMusicTheCreditsLoopAndTheDramaticTitleShowsItsWords()
     {
         Enter();
         var credits = Scene<GameObject>("_creditsScreen");
@@ -367,6 +549,14 @@ public class CaptainTutorialTests : StageFlowTestBase
         Assert.True(Skip(5.1, () => !Runner.IsDialogueRunning));
         Assert.False(credits.activeSelf);
         Assert.Equal(600f, content.localPosition.y, 1);
+
+        // The looping credits scroll their content's height at their speed, then fade back to the start and go round again.
+        content.GetComponentInParent<CreditsScreen>(true).ResetThenStartScrollAndLoop();
+        Skip(6);
+        Assert.Equal(600f, content.localPosition.y, 0);
+        Assert.True(Skip(7.5, () => content.localPosition.y < 20f));
+        Skip(1);
+        Assert.InRange(content.localPosition.y, 50f, 150f);
 
         var effects = Find<ScreenEffectsManager>();
         Say("<<DramaticTitle ItIsADeadEnd>>");

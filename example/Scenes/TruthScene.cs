@@ -148,7 +148,7 @@ namespace Example
         /// into for the reverse fall; its end and each
         /// memory's end bring her back to the mirror room, where a mirror she walks into takes her into the coins,
         /// food or way-home memory; the end of the short memories puts her in her bed and moves the mirror room out;
-        /// walking into the maze's dead end locks it and reveals the truth.
+        /// walking into the maze's dead end locks it and reveals the truth. Each is a trigger her hurtbox enters.
         /// </summary>
         static void HandOvers(TruthStageFunctions functions, Transform root, SetSpawnPointCommand coinsSpawn)
         {
@@ -158,17 +158,18 @@ namespace Example
                 spawn.spawnPoint = spawn.transform;
                 return spawn;
             }
-            void Wall(string name, Transform parent, float x, params UnityAction[] actions)
+            void Zone(string name, Transform parent, float x, params UnityAction[] actions)
             {
-                var wall = Ui.Node(name, parent, typeof(BoxCollider2D)).AddComponent<CollisionTriggerWithPlayer>();
-                wall.transform.localPosition = new Vector3(x, 0f, 0f);
-                wall.invokeOnce = true;
-                foreach (UnityAction action in actions) wall.onCollisionEnter.AddListener(_ => action());
+                var zone = Ui.Node(name, parent, typeof(BoxCollider2D)).AddComponent<CollisionTriggerWithPlayer>();
+                zone.GetComponent<BoxCollider2D>().isTrigger = true;
+                zone.transform.localPosition = new Vector3(x, 0f, 0f);
+                zone.invokeOnce = true;
+                foreach (UnityAction action in actions) zone.onTriggerEnter.AddListener(_ => action());
             }
 
             SetSpawnPointCommand booty = Spawn("BootyBattleSpawn", root), mirrors = Spawn("MirrorRoomSpawn", functions.mirrorRoom.transform);
             functions.TeleportToBootyBattleEvent.AddListener(booty.PlacePlayerAtSpawn);
-            Wall("VortexFall", root, 0f, functions.SetUpReverseFall);
+            Zone("VortexFall", root, 0f, functions.SetUpReverseFall);
             functions.ReverseFallEndEvent.AddListener(functions.RevertReverseDialogue);
             // A memory's small Lumi and its cameras go with it.
             GameObject smallLumi = functions._smallLumi.gameObject, statueCamera = functions._coinStatueVCam.gameObject,
@@ -186,17 +187,17 @@ namespace Example
                 back.AddListener(mirrors.PlacePlayerAtSpawn);
                 back.AddListener(functions.EnterMirrorRoom);
             }
-            Wall("CoinsMirror", functions.mirrorRoom.transform, -3f, coinsSpawn.PlacePlayerAtSpawn, () =>
+            Zone("CoinsMirror", functions.mirrorRoom.transform, -3f, coinsSpawn.PlacePlayerAtSpawn, () =>
             {
                 smallLumi.SetActive(true);
                 statueCamera.SetActive(true);
                 coinsCamera.SetActive(true);
             }, functions.EnterCoinScene);
-            Wall("FoodMirror", functions.mirrorRoom.transform, 0f, functions.EnterFoodRoom);
-            Wall("WayHomeMirror", functions.mirrorRoom.transform, 3f, functions.EnterGoHomeScene);
+            Zone("FoodMirror", functions.mirrorRoom.transform, 0f, functions.EnterFoodRoom);
+            Zone("WayHomeMirror", functions.mirrorRoom.transform, 3f, functions.EnterGoHomeScene);
             functions.miniLoopsOverEvent.AddListener(functions.MoveMirrorRoomTheFuckOut);
             functions.miniLoopsOverEvent.AddListener(functions.ThisIsHowTheStoryBegins);
-            Wall("DeadEnd", functions.mazeSection.transform, 5f, functions.LockDeadEnd, functions.RevealTruthCutscene);
+            Zone("DeadEnd", functions.mazeSection.transform, 5f, functions.LockDeadEnd, functions.RevealTruthCutscene);
         }
 
         static GameObject Off(string name, Transform parent)

@@ -44,13 +44,9 @@ public class TruthTests : StageFlowTestBase
         Assert.Empty(EngineHost.errors);
     }
 
-    /// <summary>The call the physics engine makes as Lumi's body meets a wall of the scene by that name.</summary>
-    static void WalkInto(string wall)
-    {
-        Collider2D body = Player.characterMovementController.collider;
-        var collision = new Collision2D { collider = body, otherCollider = Named(wall).GetComponent<Collider2D>(), contactPoints = new ContactPoint2D[0] };
-        EngineHost.SendMessage(Named(wall), "OnCollisionEnter2D", collision);
-    }
+    /// <summary>The call the physics engine makes as Lumi's hurtbox enters a trigger of the scene by that name.</summary>
+    static void WalkInto(string zone) =>
+        EngineHost.SendMessage(Named(zone), "OnTriggerEnter2D", Player.GetComponentInChildren<PlayerHittable>().GetComponent<Collider2D>());
 
     /// <summary>Back in the mirror room as a memory ends: Lumi is on its floor, on her feet, and its talk starts again.</summary>
     void BackInTheMirrorRoom()

@@ -121,13 +121,16 @@ namespace Example
             Fight(ai, booty.transform, head, biteWarning, health, lace, StartClimb);
 
             // What the scene's events call: the commands on every start, the memory at entry 0, the battle start
-            // (reset and skip offered, the AI run, the master achievement in reach), the boss reset at entry 4 and the
-            // climb at entry 7.
+            // (reset and skip offered, the AI run, the master achievement in reach, Lumi's spawn point), the boss reset at
+            // entry 4 and the climb at entry 7.
             stage.onStageStarted.AddListener(events.AddAllCommands);
             cutscene.onCutsceneComplete.AddListener(events.PostLumiOfeliaCutscene);
             events.startBattleEvent.AddListener(events.OnBossFightBegins);
             events.startBattleEvent.AddListener(ai.Run);
             events.startBattleEvent.AddListener(() => stage.isEligibleForMasterAchievement = true);
+            var battleSpawn = Point("BattleSpawnPoint", bossWorld.transform, -6f, -4f).gameObject.AddComponent<SetSpawnPointCommand>();
+            battleSpawn.spawnPoint = battleSpawn.transform;
+            events.startBattleEvent.AddListener(battleSpawn.SetSpawnPoint);
             stage.onStageStartedEntryIndex = Entries(8);
             stage.onStageStartedEntryIndex[0].AddListener(cutscene.SetupCutscene);
             stage.onStageStartedEntryIndex[4].AddListener(() =>

@@ -189,6 +189,186 @@ public class BootyTests : StageTestBase
         Assert.Empty(EngineHost.errors);
     }
 
+    static Collider2D Hurtbox => Player.GetComponentInChildren<PlayerHittable>().GetComponent<Collider2D>();
+
+    static int Lives => Player.entity.properties.GetObjectOfType<Damageable>().healthStat.finalValue;
+
+    static void Touch(GameObject trigger, Collider2D other) => EngineHost.SendMessage(trigger, "OnTriggerEnter2D", other);
+
+    /// <summary>Loads at the boss reset's entry and starts the fight, as the pre-battle talk ends.</summary>
+    void StartFight()
+    {
+        Load<BootyDialogueEvents>(5, 4);
+        Unpaced();
+        Yarn("<<StartBattleNow>>");
+    }
+
+    [Fact]
+    public void BootyBitesShootsLacesAndBringsHisEyesForwardInTurnAndBiteAndLacesHurtLumi()
+    {
+        StartFight();
+        int lives = Lives;
+        Transform body = Named("MainBody").transform;
+        GameObject head = Named("Head"), bite = Named("Bite");
+
+        // The bite: two seconds' warning, then the head drops and hurts for a tenth of a second, shakes, and rises back.
+        Assert.True(PlayUntil(() => bite.activeSelf, 2.1), "Booty did not bite");
+        Assert.False(head.GetComponent<MoveOnLine>().enabled);
+        Touch(bite, Hurtbox);
+        Assert.Equal(lives - 1, Lives);
+        Play(0.15);
+        Assert.False(bite.activeSelf);
+        Assert.Equal(-5f, body.localPosition.y, 2);
+        Assert.NotNull(head.GetComponent<Vibrator>());
+        Play(4.2);
+        // Lumi is back at the fight's spawn point by then.
+        Assert.False(Player.playerDeathSequence.isDying);
+        Assert.Equal(Named("BattleSpawnPoint").transform.position, Player.transform.position);
+        Assert.Equal(2f, body.localPosition.y, 2);
+        Assert.True(head.GetComponent<MoveOnLine>().enabled);
+        Assert.Null(head.GetComponent<Vibrator>());
+
+        // The laces: three from either side, each striking once its warning is over, then hurting for a while and going.
+        Assert.True(PlayUntil(() => Object.FindObjectsOfType<Lace>().Length == 6, 2), "no laces");
+        Lace lace = Object.FindObjectsOfType<Lace>()[0];
+        var laceSprite = (SpriteRenderer)lace.Get("_laceSpriteRenderer");
+        Assert.True(PlayUntil(() => laceSprite.size.y > 0, 1.5), "the lace did not strike");
+        Assert.Equal(12f, laceSprite.size.y);
+        Touch(lace.GetComponentInChildren<PlayerHitter>().gameObject, Hurtbox);
+        Assert.Equal(lives - 2, Lives);
+        Assert.True(PlayUntil(() => Object.FindObjectsOfType<Lace>().Length == 0, 4), "the laces stayed");
+
+        // The eyes come forward open (their irises can be struck) and go back closed.
+        var eyes = Object.FindObjectsOfType<BootyEye>();
+        Assert.True(PlayUntil(() => eyes.All(eye => eye.transform.localPosition.z == -2f), 2), "the eyes did not come forward");
+        Assert.All(eyes, eye => Assert.True(eye.GetComponentInChildren<Hittable>().GetComponent<Collider2D>().enabled));
+        Assert.True(PlayUntil(() => eyes.All(eye => eye.transform.localPosition.z == 0f), 6), "the eyes did not go back");
+        Assert.All(eyes, eye => Assert.False(eye.GetComponentInChildren<Hittable>().GetComponent<Collider2D>().enabled));
+        Assert.True(PlayUntil(() => bite.activeSelf, 3), "the attacks did not start over");
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void EachStrikeOnTheRecoveredHeadCostsBootyALifeAndBeatenHeFallsApartIntoTheClimb()
+    {
+        StartFight();
+        Assert.True(StoryMode.currentStage.isEligibleForMasterAchievement);
+        var head = Find<BootyHead>();
+        var health = Named("BootyBoss").GetComponent<Damageable>();
+        GameObject hitter = Player.GetComponentInChildren<Hitter>().gameObject;
+        Collider2D headCollider = Named("HeadCollider").GetComponent<Collider2D>();
+        void Strike(double recovery)
+        {
+            Touch(hitter, headCollider);
+            Play(recovery);
+        }
+
+        // A strike shows the hit, then static, and the head is out of reach until it recovers.
+        Strike(0.5);
+        Assert.Equal(5, health.healthStat.finalValue);
+        Assert.False(head.canHeadBeHit);
+        Assert.True(Named("Static").activeSelf);
+        Assert.False(Named("Face0").activeSelf);
+        Play(2);
+        Assert.False(Named("Static").activeSelf);
+        Assert.True(Named("Face0").activeSelf);
+        Assert.True(head.canHeadBeHit);
+
+        // At half health the wings spread, the boot arm comes out and minions join; a struck minion dies and goes.
+        Strike(2.5);
+        Assert.False(Named("BootArm").activeSelf);
+        Strike(1);
+        Assert.Equal(Vector3.one, Named("WingL").transform.localScale);
+        Assert.True(Named("BootArm").activeSelf);
+        Assert.True(PlayUntil(() => Object.FindObjectsOfType<BootyMinion>().Length == 2, 1), "no minions");
+        BootyMinion minion = Object.FindObjectsOfType<BootyMinion>()[0];
+        Play(1.4);
+        Touch(hitter, minion.GetComponent<Collider2D>());
+        Play(0.1);
+        Assert.True(minion == null);
+
+        // The last strike: the AI stops, the eyes and boot arm fall off, the minions go, the head stays out of reach,
+        // and the climb is the session's entry and starts.
+        GameObject arm = Named("BootArm");
+        var eyes = Object.FindObjectsOfType<BootyEye>();
+        Strike(2.5);
+        Strike(2.5);
+        Strike(2.5);
+        Assert.False(Named("BootyAI").GetComponent<MonoState>().isRunning);
+        Assert.All(eyes, eye => Assert.True(eye.transform.parent == null && eye.GetComponent<Rigidbody2D>() != null));
+        Assert.True(arm.transform.parent == null && arm.GetComponent<CarousleRotator>() == null);
+        Assert.Empty(Object.FindObjectsOfType<BootyMinion>());
+        Assert.False(head.canHeadBeHit);
+        Assert.Equal(7, StoryMode.currentStageData.sessionEntryIndex);
+        Assert.True(PlayUntil(() => Named("VerticalPhase").activeSelf, 1), "the climb did not start");
+        Assert.Empty(EngineHost.errors);
+    }
+
+    static float[] FloorHeights() => Object.FindObjectsOfType<BootyVerticalPhaseFloor>().Select(f => f.transform.position.y).OrderBy(y => y).ToArray();
+
+    [Fact]
+    public void TheClimbBuildsFloorsUpToBootyKillsLumiAtTheDeathFloorAndItsSetsLeadToTheTopAndItsCutscene()
+    {
+        Steamworks.SteamTestHooks.SetClientRunning(true);
+        Load<BootyDialogueEvents>(5, 7);
+        Steamworks.SteamTestHooks.AddAchievement("CompletedChapter2", "Chapter 2");
+        Steamworks.SteamTestHooks.AddAchievement("BootyMaster", "Booty master");
+        Unpaced();
+        // Within reach of the master achievement, as after the fight.
+        StoryMode.currentStage.isEligibleForMasterAchievement = true;
+        var climb = Find<BootyVerticalPlatformPhase>();
+        Transform booty = Named("BootyBoss").transform, deathFloor = Named("DeathFloor").transform;
+        float deathFloorY = deathFloor.position.y;
+        var despawner = Player.GetComponent<Despawner>();
+
+        // Floors 2.5 apart from the bottom up to Booty; each checkpoint becomes the spawn point two floors later.
+        Play(8);
+        float[] heights = FloorHeights();
+        Assert.Equal(-3.5f, heights[0], 3);
+        Assert.All(heights.Zip(heights.Skip(1)), pair => Assert.Equal(2.5f, pair.Second - pair.First, 3));
+        Assert.True(heights.Last() >= booty.position.y);
+        Assert.Equal(heights[heights.Length - 3], despawner.spawnPoint.position.y, 3);
+        Assert.True(deathFloor.position.y > deathFloorY + 1, "the death floor does not rise with the stage");
+        Assert.Equal(0.015f, climb.currentStageSpeed, 4);
+
+        // A floor leaving the death floor goes; Lumi touching it dies, and the stage slows down for a while.
+        BootyVerticalPhaseFloor lowest = Object.FindObjectsOfType<BootyVerticalPhaseFloor>().OrderBy(f => f.transform.position.y).First();
+        EngineHost.SendMessage(deathFloor.gameObject, "OnTriggerExit2D", lowest.GetComponent<Collider2D>());
+        int lives = Lives;
+        Touch(deathFloor.gameObject, Hurtbox);
+        Assert.Equal(lives - 1, Lives);
+        Assert.True(Player.playerDeathSequence.isDying);
+        Play(2.1);
+        Assert.True(lowest == null);
+        Assert.Equal(0.0075f, climb.currentStageSpeed, 4);
+        Play(6.5);
+        Assert.Equal(0.015f, climb.currentStageSpeed, 4);
+
+        // Climbing through the set triggers raises the set: the second brings laces from the floors' sides.
+        Touch(Named("SetTrigger1"), Hurtbox);
+        Assert.Equal(1, climb.currentSetIndex);
+        Assert.True(PlayUntil(() => Object.FindObjectsOfType<Lace>().Length > 0, 10), "the floors shot no laces");
+
+        // The last set: ten more floors, each a checkpoint at once, then the top once Lumi is on it.
+        int floors = FloorHeights().Length;
+        Touch(Named("SetTrigger2"), Hurtbox);
+        Assert.True(PlayUntil(() => FloorHeights().Length >= floors + 10, 5), "the last floors were not built");
+        Assert.Equal(climb.currentFloorHeight, despawner.spawnPoint.position.y, 3);
+        Play(1);
+        Assert.False(Named("FinalCutscene").activeSelf);
+        Player.transform.position = new Vector3(3f, climb.currentFloorHeight + 0.1f, 0f);
+        Assert.True(PlayUntil(() => Named("FinalCutscene").activeSelf, 5), "the climb did not end");
+        Assert.Contains("BootyDefeated", nodesStarted);
+        Assert.False(Player.inputEnabled);
+        Assert.Equal(0f, Player.transform.position.x);
+        Assert.Empty(FloorHeights());
+        Assert.False(Named("BossWorld").activeSelf);
+        // With a life lost on the way the chapter is done, but not mastered.
+        Assert.True(new Steamworks.Data.Achievement("CompletedChapter2").State);
+        Assert.False(new Steamworks.Data.Achievement("BootyMaster").State);
+        Assert.Empty(EngineHost.errors);
+    }
+
     [Fact]
     public void AResetReloadsAtTheSessionEntryWithoutSavingItAndASkipGoesOneEntryOnButNotPastTheLast()
     {

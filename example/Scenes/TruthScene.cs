@@ -152,9 +152,9 @@ namespace Example
         /// </summary>
         static void HandOvers(TruthStageFunctions functions, Transform root, SetSpawnPointCommand coinsSpawn)
         {
-            SetSpawnPointCommand Spawn(string name, Transform parent)
+            SetSpawnPointCommand Spawn(string name, Transform parent, float x)
             {
-                var spawn = Point(name, parent, 0f).gameObject.AddComponent<SetSpawnPointCommand>();
+                var spawn = Point(name, parent, x).gameObject.AddComponent<SetSpawnPointCommand>();
                 spawn.spawnPoint = spawn.transform;
                 return spawn;
             }
@@ -167,9 +167,9 @@ namespace Example
                 foreach (UnityAction action in actions) zone.onTriggerEnter.AddListener(_ => action());
             }
 
-            SetSpawnPointCommand booty = Spawn("BootyBattleSpawn", root), mirrors = Spawn("MirrorRoomSpawn", functions.mirrorRoom.transform);
+            SetSpawnPointCommand booty = Spawn("BootyBattleSpawn", root, -30f), mirrors = Spawn("MirrorRoomSpawn", functions.mirrorRoom.transform, -6f);
             functions.TeleportToBootyBattleEvent.AddListener(booty.PlacePlayerAtSpawn);
-            Zone("VortexFall", root, 0f, functions.SetUpReverseFall);
+            Zone("VortexFall", root, -30f, functions.SetUpReverseFall);
             functions.ReverseFallEndEvent.AddListener(functions.RevertReverseDialogue);
             // A memory's small Lumi and its cameras go with it.
             GameObject smallLumi = functions._smallLumi.gameObject, statueCamera = functions._coinStatueVCam.gameObject,

@@ -44,6 +44,7 @@ namespace Example
             pinball.highStrikerGate.gameObject.AddComponent<CircleCollider2D>();
             var gate = pinball.highStrikerGate.gameObject.AddComponent<CollisionTriggerWithPlayer>();
             gate.invokeOnce = true;
+            gate.colliderType = CollisionTriggerWithPlayer.ColliderType.mainCollider;
             gate.onCollisionEnter.AddListener(collision =>
             {
                 pinball.OnGateOpenCallback();
@@ -118,6 +119,7 @@ namespace Example
             var pad = Ui.Node("Pad", r, typeof(BoxCollider2D), typeof(Platform)).AddComponent<CollisionTriggerWithPlayer>();
             pad.transform.localPosition = new Vector3(0f, -1f, 0f);
             pad.GetComponent<BoxCollider2D>().size = new Vector2(12f, 1f);
+            pad.colliderType = CollisionTriggerWithPlayer.ColliderType.mainCollider;
             pad.onCollisionEnter.AddListener(machine.OnPlayerCollision);
         });
     }

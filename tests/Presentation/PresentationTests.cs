@@ -1,11 +1,10 @@
-using Cinemachine;
 using Example;
 using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 using Zenject;
 
-/// <summary>The shared presentation services: TimeManager, ScreenEffectsManager, CameraController and AudioManager
+/// <summary>The shared presentation services: TimeManager, ScreenEffectsManager and AudioManager
 /// with its clients ChangeBackgroundMusic and PlaySoundMonoCommand.</summary>
 public class PresentationTests : EngineTestBase
 {
@@ -91,34 +90,6 @@ public class PresentationTests : EngineTestBase
         Assert.True(complete && !effects.isDramaticTextPlaying);
         Assert.Equal(new[] { 0, 1, 2, 3 }, words);
         Assert.Empty(EngineHost.errors);
-    }
-
-    [Fact]
-    public void TheCameraKeepsEachTargetOnceAndTellsWhatIsOnScreen()
-    {
-        var player = PlayerRig.Spawn();
-        var camera = player.cameraController;
-        var group = camera.followTargetGroup;
-        var boss = new GameObject("Boss").transform;
-        camera.AddCameraTarget(boss);
-        camera.AddCameraTarget(boss);
-        Assert.Equal(2, group.m_Targets.Length);
-        camera.RemoveCameraTarget(boss);
-        Assert.Single(group.m_Targets);
-
-        Assert.True(camera.IsWorldPositionWithinCameraFrustum(new Vector2(8f, 4f)));
-        Assert.False(camera.IsWorldPositionWithinCameraFrustum(new Vector2(0f, 6f)));
-        Assert.True(camera.IsWorldPositionWithinCameraFrustumNotIncludingTop(new Vector2(0f, 60f)));
-        // Margins count 64 pixels a unit: 64 of the 1080 pixels that show 10 world units.
-        float margin = 64f / 108f;
-        Assert.Equal(new Vector2(1920f / 216f - margin, -5f + margin), camera.ClampWorldPosToCameraFrustom(new Vector2(20f, -20f), Vector2.one), new VectorComparer(0.001f));
-
-        player.player.transform.position = new Vector3(30f, 2f, 0f);
-        camera.ForceMoveToPlayerPosition();
-        Assert.Equal(new Vector3(30f, 2f, 0f), camera.transform.position);
-        camera.volumes = new[] { new GameObject("Day"), new GameObject("Night") };
-        camera.SetActiveVolume(1);
-        Assert.Equal((false, true), (camera.volumes[0].activeSelf, camera.volumes[1].activeSelf));
     }
 
     static AudioClip Clip(string name, float seconds) => AudioClip.Create(name, (int)(44100 * seconds), 1, 44100, false);

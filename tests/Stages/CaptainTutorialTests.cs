@@ -24,6 +24,8 @@ public class CaptainTutorialTests : StageFlowTestBase
 
     static InputAction Action(string name) => Saves.playerInputActionAsset.FindAction(name);
 
+    static string Variable(string name) => Variables.GetValue(name).AsString;
+
     void Enter(int entry = 0) => _stage = Enter<CaptainTutorialStageFunctions>(2, entry);
 
     /// <summary>Enters with the store's client running and these achievements to unlock.</summary>
@@ -55,11 +57,24 @@ public class CaptainTutorialTests : StageFlowTestBase
         Assert.False(screen.GetComponent<UIFadeable>().isVisible);
         Assert.Equal("<Keyboard>/space", Action("Player/Jump").bindings[0].effectivePath);
         Assert.Equal("<Keyboard>/w", Action("Player/Move").bindings[6].effectivePath);
-        Assert.Equal("Space", Variables.GetValue("$jumpKey").AsString);
+        Assert.Equal("<Keyboard>/s", Action("Player/Interact").bindings[0].effectivePath);
+        Assert.Equal(("Space", "LMB", "RMB"), (Variable("$jumpKey"), Variable("$dashKey"), Variable("$starKey")));
+        Assert.Equal((int)SettingsManager.StarControlType.mouse, Saves.currentSettingsData.starAimType);
+        Assert.Equal("Mouse", ((SuperTextMesh)Find<SettingsManager>().Get("_starControlTypeValueSelector").Get("_valueTitle")).text);
         Assert.Contains("<Keyboard>/w", System.IO.File.ReadAllText(System.IO.Path.Combine(persistentPath, "help.me")));
+        Assert.False(screen._choiceInputEventListener.enabled);
         Assert.True(Runner.IsDialogueRunning);
         Assert.True(Skip(8, () => !Runner.IsDialogueRunning));
         Assert.Equal("thisIsHowMyStoryBegins", Find<ScreenEffectsManager>().currentFullscreenTextKey);
+
+        // The arrows preset puts the arrow keys, C and X back and the star's aim on the keyboard.
+        screen.Show();
+        Press(Action("UI/MoveUp"));
+        Press(Action("UI/Proceed"));
+        Assert.Equal(("<Keyboard>/upArrow", "<Keyboard>/c", "<Keyboard>/x"),
+            (Action("Player/Move").bindings[6].effectivePath, Action("Player/Jump").bindings[0].effectivePath, Action("Player/Dash").bindings[0].effectivePath));
+        Assert.Equal((int)SettingsManager.StarControlType.keyboard, Saves.currentSettingsData.starAimType);
+        Assert.Equal("C", Variable("$jumpKey"));
         Assert.Empty(EngineHost.errors);
     }
 

@@ -2,12 +2,15 @@ using System;
 using System.IO;
 using System.Linq;
 using Example;
+using Newtonsoft.Json;
+using ProcessCommunication;
+using SharedOutcoreLibraries;
 using UnityEngine;
 using Xunit;
 
 /// <summary>
-/// Stage 6, the third desktop chapter: its start and entry points, the Lumi_ folder tree and file 4, the sonar's
-/// hookup, the decryption progress bar, the Lumi folder check, the idle game and the memory loader.
+/// Stage 6, the third desktop chapter: its start and entry points, the Lumi_ folder tree and file 4, the sonar and
+/// its hookup, the decryption progress bar, the Lumi folder check, the idle game and the memory loader.
 /// </summary>
 public class Desktop3Tests : DesktopStageTestBase
 {
@@ -69,6 +72,69 @@ public class Desktop3Tests : DesktopStageTestBase
         Assert.True(sonar.isPlaying);
         // The sonar itself goes no further here: it lower-cases the folder paths, which on this case-sensitive
         // file system name no folder, so it never asks for the Explorer window in front.
+    }
+
+    /// <summary>
+    /// The sonar of the start's scene on a folder tree of the test's own (lower-case, so its lower-cased paths name
+    /// it), over a channel on which the test answers the Windows helper's folder reports.
+    /// </summary>
+    [Fact]
+    public void TheHelpersFolderReportsBecomeTargetsAndEnterAndExitEvents()
+    {
+        Load();
+        var sonar = Find<SonarGame>();
+        string root = Path.Combine(tempFolder, "lumi_");
+        foreach (char folder in "abcdefg") Directory.CreateDirectory(Path.Combine(root, folder.ToString(), "deeper"));
+        var game = new ProcessCommunicationManager();
+        game.Initialize("WindowsUtility", new ProcessCommunicationManager.Settings { inputMappedFileName = "to game", outputMappedFileName = "to helper" });
+        game.StartRunning();
+        Find<WindowsUtilityCommunicationManager>().windowsUtilityComManager = game;
+        HotAndColdGameData answer = null;
+        var helper = new ProcessCommunicationManager();
+        helper.Initialize("helper", new ProcessCommunicationManager.Settings { inputMappedFileName = "to helper", outputMappedFileName = "to game" }, (m, message) =>
+        {
+            if (message.messageId != (int)MessageType.GetHotColdGameData) return ProcessCommunicationManager.MessageProcessResult.Failed;
+            message.data = JsonConvert.SerializeObject(answer);
+            return ProcessCommunicationManager.MessageProcessResult.Success;
+        });
+        helper.StartRunning();
+        void Report(HotAndColdGameData.FolderStatus status, string path = null)
+        {
+            answer = new HotAndColdGameData { folderStatus = status, currentFolderURL = path?.ToLower(), currentFolderIcons = new FolderItem[0] };
+            for (int i = 0; i < 12; i++)
+            {
+                EngineHost.Step();
+                helper.Tick();
+            }
+        }
+        int? depth = null, wrongDepth = null;
+        bool enteredRoot = false, exited = false;
+        sonar.onEnterCorrectFolder.AddListener(d => depth = d);
+        sonar.onEnteredRoot.AddListener(() => enteredRoot = true);
+        sonar.onEnterIncorrectFolder.AddListener((icons, d) => wrongDepth = d);
+        sonar.onExitHierarchy.AddListener(() => exited = true);
+        string[] sub = Directory.GetDirectories(root);
+        sonar.StartGame(root, new[] { 2, 0 });
+
+        Report(HotAndColdGameData.FolderStatus.right, root);
+        Assert.True(enteredRoot);
+        Assert.Equal(0, depth);
+        // The right subfolder and five decoys among the seven.
+        Assert.Equal(6, sonar.targetIcons.Count);
+        Assert.Equal(Path.GetFileName(sub[2]), sonar.targetIcons[2].name);
+        Assert.True(sonar.targetIcons[2].isCorrect);
+        Assert.Equal(5, sonar.targetIcons.Values.Count(t => !t.isCorrect));
+        Assert.Equal("lumi_", sonar.currentFolderTitle);
+        // No Explorer window is open on this desktop, so there is nothing to ping.
+        Assert.False(sonar.isSonarActive);
+        Report(HotAndColdGameData.FolderStatus.right, sub[2]);
+        Assert.Equal(1, depth);
+        Report(HotAndColdGameData.FolderStatus.wrong, Path.Combine(sub[4], "deeper"));
+        Assert.Equal(2, wrongDepth);
+        Report(HotAndColdGameData.FolderStatus.none);
+        Assert.True(exited);
+        Assert.Equal("", sonar.currentFolderTitle);
+        Assert.Empty(EngineHost.errors);
     }
 
     /// <summary>

@@ -56,7 +56,7 @@ namespace Example
             var scoreText = Ui.Node("ScoreText", room2.transform).AddComponent<TextMeshPro>();
             var car = Off("Car", room2.transform).AddComponent<Animator>();
             car.enabled = false;
-            PlaySoundMonoCommand Sound(string name, float seconds) => BootyScene.Sound(name, room2.transform, seconds);
+            PlaySoundMonoCommand Sound(string name, float seconds) => Desktop4Scene.Sound(name, room2.transform, seconds);
 
             // The boss world, hidden until the entrance.
             GameObject bossWorld = Off("BossWorld", root);
@@ -459,7 +459,7 @@ namespace Example
             return eye.Set("_hittableIris", iris.GetComponent<SpriteRenderer>())
                 .Set("_passableIris", Off("PassableIris", eye.transform).AddComponent<SpriteRenderer>())
                 .Set("_neckLaces", new[] { Ui.Node("NeckLace", eye.transform).AddComponent<SpriteRenderer>() })
-                .Set("hitGroundSound", Sound("HitGround" + index, eye.transform, 0.5f))
+                .Set("hitGroundSound", Desktop4Scene.Sound("HitGround" + index, eye.transform, 0.5f))
                 .Set("_originalScale", 1f)
                 .Set("_closedScale", 0.1f);
         }
@@ -510,13 +510,6 @@ namespace Example
             spawner.useLocalPosition = true;
             spawner.trackNewObjects = true;
             return spawner;
-        }
-
-        static PlaySoundMonoCommand Sound(string name, Transform parent, float seconds)
-        {
-            var sound = Ui.Node(name, parent).AddComponent<PlaySoundMonoCommand>();
-            sound.clip = Clips.Silent(name, seconds);
-            return sound;
         }
 
         static TextMeshPro Letter(string text, Transform parent)

@@ -65,11 +65,11 @@ namespace Example
 
             var hammer = Off("Hammer", p).AddComponent<DesktopHammer>();
             var hammerSprite = Wiring.Add<SpriteRenderer>("Sprite", hammer.transform);
-            Sounds(hammer.Set("_spriteRenderer", hammerSprite).Set("_spriteAnimator", Animated(hammerSprite.gameObject, "Hammer", "HammerHit"))
+            Clips.FillUnset(hammer.Set("_spriteRenderer", hammerSprite).Set("_spriteAnimator", Animated(hammerSprite.gameObject, "Hammer", "HammerHit"))
                 .Set("_desktopBreakManager", breaker).Set("_breakParticlesPrefab", IdleChapterScene.Effect("HammerBreak", typeof(ParticleSystem))));
             GameObject masked = Ui.Node("MaskedScene", p);
-            Sounds(bigLumi, breaker);
-            return Sounds(phase.Set("_bigLumi", bigLumi).Set("_attacksRoot", attacks).Set("_filledHealthImage", Ui.Image("Health", p))
+            Clips.FillUnset(bigLumi, breaker);
+            return Clips.FillUnset(phase.Set("_bigLumi", bigLumi).Set("_attacksRoot", attacks).Set("_filledHealthImage", Ui.Image("Health", p))
                 .Set("_dialogueStarter", dialogue).Set("_desktopHammer", hammer).Set("_energyBall", Ui.Node("EnergyBall", p, typeof(SpriteRenderer)))
                 .Set("_desktopBreakManager", breaker).Set("_maskedScene", masked).Set("_maskedSpriteRenderer", Wiring.Add<SpriteRenderer>("Masked", masked.transform))
                 .Set("_phase3", phase3).Set("laserMaterial", new Material(Shader.Find("Laser"))));
@@ -91,7 +91,7 @@ namespace Example
             var cursor = Ui.Node("Cursor", p, typeof(CircleCollider2D)).AddComponent<DesktopBossPhase3Cursor>();
             var glow = Ui.Node("CursorGlow", cursor.transform, typeof(ParticleSystemRenderer)).AddComponent<ParticleSystem>();
             var shield = Ui.Node("BulletDestroyer", cursor.transform, typeof(CircleCollider2D)).AddComponent<DesktopPhase3BulletDestroyer>();
-            Sounds(cursor.Set("_mainParticles", new[] { glow }).Set("_deathExplosionParticles", new[] { Wiring.Add<ParticleSystem>("Explosion", cursor.transform) })
+            Clips.FillUnset(cursor.Set("_mainParticles", new[] { glow }).Set("_deathExplosionParticles", new[] { Wiring.Add<ParticleSystem>("Explosion", cursor.transform) })
                 .Set("_hitBrickParticles", Wiring.Add<ParticleSystem>("BrickDust", p)).Set("_smallBlobPrefab", IdleChapterScene.Effect("Blob", typeof(SpriteRenderer)))
                 .Set("_bulletDestroyer", shield));
 
@@ -103,7 +103,7 @@ namespace Example
             {
                 GameObject wall = Off("Wall" + (i + 1), walls.transform);
                 wall.AddComponent<FirewallSubphase>().Set("_decorationSpriteRenderers", new SpriteRenderer[0]);
-                Sounds(Wiring.Add<FirewallGenerator>("Bricks", wall.transform).Set("_rectSize", new Vector2Int(3, 2)).Set("_brickPrefab", brick).Set("_halfBrickPrefab", brick));
+                Clips.FillUnset(Wiring.Add<FirewallGenerator>("Bricks", wall.transform).Set("_rectSize", new Vector2Int(3, 2)).Set("_brickPrefab", brick).Set("_halfBrickPrefab", brick));
                 Ui.Node("TurretShot", wall.transform, typeof(SpriteRenderer), typeof(CircleCollider2D)).AddComponent<CursorHitter>();
             }
 
@@ -115,7 +115,7 @@ namespace Example
             timeline.stopped += _ => handOver.TransitionToPhase4();
 
             var background = Ui.Node("Circuit", p).AddComponent<CircuitShaderController>().Set("_spriteRenderer", Sprite("Sprite", p));
-            return Sounds(phase.Set("_glitchBackground", Sprite("GlitchBackground", p)).Set("_cursor", cursor)
+            return Clips.FillUnset(phase.Set("_glitchBackground", Sprite("GlitchBackground", p)).Set("_cursor", cursor)
                 .Set("_phaseAnimator", Animated(phase.gameObject, "Phase3", "Phase 3 start")).Set("_subphasesParent", walls)
                 .Set("_backgroundController", background).Set("_gameOverGameObject", gameOver).Set("_transitionGameObject", transition)
                 .Set("_desktop4", functions).Set("_transitionScreenColor", Color.black).Set("_blueScreenBackground", Ui.Node("BlueScreen", p).transform)
@@ -135,7 +135,7 @@ namespace Example
             phase.desktop4 = functions;
             phase.fadeoutColor = Color.black;
             phase.phase5 = phase5;
-            return Sounds(phase);
+            return Clips.FillUnset(phase);
         }
 
         static DesktopBossPhase5 PhaseFive(Transform boss, Desktop4 functions, StartDialogue dialogue, Camera desktopCamera)
@@ -161,7 +161,7 @@ namespace Example
                 go.AddComponent<Despawner>();
                 go.AddComponent<ProjectileObject>();
             });
-            Sounds(core.Set("_vibrator", core.GetComponent<Vibrator>()).Set("_phase5", phase).Set("_coreCameraFollower", follower)
+            Clips.FillUnset(core.Set("_vibrator", core.GetComponent<Vibrator>()).Set("_phase5", phase).Set("_coreCameraFollower", follower)
                 .Set("_dashClones", Ui.Node("DashClones", p).AddComponent<GhostClonesEffect>().Set("_referenceSpriteRenderer", graphic))
                 .Set("_ringParents", new[] { Off("Rings", core.transform) }).Set("_shields", new[] { Off("Shield", core.transform) })
                 .Set("_bulletPrefab", bullet.GetComponent<ProjectileObject>()).Set("_dashTrigger", Wiring.Add<CircleCollider2D>("DashTrigger", core.transform))
@@ -177,7 +177,7 @@ namespace Example
             spawn.spawnPoint = spawn.transform;
             SpacePlayerInputController player = SpacePlayer.Create(boss);
 
-            Sounds(phase.Set("_dialogueStarter", dialogue).Set("_player", player).Set("_targetGroup", group).Set("_ai", Ai(p, phase, hittable))
+            Clips.FillUnset(phase.Set("_dialogueStarter", dialogue).Set("_player", player).Set("_targetGroup", group).Set("_ai", Ai(p, phase, hittable))
                 .Set("_outcore", core).Set("_spawnPoint", spawn).Set("_glitchScreen", Off("GlitchScreen", p)).Set("_screnFadeColor", Color.white)
                 .Set("_desktop4", functions).Set("_desktopCamera", desktopCamera).Set("_winEffect", win).Set("_mainGraphic", graphic)
                 .Set("_objectsToAdjustSizeToScreen", new Transform[0]).Set("_coreIcon", icon)
@@ -226,43 +226,5 @@ namespace Example
 
         /// <summary>A blank sprite (the art is not here).</summary>
         internal static UnityEngine.Sprite Blank() => UnityEngine.Sprite.Create(new Texture2D(8, 8), new Rect(0, 0, 8, 8), new Vector2(0.5f, 0.5f));
-
-        /// <summary>
-        /// Gives every empty sound slot of the components what the inspector holds: a sound or music command (a child
-        /// playing a silent clip of one second) or a silent clip, one for an empty array.
-        /// </summary>
-        internal static T Sounds<T>(T component) where T : Component
-        {
-            Sounds(new Component[] { component });
-            return component;
-        }
-
-        internal static void Sounds(params Component[] components)
-        {
-            foreach (Component target in components)
-            {
-                for (Type type = target.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
-                {
-                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        Type element = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
-                        object current = field.GetValue(target);
-                        if ((current is Array array && array.Length > 0) || current as UnityEngine.Object != null) continue;
-                        UnityEngine.Object sound = element == typeof(AudioClip) ? Clips.Silent(field.Name, 1f)
-                            : element == typeof(PlaySoundMonoCommand) ? Desktop4Scene.Sound(field.Name, target.transform, 1f)
-                            : element == typeof(ChangeBackgroundMusic) ? (UnityEngine.Object)Desktop4Scene.Music(field.Name, target.transform)
-                            : null;
-                        if (sound == null) continue;
-                        if (field.FieldType.IsArray)
-                        {
-                            var one = Array.CreateInstance(element, 1);
-                            one.SetValue(sound, 0);
-                            field.SetValue(target, one);
-                        }
-                        else field.SetValue(target, sound);
-                    }
-                }
-            }
-        }
     }
 }

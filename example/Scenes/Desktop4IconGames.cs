@@ -27,7 +27,7 @@ namespace Example
                 condition.onForceStop.AddListener(stop);
                 finish.AddListener(condition.FinishAttack);
                 hit?.AddListener(phase.FirstPhaseHitLumi);
-                Desktop4Boss.Sounds(game.GetComponents<MonoBehaviour>());
+                Clips.FillUnset(game.GetComponents<MonoBehaviour>());
                 conditions.Add(condition);
                 return condition;
             }
@@ -56,7 +56,7 @@ namespace Example
             Wiring.Add<ParticleSystem>("Particles", glitchBall.transform);
             marker.Set("_highlighter", Wiring.Add<SpriteRenderer>("Highlight", root.transform)).Set("glitchBall", glitchBall)
                 .Set("particleSystems", new[] { Wiring.Add<ParticleSystem>("Appear", root.transform), Wiring.Add<ParticleSystem>("Complete", root.transform) });
-            Desktop4Boss.Sounds(marker);
+            Clips.FillUnset(marker);
         }).GetComponent<FileMarker>();
 
         static GameObject Game(string name, Transform parent) => StageNodes.Off(name, parent);
@@ -204,7 +204,7 @@ namespace Example
             });
             var gun = Wiring.Add<DesktopGun>("CursorGun", game.transform);
             gun.gameObject.SetActive(false);
-            Desktop4Boss.Sounds(gun.Set("_bulletsPerSecond", 10f).Set("_gunRoot", gun.transform).Set("_shootingGame", game)
+            Clips.FillUnset(gun.Set("_bulletsPerSecond", 10f).Set("_gunRoot", gun.transform).Set("_shootingGame", game)
                 .Set("_bulletSpawnPoint", Ui.Node("Muzzle", gun.transform).transform).Set("_gunSprite", Wiring.Add<SpriteRenderer>("Gun", gun.transform))
                 .Set("_gunBulletPrefab", bullet.GetComponent<ProjectileObject>()));
             var shield = Wiring.Add<DesktopBulletDestroyer>("LumiShield", game.transform).Set("_shootingGame", game);

@@ -44,17 +44,42 @@ namespace Example
     {
         public static AudioClip Silent(string name, float seconds) => AudioClip.Create(name, (int)(44100 * seconds), 2, 44100, false);
 
-        /// <summary>Every AudioClip slot of the component still empty gets a one-second silent clip named after it.</summary>
+        /// <summary>
+        /// Gives every empty sound slot of the components what the inspector holds: a sound or music command (a child
+        /// playing a silent clip of one second) or a silent clip, one for an empty array.
+        /// </summary>
         public static T FillUnset<T>(T component) where T : Component
         {
-            for (Type type = component.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
+            FillUnset(new Component[] { component });
+            return component;
+        }
+
+        public static void FillUnset(params Component[] components)
+        {
+            foreach (Component target in components)
             {
-                foreach (var field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                for (Type type = target.GetType(); type != typeof(MonoBehaviour); type = type.BaseType)
                 {
-                    if (field.FieldType == typeof(AudioClip) && field.GetValue(component) == null) field.SetValue(component, Silent(field.Name, 1f));
+                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    {
+                        Type element = field.FieldType.IsArray ? field.FieldType.GetElementType() : field.FieldType;
+                        object current = field.GetValue(target);
+                        if ((current is Array array && array.Length > 0) || current as UnityEngine.Object != null) continue;
+                        UnityEngine.Object sound = element == typeof(AudioClip) ? Silent(field.Name, 1f)
+                            : element == typeof(PlaySoundMonoCommand) ? Desktop4Scene.Sound(field.Name, target.transform, 1f)
+                            : element == typeof(ChangeBackgroundMusic) ? (UnityEngine.Object)Desktop4Scene.Music(field.Name, target.transform)
+                            : null;
+                        if (sound == null) continue;
+                        if (field.FieldType.IsArray)
+                        {
+                            var one = Array.CreateInstance(element, 1);
+                            one.SetValue(sound, 0);
+                            field.SetValue(target, one);
+                        }
+                        else field.SetValue(target, sound);
+                    }
                 }
             }
-            return component;
         }
     }
 

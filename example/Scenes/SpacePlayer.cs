@@ -60,7 +60,7 @@ namespace Example
             var starRoot = Wiring.Add<UpdateRotator>("StarRoot", root.transform);
             var ability = starRoot.gameObject.AddComponent<SpaceShadowStarAbility>();
             ability.maximumNumberOfUses = 1;
-            Desktop4Boss.Sounds(ability.Set("_shadowStarPrefab", PlayerPrefab.CreateStarPrefab()).Set("_characterMovementController", movement)
+            Clips.FillUnset(ability.Set("_shadowStarPrefab", PlayerPrefab.CreateStarPrefab()).Set("_characterMovementController", movement)
                 .Set("_characterRenderer", renderer).Set("_damageable", damageable).Set("_rotatingRoot", starRoot.transform)
                 .Set("_spriteRenderer", sprite).Set("_pathLineRenderer", Wiring.Add<LineRenderer>("Path", starRoot.transform))
                 .Set("_ghostCloneEffect", PlayerPrefab.Ghosts(root.transform, sprite))

@@ -178,7 +178,7 @@ public class DashTests : LumiTestBase
         dasher.Dash(Vector2.up);
         powerup.grantOnTrigger = true;
         powerup.destroyOnCollection = true;
-        Touch(collector, pickup, Vector2.up, Vector2.zero);
+        Touch(collector, Player, pickup, Vector2.up, Vector2.zero);
         Assert.Equal(1, dasher.numberOfDashesLeft);
         EngineHost.Step();
         Assert.True(pickup == null);

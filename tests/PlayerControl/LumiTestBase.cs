@@ -43,33 +43,13 @@ public abstract class LumiTestBase : StageTestBase
     /// <summary>The stage's container, which injects what the stage holds.</summary>
     protected static Zenject.DiContainer Container => StoryMode.currentStage.context.Container;
 
-    /// <summary>A ground platform under a point (a solid box with a Platform).</summary>
-    protected static BoxCollider2D Ground(Vector2 position)
-    {
-        var ground = new GameObject("Ground").AddComponent<BoxCollider2D>();
-        ground.transform.position = position;
-        ground.size = new Vector2(20f, 1f);
-        ground.gameObject.AddComponent<Platform>();
-        return ground;
-    }
-
     protected static BoxCollider2D GroundUnderLumi() => Ground(Player.transform.position + Vector3.down);
 
     /// <summary>Lumi comes down on the platform at that speed, as the collision callback from the floor reports it.</summary>
     protected static void Land(BoxCollider2D ground, float fallSpeed = 3f)
     {
         Player.rigidbody.velocity = new Vector2(Player.rigidbody.velocity.x, -fallSpeed);
-        Touch(Player, ground, Vector2.up, new Vector2(0f, fallSpeed));
-    }
-
-    /// <summary>Raises OnCollisionEnter2D on the scripts of <paramref name="on"/> for a contact of Lumi's body with
-    /// <paramref name="other"/>, the normal pointing at her.</summary>
-    protected static void Touch(Component on, Collider2D other, Vector2 normal, Vector2 relativeVelocity)
-    {
-        Collider2D body = Player.characterMovementController.collider;
-        var contact = new ContactPoint2D { normal = normal, collider = other, otherCollider = body, point = other.transform.position };
-        EngineHost.SendMessage(on.gameObject, "OnCollisionEnter2D",
-            new Collision2D { collider = other, otherCollider = body, relativeVelocity = relativeVelocity, contactPoints = new[] { contact } });
+        Touch(Player, Player, ground, Vector2.up, new Vector2(0f, fallSpeed));
     }
 
     /// <summary>Raises OnTriggerEnter2D on the scripts of <paramref name="on"/>, as when <paramref name="other"/> enters its trigger.</summary>

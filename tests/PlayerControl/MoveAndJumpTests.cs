@@ -134,12 +134,12 @@ public class MoveAndJumpTests : LumiTestBase
 
         var wall = new GameObject("Wall").AddComponent<BoxCollider2D>();
         EngineHost.Step();
-        Touch(movement, wall, Vector2.left, new Vector2(-4f, 0f));
+        Touch(movement, Player, wall, Vector2.left, new Vector2(-4f, 0f));
         Assert.Equal(1, walls);
         Assert.Equal(-4f, movement.velocity.x);
 
         movement.canProcessCollision = false;
-        Touch(movement, wall, Vector2.left, new Vector2(-4f, 0f));
+        Touch(movement, Player, wall, Vector2.left, new Vector2(-4f, 0f));
         Assert.Equal(1, walls);
     }
 }

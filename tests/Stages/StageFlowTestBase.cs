@@ -91,10 +91,6 @@ public abstract class StageFlowTestBase : StoryBootTestBase
     /// <summary>The collision the physics engine raises when the player's body meets a floor under her.</summary>
     protected static void HitFloor(PlayerInputController player)
     {
-        var floor = new GameObject("Floor").AddComponent<BoxCollider2D>();
-        floor.gameObject.AddComponent<Platform>();
-        floor.size = new Vector2(20f, 1f);
-        floor.transform.position = player.transform.position + Vector3.down;
-        Land(player, floor);
+        Land(player, Ground(player.transform.position + Vector3.down));
     }
 }

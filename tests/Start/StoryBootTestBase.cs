@@ -84,14 +84,28 @@ public abstract class StoryBootTestBase : HelperProgramTestBase
         return Find<T>();
     }
 
-    /// <summary>The collision the physics engine raises when the player's body comes down on this floor.</summary>
-    protected static void Land(PlayerInputController player, Collider2D floor)
+    /// <summary>A ground platform under a point (a solid box with a Platform).</summary>
+    protected static BoxCollider2D Ground(Vector2 position)
+    {
+        var ground = new GameObject("Ground").AddComponent<BoxCollider2D>();
+        ground.transform.position = position;
+        ground.size = new Vector2(20f, 1f);
+        ground.gameObject.AddComponent<Platform>();
+        return ground;
+    }
+
+    /// <summary>Raises OnCollisionEnter2D on the scripts of <paramref name="on"/> for a contact of the player's body with
+    /// <paramref name="other"/>, the normal pointing at her.</summary>
+    protected static void Touch(Component on, PlayerInputController player, Collider2D other, Vector2 normal, Vector2 relativeVelocity)
     {
         Collider2D body = player.characterMovementController.collider;
-        var contact = new ContactPoint2D { normal = Vector2.up, collider = floor, otherCollider = body, point = player.transform.position + Vector3.down };
-        var collision = new Collision2D { collider = floor, otherCollider = body, relativeVelocity = new Vector2(0f, 3f), contactPoints = new[] { contact } };
-        EngineHost.SendMessage(player.gameObject, "OnCollisionEnter2D", collision);
+        var contact = new ContactPoint2D { normal = normal, collider = other, otherCollider = body, point = other.transform.position };
+        EngineHost.SendMessage(on.gameObject, "OnCollisionEnter2D",
+            new Collision2D { collider = other, otherCollider = body, relativeVelocity = relativeVelocity, contactPoints = new[] { contact } });
     }
+
+    /// <summary>The collision the physics engine raises when the player's body comes down on this floor.</summary>
+    protected static void Land(PlayerInputController player, Collider2D floor) => Touch(player, player, floor, Vector2.up, new Vector2(0f, 3f));
 
     /// <summary>A press and release of a button action, as the player's key would make it.</summary>
     protected static void Press(InputAction action)

@@ -20,20 +20,28 @@ namespace Example
         {
             EngineHost.RegisterScene(StoryBoot, BuildStoryBoot);
             EngineHost.RegisterScene(StoryModeScene.Name, StoryModeScene.Build);
-            EngineHost.RegisterScene(MainMenuScene.Name, MainMenuScene.Build);
-            EngineHost.RegisterScene(PreintroScene.Name, PreintroScene.Build);
-            EngineHost.RegisterScene(BootyScene.Name, BootyScene.Build);
-            EngineHost.RegisterScene(LumiOfelia2Scene.Name, LumiOfelia2Scene.Build);
-            EngineHost.RegisterScene(CaptainTutorialScene.Name, CaptainTutorialScene.Build);
-            EngineHost.RegisterScene(DemoEndScene.Name, DemoEndScene.Build);
-            EngineHost.RegisterScene(LaifuScene.Name, LaifuScene.Build);
-            EngineHost.RegisterScene(TruthScene.Name, TruthScene.Build);
-            EngineHost.RegisterScene(IdleChapterScene.Name, IdleChapterScene.Build);
-            EngineHost.RegisterScene(Desktop3Scene.Name, Desktop3Scene.Build);
-            EngineHost.RegisterScene(Desktop4Scene.Name, Desktop4Scene.Build);
-            EngineHost.RegisterScene(EndingStageScene.Name, EndingStageScene.Build);
+            RegisterStage(MainMenuScene.Name, MainMenuScene.Build);
+            RegisterStage(PreintroScene.Name, PreintroScene.Build);
+            RegisterStage(BootyScene.Name, BootyScene.Build);
+            RegisterStage(LumiOfelia2Scene.Name, LumiOfelia2Scene.Build);
+            RegisterStage(CaptainTutorialScene.Name, CaptainTutorialScene.Build);
+            RegisterStage(DemoEndScene.Name, DemoEndScene.Build);
+            RegisterStage(LaifuScene.Name, LaifuScene.Build);
+            RegisterStage(TruthScene.Name, TruthScene.Build);
+            RegisterStage(IdleChapterScene.Name, IdleChapterScene.Build);
+            RegisterStage(Desktop3Scene.Name, Desktop3Scene.Build);
+            RegisterStage(Desktop4Scene.Name, Desktop4Scene.Build);
+            RegisterStage(EndingStageScene.Name, EndingStageScene.Build);
             EngineHost.RegisterScene(BossPvpScenes.Boot, BossPvpScenes.BuildBoot);
             EngineHost.RegisterScene(BossPvpScenes.Name, BossPvpScenes.Build);
         }
+
+        /// <summary>A story stage's scene: what its builder makes, with the stage's music gathered for its scripts.</summary>
+        static void RegisterStage(string name, System.Action<UnityEngine.SceneManagement.Scene> build) =>
+            EngineHost.RegisterScene(name, scene =>
+            {
+                build(scene);
+                StageScene.YarnMusic(scene);
+            });
     }
 }

@@ -49,6 +49,9 @@ namespace Example
             var timeline = Ui.Node("LumiTalksToPeopleTimeline", functions.cityScene.transform, typeof(Animator)).AddComponent<PlayableDirector>();
             timeline.GetComponent<Animator>().enabled = false;
             timeline.enabled = false;
+            // Its end destroys the city, which rolls the credits.
+            timeline.playableAsset = Timelines.Placeholder("LumiTalksToPeople", 8);
+            timeline.stopped += _ => functions.OnCityDestroyed();
             functions._lumiTalksToPeopleTimeline = timeline;
             functions._textBackground = Ui.Node("TextBackground", sequence.transform, typeof(SpriteRenderer)).GetComponent<SpriteRenderer>();
 

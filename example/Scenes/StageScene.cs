@@ -46,5 +46,24 @@ namespace Example
             stage.Set("stageFunctions", functions);
             return functions;
         }
+
+        /// <summary>
+        /// The stage's music for its scripts' &lt;&lt;ChangeMusic name&gt;&gt;: every background music track of the stage sits
+        /// under a YarnMusicCollection, its script name that of its object. A stage without tracks has none.
+        /// </summary>
+        public static void YarnMusic(UnityEngine.SceneManagement.Scene scene)
+        {
+            foreach (GameObject sceneRoot in scene.GetRootGameObjects())
+            {
+                ChangeBackgroundMusic[] tracks = sceneRoot.GetComponentsInChildren<ChangeBackgroundMusic>(true);
+                if (sceneRoot.GetComponent<Stage>() == null || tracks.Length == 0) continue;
+                Transform collection = Ui.Node("YarnMusic", sceneRoot.transform).AddComponent<YarnMusicCollection>().transform;
+                foreach (ChangeBackgroundMusic track in tracks)
+                {
+                    track.yarnName = track.name;
+                    track.transform.SetParent(collection, false);
+                }
+            }
+        }
     }
 }

@@ -217,9 +217,10 @@ namespace Example
                 .Set("_sfxVolumeSlider", metaSfx)
                 .Set("_uiScreenSpaceClamp", metaMenuObject.gameObject.AddComponent<UIScreenSpaceClamp>())
                 .Set("_languagesDropdown", LanguagesDropdown(metaMenuObject.transform));
-            // The meta menu's sliders set the mix; the menu saves the settings when it closes.
+            // The meta menu's sliders set the mix; the menu saves the settings when it closes, and its exit button saves and quits.
             metaMusic.onValueChanged.AddListener(metaMenu.ChangeMusicVolume);
             metaSfx.onValueChanged.AddListener(metaMenu.ChangeSFXVolume);
+            Ui.Node("Exit", metaMenuObject.transform, typeof(RectTransform)).AddComponent<Button>().onClick.AddListener(metaMenu.ExitGame);
             bound.Add(metaMenu);
 
             var debugMenu = Manager<DebugMenu>("DebugMenu")

@@ -86,7 +86,7 @@ public class MenuStartTests : StageFlowTestBase
     }
 
     [Fact]
-    public void TheVolumeSlidersSetTheMixTheSettingsSliderSavesAtOnceAndTheMetaMenuWhenItCloses()
+    public void TheVolumeSlidersSetTheMixTheSettingsSliderSavesAtOnceAndTheMetaMenuWhenItClosesOrExits()
     {
         // The meta menu opens on desktop stages only (the main menu is not one).
         Enter<DemoEndFunctions>(3, editSave: _ =>
@@ -115,6 +115,12 @@ public class MenuStartTests : StageFlowTestBase
         Tap(Keyboard.current.escapeKey);
         Assert.False(meta.isOpen);
         Assert.Equal((0.6f, 0.5f), (SavedSettings().musicVolume, SavedSettings().sfxVolume));
+
+        // Its exit button saves and quits.
+        metaMusic.value = 0.3f;
+        meta.transform.Find("Exit").GetComponent<Button>().onClick.Invoke();
+        Assert.Equal(0.3f, SavedSettings().musicVolume);
+        Assert.True(EngineHost.quitRequested);
         Assert.Empty(EngineHost.errors);
     }
 

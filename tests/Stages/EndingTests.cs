@@ -26,7 +26,7 @@ public class EndingTests : DesktopStageTestBase
     static void Until(string node, double seconds) => Skip(seconds, () => Runner.CurrentNodeName == node);
 
     [Fact]
-    public void TheFinalCutsceneGoesFromTheVortexThroughTheSchoolToTheCity()
+    public void TheFinalCutsceneGoesFromTheVortexThroughTheSchoolAndTheCityToTheCreditsAndOnOnTheDesktop()
     {
         var ending = Load();
         Assert.True(ending.endingSequenceRoot.activeSelf);
@@ -50,18 +50,10 @@ public class EndingTests : DesktopStageTestBase
         Assert.False(ending.vortexScene.activeSelf);
         Assert.True(ending._lumiTalksToPeopleTimeline.GetComponent<Animator>().enabled);
         Assert.Equal("LumiTalksToEveryone", Find<AudioManager>().currentMusic.name);
-        Assert.Empty(EngineHost.errors);
-    }
 
-    [Fact]
-    public void WhenTheCityIsDestroyedTheCreditsRollAndTheStoryGoesOnOnTheDesktop()
-    {
-        var ending = Load(1);
-        Until("CreditsLaifu", 40);
-
-        ending.OnCityDestroyed();
-        Skip(5);
-        Assert.True(ending.creditsUI.activeSelf);
+        // The city's timeline ends in its destruction: the credits roll, then the story goes on on the desktop.
+        Skip(15, () => ending.creditsUI.activeSelf);
+        Assert.False(ending.cityScene.activeSelf);
         Until("PostCredits", 150);
 
         Assert.Equal("PostCredits", Runner.CurrentNodeName);

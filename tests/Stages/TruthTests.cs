@@ -424,7 +424,7 @@ public class TruthTests : StageFlowTestBase
     }
 
     [Fact]
-    public void TheStagesScreenCommandsFadeAndShowStaticForTheirTime()
+    public void TheStagesScreenCommandsFadeAndShowStaticForTheirTimeAndItsMusicChangesByName()
     {
         Enter();
         var fade = (UnityEngine.UI.Image)Find<ScreenEffectsManager>().Get("fadeImage");
@@ -440,6 +440,9 @@ public class TruthTests : StageFlowTestBase
         Assert.True(noise.activeSelf);
         Assert.True(Skip(0.3, () => !Runner.IsDialogueRunning));
         Assert.False(noise.activeSelf);
+        // The stage's music tracks answer to their names.
+        Assert.True(SayAndWait("<<ChangeMusic BitterTruth>>", 0.1));
+        Assert.Equal("BitterTruth", Find<AudioManager>().currentMusic.name);
 
         _stage.ThisIsHowTheStoryBegins();
         Skip(1.1);

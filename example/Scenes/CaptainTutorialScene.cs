@@ -182,7 +182,7 @@ namespace Example
             return character;
         }
 
-        static PlayVideo Video(string name, Transform parent, double seconds)
+        internal static PlayVideo Video(string name, Transform parent, double seconds)
         {
             var video = Ui.Node(name, parent).AddComponent<PlayVideo>();
             video.videoClip = new VideoClip(name, seconds, 25, 1);

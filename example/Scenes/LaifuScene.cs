@@ -337,6 +337,7 @@ namespace Example
                 .Set("_demonChargeParticles", Add<ParticleSystem>("DemonCharge", b))
                 .Set("_afterRace", Off("AfterRace", b))
                 .Set("_fairyInAJarAnimator", Off("FairyInAJar", b).AddComponent<Animator>())
+                .Set("_hartstronkCloseup", CaptainTutorialScene.Video("HartstronkCloseup", b, 2))
                 .Set("_mastermindMusic", Music("BasementMastermindMusic", b))
                 .Set("_basementMusic", Music("BasementMusic", b))
                 .Set("_fairyTheme", Music("FairyTheme", b));
@@ -603,7 +604,11 @@ namespace Example
             var ai = Add<MonoStateRunner>("LaifuAI", b);
             var rootState = ai.gameObject.AddComponent<MonoState>();
             Transform fight = Add<MonoState>("Fight", ai.transform).transform;
-            var sentences = Phase("Sentences", fight, room, Attack("SentenceAttack", fight), Attack("SentenceAttackHard", fight), 3);
+            // The sentences' attack slides the wall spikes in at its start and back at its end.
+            var sentenceAttack = Attack("SentenceAttack", fight);
+            sentenceAttack.onStart.AddListener(battle.EnterHorizontalScene);
+            sentenceAttack.onStop.AddListener(battle.ExitHorizontalPhase);
+            var sentences = Phase("Sentences", fight, room, sentenceAttack, Attack("SentenceAttackHard", fight), 3);
             var gifts = Phase("Gifts", fight, room, Gifts(battle, talk, fight, room));
             var confession = Phase("Confession", fight, room, null);
             var letters = LoveLetters(battle, fight, room, laifu, ai, floor, bossVcam);
@@ -652,11 +657,23 @@ namespace Example
                 .Set("_bossDialogue", talk)
                 .Set("_startDialogue", talk)
                 .Set("_routeChangedText", routeText)
+                .Set("_wallSpikes", WallSpikes(room))
                 .Set("_bigTextboxCollider", textbox)
                 .Set("_danceAnimator", dancer)
                 .Set("_lowerSpawnPoint", Spawn("LowerSpawn", room, 20f, -2f))
                 .Set("_upperSpawnPoint", Spawn("UpperSpawn", room, 20f, 4f))
                 .Set("_laifuBossMusic", Music("LaifuBossTheme", b));
+        }
+
+        /// <summary>The spikes on the boss room's left wall, out of the room until they slide in; their hitter is on once they are in.</summary>
+        static Transform WallSpikes(Transform room)
+        {
+            Transform spikes = Point("WallSpikes", Point("LeftWall", room, 22f, 0f), -11.5f, 0f);
+            var collider = spikes.gameObject.AddComponent<BoxCollider2D>();
+            collider.isTrigger = true;
+            collider.enabled = false;
+            spikes.gameObject.AddComponent<PlayerHitter>();
+            return spikes;
         }
 
         /// <summary>A shape that grows in and shrinks out (a word, a gift).</summary>

@@ -258,6 +258,17 @@ public class LaifuTests : StageTestBase
     }
 
     [Fact]
+    public void TheBasementsCloseupPlaysItsVideoThrough()
+    {
+        LoadLaifu();
+
+        Yarn("<<PrepareCloseup>>", "<<PlayCloseup>>");
+        Assert.True(PlayUntil(() => Find<UnityEngine.Video.VideoPlayer>().isPlaying, 1), "the closeup did not play");
+        Finish(4);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
     public void TheCodePadRefusesAWrongCodeAndTheRightOneOpensTheMastermindDoorAndGoingInStartsTheRoomsCutscene()
     {
         Load<LaifuStageFunctions>(8, 22);
@@ -458,6 +469,31 @@ public class LaifuTests : StageTestBase
         Assert.Equal(44, StoryMode.currentStageData.entryIndex);
         Assert.True(Named("BossScene").activeSelf);
         Assert.IsType<YarnDialogueUIRouter>(Runner.dialogueUI);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void TheSentencesAttackSlidesTheWallSpikesInAndTheNextPhaseSnapsThemBack()
+    {
+        LoadLaifu();
+        Yarn("<<VortexEnter>>", "<<EnterLaifuToVortex>>", "<<LaifuBossRoomTransform>>");
+        Finish(5);
+        Yarn("<<StartLaifuBattle>>");
+        Assert.True(PlayUntil(() => nodesStarted.Contains("LaifuBossRoot"), 2), "the battle's talk did not start");
+        Finish(1);
+        var spikes = Named("WallSpikes");
+
+        Yarn("<<SetPhase 0>>");
+        Play(2.1);
+        Assert.Equal(-9.5f, spikes.transform.localPosition.x, 3);
+        Assert.True(spikes.GetComponent<Collider2D>().enabled);
+        // Lumi touching them (the physics engine's call) is hit.
+        EngineHost.SendMessage(spikes, "OnTriggerEnter2D", Player.GetComponentInChildren<PlayerHittable>().GetComponent<Collider2D>());
+        Assert.True(Player.playerDeathSequence.isDying);
+
+        Yarn("<<SetPhase 1>>");
+        Assert.False(In<MonoState>("SentenceAttack").isRunning);
+        Assert.Equal(-11.5f, spikes.transform.localPosition.x, 3);
         Assert.Empty(EngineHost.errors);
     }
 

@@ -10,8 +10,11 @@ namespace Example
     /// <summary>
     /// Stage 2, the Captain Tutorial chapter: Lumi's room with the bed she wakes in, the obstacle course, the sales
     /// channel and its room, the pinball section, the hero fight's arena and the final cutscene's places, with the
-    /// keyboard preset screen, the band and hug timelines, the videos, and the captain. Entry 0 puts Lumi on her bed
-    /// and starts the chapter's dialogue (a blank placeholder with the nodes the scene starts).
+    /// keyboard preset screen, the band and hug timelines, the videos, and the captain, shown again after his exit
+    /// where the chapter's timelines bring him back: in the sales room and in the fight's arena. Entry 0 puts Lumi on
+    /// her bed and starts the chapter's dialogue (a blank placeholder with the nodes the scene starts); entry 9 (the
+    /// fight's reset) sets the fight up and starts it; entry 14 (its skip) goes on where its finish leaves off, in the
+    /// ruins with the talk after it.
     /// </summary>
     public static class CaptainTutorialScene
     {
@@ -66,6 +69,14 @@ namespace Example
             Transform salesRoomPlayerPos = Point("SalesRoomLumi", salesRoom.transform, new Vector3(-2f, 0f, 0f));
 
             var fight = Off("HeroFight", root).AddComponent<CaptainTutorialFight>();
+            // Back after his exit, as the chapter's timelines show him: in the sales room and in the fight's arena.
+            foreach (GameObject place in new[] { salesRoom, fight.gameObject })
+            {
+                var showCaptain = place.AddComponent<AwakeActivator>();
+                showCaptain.activationEvent = AwakeActivator.ActivationEvent.onEnable;
+                showCaptain.onAwake.AddListener(() => captain.SetActive(true));
+            }
+            StartDialogue afterFight = StageNodes.Dialogue("PostFightDialogue", fight.transform, program, "AfterHeroFight");
             Transform lumiFightPos = Point("LumiFightPos", fight.transform, new Vector3(-4f, 0f, 0f));
             var ctFightPos = Ui.Node("CaptainFightPos", fight.transform).AddComponent<TeleportObject>();
             ctFightPos.defaultData = new TeleportObject.Data { targetToTeleport = captain.transform, teleportPos = Point("CaptainFightSpot", fight.transform, new Vector3(4f, 0f, 0f)) };
@@ -122,7 +133,7 @@ namespace Example
                 .Set("hatPriceTexts", hatPriceTexts)
                 .Set("_pinballVcam", pinballCamera)
                 .Set("_pinballSectionManager", Pinball(root, pinballCamera, salesRoomCamera, salesRoom, salesRoomPlayerPos, program))
-                .Set("_heroFight", HeroFightScene.Build(fight, functions, captain.transform, ruins, program))
+                .Set("_heroFight", HeroFightScene.Build(fight, functions, captain.transform, ruins, afterFight))
                 .Set("_heroFightCamera", Vcam("HeroFightCamera", fight.transform))
                 .Set("lumiFightPos", lumiFightPos)
                 .Set("ctFightPos", ctFightPos)
@@ -143,11 +154,17 @@ namespace Example
                 .Set("_ashmedaiKeybindingScreen", KeybindingScreen(root));
             Clips.FillUnset(functions);
 
-            // Entry 0: Lumi asleep on her bed, then the chapter's dialogue.
-            var entry0 = new UnityEvent();
-            entry0.AddListener(functions.PositionPlayerOnBed);
-            entry0.AddListener(dialogue.RunDialogue);
-            root.GetComponent<Stage>().onStageStartedEntryIndex = new[] { entry0 };
+            // Entry 0: Lumi asleep on her bed, then the chapter's dialogue. Entry 9: the fight set up again and started.
+            // Entry 14: the arena, Lumi and the Captain at their final places, and the talk after the fight.
+            UnityEvent[] entries = StageNodes.Entries(15);
+            entries[0].AddListener(functions.PositionPlayerOnBed);
+            entries[0].AddListener(dialogue.RunDialogue);
+            entries[9].AddListener(functions.SetupPreheroFight);
+            entries[9].AddListener(fight.StartFight);
+            entries[14].AddListener(() => fight.gameObject.SetActive(true));
+            entries[14].AddListener(functions.PlaceLumiAndCtAtFinalCutscenePos);
+            entries[14].AddListener(afterFight.RunDialogue);
+            root.GetComponent<Stage>().onStageStartedEntryIndex = entries;
         }
 
         static GameObject Off(string name, Transform parent)

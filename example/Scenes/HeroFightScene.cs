@@ -15,7 +15,7 @@ namespace Example
     public static class HeroFightScene
     {
         public static CaptainTutorialFight Build(CaptainTutorialFight fight, CaptainTutorialStageFunctions functions, Transform captain,
-            Transform ruins, YarnProgram program)
+            Transform ruins, StartDialogue postFightDialogue)
         {
             Transform f = fight.transform;
             var look = captain.GetComponent<AnimationSystem>();
@@ -88,7 +88,7 @@ namespace Example
                 .Set("orbChainUnitDisappearPrefab", EngineHost.CreatePrefab("ChainLinkVanish", go => go.AddComponent<ParticleSystem>()).transform)
                 .Set("passableDashGranterPrefab", EngineHost.CreatePrefab("DashGranter", go => go.AddComponent<CircleCollider2D>().isTrigger = true)
                     .GetComponent<CircleCollider2D>().gameObject.AddComponent<DashAmmoPowerup>())
-                .Set("laserAttack", laser).Set("_postFightDialogue", StageNodes.Dialogue("PostFightDialogue", f, program, "AfterHeroFight"))
+                .Set("laserAttack", laser).Set("_postFightDialogue", postFightDialogue)
                 .Set("_ruins", ruins.gameObject.AddComponent<CaptainTutorialBuilding>()).Set("captainTutorialAnimationSystem", look)
                 .Set("burningPeople", new GameObject[0]).Set("_ropeController", ropeController).Set("pinchGlow", pinchGlow);
             foreach (Component part in new Component[] { fight, orbs, laser, dash, ropeController, spears }) Clips.FillUnset(part);

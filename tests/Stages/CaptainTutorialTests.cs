@@ -378,10 +378,15 @@ public class CaptainTutorialTests : StageFlowTestBase
         Assert.Empty(EngineHost.errors);
     }
 
+    /// <summary>The chapter's commands in the story's order from the Captain's entrance to his fight's start.</summary>
+    const string StoryToTheFight = "<<CaptainTutorialEntrance1>>\n<<CaptainPrototypeExit1>>\n<<EnterSalesChannel>>\n<<EnterSalesChannel2>>\n" +
+        "<<CaptainTutorialTransformation>>\n<<CaptainTutorialSalesExit>>\n<<StartHeroFight>>";
+
     /// <summary>
     /// The Captain's fight: his AI throws his orbs, fires the laser and dashes; each strike on him ends a phase: three
     /// orbs spread on their chains, the rope lift (he cannot be struck while lifted) and star spears from the swinging
-    /// rope, pinch mode, and the finish in the ruins with the post-fight dialogue and the master achievement.
+    /// rope, pinch mode, and the finish in the ruins with the post-fight dialogue and the master achievement, after which
+    /// the final cutscene starts.
     /// </summary>
     [Fact]
     public void TheCaptainsFightRunsItsAttacksRopeAndPinchModeToItsFinish()
@@ -396,13 +401,12 @@ public class CaptainTutorialTests : StageFlowTestBase
         void Strike()
         {
             // What the player's hitter does on touching him.
-            Assert.True(body.canBeHit);
+            Assert.True(body.isActiveAndEnabled && body.canBeHit);
             body.GetAttacked();
             Skip(0.3);
         }
-        // Back from the obstacle course's rope, as the chapter's timelines show him.
-        captain.gameObject.SetActive(true);
-        Assert.True(SayAndWait("<<CaptainTutorialSalesExit>>\n<<StartHeroFight>>"));
+        // Lifted away on the obstacle course's rope, he is back in the sales room and in the arena.
+        Assert.True(SayAndWait(StoryToTheFight));
 
         // A chain per star: the dash granter (hidden), five links, the star, all under the star's orb.
         Assert.All(fight.chains, chain => Assert.Equal(7, chain.Count));
@@ -460,17 +464,40 @@ public class CaptainTutorialTests : StageFlowTestBase
         Assert.True(Skip(6, () => Runner.CurrentNodeName == "AfterHeroFight"));
         Assert.True(new Achievement("TutorialMaster").State);
         Assert.False(((MenuListItemBase)Find<PauseMenu>().Get("_resetBossButton")).gameObject.activeSelf);
+        Assert.True(SayAndWait("<<FinalCutscene_Start>>"));
         Assert.Empty(EngineHost.errors);
     }
 
     [Fact]
-    public void TheFinalCutsceneHugsThrowsThePhotoLaughsAndLumiRunsOff()
+    public void ThePauseMenusResetStartsTheFightAgain()
+    {
+        Enter();
+        Assert.True(SayAndWait("<<CaptainTutorialSalesExit>>\n<<StartHeroFight>>"));
+
+        Find<PauseMenu>().ResetBossBattle();
+        Assert.True(RunUntil(() => StageRunning<CaptainTutorialStageFunctions>() && Find<CaptainTutorialFight>().isActiveAndEnabled, 10));
+        var fight = Find<CaptainTutorialFight>();
+        Assert.Equal(9, StoryMode.currentStageData.entryIndex);
+        Assert.True(fight.GetComponentInChildren<MonoState>().isRunning);
+        Assert.True(((Transform)fight.Get("captainTutorial")).gameObject.activeInHierarchy);
+        Assert.True(((MenuListItemBase)Find<PauseMenu>().Get("_resetBossButton")).gameObject.activeSelf);
+        Assert.Empty(EngineHost.errors);
+    }
+
+    [Fact]
+    public void SkippingTheFightGoesOnToTheFinalCutsceneWhichHugsThrowsThePhotoLaughsAndLumiRunsOff()
     {
         EnterWithAchievements("CompletedChapter1");
+        Assert.True(SayAndWait("<<CaptainTutorialSalesExit>>\n<<StartHeroFight>>"));
+        Find<PauseMenu>().SkipBossBattle();
+        Assert.True(RunUntil(() => StageRunning<CaptainTutorialStageFunctions>() && Runner.CurrentNodeName == "AfterHeroFight", 10));
+        Assert.Equal(14, StoryMode.currentStageData.entryIndex);
+        _stage = Find<CaptainTutorialStageFunctions>();
         var player = Player;
         var captain = Scene<Transform>("captainTutorial");
         var captainSprite = captain.GetComponent<AnimationSystem>().spriteRenderers[0];
-        captain.gameObject.SetActive(true);
+        Assert.Equal(Scene<Transform>("ctFinalPos").position, captain.position);
+        Assert.True(Skip(1, () => !Runner.IsDialogueRunning));
 
         Say("<<FinalCutscene_Start>>");
         Skip(0.1);
@@ -528,7 +555,7 @@ public class CaptainTutorialTests : StageFlowTestBase
     {
         Enter();
         var captain = Scene<Transform>("captainTutorial");
-        captain.gameObject.SetActive(true);
+        Assert.True(SayAndWait("<<CaptainTutorialEntrance1>>\n<<CaptainPrototypeExit1>>\n<<EnterSalesChannel>>\n<<EnterSalesChannel2>>"));
         var audio = Find<AudioManager>();
 
         Say("<<CaptainTutorialTransformation>>");

@@ -2,6 +2,7 @@ using System;
 using System.Reflection;
 using Cinemachine;
 using UnityEngine;
+using UnityEngine.Events;
 using UnityEngine.Rendering;
 using static Example.StageNodes;
 
@@ -10,10 +11,11 @@ namespace Example
     /// <summary>
     /// The final boss after its first phase, each phase handing over to the next as the game's do: phase 2 (big Lumi,
     /// the lasers and the defender windows of its two attacks, the hammer and the desktop it breaks), phase 3 (the
-    /// cursor against two firewall walls, the game-over screen's retry and give-up buttons, and the end's transition,
-    /// an animation whose last event starts phase 4: a timeline of its length here), phase 4 (the cliff) and phase 5
-    /// (the core with its own camera, and the space player). Phase 5's AI runs the core's rounds one after another, a
-    /// star hit on the core ending the round running; after the last the core is defeated.
+    /// cursor against two firewall walls, each with its turret, the game-over screen's retry and give-up buttons, and
+    /// the end's transition, an animation whose last event starts phase 4: a timeline of its length here), phase 4 (the
+    /// cliff) and phase 5 (the core with its own camera, its attacks' warning, bullets and ring, and the space player).
+    /// Phase 5's AI runs the core's rounds of attacks one after another, a star hit on the core ending the round
+    /// running; after the last the core is defeated.
     /// </summary>
     internal static class Desktop4Boss
     {
@@ -95,16 +97,48 @@ namespace Example
                 .Set("_hitBrickParticles", Wiring.Add<ParticleSystem>("BrickDust", p)).Set("_smallBlobPrefab", IdleChapterScene.Effect("Blob", typeof(SpriteRenderer)))
                 .Set("_bulletDestroyer", shield));
 
-            // The walls, each a subphase with its bricks and a turret shot that can hit the cursor.
+            // The walls, each a subphase with its bricks, a beam on a rotator that fades in as the wall starts and out as
+            // it stops, and a turret that pops in, follows the cursor and spins its shots at it until the wall stops.
             var brick = EngineHost.CreatePrefab("Brick", go => go.AddComponent<FirewallBrick>().Set("_spriteRenderer", Sprite("Sprite", go.transform))
                 .Set("_glow", Wiring.Add<SpriteRenderer>("Glow", go.transform)).health = 3).GetComponent<FirewallBrick>();
+            var shot = EngineHost.CreatePrefab("TurretBullet", go =>
+            {
+                go.AddComponent<Rigidbody2D>();
+                go.AddComponent<CircleCollider2D>().isTrigger = true;
+                go.AddComponent<CursorHitter>();
+                go.AddComponent<Despawner>();
+                go.AddComponent<ProjectileObject>();
+            }).GetComponent<ProjectileObject>();
             GameObject walls = Ui.Node("Subphases", p);
             for (int i = 0; i < 2; i++)
             {
                 GameObject wall = Off("Wall" + (i + 1), walls.transform);
-                wall.AddComponent<FirewallSubphase>().Set("_decorationSpriteRenderers", new SpriteRenderer[0]);
+                var subphase = wall.AddComponent<FirewallSubphase>().Set("_decorationSpriteRenderers", new SpriteRenderer[0]);
                 Clips.FillUnset(Wiring.Add<FirewallGenerator>("Bricks", wall.transform).Set("_rectSize", new Vector2Int(3, 2)).Set("_brickPrefab", brick).Set("_halfBrickPrefab", brick));
-                Ui.Node("TurretShot", wall.transform, typeof(SpriteRenderer), typeof(CircleCollider2D)).AddComponent<CursorHitter>();
+                var rotator = Wiring.Add<Rotator>("Rotator", wall.transform);
+                rotator.rotationPerFrame = new Vector3(0f, 0f, 0.5f);
+                var beam = Ui.Node("Beam", rotator.transform, typeof(SpriteRenderer), typeof(BoxCollider2D)).AddComponent<CursorHitter>();
+                beam.GetComponent<SpriteRenderer>().color = Color.clear;
+                beam.GetComponent<BoxCollider2D>().enabled = false;
+
+                var turret = Wiring.Add<FirewallTurret>("Turret", wall.transform);
+                turret.transform.localPosition = new Vector3(0f, 4f, 0f);
+                var spawner = turret.gameObject.AddComponent<ProjectileSpawner>();
+                spawner.projectilePrefab = shot;
+                spawner.internalData = new[] { new ProjectileSpawner.Data { shootMode = ProjectileSpawner.ShootMode.shootAtTarget, speed = 6f, target = cursor.transform } };
+                Clips.FillUnset(turret.Set("_projectileSpawner", spawner).Set("_playerCursor", cursor));
+                var turretAi = Wiring.Add<MonoStateRunner>("TurretAI", turret.transform);
+                turretAi.gameObject.AddComponent<MonoState>();
+                State("Follow", turretAi.transform, 1f, () => turret.FollowPlayerXAxis(1f));
+                State("Spin", turretAi.transform, turret.spinAttackData.rotateTime, turret.RunSpinAttack);
+
+                subphase.onPhaseStart.AddListener(() => subphase.ResetRotator(rotator.transform));
+                subphase.onPhaseStart.AddListener(subphase.FadeShowPlayerHitters);
+                subphase.onPhaseStart.AddListener(turret.Spawn);
+                subphase.onPhaseStart.AddListener(turretAi.Run);
+                subphase.onStop.AddListener(subphase.FadeHidePlayerHitters);
+                subphase.onStop.AddListener(turretAi.Stop);
+                subphase.onStop.AddListener(turret.Despawn);
             }
 
             GameObject transition = Off("Transition", p);
@@ -160,13 +194,14 @@ namespace Example
                 go.AddComponent<CircleCollider2D>().isTrigger = true;
                 go.AddComponent<Despawner>();
                 go.AddComponent<ProjectileObject>();
+                go.AddComponent<PlayerHitter>();
             });
             Clips.FillUnset(core.Set("_vibrator", core.GetComponent<Vibrator>()).Set("_phase5", phase).Set("_coreCameraFollower", follower)
                 .Set("_dashClones", Ui.Node("DashClones", p).AddComponent<GhostClonesEffect>().Set("_referenceSpriteRenderer", graphic))
-                .Set("_ringParents", new[] { Off("Rings", core.transform) }).Set("_shields", new[] { Off("Shield", core.transform) })
+                .Set("_ringParents", new[] { Rings(core.transform) }).Set("_shields", new[] { Off("Shield", core.transform) })
                 .Set("_bulletPrefab", bullet.GetComponent<ProjectileObject>()).Set("_dashTrigger", Wiring.Add<CircleCollider2D>("DashTrigger", core.transform))
                 .Set("_minesWarningParticleSystem", Wiring.Add<ParticleSystem>("MinesWarning", core.transform)).Set("_criticalModeVibrator", critical)
-                .Set("_warningPrefabs", new WarningIndicator[0]));
+                .Set("_warningPrefabs", new[] { DashWarning() }));
 
             var icon = Ui.Node("CoreIcon", p).AddComponent<CoreIcon>().Set("_graphics", Ui.Image("Marker", p).rectTransform)
                 .Set("_coreController", core).Set("_camera", camera).Set("_margins", new Vector2(40f, 40f)).Set("_coreBounds", new Vector2(2f, 2f));
@@ -177,7 +212,7 @@ namespace Example
             spawn.spawnPoint = spawn.transform;
             SpacePlayerInputController player = SpacePlayer.Create(boss);
 
-            Clips.FillUnset(phase.Set("_dialogueStarter", dialogue).Set("_player", player).Set("_targetGroup", group).Set("_ai", Ai(p, phase, hittable))
+            Clips.FillUnset(phase.Set("_dialogueStarter", dialogue).Set("_player", player).Set("_targetGroup", group).Set("_ai", Ai(p, phase, core, hittable))
                 .Set("_outcore", core).Set("_spawnPoint", spawn).Set("_glitchScreen", Off("GlitchScreen", p)).Set("_screnFadeColor", Color.white)
                 .Set("_desktop4", functions).Set("_desktopCamera", desktopCamera).Set("_winEffect", win).Set("_mainGraphic", graphic)
                 .Set("_objectsToAdjustSizeToScreen", new Transform[0]).Set("_coreIcon", icon)
@@ -189,23 +224,80 @@ namespace Example
         }
 
         /// <summary>
-        /// Phase 5's AI: its rounds in order, each looping its attack until a star hit on the core ends it; the last
-        /// round is the pinch, and when it ends the core is defeated.
+        /// Phase 5's AI: its rounds in order, each looping its attacks until a star hit on the core ends it, and ending
+        /// what the core has running, its rings and its shield; the last round is the pinch, and when it ends the core is
+        /// defeated.
         /// </summary>
-        static MonoStateRunner Ai(Transform parent, DesktopBossPhase5 phase, Hittable core)
+        static MonoStateRunner Ai(Transform parent, DesktopBossPhase5 phase, OutcoreController core, Hittable hittable)
         {
             var ai = Wiring.Add<MonoStateRunner>("CoreAI", parent);
             ai.gameObject.AddComponent<MonoState>().loop = false;
-            core.onHit.AddListener(phase.OnCoreTakeDamage);
-            foreach (string name in new[] { "Round1", "Round2", "Pinch" })
+            hittable.onHit.AddListener(phase.OnCoreTakeDamage);
+            MonoState Round(string name)
             {
                 var round = Wiring.Add<MonoState>(name, ai.transform);
-                Wiring.Add<MonoState>("Attack", round.transform).duration = 3f;
-                core.onHit.AddListener(round.StopCommand);
-                if (name == "Pinch") round.onStart.AddListener(phase.TurnOnPinchMode);
+                hittable.onHit.AddListener(round.StopCommand);
+                round.onStop.AddListener(core.StopAllAttacks);
+                round.onStop.AddListener(core.TurnOffAllRings);
+                round.onStop.AddListener(core.TurnOffAllShields);
+                return round;
             }
+
+            Transform round1 = Round("Round1").transform;
+            State("SCurve", round1, 3f, () => core.SCurveAttack(1));
+            State("Dash", round1, 3f, () => core.DashAtPlayer(0));
+            State("DashWithBullets", round1, 4f, () => core.DashAtPlayerWithBullets(0));
+            Transform round2 = Round("Round2").transform;
+            State("Shield", round2, 0f, () => core.TurnOnShields(0));
+            State("SCurveMiss", round2, 3f, () => core.SCurveAttackMiss(1));
+            State("DashWithBullets", round2, 4f, () => core.DashAtPlayerWithBullets(0));
+            MonoState pinch = Round("Pinch");
+            pinch.onStart.AddListener(phase.TurnOnPinchMode);
+            pinch.onStart.AddListener(core.TurnOnCriticalMode);
+            pinch.onStart.AddListener(() => core.ToggleIntenseVibrator(true));
+            pinch.onStop.AddListener(() => core.ToggleIntenseVibrator(false));
+            State("Turn", pinch.transform, 1f, () => core.RotateTo(0f));
+            State("Danmaku", pinch.transform, 12f, () => core.DanmakuAttack(4), core.StopDanmakuAttack);
+            State("DashWithBullets", pinch.transform, 4f, () => core.DashAtPlayerWithBullets(0));
             Wiring.Add<MonoState>("Defeated", ai.transform).onStart.AddListener(phase.FinishBattle);
             return ai;
+        }
+
+        /// <summary>A state that starts something and lasts <paramref name="duration"/> seconds.</summary>
+        static MonoState State(string name, Transform parent, float duration, UnityAction onStart, UnityAction onStop = null)
+        {
+            var state = Wiring.Add<MonoState>(name, parent);
+            state.duration = duration;
+            state.onStart.AddListener(onStart);
+            if (onStop != null) state.onStop.AddListener(onStop);
+            return state;
+        }
+
+        /// <summary>The core's ring: shown by its S curve, a particle ring that hurts the space player it meets.</summary>
+        static GameObject Rings(Transform core)
+        {
+            GameObject rings = Off("Rings", core);
+            rings.AddComponent<ParticleSystem>();
+            rings.AddComponent<CircleCollider2D>().isTrigger = true;
+            rings.AddComponent<PlayerHitter>();
+            return rings;
+        }
+
+        /// <summary>The strip that shows where the core will dash: its zone, overlay and timing ring.</summary>
+        static WarningIndicator DashWarning()
+        {
+            WarningIndicator warning = null;
+            EngineHost.CreatePrefab("DashWarning", root =>
+            {
+                SpriteRenderer Strip(string name) => Wiring.Add<SpriteRenderer>(name, root.transform);
+                warning = root.AddComponent<WarningIndicator>().Set("_warningZone", Strip("WarningZone")).Set("_overWarningZone", Strip("OverWarningZone"))
+                    .Set("_timingRing", Strip("TimingRing")).Set("_warningRingCurve", AnimationCurve.Linear(0f, 0f, 1f, 1f));
+                warning.warningEnterTime = 0.5f;
+                warning.waitTimeBeforeRingAppears = 0.25f;
+                warning.ringWarningTime = 0.5f;
+                warning.warningRingXSize = 1f;
+            });
+            return warning;
         }
 
         /// <summary>An animator with a controller of these states.</summary>

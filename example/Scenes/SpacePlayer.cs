@@ -16,6 +16,7 @@ namespace Example
             var root = Ui.Node("SpaceLumi", parent);
             root.transform.position = new Vector3(0f, -100f, 0f);
             var entity = root.AddComponent<Entity>();
+            root.AddComponent<EntityTag>().key = "player";
             var input = root.AddComponent<SpacePlayerInputController>();
             var body = root.AddComponent<Rigidbody2D>();
             var collider = root.AddComponent<CircleCollider2D>();
@@ -55,7 +56,11 @@ namespace Example
             death.characterMovementController = movement;
             death.characterRenderer = renderer;
             renderer._deathSequence = death;
-            damageable.onHealthReachedZero.AddListener(death.PlayDeathSequence);
+            // Every hit plays the death sequence, which respawns her while a life is left; the hurtbox is what hazards hit.
+            damageable.onDamaageReceived.AddListener(death.PlayDeathSequence);
+            var hurtbox = Wiring.Add<CircleCollider2D>("Hurtbox", root.transform);
+            hurtbox.isTrigger = true;
+            hurtbox.gameObject.AddComponent<PlayerHittable>().deathSequence = death;
 
             var starRoot = Wiring.Add<UpdateRotator>("StarRoot", root.transform);
             var ability = starRoot.gameObject.AddComponent<SpaceShadowStarAbility>();

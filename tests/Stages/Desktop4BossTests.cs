@@ -222,30 +222,41 @@ public class Desktop4BossTests : DesktopStageTestBase
         }
     }
 
-    /// <summary>Turret shots meeting the cursor (the physics engine's call) until it has no life left.</summary>
+    /// <summary>A shot of the turrets meeting the cursor (the physics engine's call).</summary>
+    static void Shoot(DesktopBossPhase3Cursor cursor) =>
+        EngineHost.SendMessage(Object.FindObjectOfType<ProjectileObject>().gameObject, "OnTriggerEnter2D", cursor.GetComponent<Collider2D>());
+
     static void LoseCursor(DesktopBossPhase3Cursor cursor)
     {
         while (cursor.health > 0)
         {
-            Assert.True(SkipUntil(5, () => cursor.canDestroyBricks));
-            EngineHost.SendMessage(Named("TurretShot"), "OnTriggerEnter2D", cursor.GetComponent<Collider2D>());
+            Assert.True(SkipUntil(5, () => cursor.canDestroyBricks && Object.FindObjectOfType<ProjectileObject>() != null));
+            Shoot(cursor);
         }
     }
 
     [Fact]
-    public void PhaseThreesCursorOutOfLivesGetsTheGameOverButtonsToRetryFromTheSecondWallOrToGiveUp()
+    public void PhaseThreesTurretShootsTheCursorOutOfLivesAndTheGameOverButtonsRetryFromTheSecondWallOrGiveUp()
     {
+        Mouse.current.position.Set(new Vector2(1300, 300));
         var phase = PhaseThree();
         var cursor = Scene<DesktopBossPhase3Cursor>();
         Assert.Equal(6, cursor.health);
         Assert.Equal(7, Named("Wall1").GetComponentsInChildren<FirewallBrick>().Length);
+        // The wall's turret pops in, moves over the cursor, and the first shot of its spin flies at it.
+        var turret = Named("Wall1").GetComponentInChildren<FirewallTurret>();
+        Assert.True(SkipUntil(1.1, () => Object.FindObjectOfType<ProjectileObject>() != null));
+        Assert.Equal(Vector3.one, turret.transform.localScale);
+        Assert.Equal(cursor.transform.position.x, turret.transform.position.x, 3);
+        Assert.Equal(Vector2.down * 6f, Object.FindObjectOfType<ProjectileObject>().velocity);
         // A shot takes a life, and the cursor is out of reach until it has blinked back.
-        EngineHost.SendMessage(Named("TurretShot"), "OnTriggerEnter2D", cursor.GetComponent<Collider2D>());
-        EngineHost.SendMessage(Named("TurretShot"), "OnTriggerEnter2D", cursor.GetComponent<Collider2D>());
+        Shoot(cursor);
+        Shoot(cursor);
         Assert.Equal(5, cursor.health);
         LoseCursor(cursor);
         GameObject gameOver = Named("GameOver");
         Assert.True(SkipUntil(2.6, () => gameOver.activeSelf));
+        Assert.Equal(Vector3.zero, turret.transform.localScale);
 
         Click(Named("Retry").transform.position);
         Assert.True(SkipUntil(1.1, () => cursor.health == 6));
@@ -327,15 +338,15 @@ public class Desktop4BossTests : DesktopStageTestBase
         return phase;
     }
 
-    /// <summary>What the core's dash does to the space player it reaches, once a life, until the lose talk.</summary>
+    /// <summary>The bullets of the core's attacks meeting the space player (the physics engine's call), once a life, until the lose talk.</summary>
     void LoseAllLives(DesktopBossPhase5 phase)
     {
         var damageable = phase.player.entity.properties.GetObjectOfType<Damageable>();
-        var death = phase.player.entity.properties.GetObjectOfType<SpacePlayerDeathSequence>();
+        var hurtbox = phase.player.GetComponentInChildren<PlayerHittable>().GetComponent<Collider2D>();
         while (damageable.healthStat.finalValue > 0)
         {
-            Assert.True(SkipUntil(5, () => !death.isDying));
-            damageable.ForceDeath();
+            Assert.True(SkipUntil(15, () => !damageable.isInvincible && Object.FindObjectOfType<ProjectileObject>() != null));
+            EngineHost.SendMessage(Object.FindObjectOfType<ProjectileObject>().gameObject, "OnTriggerEnter2D", hurtbox);
         }
         Assert.True(SkipUntil(15, () => Runner.CurrentNodeName == "LosePhase5"));
     }

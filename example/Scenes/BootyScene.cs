@@ -116,6 +116,10 @@ namespace Example
                 bossWorld.SetActive(true);
                 climb.gameObject.SetActive(true);
                 events.AttachVerticalBackgroundToCamera();
+                // Booty is put back at the bottom and comes up out of the rising lava.
+                climb.ResetBootyPosition();
+                climb.PlayLavaRiseSFX();
+                climb.PlayBootyLavaAppearSFX();
                 climb.Run();
             }
             Fight(ai, booty.transform, head, biteWarning, health, lace, StartClimb);
@@ -223,7 +227,9 @@ namespace Example
 
         /// <summary>
         /// The climb: floor sets with their prefabs (each floor with a lace spawner at either side), the rising boss, the
-        /// death floor and camera collider that move with the stage, and the triggers that raise the set as Lumi climbs.
+        /// death floor and camera collider that move with the stage, and the triggers that raise the set as Lumi climbs
+        /// (below the top, Booty surges ahead and sends a flying minion down at either side). The battle's end kills the
+        /// minions left.
         /// </summary>
         static BootyVerticalPlatformPhase VerticalPhase(Transform root, GameObject bossWorld, Transform booty, BootyDialogueEvents events,
             System.Func<string, Transform, string, StartDialogue> dialogue, Lace lace)
@@ -256,6 +262,15 @@ namespace Example
             dialogue("FinalDialogue", finalCutscene.transform, "BootyDefeated");
             var cameraCollider = Ui.Node("CameraCollider", climb.transform).transform;
             var endBattle = Ui.Node("EndBattle", climb.transform).AddComponent<MonoEvent>();
+            endBattle.eventToInvoke.AddListener(climb.DestroyAllMinions);
+            GameObject flyer = MinionPrefab("BootyFlyingMinion", BootyMinion.Behaviour.flyToTarget);
+            Instantiator FlyerSpawn(string name, float x)
+            {
+                var spawner = Point(name, climb.transform, x, 0f).gameObject.AddComponent<Instantiator>();
+                spawner.objectPrefab = flyer;
+                return spawner;
+            }
+            var flyerSpawns = new[] { FlyerSpawn("FlyingMinionSpawnL", -6f), FlyerSpawn("FlyingMinionSpawnR", 6f) };
             climb.settings = new BootyVerticalPlatformPhase.SettingsData
             {
                 floorSets = new[] { FloorSet("Climb", 0.02f, 0.015f, 0), FloorSet("Faster", 0.03f, 0.02f, 3), FloorSet("Top", 0.03f, 0.02f, 0) }
@@ -274,8 +289,11 @@ namespace Example
                 area.size = new Vector2(30f, 1f);
                 trigger.invokeOnce = true;
                 trigger.onTriggerEnter.AddListener(_ => climb.currentSetIndex = set);
+                if (set == climb.settings.floorSets.Length - 1) continue;
+                trigger.onTriggerEnter.AddListener(_ => climb.BoostBootySpeed());
+                foreach (Instantiator spawner in flyerSpawns) trigger.onTriggerEnter.AddListener(_ => climb.SpawnFlyingEnemy(spawner));
             }
-            return climb
+            return Clips.FillUnset(climb
                 .Set("_booty", booty)
                 .Set("_bottomOfStage", Point("BottomOfStage", climb.transform, 0f, -6f))
                 .Set("_objectsToMoveAtStageSpeed", new[] { cameraCollider, deathFloor.transform })
@@ -286,7 +304,7 @@ namespace Example
                 .Set("_finalCutscene", finalCutscene)
                 .Set("_playerCommands", events.playerCommands)
                 .Set("_endBattleEventInvoker", endBattle)
-                .Set("numberOfFloorsBeforeSpawnIsSet", 2);
+                .Set("numberOfFloorsBeforeSpawnIsSet", 2));
         }
 
         /// <summary>
@@ -334,7 +352,7 @@ namespace Example
             arm.gameObject.AddComponent<CarousleRotator>().degreesPerSecond = 60f;
             Hazard("Boot", arm.transform, health.entity);
             var laces = new[] { Laces("LaceSpawnerL", booty, -6f, 6f, 3, lace), Laces("LaceSpawnerR", booty, 6f, 6f, 3, lace) };
-            GameObject minion = MinionPrefab();
+            GameObject minion = MinionPrefab("BootyMinion", BootyMinion.Behaviour.walkToTarget);
             var minions = new[] { Minions("MinionSpawnerL", booty, -8f, minion), Minions("MinionSpawnerR", booty, 8f, minion) };
 
             var root = ai.gameObject.AddComponent<MonoState>();
@@ -483,8 +501,11 @@ namespace Example
                 .Set("data", new LaceSpawner.SpawnData { amount = amount, timePerSpawn = 0.3f, spawnRadius = 1f, aimAtPlayer = true })
                 .Set("_lacePrefab", lace);
 
-        /// <summary>A minion hops to Lumi and jumps at her; struck, or landed from its jump, it dies and goes.</summary>
-        static GameObject MinionPrefab() => EngineHost.CreatePrefab("BootyMinion", go =>
+        /// <summary>
+        /// A minion hops (or flies) to Lumi and jumps at her; struck, or landed from its jump, it dies and goes. A flyer
+        /// heads for three above her, so its jump swoops down through her once it is that close.
+        /// </summary>
+        static GameObject MinionPrefab(string name, BootyMinion.Behaviour behaviour) => EngineHost.CreatePrefab(name, go =>
         {
             var entity = go.AddComponent<Entity>();
             go.AddComponent<SpriteRenderer>();
@@ -495,12 +516,15 @@ namespace Example
             health.onHealthReachedZero.AddListener((dead, _) => dead.GetComponent<Despawner>().Despawn());
             go.AddComponent<Hittable>().onHit.AddListener(health.ForceDeath);
             var minion = go.AddComponent<BootyMinion>();
-            minion.behaviour = BootyMinion.Behaviour.walkToTarget;
+            minion.behaviour = behaviour;
             minion.blinkFactory = Blink("Blink", go.transform);
             minion.damageable = health;
             minion.jumpCurveX = AnimationCurve.Linear(0f, 0f, 1f, 1f);
             minion.jumpCurveY = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.5f, 1f), new Keyframe(1f, 0f));
             minion.onJumpComplete.AddListener(health.ForceDeath);
+            if (behaviour != BootyMinion.Behaviour.flyToTarget) return;
+            minion.horizontalDistanceBeforeJump = 5f;
+            minion.finalJumpHeight = -3f;
         });
 
         static Instantiator Minions(string name, Transform booty, float x, GameObject minion)

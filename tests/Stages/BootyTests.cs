@@ -317,6 +317,8 @@ public class BootyTests : StageTestBase
         // Within reach of the master achievement, as after the fight.
         StoryMode.currentStage.isEligibleForMasterAchievement = true;
         var climb = Find<BootyVerticalPlatformPhase>();
+        // The lava rises and Booty comes up out of it, each with its sound.
+        Assert.True(Find<AudioManager>().soundPlayer.isPlaying);
         Transform booty = Named("BootyBoss").transform, deathFloor = Named("DeathFloor").transform;
         float deathFloorY = deathFloor.position.y;
         var despawner = Player.GetComponent<Despawner>();
@@ -344,9 +346,16 @@ public class BootyTests : StageTestBase
         Play(6.5);
         Assert.Equal(0.015f, climb.currentStageSpeed, 4);
 
-        // Climbing through the set triggers raises the set: the second brings laces from the floors' sides.
+        // Climbing through the set triggers raises the set: the second brings laces from the floors' sides, Booty
+        // surges to six times its speed and a flying minion comes down from above the screen at either side.
         Touch(Named("SetTrigger1"), Hurtbox);
         Assert.Equal(1, climb.currentSetIndex);
+        BootyMinion[] flyers = Object.FindObjectsOfType<BootyMinion>();
+        Assert.Equal(2, flyers.Length);
+        Assert.All(flyers, flyer => Assert.Equal(Camera.main.transform.position.y + 7, flyer.transform.position.y, 3));
+        Play(0.5);
+        Assert.Equal(0.18f, climb.currentBootySpeed, 3);
+        Assert.All(flyers, flyer => Assert.True(flyer.transform.position.y < Camera.main.transform.position.y + 7, "a minion did not fly"));
         Assert.True(PlayUntil(() => Object.FindObjectsOfType<Lace>().Length > 0, 10), "the floors shot no laces");
 
         // The last set: ten more floors, each a checkpoint at once, then the top once Lumi is on it.
@@ -356,12 +365,14 @@ public class BootyTests : StageTestBase
         Assert.Equal(climb.currentFloorHeight, despawner.spawnPoint.position.y, 3);
         Play(1);
         Assert.False(Named("FinalCutscene").activeSelf);
+        Assert.All(flyers, flyer => Assert.True(flyer != null));
         Player.transform.position = new Vector3(3f, climb.currentFloorHeight + 0.1f, 0f);
         Assert.True(PlayUntil(() => Named("FinalCutscene").activeSelf, 5), "the climb did not end");
         Assert.Contains("BootyDefeated", nodesStarted);
         Assert.False(Player.inputEnabled);
         Assert.Equal(0f, Player.transform.position.x);
         Assert.Empty(FloorHeights());
+        Assert.Empty(Object.FindObjectsOfType<BootyMinion>());
         Assert.False(Named("BossWorld").activeSelf);
         // With a life lost on the way the chapter is done, but not mastered.
         Assert.True(new Steamworks.Data.Achievement("CompletedChapter2").State);

@@ -80,6 +80,7 @@ namespace Example
         public GameObject vortexScene, bossScene;
         public StartDialogue afterFight;
         GameObject _basementRoom, _storeRoom;
+        ChangeBackgroundMusic _reinboTheme;
 
         public LaifuBuild(Transform root, CameraController camera)
         {
@@ -156,7 +157,7 @@ namespace Example
         static RoomPortal Portal(string name, Transform parent, GameObject from, GameObject to, Transform spawnPoint) =>
             Add<RoomPortal>(name, parent).Set("_currentRoom", from).Set("_nextRoom", to).Set("_spawnPoint", spawnPoint);
 
-        /// <summary>A hero fight: the health bar on the stage canvas, the hero's AI, the dust, the theme and the talk after the win.</summary>
+        /// <summary>A hero fight: the health bar on the stage canvas, the hero's AI, the dust, the theme (one the three fights share) and the talk after the win.</summary>
         HeroBossBattle HeroBattle(string name, Transform parent, Animator hero, string dialogueAfterWin)
         {
             var battle = Add<HeroBossBattle>(name, parent);
@@ -182,7 +183,7 @@ namespace Example
             battle.dialogueAfterWin = dialogueAfterWin;
             return battle.Set("_healthUnits", 5).Set("_healthUI", health).Set("_heroAnimator", hero).Set("_heroAI", ai)
                 .Set("_startDialogue", Dialogue(name + "Talk", battle.transform, dialogueAfterWin)).Set("groundPoint", Point("Ground", parent, 0f, -3f))
-                .Set("_heroDustSpawner", dust).Set("_reinboBattleTheme", Music("ReinboTheme", battle.transform));
+                .Set("_heroDustSpawner", dust).Set("_reinboBattleTheme", _reinboTheme ??= Music("ReinboTheme", _root));
         }
 
         public LaifuStage_IntroClassroom IntroClassroom()

@@ -400,15 +400,6 @@ namespace Example
             });
         }
 
-        static MonoState State(string name, Transform parent, float duration, UnityAction onStart, UnityAction onStop = null)
-        {
-            var state = Ui.Node(name, parent).AddComponent<MonoState>();
-            state.duration = duration;
-            if (onStart != null) state.onStart.AddListener(onStart);
-            if (onStop != null) state.onStop.AddListener(onStop);
-            return state;
-        }
-
         /// <summary>Lives of Booty or a minion: a Damageable over a Stat, for the Entity already on the object.</summary>
         static Damageable Health(GameObject go, int lives)
         {

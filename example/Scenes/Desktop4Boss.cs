@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using Cinemachine;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.Rendering;
 using static Example.StageNodes;
 
@@ -101,14 +100,7 @@ namespace Example
             // it stops, and a turret that pops in, follows the cursor and spins its shots at it until the wall stops.
             var brick = EngineHost.CreatePrefab("Brick", go => go.AddComponent<FirewallBrick>().Set("_spriteRenderer", Sprite("Sprite", go.transform))
                 .Set("_glow", Wiring.Add<SpriteRenderer>("Glow", go.transform)).health = 3).GetComponent<FirewallBrick>();
-            var shot = EngineHost.CreatePrefab("TurretBullet", go =>
-            {
-                go.AddComponent<Rigidbody2D>();
-                go.AddComponent<CircleCollider2D>().isTrigger = true;
-                go.AddComponent<CursorHitter>();
-                go.AddComponent<Despawner>();
-                go.AddComponent<ProjectileObject>();
-            }).GetComponent<ProjectileObject>();
+            ProjectileObject shot = Bullet<CursorHitter>("TurretBullet");
             GameObject walls = Ui.Node("Subphases", p);
             for (int i = 0; i < 2; i++)
             {
@@ -188,18 +180,10 @@ namespace Example
             var hittable = core.gameObject.AddComponent<Hittable>();
             var graphic = Sprite("Graphic", core.transform);
             var critical = Off("CriticalShake", core.transform).AddComponent<Vibrator>();
-            var bullet = EngineHost.CreatePrefab("CoreBullet", go =>
-            {
-                go.AddComponent<Rigidbody2D>();
-                go.AddComponent<CircleCollider2D>().isTrigger = true;
-                go.AddComponent<Despawner>();
-                go.AddComponent<ProjectileObject>();
-                go.AddComponent<PlayerHitter>();
-            });
             Clips.FillUnset(core.Set("_vibrator", core.GetComponent<Vibrator>()).Set("_phase5", phase).Set("_coreCameraFollower", follower)
                 .Set("_dashClones", Ui.Node("DashClones", p).AddComponent<GhostClonesEffect>().Set("_referenceSpriteRenderer", graphic))
                 .Set("_ringParents", new[] { Rings(core.transform) }).Set("_shields", new[] { Off("Shield", core.transform) })
-                .Set("_bulletPrefab", bullet.GetComponent<ProjectileObject>()).Set("_dashTrigger", Wiring.Add<CircleCollider2D>("DashTrigger", core.transform))
+                .Set("_bulletPrefab", Bullet<PlayerHitter>("CoreBullet")).Set("_dashTrigger", Wiring.Add<CircleCollider2D>("DashTrigger", core.transform))
                 .Set("_minesWarningParticleSystem", Wiring.Add<ParticleSystem>("MinesWarning", core.transform)).Set("_criticalModeVibrator", critical)
                 .Set("_warningPrefabs", new[] { DashWarning() }));
 
@@ -263,15 +247,15 @@ namespace Example
             return ai;
         }
 
-        /// <summary>A state that starts something and lasts <paramref name="duration"/> seconds.</summary>
-        static MonoState State(string name, Transform parent, float duration, UnityAction onStart, UnityAction onStop = null)
+        /// <summary>A bullet prefab: a trigger projectile that despawns, hurting what its hitter of type T hits.</summary>
+        static ProjectileObject Bullet<T>(string name) where T : Component => EngineHost.CreatePrefab(name, go =>
         {
-            var state = Wiring.Add<MonoState>(name, parent);
-            state.duration = duration;
-            state.onStart.AddListener(onStart);
-            if (onStop != null) state.onStop.AddListener(onStop);
-            return state;
-        }
+            go.AddComponent<Rigidbody2D>();
+            go.AddComponent<CircleCollider2D>().isTrigger = true;
+            go.AddComponent<T>();
+            go.AddComponent<Despawner>();
+            go.AddComponent<ProjectileObject>();
+        }).GetComponent<ProjectileObject>();
 
         /// <summary>The core's ring: shown by its S curve, a particle ring that hurts the space player it meets.</summary>
         static GameObject Rings(Transform core)

@@ -2,7 +2,7 @@ using UnityEngine;
 
 namespace Example
 {
-    /// <summary>Pieces the story stages' scenes share: hidden objects, placed points, per-entry events, Ofelia.</summary>
+    /// <summary>Pieces the story stages' scenes share: hidden objects, placed points, per-entry events, timed states, Ofelia.</summary>
     public static class StageNodes
     {
         /// <summary>An object that starts hidden (a room or a prop a command shows).</summary>
@@ -26,6 +26,17 @@ namespace Example
             var entries = new UnityEngine.Events.UnityEvent[count];
             for (int i = 0; i < count; i++) entries[i] = new UnityEngine.Events.UnityEvent();
             return entries;
+        }
+
+        /// <summary>A state that starts something, lasts <paramref name="duration"/> seconds and may end something when it stops.</summary>
+        public static MonoState State(string name, Transform parent, float duration, UnityEngine.Events.UnityAction onStart,
+            UnityEngine.Events.UnityAction onStop = null)
+        {
+            var state = Ui.Node(name, parent).AddComponent<MonoState>();
+            state.duration = duration;
+            if (onStart != null) state.onStart.AddListener(onStart);
+            if (onStop != null) state.onStop.AddListener(onStop);
+            return state;
         }
 
         /// <summary>A StartDialogue that runs <paramref name="node"/> of the stage's program.</summary>

@@ -35,6 +35,7 @@ public class AchievementUnlockedPopup : MonoBehaviour
     public void ShowCorrupted(string name) {
         icon.sprite = corruptedIcon;
         nameText.text = name;
+        StartCoroutine(Enter());
     }
 
     /// <summary>

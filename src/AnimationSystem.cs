@@ -66,7 +66,12 @@ public class AnimationSystem : MonoBehaviour
             if (_lockCurrentAnimation == true && value == false)
             {
                 _lockCurrentAnimation = false;
-                SetAnimationByName(_queuedStateName, false);
+                string queuedStateName = _queuedStateName;
+                _queuedStateName = null;
+                if (queuedStateName != null)
+                {
+                    SetAnimationByName(queuedStateName, false);
+                }
             }
             else
             {

@@ -120,8 +120,9 @@ public class BootyMinion : MonoBehaviour
         float distanceToPlayer;
         do
         {
-            // Flying uses the full 2D distance and stops at 0.75 times the walking threshold.
-            distanceToPlayer = Vector2.Distance(_player.transform.position, transform.position);
+            // Flying uses the full 2D distance to the aim point 3 units above the player and stops
+            // at 0.75 times the walking threshold.
+            distanceToPlayer = Vector2.Distance(_player.transform.position + Vector3.up * 3, transform.position);
 
             Vector2 direction = _player.transform.position - transform.position;
             // Aims 3 units above the player and covers 40% of the offset per step. For example, a

@@ -95,10 +95,13 @@ public class BootyNeckEyes : MonoBehaviour
                     SpriteRenderer[] spriteRenderers = eye.GetComponentsInChildren<SpriteRenderer>();
                     Vector3 scale = new Vector3(0.2f, 0.2f, 0.2f);
                     eye.moveBlinkFactory.CreateAndRunEffect(eye.GetComponent<Entity>());
+                    HashSet<Transform> scaledParents = new HashSet<Transform>();
                     foreach (SpriteRenderer spriteRenderer in spriteRenderers)
                     {
+                        if (!scaledParents.Add(spriteRenderer.transform.parent))
+                            continue;
                         // Each parent grows 0.2 and eases back over 0.5 s. A parent shared by
-                        // several renderers gets several tweens.
+                        // several renderers gets one tween.
                         spriteRenderer.transform.parent.DOScale(spriteRenderer.transform.parent.localScale, 0.5f)
                             .From(spriteRenderer.transform.parent.localScale + scale)
                             .SetEase(Ease.OutSine);

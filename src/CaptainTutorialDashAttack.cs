@@ -131,9 +131,9 @@ public class CaptainTutorialDashAttack : MonoBehaviour
         var newPosition = new Vector3(target.position.x, captainTutorial.transform.position.y, captainTutorial.transform.position.z) + new Vector3(_attackDirection == AttackDirection.left ? 1f : -1f, 0f, 0f);
         captainTutorial.transform.position = newPosition;
         Camera.main!.GetComponent<CameraController>().ShakeScreen();
-        // Centres the hit trigger on the dashed span: the smaller of the two x values plus half
-        // the warning distance.
-        var collisionTriggerPosition = Mathf.Min(target.transform.position.x,captainTutorial.transform.position.x) + distance * 0.5f;
+        // Centres the hit trigger on the dashed span: the attack point's x moved half the warning
+        // distance back toward the middle of the arena.
+        var collisionTriggerPosition = target.transform.position.x + (_attackDirection == AttackDirection.left ? 1f : -1f) * distance * 0.5f;
         captainTutorialDashTrigger.transform.position = new Vector3(collisionTriggerPosition, captainTutorialDashTrigger.transform.position.y, captainTutorialDashTrigger.transform.position.z);
 
         var debrisParticle = Instantiate(debrisEffect);

@@ -300,7 +300,7 @@ public class CaptainTutorialFight : MonoBehaviour
         {
             for (int index = 0; index < orbsRotator.transform.childCount; index++)
             {
-                orbsRotator.transform.GetChild(index).gameObject.GetComponentInChildren<Collider2D>().enabled = false;
+                orbsRotator.transform.GetChild(index).gameObject.GetComponentInChildren<Collider2D>(true).enabled = false;
             }    
         }
         

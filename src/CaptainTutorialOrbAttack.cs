@@ -200,7 +200,7 @@ public class CaptainTutorialOrbAttack : MonoBehaviour
         {
             Debug.LogError("captainTutorial is null");
         }
-        yield return orb.DOMove(orbsRotator.transform.position + new Vector3(0, 2, 0), 0.4f);
+        yield return orb.DOMove(orbsRotator.transform.position + new Vector3(0, 2, 0), 0.4f).WaitForCompletion();
         yield return new WaitForSeconds(0.25f);
         
         var originalPosition = orb.position;

@@ -83,7 +83,7 @@ public class CaptainTutorialRoadSimulator : MonoBehaviour
     {
         // Speed-based, so speed is in units per second and the lap time depends on the distance
         // left.
-        car.DOMoveX(localDestinationX, speed, false).SetSpeedBased(true).SetEase(Ease.Linear)
+        car.DOLocalMoveX(localDestinationX, speed, false).SetSpeedBased(true).SetEase(Ease.Linear)
         .OnComplete(()=>
         {
             car.transform.localPosition = new Vector3(localRespawnPositionX, car.transform.localPosition.y, car.transform.localPosition.z);

@@ -208,7 +208,12 @@ public class CharacterMovementController : CharacterMovementControllerBase
             return;
         }
 
+        bool wasFloor = didCollideWithFloorThisFrame, wasWall = didCollideWithWallThisFrame;
+        didCollideWithFloorThisFrame = didCollideWithWallThisFrame = false;
         AnalyzeCollisionContacts(collision);
+        bool isFloorHit = didCollideWithFloorThisFrame, isWallHit = didCollideWithWallThisFrame;
+        didCollideWithFloorThisFrame |= wasFloor;
+        didCollideWithWallThisFrame |= wasWall;
 
         // otherRigidbody is this character's own body. Snapping is only considered while moving
         // up.
@@ -218,12 +223,12 @@ public class CharacterMovementController : CharacterMovementControllerBase
         }
 
         // While dashing upward, a floor contact neither lands nor counts as a wall hit.
-        if (didCollideWithFloorThisFrame && collision.otherRigidbody.velocity.y > 0 && _dasher != null && _dasher.isDashing)
+        if (isFloorHit && collision.otherRigidbody.velocity.y > 0 && _dasher != null && _dasher.isDashing)
         {
             return;
         }
 
-        if (didCollideWithFloorThisFrame)
+        if (isFloorHit)
         {
             HandlePlatformLand(collision);
         }
@@ -233,7 +238,7 @@ public class CharacterMovementController : CharacterMovementControllerBase
             {
                 // Wall hits skip one-way platforms and Hittable objects. velocity.x takes the
                 // relative velocity before onHitNonGround fires.
-                if (didCollideWithWallThisFrame && collision.collider.GetComponent<PlatformEffector2D>() == null && collision.collider.GetComponent<Hittable>() == null)
+                if (isWallHit && collision.collider.GetComponent<PlatformEffector2D>() == null && collision.collider.GetComponent<Hittable>() == null)
                 {
                     velocity.x = collision.relativeVelocity.x;
 
@@ -258,7 +263,7 @@ public class CharacterMovementController : CharacterMovementControllerBase
             {
                 if (collider1PlatformComponent.allowSnapping)
                 {
-                    for (int i = 0; i < _collisionContacts.Length; i++)
+                    for (int i = 0; i < Mathf.Min(collision.contactCount, _collisionContacts.Length); i++)
                     {
                         if (_collisionContacts[i].normal.y < -0.1f  && Mathf.Abs(_collisionContacts[i].normal.x) < 0.1f)
                         {

@@ -321,7 +321,8 @@ public class CharacterRenderer : MonoBehaviour
         // The ground sprite is used only when y is exactly unchanged.
         dasher.spriteOnDash = previousPos.y == currentPos.y ? _groundDashSprite : _airDashSprite;
 
-        var angleDiff = Vector2.Angle(previousPos, currentPos);
+        var dashDirection = (Vector2)(currentPos - previousPos);
+        var angleDiff = Vector2.SignedAngle(mainSpriteRenderer.flipX ? Vector2.left : Vector2.right, dashDirection);
 
         spriteRotationObject.eulerAngles = new Vector3(0, 0, angleDiff);
     }

@@ -178,8 +178,8 @@ public class CollisionTriggerWithPlayer : MonoBehaviour
                 return collider.GetComponent<Hitter>() != null;
                 
             case ColliderType.feet:
-                // This tests the name of this object, not the colliding one.
-                return gameObject.name == "Feet";
+                // This tests the name of the colliding object.
+                return collider.gameObject.name == "Feet";
             default:
                 // Reached only by an enum value cast from outside the declared range.
                 throw new Exception("This line should not be reached");

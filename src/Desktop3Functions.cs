@@ -53,6 +53,7 @@ public class Desktop3Functions : StageFunctions
     {
         // Keeps the progress bar from staying open after this stage is destroyed.
         _decrypionProgressBarManager.CloseProgressBar();
+        _decrypionProgressBarManager.onEnoughTimePassed.RemoveListener(PlayAfterDecryptionNode);
     }
 
 
@@ -472,10 +473,8 @@ public class Desktop3Functions : StageFunctions
 
     private void StartDecryptionProgressBar(Action onComplete)
     {
-        _decrypionProgressBarManager.onEnoughTimePassed.AddListener(() =>
-        {
-            _yarnCommands.PlayNode("AfterDecryption");
-        });
+        _decrypionProgressBarManager.onEnoughTimePassed.RemoveListener(PlayAfterDecryptionNode);
+        _decrypionProgressBarManager.onEnoughTimePassed.AddListener(PlayAfterDecryptionNode);
 
         DateTime fileStartTime;
         // An empty value or the literal text "null" both mean no start time has been stored yet.
@@ -498,6 +497,11 @@ public class Desktop3Functions : StageFunctions
         {
             onComplete?.Invoke();
         });
+    }
+
+    private void PlayAfterDecryptionNode()
+    {
+        _yarnCommands.PlayNode("AfterDecryption");
     }
 
     private IEnumerator OpenMemoryLoader()

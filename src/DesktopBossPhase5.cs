@@ -137,6 +137,8 @@ public class DesktopBossPhase5 : MonoBehaviour
 
 	private bool _isInitialized;
 
+	private bool _isScaledToScreen;
+
 	private float _outcoreCamerWeight;
 
 	private void Awake()
@@ -274,10 +276,11 @@ public class DesktopBossPhase5 : MonoBehaviour
 	private void PrebattleShared()
 	{
 		Transform[] objectsToAdjustSizeToScreen = _objectsToAdjustSizeToScreen;
-		for (int i = 0; i < objectsToAdjustSizeToScreen.Length; i++)
+		for (int i = 0; !_isScaledToScreen && i < objectsToAdjustSizeToScreen.Length; i++)
 		{
 			ScaleToScreen(objectsToAdjustSizeToScreen[i]);
 		}
+		_isScaledToScreen = true;
 		_virtualDesktopManager.enableDesktopWindowsColliders = false;
 	}
 

@@ -144,7 +144,10 @@ public class DesktopBossPhaseTwo : MonoBehaviour
     /// </summary>
     public void StartPhaseInstant()
     {
+        gameObject.SetActive(true);
         StartPhaseShared();
+        _bigLumi.gameObject.SetActive(true);
+        _virtualDesktopManager.taskbarSpritemaskEnabled = true;
         _phase2Music.ChangeMusic();
         ShowEnergyBall();
         StartAttack(0);
@@ -438,7 +441,7 @@ public class DesktopBossPhaseTwo : MonoBehaviour
         currentHealth = Mathf.Max(0, currentHealth - damagePercentPerHit);
         UpdateHealthBar();
 
-        if (currentHealth == 0)
+        if (currentHealth == 0 && isRunning)
         {
             StartCoroutine(_LoseFight());
         }

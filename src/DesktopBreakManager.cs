@@ -85,8 +85,8 @@ public class DesktopBreakManager : MonoBehaviour
         indexPos.x += (int) (_horizontalSize * .5f);
         indexPos.y += (int) (_verticalSize * .5f);
 
-        if (indexPos.x < 0 || indexPos.x >= _matrix.GetUpperBound(0) || 
-            indexPos.y < 0 || indexPos.y >= _matrix.GetUpperBound(1))
+        if (indexPos.x < 0 || indexPos.x >= _matrix.GetLength(0) || 
+            indexPos.y < 0 || indexPos.y >= _matrix.GetLength(1))
             return;
         
         // Below the limit a hit adds one: a count still short of the limit spawns a crack, and

@@ -9,9 +9,7 @@ public class DesktopWindow : MonoBehaviour
     {
         public int Compare(DesktopWindow x, DesktopWindow y)
         {
-            if (x.zOrder > y.zOrder)
-                return +1;
-            return -1;
+            return x.zOrder.CompareTo(y.zOrder);
         }
     }
 

@@ -290,7 +290,7 @@ public class DialogueBubble : DialogueUI
         ForceRefresh();
         isWaitingForButtonsAnimation = true;
         // SelectOption ignores input while the buttons are growing.
-        yield return new WaitForSeconds(_buttonsAnimationTime);
+        yield return new WaitForSecondsRealtime(_buttonsAnimationTime);
         isWaitingForButtonsAnimation = false;
         
         while (waitingForOptionSelection)

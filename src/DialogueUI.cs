@@ -178,11 +178,13 @@ public class DialogueUI : DialogueUIBehaviour {
 		var tokenizedText = TokenizeText(text);
 
 		_currentCharacterNameKey = tokenizedText.characterNameKey;
+		if (_currentCharacterNameKey != null && !dialogueCharacters.ContainsKey(_currentCharacterNameKey)) {
+			Debug.LogError($"No dialogue character named {_currentCharacterNameKey} exists");
+			// Treat the whole line as regular text with no speaker.
+			_currentCharacterNameKey = null;
+			tokenizedText.text = text;
+		}
 		if (_currentCharacterNameKey != null) {
-			if (!dialogueCharacters.ContainsKey(_currentCharacterNameKey)) {
-				Debug.LogError($"No dialogue character named {_currentCharacterNameKey} exists");
-			}
-
 			var dialogueCharacter = dialogueCharacters[_currentCharacterNameKey];
 
 			if (nameText != null) {

@@ -612,7 +612,7 @@ public class EndingScene : StageFunctions
         {
             foreach (string file in files)
             {
-                if (file == photoFileName)
+                if (Path.GetFileName(file) == photoFileName)
                 {
                     StartCoroutine(StartGameResetSequence(false, null));
                     break;

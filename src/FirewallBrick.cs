@@ -74,7 +74,7 @@ public class FirewallBrick : MonoBehaviour
     {
         // At most one hit per frame: GetHit blocks further hits until the next frame. A brick with
         // health 1 is destroyed at once.
-        if (!canBeHitThisFrame)
+        if (!canBeHitThisFrame || isDestroyed)
             return;
 
         health--;

@@ -61,6 +61,7 @@ public class FirewallSubphase : MonoBehaviour
         // RunPhase must have run first, because _generators is null until then.
         foreach (var generator in _generators)
         {
+            generator.onAllBricksDestroyed.RemoveListener(OnAllBricksDestroyed);
             generator.DestroyBrickWall();
         }
     }

@@ -85,7 +85,7 @@ public class GhostClonesEffect : MonoBehaviour
 	public void CreateClonesOverDistance(SpriteRenderer referenceSpriteRenderer, Sprite sprite, Vector3 startPoint, Vector3 endPoint)
 	{
 		_referenceSpriteRenderer = referenceSpriteRenderer;
-		_recordedPositions = new PositionInfo[framesDelay * clonesInfo.Count];
+		_recordedPositions = new PositionInfo[(framesDelay + 1) * clonesInfo.Count];
 		for (int i = 0; i < clonesInfo.Count; i++)
 		{
 			// Spreads the clones evenly from endPoint (clone 0) to startPoint (last clone). For
@@ -94,7 +94,7 @@ public class GhostClonesEffect : MonoBehaviour
 			Vector3 vector = Vector3.Lerp(endPoint, startPoint, t);
 			for (int j = 0; j < framesDelay; j++)
 			{
-				int num = framesDelay * i + j;
+				int num = (framesDelay + 1) * i + j;
 				_recordedPositions[num].position = vector;
 				_recordedPositions[num].euler = _referenceSpriteRenderer.transform.eulerAngles;
 				// A null sprite falls back to the reference renderer's current sprite.

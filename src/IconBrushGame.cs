@@ -204,9 +204,9 @@ public class IconBrushGame : MonoBehaviour
         {
             Vector2 mousePos = Camera.main.ScreenToWorldPoint(Mouse.current.position.ReadValue());
             Vector2 direction = mousePos - _previousMousePos;
-            // Casts a small circle from the cursor over the distance it moved since last frame.
+            // Casts a small circle from the last cursor position over the distance it moved since last frame.
             // When the cursor is still, the distance is zero.
-            var hit = Physics2D.CircleCast(mousePos, 0.01f, direction.normalized, direction.magnitude);
+            var hit = Physics2D.CircleCast(_previousMousePos, 0.01f, direction.normalized, direction.magnitude);
             // Only trails carry a LineRenderer, so hits on other colliders are ignored.
             if (hit.collider != null && hit.collider.GetComponent<LineRenderer>() != null)
             {

@@ -143,6 +143,15 @@ public class IdleStageFunctions : StageFunctions
     {
         _idleGameManager?.onStageUnlocked.RemoveListener(OnStagePurchased);
         _localizationManager.onLocalizationRefreshLate.RemoveListener(EditWebsiteLocalization);
+        _idleGameManager?.finalMandatoryMidStageDialogueStart.RemoveListener(OnFinalMandatoryMidStageDialogueStart);
+    }
+
+    private void OnFinalMandatoryMidStageDialogueStart(string dialogueName)
+    {
+        if (!_startDialogue.dialogueRunner.IsDialogueRunning)
+        {
+            _startDialogue.RunDialogueFromNode("WaitingForIdleGameLastStage");
+        }
     }
 
     public override IEnumerator InitializeStage(int entryIndex)
@@ -170,13 +179,8 @@ public class IdleStageFunctions : StageFunctions
         
         // Starts the waiting node on this event only when no dialogue is running. If one is
         // running, the event is ignored.
-        _idleGameManager.finalMandatoryMidStageDialogueStart.AddListener((dialogueName) =>
-        {
-            if (!_startDialogue.dialogueRunner.IsDialogueRunning)
-            {
-                _startDialogue.RunDialogueFromNode("WaitingForIdleGameLastStage");              
-            }            
-        });
+        _idleGameManager.finalMandatoryMidStageDialogueStart.RemoveListener(OnFinalMandatoryMidStageDialogueStart);
+        _idleGameManager.finalMandatoryMidStageDialogueStart.AddListener(OnFinalMandatoryMidStageDialogueStart);
 
         // Edit Yarn file to update idle game current stage, set it to the highest unlocked stage the idle
         // game has. Do not do this when starting at a pivotal placeholder
@@ -1000,7 +1004,7 @@ public class IdleStageFunctions : StageFunctions
             _summonDogLoopChannel.FadeVolume(0f, .5f, () => {_summonDogLoopChannel.Destroy(); });
             _audioManager.PlaySoundOneShot(_summonExplosion);
             var dogExplosion = Instantiate(dogSpawnExplosionPrefab, transform);
-            dogExplosion.transform.position = targetPoints[5];
+            dogExplosion.transform.position = targetPoints[targetPoints.Count - 1];
             dogExplosion.transform.localScale = new Vector3(3, 3, 3);
             
             Destroy(dogParticle);

@@ -101,10 +101,9 @@ public class Interactor : MonoBehaviour
 			if (closestInteractable != null)
 			{
 				_interactableMarker.gameObject.SetActive(true);
-				// The marker is reparented so it follows the interactable; interactIconOffset is
-				// applied in that object's local space.
-				_interactableMarker.transform.parent = closestInteractable.transform;
-				_interactableMarker.transform.localPosition = closestInteractable.interactIconOffset;
+				// The marker is placed on the interactable and follows it through refreshes;
+				// interactIconOffset is applied in that object's local space.
+				_interactableMarker.transform.position = closestInteractable.transform.TransformPoint(closestInteractable.interactIconOffset);
 			}
 			else
 			{

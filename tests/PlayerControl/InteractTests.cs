@@ -25,11 +25,14 @@ public class InteractTests : LumiTestBase
         Enter(interactor, sign.GetComponent<Collider2D>());
         Assert.Same(sign, interactor.closestInteractable);
         Assert.True(marker.gameObject.activeSelf);
-        Assert.Same(sign.transform, marker.parent);
-        Assert.Equal((Vector3)sign.interactIconOffset, marker.localPosition);
+        Assert.Equal(sign.transform.TransformPoint(sign.interactIconOffset), marker.position);
 
         Press(Action("Interact"), true);
         Assert.Equal(1, interactions);
+        // The marker is only placed on the sign, so it outlasts it.
+        Object.Destroy(sign.gameObject);
+        EngineHost.Step();
+        Assert.True(marker != null);
         Assert.Empty(EngineHost.errors);
     }
 

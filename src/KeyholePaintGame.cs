@@ -94,8 +94,9 @@ public class KeyholePaintGame : MonoBehaviour
     void Update()
     {
         //INVOKE ON MAIN THREAD 
-        while (_invokeOnMainThreadQueue.Count > 0)
-            _invokeOnMainThreadQueue.Dequeue().Invoke();
+        lock (_invokeOnMainThreadQueue)
+            while (_invokeOnMainThreadQueue.Count > 0)
+                _invokeOnMainThreadQueue.Dequeue().Invoke();
 
         // Update safe key indicator
         if (_safeKey != null)
@@ -201,7 +202,8 @@ public class KeyholePaintGame : MonoBehaviour
 
     void InvokeOnMainThread(Action action)
     {
-        _invokeOnMainThreadQueue.Enqueue(action);
+        lock (_invokeOnMainThreadQueue)
+            _invokeOnMainThreadQueue.Enqueue(action);
     }
 
     public void CreateKeyTextureFile(string filePath)
@@ -237,7 +239,7 @@ public class KeyholePaintGame : MonoBehaviour
         _currentKeyholeIndex = index;
         keyholeSpriteRenderer.sprite = currentKeyholeInfo.spriteToDisplay;
         _calculateKeyInsideKeyholeJob.keyholePixels = currentKeyholeInfo.sprite.texture.GetRawTextureData<Color32>();
-        _calculateKeyInsideKeyholeJob.keyholeDimensions = new Vector2Int(currentKeyholeInfo.sprite.texture.width, keyholeSpriteRenderer.sprite.texture.height);
+        _calculateKeyInsideKeyholeJob.keyholeDimensions = new Vector2Int(currentKeyholeInfo.sprite.texture.width, currentKeyholeInfo.sprite.texture.height);
         _numberOfKeyholePixels = CalculatePixelsInSprite(currentKeyholeInfo.sprite.texture.GetPixels32(), currentKeyholeInfo.sprite.texture.width, currentKeyholeInfo.sprite.texture.height);
 
         TurnOnLightbulbs(index, false);
@@ -329,7 +331,7 @@ public class KeyholePaintGame : MonoBehaviour
 
     public void DestroyCurrentKey()
     {
-        Destroy(_safeKey.transform.parent.gameObject);
+        Destroy(_safeKey.gameObject);
     }
 
     public Sprite CreateSpriteFromFile(string filePath)
@@ -406,7 +408,7 @@ public class KeyholePaintGame : MonoBehaviour
         RenderTexture rt = new RenderTexture(targetX, targetY, 24);
         RenderTexture.active = rt;
         Graphics.Blit(texture2D, rt);
-        Texture2D result = new Texture2D(targetX, targetY);
+        Texture2D result = new Texture2D(targetX, targetY, TextureFormat.RGBA32, false);
         result.ReadPixels(new Rect(0, 0, targetX, targetY), 0,0);
         result.Apply(); 
         Destroy(texture2D);

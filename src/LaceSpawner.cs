@@ -47,12 +47,16 @@ public class LaceSpawner : MonoBehaviour
         if (_random == null)
             _random = new System.Random(data.randomSeed);
 
+        int baseWallsToIgnore = data.numberOfWallsToIgnore;
         for (int i = 0; i < data.amount; i++)
         {
             Lace.Data lData = new Lace.Data();
             lData.timeToStay = data.timeToStay;
             Lace lace = _diContainer.InstantiatePrefabForComponent<Lace>(_lacePrefab, _parent ? _parent : transform.GetRootTransform());
+            data.numberOfWallsToIgnore = baseWallsToIgnore;
             lace.transform.position = GetSpawnPoint(data);
+            int wallsToIgnore = data.numberOfWallsToIgnore;
+            data.numberOfWallsToIgnore = baseWallsToIgnore;
 
             if (data.aimAtPlayer)
             {
@@ -76,11 +80,10 @@ public class LaceSpawner : MonoBehaviour
                         var tag = hit.collider.GetComponent<EntityTag>();
                         if (tag != null && tag.key == "screenEdge")
                         {
-                            if (data.numberOfWallsToIgnore > 0)
+                            if (wallsToIgnore > 0)
                             {
-                                // This decrements the shared SpawnData, so skipped edges stay used
-                                // up for later laces in this run and for later calls.
-                                data.numberOfWallsToIgnore--;
+                                // This decrements a per-lace count, so each lace skips its own edges.
+                                wallsToIgnore--;
                                 continue;
                             }
                             // The extra unit stretches the lace just past the edge.

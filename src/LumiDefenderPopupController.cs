@@ -64,6 +64,7 @@ public class LumiDefenderPopupController : MonoBehaviour
                     desktopWindow.killWindowAndProcessOnApplicationQuit = true;
 
                     onOpenComplete?.Invoke(desktopWindow);
+                    yield break;
                 }
             }
 

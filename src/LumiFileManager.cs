@@ -228,12 +228,12 @@ public class LumiFileManager : MonoBehaviour
             CreateRandomFileTree(rootFolder, 30, openFolderDepth, ref random, ref alphaNumericArray);
 
             // Follows one index per level. The generated files have no extension, so the first
-            // path without a dot becomes file 4's name.
+            // file name without a dot becomes file 4's name.
             string path = GetLastFolderFromPath(rootFolder, filePathIndicies, 0);
 
             foreach (var filePath in Directory.GetFiles(path))
             {
-                if (!filePath.Contains("."))
+                if (!Path.GetFileName(filePath).Contains("."))
                 {
                     lumiFiles[3].name = Path.GetFileName(filePath);
                     break;
@@ -250,11 +250,18 @@ public class LumiFileManager : MonoBehaviour
 
     IEnumerator _CreateFile4FolderHierarchy(Task task, Action onComplete)
     {
-        // Only RanToCompletion ends this wait.
+        // Waits until the task has finished, whether it succeeded or not.
         do
         {
             yield return null;
-        } while (task.Status != TaskStatus.RanToCompletion);
+        } while (!task.IsCompleted);
+
+        if (task.IsFaulted)
+        {
+            Debug.LogException(task.Exception);
+            onComplete?.Invoke();
+            yield break;
+        }
 
         yield return new WaitForSeconds(0.25f);
 
@@ -470,7 +477,7 @@ public class LumiFileManager : MonoBehaviour
             {
                 if (!File.Exists(createdPath))
                 {
-                    File.Create(createdPath);
+                    File.Create(createdPath).Dispose();
                 }
             }
             catch (Exception e)

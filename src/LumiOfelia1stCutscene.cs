@@ -478,7 +478,7 @@ public class LumiOfelia1stCutscene : MonoBehaviour
     private void LumiFlip(string[] parameters)
     {
         _player.spriteRenderer.flipX = !_player.spriteRenderer.flipX;
-        _player.spriteRenderer.transform.GetChild(0).GetComponent<SpriteRenderer>().flipX = !_player.spriteRenderer.flipX;
+        _player.spriteRenderer.transform.GetChild(0).GetComponent<SpriteRenderer>().flipX = _player.spriteRenderer.flipX;
         var dirComponent = _player.entity.properties.GetObjectOfType<DirectionComponent>();
         // Negates the facing direction along with the sprite flip.
         dirComponent.direction = new Vector2(dirComponent.direction.x * -1f, dirComponent.direction.y);

@@ -43,6 +43,12 @@ public class MovingTargetsMachine : MonoBehaviour
 
     void ScrollItems()
     {
+        bool spawnThisTick = ticksSinceLastItemSpawn >= ticksPerItem;
+        if (spawnThisTick)
+            ticksSinceLastItemSpawn = 0;
+        else
+            ticksSinceLastItemSpawn++;
+
         foreach (Conveyer conveyer in conveyers)
         {
             // Direction value 0 (left) scrolls along +x and any other value along -x; CreateItem
@@ -73,18 +79,13 @@ public class MovingTargetsMachine : MonoBehaviour
                 }
             }
 
-            // One counter serves every conveyer: it advances once per conveyer each tick and
-            // resets on whichever conveyer reaches ticksPerItem.
-            if (ticksSinceLastItemSpawn >= ticksPerItem)
+            // One counter serves every conveyer: it advances once per tick and every conveyer
+            // spawns on the tick it reaches ticksPerItem.
+            if (spawnThisTick)
             {
-                ticksSinceLastItemSpawn = 0;
                 // Spawns at startingPoint's origin at index 0, keeping the list ordered from
                 // newest to oldest.
                 CreateItem(conveyer, conveyer.currentItemIndex, 0);
-            }
-            else
-            {
-                ticksSinceLastItemSpawn++;
             }
         }
     }

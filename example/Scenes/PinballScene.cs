@@ -19,8 +19,7 @@ namespace Example
             var targets = Ui.Node("MovingTargets", pinball.pinballMachine.transform).AddComponent<MovingTargetsMachine>();
             targets.numberOfItemsCoexisting = 6;
             targets.boundryDistance = 12f;
-            // The conveyors share one spawn counter, checked once per conveyor each physics step: an even count of steps
-            // per item makes its period odd, so the two conveyors take turns.
+            // The conveyors share one spawn counter: both take a new item every 25 physics steps.
             targets.ticksPerItem = 24;
             targets.coinPrefab = coin;
             targets.largeCoinPrefab = largeCoin;

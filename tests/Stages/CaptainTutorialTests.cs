@@ -309,7 +309,7 @@ public class CaptainTutorialTests : StageFlowTestBase
         var initial = belt.itemGameObjects.ToList();
 
         Skip(0.5);
-        Assert.True(Xs()[0] < xs[0] - 0.5f);
+        Assert.True(initial[0].transform.localPosition.x < xs[0] - 0.5f);
         // The farthest goes past the boundary, and new ones come at the start, the pattern going on from its beginning.
         Assert.True(Skip(2, () => initial[5] == null && !initial.Contains(belt.itemGameObjects[0])));
         Assert.Equal("Coin", belt.itemGameObjects[0].name.Replace("(Clone)", ""));

@@ -139,7 +139,7 @@ public class OutcoreController : MonoBehaviour
         Vector2 destination = initialPos + dirToDestination;
 
         // Cast to check if destination is beyond platform wall, it we will shorten it so we wont fly over it
-        int hits = Physics2D.RaycastNonAlloc(initialPos, dirToPlayer, _raytcastHits);
+        int hits = Physics2D.RaycastNonAlloc(initialPos, dirToPlayer, _raytcastHits, sCurveDistance + 4);
         for (int i = 0; i < hits; i++)
         {
             HardSurfaceDashCollisionHandler handler = _raytcastHits[i].collider.GetComponent<HardSurfaceDashCollisionHandler>();
@@ -305,7 +305,7 @@ public class OutcoreController : MonoBehaviour
         yield return new WaitForSeconds(dashLockTime);
 
         // Check for target hit 
-        int hits = Physics2D.CircleCastNonAlloc(transform.position + _dashTrigger.transform.localPosition, _dashTrigger.radius, (_dashTargetPos - transform.position).normalized, _raytcastHits);
+        int hits = Physics2D.CircleCastNonAlloc(transform.position + _dashTrigger.transform.localPosition, _dashTrigger.radius, (_dashTargetPos - transform.position).normalized, _raytcastHits, (_dashTargetPos - transform.position).magnitude);
 
         for (int i = 0; i < hits; i++)
         {

@@ -42,7 +42,7 @@ public class PassThroughDashCollisionHandler : MonoBehaviour, IDashCollisionHand
         
         // Subtracts the collider-to-rigidbody vertical offset so the body, not the collider, lands
         // on the point.
-        dashPoint.position = closestResult.point - new Vector2(0, dasher.activeCollider.transform.position.y - dasher.rigidbodyToMove.position.y);
+        dashPoint.position = closestResult.centroid - new Vector2(0, dasher.activeCollider.transform.position.y - dasher.rigidbodyToMove.position.y);
         dashPoint.velocity = dashPoint.velocity * dasher.settings.postDashSpeed;
         // Zero distance ends the dash at this point.
         dashPoint.distanceLeft = 0;

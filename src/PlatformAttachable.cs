@@ -46,6 +46,12 @@ public class PlatformAttachable : MonoBehaviour
         if (platform.isActiveAndEnabled == false)
             return;
 
+        if (parentPlatform != null && parentPlatform != platform)
+        {
+            parentPlatform.onDestroy.RemoveListener(DeattachPlatform);
+            parentPlatform.NotifyPlayerDeattached();
+        }
+
         parentPlatform = platform;
         transformToAttach.SetParent(parentPlatform.transform);
         if(resetRotationOnAttach)

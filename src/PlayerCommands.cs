@@ -254,7 +254,7 @@ public class PlayerCommands : MonoBehaviour
     /// </summary>
     private bool GetPlayer(int playerIndex)
     {
-        _playerController = _diContainer.ResolveId<PlayerInputController>(0);
+        _playerController = _diContainer.ResolveId<PlayerInputController>(playerIndex);
         _playerLivesUICounter = _diContainer.Resolve<LivesUICounter>();
         return true;
     }

@@ -79,6 +79,7 @@ public class ProjectileObject : MonoBehaviour
     public void ShootInDirection(Vector2 velocity, Vector2 acceleration = default)
     {
         _LookAtDirection(velocity);
+        _direction = velocity.normalized;
         _rigidbody.velocity = velocity;
         _acceleration = acceleration;
     }
@@ -189,8 +190,11 @@ public class ProjectileObject : MonoBehaviour
 
             // func gives a position relative to launch for the elapsed time, and the difference
             // from the previous result becomes the velocity.
-            GetComponent<Rigidbody2D>().velocity = funcResult - lastLocalPosition;
-            _LookAtDirection(GetComponent<Rigidbody2D>().velocity.normalized);
+            if (Time.deltaTime > 0)
+            {
+                GetComponent<Rigidbody2D>().velocity = (funcResult - lastLocalPosition) / Time.deltaTime;
+                _LookAtDirection(GetComponent<Rigidbody2D>().velocity.normalized);
+            }
 
             lastLocalPosition = funcResult;
 
@@ -223,6 +227,6 @@ public class ProjectileObject : MonoBehaviour
 
     public static Vector2 GetDirectionFromObjToMouse(Transform obj)
     {
-        return (Camera.main.ScreenToWorldPoint(Input.mousePosition) - obj.position).normalized;
+        return ((Vector2)(Camera.main.ScreenToWorldPoint(Input.mousePosition) - obj.position)).normalized;
     }
 }

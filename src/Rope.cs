@@ -53,12 +53,12 @@ public class Rope : MonoBehaviour
             var prev = _lineRenderer.GetPosition(_lineRenderer.positionCount-2);
             float dist = Vector2.Distance(end, prev);
 
-            if (dist - diff < 0)
+            if (dist + diff < 0)
             {
                 _lineRenderer.positionCount--;
                 end = _lineRenderer.GetPosition(_lineRenderer.positionCount-1);
                 prev = _lineRenderer.GetPosition(_lineRenderer.positionCount-2);
-                diff = dist - diff;
+                diff = dist + diff;
             }
             var dir = (end - prev).normalized;
             end += dir * diff;

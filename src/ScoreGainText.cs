@@ -11,13 +11,13 @@ public class ScoreGainText : MonoBehaviour
 
         // Alpha fades from 1 to 0 over the same 2 seconds as the rise, then the object destroys
         // itself.
-        DOTween.To(() => 1, (value) =>
+        DOTween.To(() => 1f, (value) =>
         {
             Color color = text.color;
             color.a = value;
             text.color = color;
         },
-        0,
+        0f,
         2).OnComplete(() =>
         {
             Destroy(gameObject);

@@ -391,13 +391,16 @@ public class SecretDogMemoryCutscene : MonoBehaviour
 		System.Random rand = new System.Random(0);
 		float timeToSpawn = 1f / 15f;
 		float timePassed = 0f;
+		// Frame time not yet spent on bones. It carries over between frames, so bones come 15 a
+		// second at any frame rate.
+		float unspentTime = 0f;
 		int soundCounter = 0;
 		while (timePassed < 3f)
 		{
 			yield return null;
-			float deltaTime = Time.deltaTime;
-			timePassed += deltaTime;
-			while (deltaTime > 0f)
+			timePassed += Time.deltaTime;
+			unspentTime += Time.deltaTime;
+			while (unspentTime > 0f)
 			{
 				Rigidbody2D newBone = UnityEngine.Object.Instantiate(_bonePrefab);
 				bones.Enqueue(newBone);
@@ -413,7 +416,7 @@ public class SecretDogMemoryCutscene : MonoBehaviour
 					_audioManager.PlaySoundOneShot(_boneSpawnSFX, 0.7f);
 					soundCounter = 0;
 				}
-				deltaTime -= 1f / timeToSpawn;
+				unspentTime -= timeToSpawn;
 			}
 		}
 		// Called after at least 3 s of accumulated frame time.

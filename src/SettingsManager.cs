@@ -246,13 +246,15 @@ public class SettingsManager : MonoBehaviour
         // Entries with an empty variableName are never written to dialogue storage.
         if (!string.IsNullOrEmpty(variableNameToHoldKeyName))
         {
-            if (variableNameToHoldKeyName == "LMB")
+            // Settings start before localization, so the abbreviation stays until a stage load sets
+            // the variables again.
+            if (keyReadableName == "LMB" && _localizationManager.isInitialized)
             {
-                variableNameToHoldKeyName = _localizationManager.GetTranslation("LeftMouseButton");
+                keyReadableName = _localizationManager.GetTranslation("LeftMouseButton");
             }
-            if (variableNameToHoldKeyName == "RMB")
+            if (keyReadableName == "RMB" && _localizationManager.isInitialized)
             {
-                variableNameToHoldKeyName = _localizationManager.GetTranslation("RightMouseButton");
+                keyReadableName = _localizationManager.GetTranslation("RightMouseButton");
             }
             // Yarn variable names carry a "$" prefix. For example, variableName "jumpKey" writes
             // "$jumpKey" with the bracket-free key name.

@@ -146,7 +146,7 @@ public class MenuStartTests : StageFlowTestBase
         Assert.True(Row<MenuListKeybindingItem>("Jump").isActivated);
         Tap(Mouse.current.rightButton);
         Assert.Equal(("<Mouse>/rightButton", "<Keyboard>/k"), (Action("Player/Jump").bindings[0].effectivePath, Action("UI/Proceed").bindings[0].effectivePath));
-        Assert.Equal("RMB", Variables.GetValue("$jumpKey").AsString);
+        Assert.Equal("Right mouse button", Variables.GetValue("$jumpKey").AsString);
 
         Keys("MoveDown", "MoveDown", "Proceed");
         Tap(KeyControl("w"));

@@ -58,7 +58,7 @@ public class CaptainTutorialTests : StageFlowTestBase
         Assert.Equal("<Keyboard>/space", Action("Player/Jump").bindings[0].effectivePath);
         Assert.Equal("<Keyboard>/w", Action("Player/Move").bindings[6].effectivePath);
         Assert.Equal("<Keyboard>/s", Action("Player/Interact").bindings[0].effectivePath);
-        Assert.Equal(("Space", "LMB", "RMB"), (Variable("$jumpKey"), Variable("$dashKey"), Variable("$starKey")));
+        Assert.Equal(("Space", "Left mouse button", "Right mouse button"), (Variable("$jumpKey"), Variable("$dashKey"), Variable("$starKey")));
         Assert.Equal((int)SettingsManager.StarControlType.mouse, Saves.currentSettingsData.starAimType);
         Assert.Equal("Mouse", ((SuperTextMesh)Find<SettingsManager>().Get("_starControlTypeValueSelector").Get("_valueTitle")).text);
         Assert.Contains("<Keyboard>/w", System.IO.File.ReadAllText(System.IO.Path.Combine(persistentPath, "help.me")));

@@ -52,7 +52,7 @@ public class ShadowStar : MonoBehaviour
     public void Shoot(Vector2 direction)
     {
 
-        var collider = GetComponentInChildren<Collider2D>();
+        var collider = GetComponentInChildren<Collider2D>(true);
         ContactFilter2D collisionContactFilter2d = new ContactFilter2D();
         collisionContactFilter2d = collisionContactFilter2d.NoFilter();
 

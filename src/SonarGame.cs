@@ -104,7 +104,7 @@ public class SonarGame : MonoBehaviour
     private string ApplyTurkishFix(string input)
     {
         //lower turkish i - Outcore uses English ones but works on any OS with any locale
-        return input.Replace("ı", "I");
+        return input.Replace("ı", "i");
     }
     
     public void StartGame(string rootFolder, int[] filePathIndicies)

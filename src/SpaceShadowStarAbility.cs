@@ -256,7 +256,10 @@ public class SpaceShadowStarAbility : MonoBehaviour
             _shadowStar.ToggleStarVisible(true);
         }
 
-        AttachStarToRoot();
+        if (attachStarToRoot)
+        {
+            AttachStarToRoot();
+        }
     }
 
     public void UseAbility()

@@ -61,7 +61,10 @@ public class SpriteColorBlinkEffect : MonoBehaviour
                 .SetEase(Ease.OutSine);
             }
 
-            yield return new WaitForSeconds(effectTime);
+            if (isTimeIndependant)
+                yield return new WaitForSecondsRealtime(effectTime);
+            else
+                yield return new WaitForSeconds(effectTime);
         }
         
         onComplete.Invoke();

@@ -57,6 +57,7 @@ public class StartDialogue : MonoBehaviour
 			// programs are added again below.
 			_localizationService.loadedYarnPrograms.Clear();
 			_dialogueRunner.Clear();
+			haveBeenLoaded = false;
         }
 
 		LoadYarnProgram();
@@ -132,6 +133,7 @@ public class StartDialogue : MonoBehaviour
 		// alone.
 		if (clearCurrentDialogueProgram)
 		{
+			_localizationService.loadedYarnPrograms.Clear();
 			_dialogueRunner.Clear();
 			haveBeenLoaded = false;
 		}

@@ -11,6 +11,8 @@ using UnityEngine;
 public class TimeManager : MonoBehaviour
 {
     Coroutine _animateTimeCoroutine;
+    Tween _animateTimeTween;
+    int _scaledFrameCount;
 
     [SerializeField] float _normalTimeScale = 1;
 
@@ -80,6 +82,7 @@ public class TimeManager : MonoBehaviour
         {
             StopCoroutine(_animateTimeCoroutine);
         }
+        _animateTimeTween?.Kill();
 
         _pauseCoroutine = StartCoroutine(_PauseTimeForDuration(duration, onComplete));
     }
@@ -117,11 +120,11 @@ public class TimeManager : MonoBehaviour
         // hold, then back to 1.
         float currentTime = worldTimeScale;
 
-        AnimateTime(targetValue, inTime, inEase);
+        _animateTimeTween = AnimateTime(targetValue, inTime, inEase);
 
         yield return new WaitForSecondsRealtime(inTime + hold);
 
-        AnimateTime(currentTime, outTime, outEase);
+        _animateTimeTween = AnimateTime(currentTime, outTime, outEase);
 
         yield return new WaitForSecondsRealtime(outTime);
         onComplete?.Invoke();
@@ -135,12 +138,14 @@ public class TimeManager : MonoBehaviour
     public class WaitForFrameTimescaled : CustomYieldInstruction
     {
         TimeManager _timeManager;
+        int _startFrame;
         public WaitForFrameTimescaled(TimeManager timeManager) //Note: time must not be 0 to skip a frame
         {
             _timeManager = timeManager;
+            _startFrame = timeManager._scaledFrameCount;
         }
 
-        public override bool keepWaiting => _timeManager.timeFramePassed < 0;
+        public override bool keepWaiting => _timeManager._scaledFrameCount == _startFrame;
     }
 
     /// <summary>
@@ -157,6 +162,7 @@ public class TimeManager : MonoBehaviour
                 callback.Invoke();
             }
             timeFramePassed -= 1;
+            _scaledFrameCount++;
         }
     }
 }

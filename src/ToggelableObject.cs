@@ -125,6 +125,7 @@ public class ToggelableObject : MonoBehaviour
         // Captured before shrinking, so restore uses the scale at exit start: exiting mid-entrance
         // at 0.5 restores 0.5, not entranceSize.
         var initialSize = data.objectToAnimate.localScale;
+        data.objectToAnimate.DOKill();
         data.objectToAnimate.DOScale(Vector3.zero, data.exitTime)
             .SetLink(data.objectToAnimate.gameObject)
             .SetEase(data.exitAnimationCurve)

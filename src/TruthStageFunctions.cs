@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using Cinemachine;
 using DG.Tweening;
 using UnityEngine;
@@ -413,7 +414,7 @@ public class TruthStageFunctions : StageFunctions
     IEnumerator StaticForSeconds(string[] parameters, System.Action complete)
     {
         _screenEffectsManager.ToggleStatic(true);
-        yield return new WaitForSeconds(float.Parse(parameters[0]));
+        yield return new WaitForSeconds(float.Parse(parameters[0], CultureInfo.InvariantCulture));
         _screenEffectsManager.ToggleStatic(false);
         complete();
     }
@@ -831,13 +832,13 @@ public class TruthStageFunctions : StageFunctions
 
     void FadeInToBlack(string[] parameters, System.Action complete)
     {
-        float time = float.Parse(parameters[0]);
+        float time = float.Parse(parameters[0], CultureInfo.InvariantCulture);
         _screenEffectsManager.FadeIn(Color.black, time, 0, complete);
     }
 
     void FadeOutToBlack(string[] parameters, System.Action complete)
     {
-        float time = float.Parse(parameters[0]);
+        float time = float.Parse(parameters[0], CultureInfo.InvariantCulture);
         _screenEffectsManager.FadeOut(Color.black, time, 0, complete);
     }
 

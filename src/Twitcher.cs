@@ -9,11 +9,23 @@ public class Twitcher : MonoBehaviour
     [SerializeField] public Vector3 rotMultiplier;
     [SerializeField] public TwitchPatternData scaleData;
 
+    private Action restoreTwitch;
+
     void OnEnable()
     {
         if (rotData != null)
         {
             TwitchVector3(() => transform.eulerAngles, (newValue) => transform.eulerAngles = newValue, rotData, rotMultiplier);
+        }
+    }
+
+    void OnDisable()
+    {
+        StopAllCoroutines();
+        if (restoreTwitch != null)
+        {
+            restoreTwitch();
+            restoreTwitch = null;
         }
     }
 
@@ -26,6 +38,7 @@ public class Twitcher : MonoBehaviour
         // Captured once; resetOnLoop returns here, and offsets build on this value, not on the
         // live transform.
         Vector3 originalValue = getter.Invoke();
+        restoreTwitch = () => setter(originalValue);
         Vector3 currentValue = originalValue;
         while (true)
         {

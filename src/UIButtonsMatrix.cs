@@ -162,7 +162,7 @@ public class UIButtonsMatrix : MonoBehaviour
         bool inputBlocked = !acceptInputDuringPause && Time.timeScale < 1;
 
         // Acts on release rather than press, so holding confirm activates once.
-        if(!callbackContext.action.WasReleasedThisFrame() || !gameObject.activeInHierarchy || index1D == -1 || inputBlocked
+        if(!callbackContext.action.WasReleasedThisFrame() || !gameObject.activeInHierarchy || !enabled || index1D == -1 || inputBlocked
             || !_items[index1D].canBeActivated)
         {
             return;

@@ -111,7 +111,7 @@ public class WarningIndicator : MonoBehaviour
     {
         while (true)
         {
-            int hits = Physics2D.RaycastNonAlloc(origin.position, transform.up, _hits);
+            int hits = Physics2D.RaycastNonAlloc(origin.position, -transform.up, _hits);
             for (int i = 0; i < hits; i++)
             {
                 if (_hits[i].collider.isTrigger)
@@ -239,6 +239,7 @@ public class WarningIndicator : MonoBehaviour
             {
                 yield return null;
             }
+            boxCollider.gameObject.SetActive(false);
         }
         
         if(destroyOnComplete)

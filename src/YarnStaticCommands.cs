@@ -188,7 +188,7 @@ public class YarnStaticCommands : MonoBehaviour
   {
     // A null argument array means a 0.3 second hide. Numbers are parsed with the invariant
     // culture, so "0.5" reads the same on every system locale.
-    float hideTime = parameters == null ? 0.3f : float.Parse(parameters[0], System.Globalization.CultureInfo.InvariantCulture);
+    float hideTime = parameters == null || parameters.Length == 0 ? 0.3f : float.Parse(parameters[0], System.Globalization.CultureInfo.InvariantCulture);
     dialogueUI.currentDialogueUI.dialogueContainer.Hide(hideTime);
   }
 

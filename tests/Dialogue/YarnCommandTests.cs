@@ -74,6 +74,11 @@ namespace Tests.Dialogue
 
             Assert.Equal(1f, box.canvasGroup.alpha);
             Assert.Equal((0f, 0f), (rect.pivot.y, rect.anchoredPosition.y));
+
+            // With no time given the box hides over the default 0.3 s.
+            Run(game, "Again", "<<HideDialogue>>");
+            EngineHost.Run(30);
+            Assert.Equal(0f, box.canvasGroup.alpha);
             Assert.Empty(EngineHost.errors);
         }
 

@@ -33,6 +33,8 @@ public class YarnVideoPlayer : MonoBehaviour
     }
     private Queue<SubtitleInfo> _subtitles = new();
     private SubtitleInfo _currentSubtitle;
+    private Coroutine _subtitlesCoroutine;
+    private VideoPlayer.EventHandler _loopPointHandler;
 
     private bool _isPlaying = false;
 
@@ -98,13 +100,15 @@ public class YarnVideoPlayer : MonoBehaviour
         _subtitlesText.text = "";
 
         // When looping, _isPlaying stays true, so only StopCurrentVideo ends playback.
-        videoPlayer.loopPointReached += (VideoPlayer vp) =>
+        videoPlayer.loopPointReached -= _loopPointHandler;
+        _loopPointHandler = (VideoPlayer vp) =>
         {
             if (!loop)
             {
                 _isPlaying = false;
             }
         };
+        videoPlayer.loopPointReached += _loopPointHandler;
 
         videoPlayer.isLooping = loop;
         videoPlayer.Play();
@@ -117,7 +121,8 @@ public class YarnVideoPlayer : MonoBehaviour
         }
 
         onVideoStarted?.Invoke();
-        StartCoroutine(PlaySubtitles());
+        if (_subtitlesCoroutine != null) StopCoroutine(_subtitlesCoroutine);
+        _subtitlesCoroutine = StartCoroutine(PlaySubtitles());
 
         while (_isPlaying)
         {
@@ -126,6 +131,11 @@ public class YarnVideoPlayer : MonoBehaviour
 
         holder.gameObject.SetActive(false);
         videoPlayer.Stop();
+        if (_subtitlesCoroutine != null) StopCoroutine(_subtitlesCoroutine);
+        _subtitlesCoroutine = null;
+        _subtitles.Clear();
+        _currentSubtitle = null;
+        _subtitlesText.text = "";
         isPaused = false;
         onVideoFinished?.Invoke();
     }

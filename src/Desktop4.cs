@@ -178,7 +178,7 @@ public class Desktop4 : StageFunctions
         stage.AddYarnCommand("PlayBitterTruth", () => { _bitterTruthMusic.ChangeMusic(); });
         stage.AddYarnCommand("StopMusicFade", (string[] parameters) =>
         {
-            _audioManager.StopMusic(float.Parse(parameters[0]));
+            _audioManager.StopMusic(float.Parse(parameters[0], System.Globalization.CultureInfo.InvariantCulture));
         });
 
         stage.AddYarnCommand("SetDesktop4Savepoint", (string[] parameters) =>

@@ -839,7 +839,7 @@ public class PreintroFunctions : StageFunctions
                 // Each update lerps from the start position toward the target's current position,
                 // so the particles chase the orbiting target for 4 seconds. They are then parented
                 // to the rotator so they keep circling the icon.
-                DOTween.To(() => 0, newValue =>
+                DOTween.To(() => 0f, newValue =>
                     _fileMarkerParticles.transform.position =
                         Vector3.Lerp(initialPos, target.transform.position, newValue), 1, 4)
                     .OnComplete(() => { _fileMarkerParticles.transform.SetParent(parentRotator.transform); });

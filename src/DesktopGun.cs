@@ -57,8 +57,8 @@ public class DesktopGun : MonoBehaviour
 	private void Update()
 	{
 		// Follows the mouse. Z is forced to 0 so the gun stays on the 2D plane.
-		Vector3 vector = Camera.main.ScreenToWorldPoint(Mouse.current.position.ReadValue());
-		base.transform.position = new Vector3(vector.x, vector.y, 0f);
+		Vector3 mousePosition = Camera.main.ScreenToWorldPoint(Mouse.current.position.ReadValue());
+		base.transform.position = new Vector3(mousePosition.x, mousePosition.y, 0f);
 		// With no missiles the gun neither turns nor advances its fire timer, so no shots build
 		// up.
 		if (_shootingGame.projectiles.Count <= 0)
@@ -69,8 +69,7 @@ public class DesktopGun : MonoBehaviour
 		Vector3 position = closestTarget.transform.position;
 		Rotate(position);
 		_timeSinceLastBullet += Time.deltaTime;
-		bool num = _timeSinceLastBullet >= _timePerBullet;
-		if (!num)
+		if (_timeSinceLastBullet < _timePerBullet)
 		{
 			return;
 		}
@@ -110,12 +109,11 @@ public class DesktopGun : MonoBehaviour
 
 	private void Rotate(Vector3 closestTargetPos)
 	{
-		Vector2 vector = (closestTargetPos - base.transform.position).normalized;
-		// Converts radians to degrees.
-		float b = Mathf.Atan2(vector.y, vector.x) * 57.29578f;
+		Vector2 direction = (closestTargetPos - base.transform.position).normalized;
+		float targetAngle = Mathf.Atan2(direction.y, direction.x) * Mathf.Rad2Deg;
 		// Moves a fixed fraction of the remaining angle each frame, so turn speed depends on frame
 		// rate. With 0.25, going from 0 to 80 gives 20 on the first frame.
-		_lastAngle = Mathf.LerpAngle(_lastAngle, b, lerpStrength);
+		_lastAngle = Mathf.LerpAngle(_lastAngle, targetAngle, lerpStrength);
 		_gunRoot.transform.eulerAngles = new Vector3(0f, 0f, _lastAngle);
 		// eulerAngles.z is in 0..360. Between 90 and 270 the gun points left, so the sprite is
 		// flipped to stay upright.
@@ -138,14 +136,14 @@ public class DesktopGun : MonoBehaviour
 	/// </summary>
 	private ProjectileObject GetClosestTarget()
 	{
-		float num = float.PositiveInfinity;
+		float closestSqrDistance = float.PositiveInfinity;
 		ProjectileObject result = null;
 		foreach (ProjectileObject projectile in _shootingGame.projectiles)
 		{
 			float sqrMagnitude = (base.transform.position - projectile.transform.position).sqrMagnitude;
-			if (sqrMagnitude < num)
+			if (sqrMagnitude < closestSqrDistance)
 			{
-				num = sqrMagnitude;
+				closestSqrDistance = sqrMagnitude;
 				result = projectile;
 			}
 		}

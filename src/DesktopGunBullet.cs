@@ -11,8 +11,8 @@ public class DesktopGunBullet : MonoBehaviour
 
 	private void OnTriggerEnter2D(Collider2D collision)
 	{
-		DesktopMissile component = collision.GetComponent<DesktopMissile>();
-		if (component != null)
+		DesktopMissile missile = collision.GetComponent<DesktopMissile>();
+		if (missile != null)
 		{
 			// Stops the timeout before the hit releases the bullet, so it is not released a second
 			// time.
@@ -21,7 +21,7 @@ public class DesktopGunBullet : MonoBehaviour
 				StopCoroutine(killCoroutine);
 			}
 			onHitTraget.Invoke(this);
-			component.GetHit();
+			missile.GetHit();
 		}
 	}
 }

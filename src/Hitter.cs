@@ -51,12 +51,12 @@ public class Hitter : MonoBehaviour
 
     private void OnTriggerStay2D(Collider2D collider)
     {
-        Hittable component = collider.GetComponent<Hittable>();
+        Hittable hittable = collider.GetComponent<Hittable>();
         // Only the hittable's trigger colliders count here. No normal is passed, so Reflect
         // bounces away from its center.
-        if (component != null && component.canBeHit && collider.isTrigger)
+        if (hittable != null && hittable.canBeHit && collider.isTrigger)
         {
-            HitHittable(component, transform.position);
+            HitHittable(hittable, transform.position);
         }
     }
 
@@ -67,11 +67,11 @@ public class Hitter : MonoBehaviour
 
     private void OnCollisionStay2D(Collision2D collision)
     {
-        Hittable component = collision.collider.GetComponent<Hittable>();
-        if (component != null && component.canBeHit)
+        Hittable hittable = collision.collider.GetComponent<Hittable>();
+        if (hittable != null && hittable.canBeHit)
         {
             Vector2 reflectNormal;
-            switch (component.bounceDirection)
+            switch (hittable.bounceDirection)
             {
                 case Hittable.BounceDirection.awayFromSurfaceNormal:
                     // A zero normal means Reflect falls back to the direction away from the
@@ -82,13 +82,13 @@ public class Hitter : MonoBehaviour
                     reflectNormal = Vector2.zero;
                     break;
                 case Hittable.BounceDirection.constantVector:
-                    reflectNormal = component.constantVector.normalized;
+                    reflectNormal = hittable.constantVector.normalized;
                     break;
                 default:
                     reflectNormal = Vector2.zero;
                     break;
             }
-            HitHittable(component, transform.position, reflectNormal: reflectNormal);
+            HitHittable(hittable, transform.position, reflectNormal: reflectNormal);
         }
     }
 
@@ -190,22 +190,22 @@ public class Hitter : MonoBehaviour
 
     private void Reflect(Hittable hittable, Vector2 hitterPosition, Vector2 reflectNormal)
     {
-        Vector2 vector2 = (hitterPosition - (Vector2)hittable.transform.position).normalized;
-        Vector2 vector3 = ((reflectNormal != Vector2.zero) ? reflectNormal : vector2);
+        Vector2 awayFromHittable = (hitterPosition - (Vector2)hittable.transform.position).normalized;
+        Vector2 bounceDirection = ((reflectNormal != Vector2.zero) ? reflectNormal : awayFromHittable);
         // Cuts downward bounce to 10% without renormalizing. For example, (0, -1) with multiplier
         // 15 becomes a velocity of (0, -1.5) before rotation.
-        if (vector3.y < 0f)
+        if (bounceDirection.y < 0f)
         {
-            vector3.y *= 0.1f;
+            bounceDirection.y *= 0.1f;
         }
-        _player.characterMovementController.rigidbody.velocity = vector3.Rotate(hittable.BounceAngleOffset) * hittable.bounceMultiplier;
+        _player.characterMovementController.rigidbody.velocity = bounceDirection.Rotate(hittable.BounceAngleOffset) * hittable.bounceMultiplier;
     }
 
     private bool IsPlayerAimingAtHittable(Hittable hittable, Vector2 hitterPosition)
     {
-        Vector2 vector = (hitterPosition - (Vector2)hittable.transform.position).normalized;
+        Vector2 awayFromHittable = (hitterPosition - (Vector2)hittable.transform.position).normalized;
         // Over 90° means the input points toward the hittable. With no input the angle is 0, so it
         // never counts as aiming.
-        return Vector2.Angle(_player.characterMovementController.inputDirection.normalized, vector) > 90f;
+        return Vector2.Angle(_player.characterMovementController.inputDirection.normalized, awayFromHittable) > 90f;
     }
 }

@@ -78,8 +78,7 @@ public class DesktopBigLumi : MonoBehaviour
 
 	public void FinalAttackFlare()
 	{
-		ParticleSystem[] finalAttackFlares = _finalAttackFlares;
-		foreach (ParticleSystem particleSystem in finalAttackFlares)
+		foreach (ParticleSystem particleSystem in _finalAttackFlares)
 		{
 			particleSystem.Play();
 		}

@@ -153,9 +153,9 @@ public class DesktopShootingGame : MonoBehaviour
 		{
 			list.Add(projectile);
 		}
-		for (int num = list.Count - 1; num >= 0; num--)
+		for (int i = list.Count - 1; i >= 0; i--)
 		{
-			ReleaseMissile(list[num].GetComponent<DesktopMissile>());
+			ReleaseMissile(list[i].GetComponent<DesktopMissile>());
 		}
 		_missilesPool.Dispose();
 		projectiles.Clear();
@@ -192,10 +192,9 @@ public class DesktopShootingGame : MonoBehaviour
 	{
 		while (_isRunning)
 		{
-			AttackData[] array = attacks;
 			// Each batch is started and not awaited, so batches can overlap when a delay is
 			// shorter than the previous batch.
-			foreach (AttackData attackData in array)
+			foreach (AttackData attackData in attacks)
 			{
 				yield return new WaitForSeconds(attackData.delay);
 				StartCoroutine(ShootBatch(attackData));
@@ -221,25 +220,25 @@ public class DesktopShootingGame : MonoBehaviour
 	private void CreateProjectile(AttackData attackData)
 	{
 		ProjectileObject projectileObject = _missilesPool.Get();
-		DesktopMissile component = projectileObject.GetComponent<DesktopMissile>();
-		component.onHitPlayer.AddListener(OnPlayerHit);
-		component.onDestroy.AddListener(ReleaseMissile);
+		DesktopMissile missile = projectileObject.GetComponent<DesktopMissile>();
+		missile.onHitPlayer.AddListener(OnPlayerHit);
+		missile.onDestroy.AddListener(ReleaseMissile);
 		// Random x between the two bounds. For example, 0.2 and 0.8 with a random 0.5 gives 0.5.
-		float num = attackData.screenViewportLeftXSpawn + (float)_random.NextDouble() * (attackData.screenViewportRightXSpawn - attackData.screenViewportLeftXSpawn);
+		float spawnX = attackData.screenViewportLeftXSpawn + (float)_random.NextDouble() * (attackData.screenViewportRightXSpawn - attackData.screenViewportLeftXSpawn);
 		// Viewport y 0 is the bottom edge, so missiles rise from the bottom of the screen.
-		Vector3 position = Camera.main.ViewportToWorldPoint(new Vector3(num, 0f, 0f));
+		Vector3 position = Camera.main.ViewportToWorldPoint(new Vector3(spawnX, 0f, 0f));
 		position.z = 0f;
 		projectileObject.transform.position = position;
 		// Sway width becomes 2 + xScale * 18, so 2 to 20.
 		float xScale = (float)_random.NextDouble();
 		projectileObject.ShootUsingFunction(delegate(float startTime, Vector2 direction, object funcParam)
 		{
-			float num2 = (float)funcParam;
+			float phase = (float)funcParam;
 			Vector2 zero = Vector2.zero;
 			// Rises linearly. For example, speed 0.05 after 1 s gives 0.05 * 60 = 3.
 			zero.y = startTime * attackData.speed * 60f;
 			// Sways with a random phase of 0..1 radians and a period of 2π/4, about 1.57 s.
-			zero.x = Mathf.Sin(num2 + startTime * 4f) * (2f + xScale * 18f);
+			zero.x = Mathf.Sin(phase + startTime * 4f) * (2f + xScale * 18f);
 			return zero;
 		}, Vector2.up, (float)_random.NextDouble());
 	}
@@ -249,8 +248,7 @@ public class DesktopShootingGame : MonoBehaviour
 		// During the cooldown the missile is still released, but no effects or onHitPlayer fire.
 		if (canTakeDamage)
 		{
-			ParticleSystem[] damageTakenParticleSystems = _damageTakenParticleSystems;
-			foreach (ParticleSystem particleSystem in damageTakenParticleSystems)
+			foreach (ParticleSystem particleSystem in _damageTakenParticleSystems)
 			{
 				particleSystem.transform.position = _player.transform.position;
 				particleSystem.Play();

@@ -194,14 +194,14 @@ public class DesktopBossPhase5 : MonoBehaviour
 		{
 			// Respawn on the opposite side of the origin from the boss, 4 units out. A boss at
 			// (3,4) gives (-2.4,-3.2).
-			Vector3 vector = -_outcore.transform.position.normalized;
+			Vector3 respawnDirection = -_outcore.transform.position.normalized;
 			// When the boss sits on the origin in x and y, there is no direction to flip, so the
 			// fallback points down instead.
-			if ((Vector2)vector == Vector2.zero)
+			if ((Vector2)respawnDirection == Vector2.zero)
 			{
-				vector = new Vector3(0f, -1f, _outcore.transform.position.z);
+				respawnDirection = new Vector3(0f, -1f, _outcore.transform.position.z);
 			}
-			_spawnPoint.transform.position = vector * 4f;
+			_spawnPoint.transform.position = respawnDirection * 4f;
 			_spawnPoint.SetSpawnPoint();
 		});
 		player.GetComponentInChildren<SpacePlayerDeathSequence>().onSequenceEndNoLivesLeft.AddListener(delegate
@@ -275,10 +275,9 @@ public class DesktopBossPhase5 : MonoBehaviour
 
 	private void PrebattleShared()
 	{
-		Transform[] objectsToAdjustSizeToScreen = _objectsToAdjustSizeToScreen;
-		for (int i = 0; !_isScaledToScreen && i < objectsToAdjustSizeToScreen.Length; i++)
+		for (int i = 0; !_isScaledToScreen && i < _objectsToAdjustSizeToScreen.Length; i++)
 		{
-			ScaleToScreen(objectsToAdjustSizeToScreen[i]);
+			ScaleToScreen(_objectsToAdjustSizeToScreen[i]);
 		}
 		_isScaledToScreen = true;
 		_virtualDesktopManager.enableDesktopWindowsColliders = false;
@@ -307,9 +306,9 @@ public class DesktopBossPhase5 : MonoBehaviour
 		_regularPlayer.rigidbody.isKinematic = true;
 		player.inputEnabled = true;
 		player.GetComponentInChildren<SpacePlayerDeathSequence>().ResetState();
-		SpaceShadowStarAbility objectOfType = player.entity.properties.GetObjectOfType<SpaceShadowStarAbility>();
-		objectOfType.aimAtCursor = _saveManager.currentSettingsData.starAimType == 0;
-		objectOfType.cursorMoveSettingsMultiplier = _saveManager.currentSettingsData.aimSensitivity;
+		SpaceShadowStarAbility starAbility = player.entity.properties.GetObjectOfType<SpaceShadowStarAbility>();
+		starAbility.aimAtCursor = _saveManager.currentSettingsData.starAimType == 0;
+		starAbility.cursorMoveSettingsMultiplier = _saveManager.currentSettingsData.aimSensitivity;
 		int maximumPlayerLives = _storyModeManager.GetMaximumPlayerLives();
 		// Health is set to the lives count, so each hit costs one life.
 		player.entity.properties.GetObjectOfType<Damageable>().healthStat.baseValue = maximumPlayerLives;
@@ -356,7 +355,7 @@ public class DesktopBossPhase5 : MonoBehaviour
 			// Each flash waits a bit less than the one before. With 4 copies the waits are 2,
 			// 1.8125, 1.625 and 1.4375 seconds. The volume tween takes 80% of each wait, so it
 			// ends before the next flash.
-			float num = 2f - (float)i / (float)copies.Length * 0.75f;
+			float flashWait = 2f - (float)i / copies.Length * 0.75f;
 			copies[i].gameObject.SetActive(value: true);
 			_screenEffectsManager.SetFadeColor(_screnFadeColor);
 			_screenEffectsManager.FadeOut(_screnFadeColor, 1f);
@@ -364,8 +363,8 @@ public class DesktopBossPhase5 : MonoBehaviour
 			DOTween.To(() => 0.25f, delegate(float value)
 			{
 				_colorDistortedVolume.weight = value;
-			}, 0f, num * 0.8f).SetEase(Ease.InOutSine).SetLink(base.gameObject);
-			yield return new WaitForSeconds(num);
+			}, 0f, flashWait * 0.8f).SetEase(Ease.InOutSine).SetLink(base.gameObject);
+			yield return new WaitForSeconds(flashWait);
 		}
 		_screenEffectsManager.SetFadeColor(_screnFadeColor);
 		_staticSFX.DestroyChannel();
@@ -448,11 +447,11 @@ public class DesktopBossPhase5 : MonoBehaviour
 
 	private void OutcoreEnterScreen()
 	{
-		Vibrator component = _outcore.GetComponent<Vibrator>();
-		component.enabled = false;
+		Vibrator vibrator = _outcore.GetComponent<Vibrator>();
+		vibrator.enabled = false;
 		_outcore.transform.DOLocalMoveY(5f, 2f).SetLink(_outcore.gameObject).OnComplete(delegate
 		{
-			component.enabled = true;
+			vibrator.enabled = true;
 		});
 		_outcore.transform.eulerAngles = Vector3.zero;
 		_outcore.TurnOffAllShields();
@@ -545,7 +544,7 @@ public class DesktopBossPhase5 : MonoBehaviour
 	{
 		// Multiplies the current x scale by the aspect ratio and forces z to 1. At 1920x1080 an x
 		// of 1 becomes about 1.78.
-		float num = (float)Screen.width / (float)Screen.height;
-		transformToScale.localScale = new Vector3(transformToScale.localScale.x * num, transformToScale.localScale.y, 1f);
+		float aspectRatio = (float)Screen.width / Screen.height;
+		transformToScale.localScale = new Vector3(transformToScale.localScale.x * aspectRatio, transformToScale.localScale.y, 1f);
 	}
 }

@@ -340,8 +340,7 @@ public class CaptainTutorialFight : MonoBehaviour
             star.gameObject.GetComponent<ForceTransform>().enabled = false;
             var starRb = star.gameObject.AddComponent<Rigidbody2D>();
             // Stars fly outward from the boss's middle at 5 units per second.
-            Vector2 vector2 = (star.transform.position - captainTutorialMiddlePos.position).normalized * 5f;
-            starRb.velocity = vector2;
+            starRb.velocity = (star.transform.position - captainTutorialMiddlePos.position).normalized * 5f;
         }
 
         foreach (var orbChains in chains)

@@ -42,10 +42,10 @@ public class FollowTarget : MonoBehaviour
 		_recordedFrame = new PositionInfo[framesDelay];
 		for (int i = 0; i < framesDelay; i++)
 		{
-			float t = (float)i / (float)framesDelay;
-			int num = framesDelay - 1 - i;
-			_recordedFrame[num].position = Vector2.Lerp(transformToMove.position, targetToFollow.position, t);
-			_recordedFrame[num].euler = Quaternion.Lerp(transformToMove.rotation, targetToFollow.rotation, t).eulerAngles;
+			float t = (float)i / framesDelay;
+			int slot = framesDelay - 1 - i;
+			_recordedFrame[slot].position = Vector2.Lerp(transformToMove.position, targetToFollow.position, t);
+			_recordedFrame[slot].euler = Quaternion.Lerp(transformToMove.rotation, targetToFollow.rotation, t).eulerAngles;
 		}
 		isFollowing = true;
 		StartCoroutine(UpdateLoop());

@@ -90,16 +90,16 @@ public class GhostClonesEffect : MonoBehaviour
 		{
 			// Spreads the clones evenly from endPoint (clone 0) to startPoint (last clone). For
 			// example, 3 clones get t = 0, 0.5 and 1.
-			float t = (float)i / ((float)clonesInfo.Count - 1f);
-			Vector3 vector = Vector3.Lerp(endPoint, startPoint, t);
+			float t = (float)i / (clonesInfo.Count - 1f);
+			Vector3 clonePosition = Vector3.Lerp(endPoint, startPoint, t);
 			for (int j = 0; j < framesDelay; j++)
 			{
-				int num = (framesDelay + 1) * i + j;
-				_recordedPositions[num].position = vector;
-				_recordedPositions[num].euler = _referenceSpriteRenderer.transform.eulerAngles;
+				int slot = (framesDelay + 1) * i + j;
+				_recordedPositions[slot].position = clonePosition;
+				_recordedPositions[slot].euler = _referenceSpriteRenderer.transform.eulerAngles;
 				// A null sprite falls back to the reference renderer's current sprite.
-				_recordedPositions[num].sprite = ((sprite == null) ? _referenceSpriteRenderer.sprite : sprite);
-				_recordedPositions[num].flipX = _referenceSpriteRenderer.flipX;
+				_recordedPositions[slot].sprite = ((sprite == null) ? _referenceSpriteRenderer.sprite : sprite);
+				_recordedPositions[slot].flipX = _referenceSpriteRenderer.flipX;
 			}
 		}
 		CreateClonesInternal();
@@ -219,10 +219,10 @@ public class GhostClonesEffect : MonoBehaviour
 			yield return wait;
 			for (int i = startIndex; i < _clones.Count; i++)
 			{
-				int num = (framesDelay + 1) * i - offset;
-				if (num > 0)
+				int slot = (framesDelay + 1) * i - offset;
+				if (slot > 0)
 				{
-					UpdateClone(i, num);
+					UpdateClone(i, slot);
 					continue;
 				}
 				_clones[i].gameObject.SetActive(value: false);

@@ -702,7 +702,7 @@ public class DesktopBossFirstPhase : MonoBehaviour
 		rect.right = (int)(rect.right * proportion);
 		// Reads icon.rect rather than rect, because rect.top was already overwritten above.
 		float height = Mathf.Abs(icon.rect.bottom - icon.rect.top) * proportion;
-		float width = (float)(rect.right - rect.left);
+		float width = rect.right - rect.left;
 		var windowCenter = new Vector2(rect.left + width * 0.5f, rect.top - height * 0.5f);
 		windowCenter = Camera.main.ScreenToWorldPoint(windowCenter);
 		// A 64-pixel-wide icon at Screen.height 720 gives a scale of 1.

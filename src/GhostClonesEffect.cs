@@ -90,7 +90,7 @@ public class GhostClonesEffect : MonoBehaviour
 		{
 			// Spreads the clones evenly from endPoint (clone 0) to startPoint (last clone). For
 			// example, 3 clones get t = 0, 0.5 and 1.
-			float t = (float)i / (clonesInfo.Count - 1f);
+			float t = i / (clonesInfo.Count - 1f);
 			Vector3 clonePosition = Vector3.Lerp(endPoint, startPoint, t);
 			for (int j = 0; j < framesDelay; j++)
 			{
@@ -243,7 +243,7 @@ public class GhostClonesEffect : MonoBehaviour
 				Color color = clonesInfo[j].color;
 				// Alpha falls linearly to zero over framesDelay steps. For example, framesDelay 4
 				// scales it by 0.75, 0.5, 0.25 and then 0.
-				color.a *= 1f - (float)(i + 1) / (float)framesDelay;
+				color.a *= 1f - (float)(i + 1) / framesDelay;
 				spriteRenderer.color = color;
 			}
 		}

@@ -74,14 +74,14 @@ public abstract class StageFunctions : MonoBehaviour
         // transform lands at (0, 0.1).
         RaycastHit2D raycast = Physics2D.Raycast(new Vector3(0, -1), Vector2.down);
 
-        transformToPlace.position = (Vector2)raycast.point + new Vector2(0, 0.1f);
+        transformToPlace.position = raycast.point + new Vector2(0, 0.1f);
     }
 
     public Vector3 GetColliderUnderLumi()
     {
         RaycastHit2D raycast = Physics2D.Raycast(new Vector3(0, -1), Vector2.down);
 
-        return (Vector2)raycast.point + new Vector2(0, 0.025f);
+        return raycast.point + new Vector2(0, 0.025f);
     }
 
     protected IEnumerator JumpToDesignatedSpot(CharacterMovementController characterMovementController,

@@ -587,7 +587,7 @@ public class VirtualDesktopManager : MonoBehaviour
 
         float taskbarWorldSize = worldSpaceFullScreen * taskbarWorldSpaceMeasurement;
 
-        float width = (float)Screen.width / (float)Screen.height;
+        float width = (float)Screen.width / Screen.height;
         Vector2 worldSpaceScreenSize = new Vector2(worldSpaceFullScreen * width, worldSpaceFullScreen);
 
         float xOffsetBottom = windowController.screenInfo.mainScreen.taskbarOrientation == SharedOutcoreLibraries.GetScreenSizeMessage.TaskbarOrientation.BOTTOM ? taskbarWorldSize : 0;

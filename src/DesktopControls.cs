@@ -51,16 +51,16 @@ public class DesktopControls : MonoBehaviour
             createWindowMsg.locationName = "quick access";
                     
                     
-            // Viewport fractions: left at 25% of the width, top 10% from the top edge, half the
-            // width and 40% of the height.
+            // Viewport fractions from the bottom-left: left at 25% of the width, bottom at 10% of
+            // the height, half the width and 40% of the height.
             Vector2 viewportPosition = new Vector2(0.25f, 0.1f);
             Vector2 viewportSize = new Vector2(0.5f, 0.4f);   
 
             int screenWidth = getScreenSizeResponse.mainScreen.realWidth;
             int screenHeight = getScreenSizeResponse.mainScreen.realHeight;
             createWindowMsg.x = (int)(screenWidth * viewportPosition.x);
-            // Y counts from the bottom: 1 - 0.1 - 0.4 = 0.5. On 1920x1080 this gives x 480, y 540,
-            // width 960, height 432.
+            // The desktop's y counts from the top: 1 - 0.1 - 0.4 = 0.5. On 1920x1080 this gives x
+            // 480, y 540, width 960, height 432.
             createWindowMsg.y = (int)(screenHeight * (1f - viewportPosition.y - viewportSize.y));
             createWindowMsg.width = (int)(screenWidth * viewportSize.x);
             createWindowMsg.height = (int)(screenHeight * viewportSize.y);

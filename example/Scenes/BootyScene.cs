@@ -514,7 +514,6 @@ namespace Example
             minion.jumpCurveY = new AnimationCurve(new Keyframe(0f, 0f), new Keyframe(0.5f, 1f), new Keyframe(1f, 0f));
             minion.onJumpComplete.AddListener(health.ForceDeath);
             if (behaviour != BootyMinion.Behaviour.flyToTarget) return;
-            minion.horizontalDistanceBeforeJump = 5f;
             minion.finalJumpHeight = -3f;
         });
 

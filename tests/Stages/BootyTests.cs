@@ -353,6 +353,8 @@ public class BootyTests : StageTestBase
         BootyMinion[] flyers = Object.FindObjectsOfType<BootyMinion>();
         Assert.Equal(2, flyers.Length);
         Assert.All(flyers, flyer => Assert.Equal(Camera.main.transform.position.y + 7, flyer.transform.position.y, 3));
+        int jumps = 0;
+        foreach (BootyMinion flyer in flyers) flyer.onJumpStart.AddListener(() => jumps++);
         Play(0.5);
         Assert.Equal(0.18f, climb.currentBootySpeed, 3);
         Assert.All(flyers, flyer => Assert.True(flyer.transform.position.y < Camera.main.transform.position.y + 7, "a minion did not fly"));
@@ -365,6 +367,8 @@ public class BootyTests : StageTestBase
         Assert.Equal(climb.currentFloorHeight, despawner.spawnPoint.position.y, 3);
         Play(1);
         Assert.False(Named("FinalCutscene").activeSelf);
+        // Each flyer closes in on its aim point above Lumi and jumps at her.
+        Assert.True(PlayUntil(() => jumps == 2, 10), "a flying minion never jumped");
         Assert.All(flyers, flyer => Assert.True(flyer != null));
         Player.transform.position = new Vector3(3f, climb.currentFloorHeight + 0.1f, 0f);
         Assert.True(PlayUntil(() => Named("FinalCutscene").activeSelf, 5), "the climb did not end");

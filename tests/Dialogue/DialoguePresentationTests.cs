@@ -113,7 +113,7 @@ namespace Tests.Dialogue
             });
             EngineHost.Step();
 
-            Starter(game, "title: Talk\n---\nOld__Man_happy: Evening.\nOld__Man: Still here\nThe wind blows\n===", "Talk").RunDialogue();
+            Starter(game, "title: Talk\n---\nOld__Man_happy: Evening.\nOld__Man: Still here\nThe wind blows\nNote: no one\n===", "Talk").RunDialogue();
             EngineHost.Step();
 
             Assert.Equal(("The old man", "Evening"), (game.nameText.text, game.lineText.text));
@@ -131,7 +131,10 @@ namespace Tests.Dialogue
             Assert.False(game.nameText.transform.parent.gameObject.activeSelf);
             Assert.False(game.portrait.gameObject.activeSelf);
             Assert.Null(game.lineText.audioClips[0]);
-            Assert.Empty(EngineHost.errors);
+            // A prefix that names no character is logged, and the whole line is shown as plain text.
+            Press();
+            Assert.Equal("Note: no one", game.lineText.text);
+            Assert.Single(EngineHost.errors);
         }
 
         [Theory]

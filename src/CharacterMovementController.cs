@@ -131,6 +131,8 @@ public class CharacterMovementController : CharacterMovementControllerBase
         }
 
         velocity = rigidbody.velocity;
+        if (speedMultiplier.x != 0f) velocity.x /= speedMultiplier.x;
+        if (speedMultiplier.y != 0f) velocity.y /= speedMultiplier.y;
 
         float impulse = 0;
 

@@ -130,9 +130,7 @@ public class CharacterMovementController : CharacterMovementControllerBase
             return;
         }
 
-        velocity = rigidbody.velocity;
-        if (speedMultiplier.x != 0f) velocity.x /= speedMultiplier.x;
-        if (speedMultiplier.y != 0f) velocity.y /= speedMultiplier.y;
+        velocity = GetUnscaledBodyVelocity();
 
         float impulse = 0;
 

@@ -18,6 +18,18 @@ public class CharacterMovementControllerBase : MonoBehaviour
 
     public virtual Vector2 inputDirection { get; set; }
 
+    /// <summary>
+    /// The body's velocity with speedMultiplier undone on each axis where it is not zero, so a
+    /// step that scales what it writes back does not scale it again.
+    /// </summary>
+    protected Vector2 GetUnscaledBodyVelocity()
+    {
+        Vector2 unscaled = rigidbody.velocity;
+        if (speedMultiplier.x != 0f) unscaled.x /= speedMultiplier.x;
+        if (speedMultiplier.y != 0f) unscaled.y /= speedMultiplier.y;
+        return unscaled;
+    }
+
     public virtual void SetGravityAsWeak()
     {
     }

@@ -25,9 +25,7 @@ public class SpaceCharacterMovementController : CharacterMovementControllerBase
     {
         if (_dasher == null || !_dasher.isDashing)
         {
-            velocity = rigidbody.velocity;
-            if (speedMultiplier.x != 0f) velocity.x /= speedMultiplier.x;
-            if (speedMultiplier.y != 0f) velocity.y /= speedMultiplier.y;
+            velocity = GetUnscaledBodyVelocity();
             velocity.x = GetAxisVelocity(velocity.x, inputDirection.x);
             velocity.y = GetAxisVelocity(velocity.y, inputDirection.y);
 

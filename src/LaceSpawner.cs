@@ -53,7 +53,6 @@ public class LaceSpawner : MonoBehaviour
             Lace.Data lData = new Lace.Data();
             lData.timeToStay = data.timeToStay;
             Lace lace = _diContainer.InstantiatePrefabForComponent<Lace>(_lacePrefab, _parent ? _parent : transform.GetRootTransform());
-            data.numberOfWallsToIgnore = baseWallsToIgnore;
             lace.transform.position = GetSpawnPoint(data);
             int wallsToIgnore = data.numberOfWallsToIgnore;
             data.numberOfWallsToIgnore = baseWallsToIgnore;

@@ -551,8 +551,6 @@ public class ShadowStarAbility : MonoBehaviour
             yield break;
         }
 
-        isFlyingToTarget = true;
-        
         onHitStarTarget.Invoke(target);
         
         if (_characterMovementController.platformAttachable)
@@ -566,6 +564,8 @@ public class ShadowStarAbility : MonoBehaviour
             numberOfUsesLeft++;
 
         RetrieveStar();
+        // Set after the recall, which clears it.
+        isFlyingToTarget = true;
         target.GetHitByStar(_characterMovementController.platformAttachable);
 
         _ghostCloneEffect.CreateClones(_spriteRenderer);

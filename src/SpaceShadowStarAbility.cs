@@ -579,8 +579,6 @@ public class SpaceShadowStarAbility : MonoBehaviour
             yield break;
         }
 
-        isFlyingToTarget = true;
-
         onHitStarTarget.Invoke(target);
 
         if (_characterMovementController.platformAttachable)
@@ -595,6 +593,8 @@ public class SpaceShadowStarAbility : MonoBehaviour
         }
 
         RetrieveStar();
+        // Set after the recall, which clears it.
+        isFlyingToTarget = true;
         target.GetHitByStar(_characterMovementController.platformAttachable);
         _ghostCloneEffect.CreateClones(_spriteRenderer);
 

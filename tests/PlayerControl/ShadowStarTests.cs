@@ -82,6 +82,15 @@ public class ShadowStarTests : LumiTestBase
         EngineHost.Run(10);
         Assert.True(Part<Damageable>().isInvincible);
 
+        // The star thrown again on the way hits a second target, which starts no second flight.
+        var second = Trigger<StarTarget>("Second star target", Player.transform.position + new Vector3(-4f, 3f, 0f));
+        Press(Action("StarAbility"), false);
+        Press(Action("StarAbility"), true);
+        Press(Action("StarAbility"), false);
+        Press(Action("StarAbility"), true);
+        Enter(star, second.GetComponent<Collider2D>());
+        Assert.True(second.isTargetable);
+
         EngineHost.Run(120, () => reached);
         Assert.True(reached);
         Assert.Equal(target.transform.position, Player.transform.position);

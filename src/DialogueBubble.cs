@@ -268,11 +268,13 @@ public class DialogueBubble : DialogueUI
             transformToFollow = speaker.transform;
         }
 
-        // Calling base.DoRunLine only creates the iterator; none of its body runs until the yield
-        // below. So ForceRefresh measures the text as it stands before this line starts.
+        // The first step of base.DoRunLine sets the new text, so ForceRefresh measures this line.
+        // The wait for input that the step yields then runs, and after it the rest of the line.
         var coroutine = base.DoRunLine(localizedText, onComplete);
+        coroutine.MoveNext();
         ForceRefresh();
         
+        yield return coroutine.Current;
         yield return coroutine;
     }
 

@@ -221,6 +221,7 @@ namespace Tests.Dialogue
             EngineHost.Run(2);
 
             Assert.Equal("Bye", game.bubbleText.text);
+            Assert.Equal(new Vector2(1.5f + 30f, 1f + 40f), game.bubbleBody.sizeDelta);
             Assert.Empty(EngineHost.errors);
         }
     }

@@ -788,7 +788,7 @@ public class LumiOfelia1stCutscene : MonoBehaviour
 
         if (!zoom)
         {
-            Camera.main.GetComponent<CameraController>().ForceMoveToVirtualCameraImmeadietly(homeZoomVirtualCamera);
+            Camera.main.GetComponent<CameraController>().ForceMoveToVirtualCameraImmeadietly(homeFullVirtualCamera);
         }
     }
 

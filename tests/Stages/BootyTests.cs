@@ -35,6 +35,11 @@ public class BootyTests : StageTestBase
         Assert.True(Named("LumiRoom").activeSelf);
         Assert.Equal(Named("AboveBed").transform.position, Player.transform.position);
         Assert.Equal("wake up", Player.animationSystem.currentAnimation);
+
+        // Zooming back out puts the camera straight onto the room's full view.
+        Named("HomeZoom").transform.position = Named("AboveBed").transform.position;
+        Yarn("<<LumiRoomCameraZoom true>>", "<<LumiRoomCameraZoom false>>");
+        Assert.Equal(Named("HomeFull").transform.position, Camera.main.transform.position);
         Assert.Empty(EngineHost.errors);
     }
 
